@@ -1,0 +1,76 @@
+CREATE TABLE adm_mst_tcompany (
+  company_gid varchar(32) NOT NULL,
+  company_code varchar(64),
+  company_name varchar(255),
+  pincode_base char(1) DEFAULT 'N',
+  PRIMARY KEY (company_gid)
+);
+
+CREATE TABLE adm_mst_tyearendactivities (
+  finyear_gid int NOT NULL AUTO_INCREMENT,
+  fyear_start date,
+  PRIMARY KEY (finyear_gid)
+);
+
+CREATE TABLE adm_mst_tsequence (
+  sequence_code varchar(16) NOT NULL,
+  finyear varchar(8) NOT NULL,
+  sequence_flag char(1) DEFAULT 'N',
+  sequence_curval int DEFAULT 0,
+  sequence_format varchar(64),
+  delimeter varchar(8),
+  year_flag char(1),
+  month_flag char(1),
+  branch_flag char(1),
+  department_flag char(1),
+  location_flag char(1),
+  company_code varchar(64),
+  runningno_prefix varchar(16),
+  PRIMARY KEY (sequence_code, finyear)
+);
+
+CREATE TABLE hrm_mst_tbranch (
+  branch_gid varchar(32) NOT NULL,
+  branch_name varchar(255),
+  payment_gateway varchar(32),
+  key1 varchar(255),
+  key2 varchar(255),
+  promo_flag char(1) DEFAULT 'N',
+  addon1 varchar(16) DEFAULT '0',
+  default_tot_amount varchar(16) DEFAULT '0',
+  split_flag char(1) DEFAULT 'N',
+  PRIMARY KEY (branch_gid)
+);
+
+CREATE TABLE otl_trn_tkot (
+  kot_gid varchar(32) NOT NULL,
+  branch_gid varchar(32),
+  order_type varchar(32),
+  kot_tot_price decimal(12,2) DEFAULT 0,
+  line_items_total decimal(12,2) DEFAULT 0,
+  kot_delivery_charges decimal(12,2) DEFAULT 0,
+  old_delivery_cost decimal(12,2) DEFAULT 0,
+  addon_charges decimal(12,2) DEFAULT 0,
+  discount_amount decimal(12,2) DEFAULT 0,
+  promo_code varchar(64),
+  payment_link varchar(255),
+  PRIMARY KEY (kot_gid)
+);
+
+CREATE TABLE otl_mst_tpromocode (
+  promo_code varchar(64) NOT NULL,
+  discount_amount decimal(12,2) DEFAULT 0,
+  min_amount decimal(12,2) DEFAULT 0,
+  max_amount decimal(12,2) DEFAULT 0,
+  is_percentage char(1) DEFAULT 'N',
+  status char(1) DEFAULT 'Y',
+  end_date datetime,
+  PRIMARY KEY (promo_code)
+);
+
+CREATE TABLE otl_trn_paymentlinkaccounts (
+  account_id varchar(64) NOT NULL,
+  branch_gid varchar(32),
+  acc_type varchar(32),
+  PRIMARY KEY (account_id)
+);

@@ -1,0 +1,79 @@
+#!/usr/bin/env bash
+# Starts MariaDB (own data folder), the databases and the demo shop, the outside-services stand-in,
+# fastcgi-mono-server4 and nginx: http://127.0.0.1:8080/StoryboardAPI/api/{controller}/{action}.
+# What is already running is not started twice; the demo shop's data is laid anew on each call.
+set -euo pipefail
+ROOT=$(cd "$(dirname "$0")/.." && pwd)
+RUN="$ROOT/.run"
+mkdir -p "$RUN"
+export MONO_IOMAP=all
+
+running() { [ -f "$RUN/$1.pid" ] && kill -0 "$(cat "$RUN/$1.pid")" 2>/dev/null; }
+wait_for() { for _ in $(seq 1 "$2"); do if eval "$1" >/dev/null 2>&1; then return 0; fi; sleep 1; done; echo "not ready: $1" >&2; return 1; }
+
+# Build the site and the stand-in.
+dotnet build "$ROOT/src/StoryboardAPI.csproj" -nologo -v q
+dotnet build "$ROOT/stubs/OutsideServices/OutsideServices.csproj" -nologo -v q
+
+# MariaDB
+DATA="$RUN/mysql"
+SOCK="$RUN/mysql.sock"
+if ! running mariadb; then
+  if [ ! -d "$DATA/mysql" ]; then
+    mkdir -p "$DATA"; chown -R mysql:mysql "$DATA"
+    mariadb-install-db --user=mysql --datadir="$DATA" --lower-case-table-names=1 --auth-root-authentication-method=socket >"$RUN/mariadb-install.log" 2>&1
+  fi
+  chown mysql:mysql "$RUN"
+  nohup mariadbd --user=mysql --datadir="$DATA" --socket="$SOCK" --port=3306 --bind-address=127.0.0.1 \
+    --lower-case-table-names=1 --pid-file="$RUN/mariadb.pid" >"$RUN/mariadb.log" 2>&1 &
+  wait_for "mariadb --socket='$SOCK' -uroot -e 'select 1'" 60
+fi
+SQL() { mariadb --socket="$SOCK" -uroot "$@"; }
+
+# Databases, and the demo shop built from the onboarding SQL files.
+SQL < "$ROOT/db/databases.sql"
+SQL -e "DROP DATABASE IF EXISTS demo; CREATE DATABASE demo;"
+sed 's/CREATE TABLE /CREATE TABLE `demo`./' "$ROOT"/db/WOS/*DeTaWo_Tables.sql | SQL
+sed 's/INSERT INTO /INSERT INTO `demo`./' "$ROOT"/db/WOS/MetaData/*.sql | SQL
+SQL demo < "$ROOT/db/demo.sql"
+
+# Outside services stand-in
+if ! running outside; then
+  nohup dotnet "$ROOT/stubs/OutsideServices/bin/Debug/net10.0/OutsideServices.dll" >"$RUN/outside.log" 2>&1 &
+  echo $! >"$RUN/outside.pid"
+fi
+wait_for "curl -sf http://127.0.0.1:9100/health" 60
+
+# ASP.NET under fastcgi-mono-server4
+if ! running fastcgi; then
+  nohup fastcgi-mono-server4 /applications=/StoryboardAPI:"$ROOT/src" /socket=tcp:127.0.0.1:9000 >"$RUN/fastcgi.log" 2>&1 &
+  echo $! >"$RUN/fastcgi.pid"
+fi
+
+# nginx
+if ! running nginx; then
+  cat >"$RUN/nginx.conf" <<CONF
+pid $RUN/nginx.pid;
+error_log $RUN/nginx-error.log;
+events {}
+http {
+  access_log $RUN/nginx-access.log;
+  client_max_body_size 50m;
+  server {
+    listen 127.0.0.1:8080;
+    underscores_in_headers on;
+    root $ROOT/src;
+    location /StoryboardAPI/ {
+      include /etc/nginx/fastcgi_params;
+      fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+      fastcgi_param PATH_INFO "";
+      fastcgi_pass 127.0.0.1:9000;
+      fastcgi_read_timeout 300;
+    }
+  }
+}
+CONF
+  nginx -c "$RUN/nginx.conf" -p "$RUN"
+fi
+wait_for "curl -s -o /dev/null -w '%{http_code}' http://127.0.0.1:8080/StoryboardAPI/api/RazorPay/none | grep -qv '^50[24]$'" 120
+echo "StoryboardAPI is at http://127.0.0.1:8080/StoryboardAPI/"

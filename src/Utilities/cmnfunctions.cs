@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using System.Web;
+
+namespace ems.utilities.Functions
+{
+    /// <summary>
+    /// Shared helpers of the controllers: the audit log and the ids handed out from adm_mst_tsequence.
+    /// </summary>
+    public class cmnfunctions
+    {
+        private static readonly object logLock = new object();
+
+        /// <summary>Appends the text to the log file that path names under the site's folder.</summary>
+        public void LogForAudit(string text, string path = null)
+        {
+            try
+            {
+                if (string.IsNullOrWhiteSpace(path))
+                    path = "/ErrorLog/Audit/" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt";
+                string file = Path.Combine(HttpRuntime.AppDomainAppPath ?? AppDomain.CurrentDomain.BaseDirectory, path.Replace('\\', '/').TrimStart('/'));
+                lock (logLock)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(file));
+                    File.AppendAllText(file, text + Environment.NewLine);
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        /// <summary>Hands out the next id of the sequence code in the shop's database c_code.</summary>
+        public string GetMasterGID(string pModule_Code, string c_code = null, string branch = null, string user_gid = null)
+        {
+            dbconn objdbconn = new dbconn();
+            string finyear = objdbconn.GetExecuteScalar("select year(fyear_start) as finyear from " + c_code + ".adm_mst_tyearendactivities order by finyear_gid desc limit 0,1");
+            string where = " where sequence_code='" + pModule_Code + "' and finyear='" + finyear + "'";
+            string sequence_flag = objdbconn.GetExecuteScalar("select sequence_flag from " + c_code + ".adm_mst_tsequence" + where);
+            string mcurrval = objdbconn.GetExecuteScalar("select sequence_curval from " + c_code + ".adm_mst_tsequence" + where);
+            if (mcurrval == "")
+                return "E";
+            int mgetNewNumber = Convert.ToInt32(mcurrval) + 1;
+            if (objdbconn.ExecuteNonQuerySQL("update " + c_code + ".adm_mst_tsequence set sequence_curval='" + mgetNewNumber + "'" + where) != 1)
+                return "E";
+            return sequence_flag == "N" ? pModule_Code + DateTime.Now.ToString("yyMMdd") + mgetNewNumber : mgetNewNumber.ToString();
+        }
+    }
+}

@@ -1,0 +1,98 @@
+using MySql.Data.MySqlClient;
+using System;
+using System.Configuration;
+using System.Data;
+
+namespace ems.utilities.Functions
+{
+    /// <summary>
+    /// Runs SQL on the AuthConn connection string; statements name the shop's database themselves.
+    /// Failures are written to the audit log and answered with an empty result.
+    /// </summary>
+    public class dbconn
+    {
+        cmnfunctions objcmnfunctions = new cmnfunctions();
+
+        public string GetConnectionString()
+        {
+            return ConfigurationManager.ConnectionStrings["AuthConn"].ConnectionString;
+        }
+
+        /// <summary>Returns the reader unread; closing it closes its connection.</summary>
+        public MySqlDataReader GetDataReader(string query, string user_gid = null, string module_reference = null, string module_name = null, string log = null)
+        {
+            MySqlConnection connection = new MySqlConnection(GetConnectionString());
+            try
+            {
+                connection.Open();
+                MySqlCommand command = new MySqlCommand(query, connection);
+                return command.ExecuteReader(CommandBehavior.CloseConnection);
+            }
+            catch (Exception ex)
+            {
+                connection.Close();
+                LogError("GetDataReader", query, ex);
+                throw;
+            }
+        }
+
+        public string GetExecuteScalar(string query, string user_gid = null, string module_reference = null, string module_name = null, string log = null)
+        {
+            try
+            {
+                using (MySqlConnection connection = new MySqlConnection(GetConnectionString()))
+                {
+                    connection.Open();
+                    object value = new MySqlCommand(query, connection).ExecuteScalar();
+                    return value == null || value == DBNull.Value ? "" : value.ToString();
+                }
+            }
+            catch (Exception ex)
+            {
+                LogError("GetExecuteScalar", query, ex);
+                return "";
+            }
+        }
+
+        /// <summary>1 when the statement ran, 0 when it failed.</summary>
+        public int ExecuteNonQuerySQL(string query, string user_gid = null, string module_reference = null, string module_name = null, string log = null)
+        {
+            try
+            {
+                using (MySqlConnection connection = new MySqlConnection(GetConnectionString()))
+                {
+                    connection.Open();
+                    new MySqlCommand(query, connection).ExecuteNonQuery();
+                    return 1;
+                }
+            }
+            catch (Exception ex)
+            {
+                LogError("ExecuteNonQuerySQL", query, ex);
+                return 0;
+            }
+        }
+
+        public DataTable GetDataTable(string query, string user_gid = null, string module_reference = null, string module_name = null, string log = null)
+        {
+            DataTable table = new DataTable();
+            try
+            {
+                using (MySqlConnection connection = new MySqlConnection(GetConnectionString()))
+                {
+                    new MySqlDataAdapter(query, connection).Fill(table);
+                }
+            }
+            catch (Exception ex)
+            {
+                LogError("GetDataTable", query, ex);
+            }
+            return table;
+        }
+
+        private void LogError(string method, string query, Exception ex)
+        {
+            objcmnfunctions.LogForAudit("*******Date*****" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "*****" + method + "*****" + ex.Message + "*****Query****" + query, "/ErrorLog/dbconn/" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
+        }
+    }
+}
