@@ -76,7 +76,7 @@ namespace StoryboardAPI.Controllers
                 string resource = "/maps/api/geocode/json?address= " + address + " &key=" + GoogleMapsApiKey + "";
                 
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                var client = new RestClient("https://maps.googleapis.com");
+                var client = new RestClient(ConfigurationManager.AppSettings["GoogleMapsBaseURL"]);
                 var request = new RestRequest(resource, Method.GET);
                 string param = "";
                 request.AddParameter("text/plain", param, ParameterType.RequestBody);

@@ -117,7 +117,7 @@ namespace StoryboardAPI.Controllers
                 string apiaddress = "/maps/api/geocode/json?address= " + address + " &key=" + googlemapsapi ?? "";
 
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                var client = new RestClient("https://maps.googleapis.com");
+                var client = new RestClient(ConfigurationManager.AppSettings["GoogleMapsBaseURL"]);
                 var request = new RestRequest(apiaddress, Method.GET);
                 string strpostdata = "";
                 request.AddParameter("text/plain", strpostdata, ParameterType.RequestBody);

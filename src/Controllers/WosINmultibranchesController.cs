@@ -625,7 +625,7 @@ namespace StoryboardAPI.Controllers
                 string urlPath = "/maps/api/geocode/json?address= " + address + " &key=" + apiKey ?? "";
 
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
-                RestClient client = new RestClient("https://maps.googleapis.com");
+                RestClient client = new RestClient(ConfigurationManager.AppSettings["GoogleMapsBaseURL"]);
                 RestRequest request = new RestRequest(urlPath, Method.GET);
                 string p_body = "";
                 request.AddParameter("text/plain", p_body, ParameterType.RequestBody);
@@ -1192,7 +1192,7 @@ namespace StoryboardAPI.Controllers
                 string apiKey = ConfigurationManager.AppSettings["GoogleMapsApiKey"].ToString();
                 string urlPath = "/maps/api/geocode/json?latlng= " + values.latitude + "," + values.longtitude + " &key=" + apiKey ?? "";
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
-                RestClient client = new RestClient("https://maps.googleapis.com");
+                RestClient client = new RestClient(ConfigurationManager.AppSettings["GoogleMapsBaseURL"]);
                 RestRequest request = new RestRequest(urlPath, Method.GET);
                 string p_body = "";
                 request.AddParameter("text/plain", p_body, ParameterType.RequestBody);
@@ -2285,7 +2285,7 @@ namespace StoryboardAPI.Controllers
                 string apiKey = ConfigurationManager.AppSettings["GoogleMapsApiKey"].ToString();
                 string urlPath = "/maps/api/geocode/json?latlng= " + values.latitude + "," + values.longtitude + " &key=" + apiKey ?? "";
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
-                RestClient client = new RestClient("https://maps.googleapis.com");
+                RestClient client = new RestClient(ConfigurationManager.AppSettings["GoogleMapsBaseURL"]);
                 RestRequest request = new RestRequest(urlPath, Method.GET);
                 string p_body = "";
                 request.AddParameter("text/plain", p_body, ParameterType.RequestBody);

@@ -19,7 +19,7 @@ namespace StoryboardAPI.Controllers
                 string apiKey = ConfigurationManager.AppSettings["GoogleMapsApiKey"];
                 // The coordinates are formatted with the server's current culture, so a comma
                 // decimal separator would change the query.
-                string url = "https://maps.googleapis.com/maps/api/place/textsearch/json?query=post+office"
+                string url = ConfigurationManager.AppSettings["GoogleMapsBaseURL"] + "/maps/api/place/textsearch/json?query=post+office"
                     + string.Format("&location={0},{1}", request.latitude, request.longitude)
                     + string.Format("&radius={0}", request.radius)
                     + string.Format("&key={0}", apiKey);

@@ -37,7 +37,7 @@ namespace StoryboardAPI.Controllers
 
                 string url1 =  $"maps/api/place/textsearch/json?query=post+office&location={resultt.Lat},{resultt.Lng}&radius=3000&key={apiKey}" ?? "";
                 ServicePointManager. SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                var client1 = new RestSharp. RestClient("https://maps.googleapis.com");
+                var client1 = new RestSharp. RestClient(ConfigurationManager.AppSettings["GoogleMapsBaseURL"]);
                 var request1 = new RestSharp. RestRequest(url1, RestSharp. Method.GET);
                 var body = @"";
                 request1.AddParameter("text/plain", body, RestSharp. ParameterType.RequestBody);

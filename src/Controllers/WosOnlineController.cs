@@ -216,7 +216,7 @@ namespace StoryboardAPI.Controllers
 
 
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                    var googleAddress = new RestClient("https://maps.googleapis.com");
+                    var googleAddress = new RestClient(ConfigurationManager.AppSettings["GoogleMapsBaseURL"]);
                     var googleAddressRequest = new RestRequest(googleAddressurl);
                     googleAddressRequest.Method = Method.GET;
                     string jsonToSend = "";
@@ -233,7 +233,7 @@ namespace StoryboardAPI.Controllers
                         string url = "" + "maps/api/distancematrix/json?" + string.Format("origins={0},{1}", latitude_from, longitude_from) + string.Format("&destinations={0}", to_latlong) + string.Format("&key={0}", googlemapsApikey);
 
 
-                        var client = new RestClient("https://maps.googleapis.com");
+                        var client = new RestClient(ConfigurationManager.AppSettings["GoogleMapsBaseURL"]);
 
                         var request = new RestRequest(url);
 
