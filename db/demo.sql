@@ -24,3 +24,32 @@ INSERT INTO otl_trn_paymentlinkaccounts (account_id, branch_gid, acc_type) VALUE
 ('acc_DEL0002', 'HBRM0002', 'DELIVERYCHARGES'),
 ('acc_SRV0002', 'HBRM0002', 'SERVICECHARGES'),
 ('acc_RST0002', 'HBRM0002', 'RESTAURANTCHARGES');
+
+-- Delivery partners: one branch each for Porter, LePont, Mealshift and the shop's own pincode-priced delivery,
+-- at places the Google stand-in knows (stubs/OutsideServices/places.json).
+INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, address1, manager_number, latitude_from, longitude_from, delivery_partner, delivery_token, addon1, adjust_flag, adjust_amount, additional_charges)
+VALUES ('HBRM0010', 'Demo Kitchen Anna Nagar (Porter)', '2nd Avenue, Anna Nagar, Chennai, Tamil Nadu 600040', '+919800000010', '13.085', '80.2101', 'PORTER', 'porter-demo-key', '0.05', 'Y', 100, 'N');
+INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, address1, manager_number, latitude_from, longitude_from, delivery_partner, delivery_token, package_content, addon1, additional_charges)
+VALUES ('HBRM0011', 'Demo Kitchen Adyar (LePont)', 'Lattice Bridge Road, Adyar, Chennai, Tamil Nadu 600020', '+919800000011', '13.0012', '80.2565', 'LEPONT', 'lepont-demo-key', 'Food', '0.05', 'N');
+INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, address1, manager_number, latitude_from, longitude_from, delivery_partner, client_id, delivery_token, secret_token, delivery_partner_token, msexpiry_date, addon1, additional_charges)
+VALUES ('HBRM0012', 'Demo Kitchen T Nagar (Mealshift)', 'Usman Road, T. Nagar, Chennai, Tamil Nadu 600017', '+919800000012', '13.0418', '80.2341', 'MEALSHIFT', 'MS-CLIENT-12', 'ms-partner-12', 'ms-secret-12', '', '2024-01-01 00:00:00', '0.05', 'N');
+INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, address1, manager_number, latitude_from, longitude_from, delivery_partner, addon1, additional_charges)
+VALUES ('HBRM0013', 'Demo Kitchen Mylapore', 'Royapettah High Road, Mylapore, Chennai, Tamil Nadu 600004', '+919800000013', '13.0339', '80.2619', 'WOS', '0.05', 'Y');
+
+INSERT INTO otl_trn_tshippingconfig (branch_gid, min_delivery_charges, max_delivery_charges) VALUES ('HBRM0010', 40, 80);
+
+INSERT INTO otl_trn_additionalcharges (branch_gid, order_type, name, service_charges) VALUES
+('HBRM0011', 'DELIVERY', 'Packing', 10),
+('HBRM0013', 'DELIVERY', 'Service', 15);
+
+INSERT INTO adm_mst_tpincode (pincode_code, deliverycost, branch_gid) VALUES
+('600017', 45, 'HBRM0010'), ('600004', 30, 'HBRM0010'), ('600020', 50, 'HBRM0010'), ('600040', 60, 'HBRM0010'),
+('600017', 45, 'HBRM0011'), ('600004', 30, 'HBRM0011'), ('600020', 50, 'HBRM0011'), ('600040', 60, 'HBRM0011'),
+('600017', 45, 'HBRM0012'), ('600004', 30, 'HBRM0012'), ('600020', 50, 'HBRM0012'), ('600040', 60, 'HBRM0012'),
+('600017', 45, 'HBRM0013'), ('600004', 30, 'HBRM0013'), ('600020', 50, 'HBRM0013'), ('600040', 60, 'HBRM0013');
+
+INSERT INTO otl_trn_tkot (kot_gid, branch_gid, order_type, kot_tot_price, line_items_total, contactperson_name, customer_phone) VALUES
+('VSOP0010', 'HBRM0010', 'DELIVERY', 400, 400, 'Priya', '+919840000010'),
+('VSOP0011', 'HBRM0011', 'DELIVERY', 400, 400, 'Arun', '+919840000011'),
+('VSOP0012', 'HBRM0012', 'DELIVERY', 400, 400, 'Meena', '+919840000012'),
+('VSOP0013', 'HBRM0013', 'DELIVERY', 400, 400, 'Karthik', '+919840000013');

@@ -39,6 +39,22 @@ CREATE TABLE hrm_mst_tbranch (
   addon1 varchar(16) DEFAULT '0',
   default_tot_amount varchar(16) DEFAULT '0',
   split_flag char(1) DEFAULT 'N',
+  delivery_partner varchar(32),
+  adjust_flag char(1) DEFAULT 'N',
+  adjust_amount decimal(12,2) DEFAULT 0,
+  addon2 varchar(16) DEFAULT '0',
+  additional_charges char(1) DEFAULT 'N',
+  address1 varchar(255),
+  manager_number varchar(32),
+  latitude_from varchar(32),
+  longitude_from varchar(32),
+  package_content varchar(255),
+  delivery_token varchar(255),
+  delivery_partner_token varchar(255),
+  secret_token varchar(255),
+  client_id varchar(64),
+  msexpiry_date datetime,
+  porter_req_id varchar(64),
   PRIMARY KEY (branch_gid)
 );
 
@@ -54,6 +70,21 @@ CREATE TABLE otl_trn_tkot (
   discount_amount decimal(12,2) DEFAULT 0,
   promo_code varchar(64),
   payment_link varchar(255),
+  pincode varchar(16),
+  address varchar(1024),
+  contactperson_name varchar(255),
+  customer_phone varchar(32),
+  order_instructions varchar(1024),
+  contact_email varchar(255),
+  dayof_delivery varchar(64),
+  opt_in varchar(8),
+  latitude_to varchar(32),
+  longitude_to varchar(32),
+  delivery_fee_amount decimal(12,2),
+  deliveryOrder_id varchar(64),
+  order_creation char(1) DEFAULT 'N',
+  estimated_pickup_time varchar(64),
+  delivery_km decimal(12,2),
   PRIMARY KEY (kot_gid)
 );
 
@@ -73,4 +104,26 @@ CREATE TABLE otl_trn_paymentlinkaccounts (
   branch_gid varchar(32),
   acc_type varchar(32),
   PRIMARY KEY (account_id)
+);
+
+CREATE TABLE adm_mst_tpincode (
+  pincode_code varchar(16) NOT NULL,
+  deliverycost decimal(12,2) DEFAULT 0,
+  branch_gid varchar(32) NOT NULL,
+  PRIMARY KEY (pincode_code, branch_gid)
+);
+
+CREATE TABLE otl_trn_tshippingconfig (
+  branch_gid varchar(32) NOT NULL,
+  min_delivery_charges decimal(12,2) DEFAULT 0,
+  max_delivery_charges decimal(12,2) DEFAULT 0,
+  PRIMARY KEY (branch_gid)
+);
+
+CREATE TABLE otl_trn_additionalcharges (
+  branch_gid varchar(32) NOT NULL,
+  order_type varchar(32) NOT NULL,
+  name varchar(255),
+  service_charges decimal(12,2) DEFAULT 0,
+  PRIMARY KEY (branch_gid, order_type)
 );

@@ -11,7 +11,6 @@ using System.Configuration;
 using RestSharp;
 using StoryboardAPI.Models;
 using System.Net.Mail;
-using CrystalDecisions.CrystalReports.Engine;
 using QRCoder;
 using System.Web.UI.WebControls;
 using System.Drawing.Imaging;
