@@ -24,3 +24,14 @@ INSERT INTO otl_trn_paymentlinkaccounts (account_id, branch_gid, acc_type) VALUE
 ('acc_DEL0002', 'HBRM0002', 'DELIVERYCHARGES'),
 ('acc_SRV0002', 'HBRM0002', 'SERVICECHARGES'),
 ('acc_RST0002', 'HBRM0002', 'RESTAURANTCHARGES');
+
+-- One active login of each role (password Demo@123, stored as its character codes, as cmnfunctions.ConvertToAscii writes it).
+INSERT INTO bsb_mst_tinstitution (institution_gid, email_id, password, passwordtext, status) VALUES
+('BINS0001', 'institution@demo.local', '6810110911164495051', 'Demo@123', 'Y');
+INSERT INTO bsb_mst_tanchorsupplier (anchorsupplier_gid, institution_gid, email_id, password, passwordtext, status) VALUES
+('BASP0001', 'BINS0001', 'anchorsupplier@demo.local', '6810110911164495051', 'Demo@123', 'Y');
+INSERT INTO bsb_mst_tanchorbuyer (anchorbuyer_gid, institution_gid, email_id, password, passwordtext, status) VALUES
+('BABY0001', 'BINS0001', 'anchorbuyer@demo.local', '6810110911164495051', 'Demo@123', 'Y');
+INSERT INTO bsb_mst_tbuyerlogindtl (buyer_gid, email_id, password, passwordtext) VALUES
+('BBYR0001', 'buyer@demo.local', '6810110911164495051', 'Demo@123');
+INSERT INTO bsb_mst_tanchorsuppliertagbuyer (buyer_gid, anchorsupplier_gid, status) VALUES ('BBYR0001', 'BASP0001', 'Y');

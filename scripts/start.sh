@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Starts MariaDB (own data folder), the databases and the demo shop, the outside-services stand-in,
+# Starts MariaDB (own data folder), the databases and the demo shop, the outside-services stand-in, maildev,
 # fastcgi-mono-server4 and nginx: http://127.0.0.1:8080/StoryboardAPI/api/{controller}/{action}.
 # What is already running is not started twice; the demo shop's data is laid anew on each call.
 set -euo pipefail
@@ -32,6 +32,7 @@ SQL() { mariadb --socket="$SOCK" -uroot "$@"; }
 
 # Databases, and the demo shop built from the onboarding SQL files.
 SQL < "$ROOT/db/databases.sql"
+SQL < "$ROOT/db/storyboard_sp.sql"
 SQL -e "DROP DATABASE IF EXISTS demo; CREATE DATABASE demo;"
 sed 's/CREATE TABLE /CREATE TABLE `demo`./' "$ROOT"/db/WOS/*DeTaWo_Tables.sql | SQL
 sed 's/INSERT INTO /INSERT INTO `demo`./' "$ROOT"/db/WOS/MetaData/*.sql | SQL
@@ -43,6 +44,13 @@ if ! running outside; then
   echo $! >"$RUN/outside.pid"
 fi
 wait_for "curl -sf http://127.0.0.1:9100/health" 60
+
+# Mail stand-in: maildev, SMTP on 127.0.0.1:1025, what arrived at GET http://127.0.0.1:1080/api/email
+if ! running maildev; then
+  nohup "$ROOT/stubs/node_modules/.bin/maildev" --ip 127.0.0.1 --web-ip 127.0.0.1 --mail-directory "$RUN/maildev" >"$RUN/maildev.log" 2>&1 &
+  echo $! >"$RUN/maildev.pid"
+fi
+wait_for "curl -sf http://127.0.0.1:1080/api/email" 60
 
 # ASP.NET under fastcgi-mono-server4
 if ! running fastcgi; then

@@ -74,3 +74,69 @@ CREATE TABLE otl_trn_paymentlinkaccounts (
   acc_type varchar(32),
   PRIMARY KEY (account_id)
 );
+
+CREATE TABLE bsb_mst_tinstitution (
+  institution_gid varchar(32) NOT NULL,
+  email_id varchar(255),
+  password varchar(1024),
+  passwordtext varchar(255),
+  forgot_code varchar(16),
+  token text,
+  status char(1) DEFAULT 'Y',
+  PRIMARY KEY (institution_gid)
+);
+
+CREATE TABLE bsb_mst_tanchorsupplier (
+  anchorsupplier_gid varchar(32) NOT NULL,
+  institution_gid varchar(32),
+  email_id varchar(255),
+  password varchar(1024),
+  passwordtext varchar(255),
+  forgot_code varchar(16),
+  token text,
+  status char(1) DEFAULT 'Y',
+  PRIMARY KEY (anchorsupplier_gid)
+);
+
+CREATE TABLE bsb_mst_tanchorsupplierforinstitution (
+  anchorsupplier_gid varchar(32) NOT NULL,
+  institution_gid varchar(32) NOT NULL,
+  status char(1) DEFAULT 'Y',
+  PRIMARY KEY (anchorsupplier_gid, institution_gid)
+);
+
+CREATE TABLE bsb_mst_tanchorbuyer (
+  anchorbuyer_gid varchar(32) NOT NULL,
+  institution_gid varchar(32),
+  email_id varchar(255),
+  password varchar(1024),
+  passwordtext varchar(255),
+  forgot_code varchar(16),
+  token text,
+  status char(1) DEFAULT 'Y',
+  PRIMARY KEY (anchorbuyer_gid)
+);
+
+CREATE TABLE bsb_mst_tanchorbuyerforinstitution (
+  anchorbuyer_gid varchar(32) NOT NULL,
+  institution_gid varchar(32) NOT NULL,
+  status char(1) DEFAULT 'Y',
+  PRIMARY KEY (anchorbuyer_gid, institution_gid)
+);
+
+CREATE TABLE bsb_mst_tbuyerlogindtl (
+  buyer_gid varchar(32) NOT NULL,
+  email_id varchar(255),
+  password varchar(1024),
+  passwordtext varchar(255),
+  forgot_code varchar(16),
+  token text,
+  PRIMARY KEY (buyer_gid)
+);
+
+CREATE TABLE bsb_mst_tanchorsuppliertagbuyer (
+  buyer_gid varchar(32) NOT NULL,
+  anchorsupplier_gid varchar(32) NOT NULL,
+  status char(1) DEFAULT 'Y',
+  PRIMARY KEY (buyer_gid, anchorsupplier_gid)
+);

@@ -12,6 +12,11 @@ namespace StoryboardAPI
         {
             config.MessageHandlers.Add(new UnderscoreHeadersHandler());
             config.Routes.MapHttpRoute(
+                name: "Token",
+                routeTemplate: "token",
+                defaults: new { controller = "Token" }
+            );
+            config.Routes.MapHttpRoute(
                 name: "DefaultApi",
                 routeTemplate: "api/{controller}/{action}/{id}",
                 defaults: new { id = RouteParameter.Optional }

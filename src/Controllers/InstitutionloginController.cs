@@ -8,12 +8,9 @@ using System.Web.Http;
 using System.Web;
 using MySql.Data.MySqlClient;
 using System.Data;
-using Microsoft.Owin.Security;
-using Microsoft.Owin.Security.OAuth;
 using Newtonsoft.Json;
 using StoryboardAPI.Models;
 using ems.utilities.Functions;
-using ems.utilities;
 using ems.utilities.Models;
 using System.Net.Mail;
 using System.Drawing.Imaging;
@@ -22,8 +19,6 @@ using QRCoder;
 using System.Net.Http.Headers;
 using System.Text;
 using Google.Apis.Auth.OAuth2;
-using FirebaseAdmin;
-using FirebaseAdmin.Messaging;
 
 namespace StoryboardAPI.Controllers
 {

@@ -1,4 +1,3 @@
-using Microsoft.Owin.Security.OAuth;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using RestSharp;
@@ -15,11 +14,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Http;
-using MimeKit;
 using System.Configuration;
-using ems.utilities.Controllers;
-using ems.utilities.FunctionsCSR;
-using ems.utilities;
 using System.Net.NetworkInformation;
 
 namespace StoryboardAPI.Controllers

@@ -1,11 +1,15 @@
+using ems.utilities.Models;
 using System;
 using System.IO;
+using System.Net.Mail;
+using System.Text;
 using System.Web;
 
 namespace ems.utilities.Functions
 {
     /// <summary>
-    /// Shared helpers of the controllers: the audit log and the ids handed out from adm_mst_tsequence.
+    /// Shared helpers of the controllers: the audit log, the ids handed out from adm_mst_tsequence, the stored
+    /// form of a password and mail.
     /// </summary>
     public class cmnfunctions
     {
@@ -44,6 +48,42 @@ namespace ems.utilities.Functions
             if (objdbconn.ExecuteNonQuerySQL("update " + c_code + ".adm_mst_tsequence set sequence_curval='" + mgetNewNumber + "'" + where) != 1)
                 return "E";
             return sequence_flag == "N" ? pModule_Code + DateTime.Now.ToString("yyMMdd") + mgetNewNumber : mgetNewNumber.ToString();
+        }
+
+        /// <summary>The form a password is stored and compared in: the character codes of the text, one after another.</summary>
+        public string ConvertToAscii(string text)
+        {
+            StringBuilder ascii = new StringBuilder();
+            foreach (char c in text)
+                ascii.Append((int)c);
+            return ascii.ToString();
+        }
+
+        /// <summary>Sends the mail as HTML through the SMTP server of Web.config's system.net/mailSettings.</summary>
+        public result1 sendMail(MdlSendMail values)
+        {
+            result1 result = new result1();
+            try
+            {
+                using (MailMessage message = new MailMessage())
+                using (SmtpClient client = new SmtpClient())
+                {
+                    message.From = new MailAddress(values.from_mail);
+                    foreach (string to in values.to_mail)
+                        message.To.Add(new MailAddress(to));
+                    message.Subject = values.subject;
+                    message.Body = values.body;
+                    message.IsBodyHtml = true;
+                    client.Send(message);
+                }
+                result.status = true;
+            }
+            catch (Exception ex)
+            {
+                LogForAudit("*******Date*****" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "*****sendMail*****" + ex.Message, "/ErrorLog/Mail/" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
+                result.status = false;
+            }
+            return result;
         }
     }
 }

@@ -73,6 +73,24 @@ namespace ems.utilities.Functions
             }
         }
 
+        /// <summary>The number of rows the statement matched, 0 when it failed.</summary>
+        public int ExecuteNonQuerySQLForgot(string query, string user_gid = null, string module_reference = null, string module_name = null, string log = null)
+        {
+            try
+            {
+                using (MySqlConnection connection = new MySqlConnection(GetConnectionString()))
+                {
+                    connection.Open();
+                    return new MySqlCommand(query, connection).ExecuteNonQuery();
+                }
+            }
+            catch (Exception ex)
+            {
+                LogError("ExecuteNonQuerySQLForgot", query, ex);
+                return 0;
+            }
+        }
+
         public DataTable GetDataTable(string query, string user_gid = null, string module_reference = null, string module_name = null, string log = null)
         {
             DataTable table = new DataTable();
