@@ -13,6 +13,7 @@ namespace StoryboardAPI.Tests
     {
         public const string Api = "http://127.0.0.1:8080/StoryboardAPI/api/";
         public const string Outside = "http://127.0.0.1:9100/";
+        public const string MailDev = "http://127.0.0.1:1080/";
         public const string Shop = "demo";
         const string Conn = "Server=127.0.0.1;Port=3306;Uid=storyboard;Pwd=storyboard;Database=demo;SslMode=None;Convert Zero Datetime=True";
         static readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromMinutes(2) };
@@ -63,6 +64,19 @@ namespace StoryboardAPI.Tests
         {
             var all = JArray.Parse(http.GetStringAsync(Outside + "received").Result);
             return all.Cast<JObject>().Where(r => ((string)r["path"]).Contains(pathPart)).ToArray();
+        }
+
+        /// <summary>The mails maildev received for the address, waiting a little for the first to arrive.</summary>
+        public static JObject[] Mails(string to)
+        {
+            for (int i = 0; ; i++)
+            {
+                var mails = JArray.Parse(http.GetStringAsync(MailDev + "api/email").Result).Cast<JObject>()
+                    .Where(m => m["to"].Any(t => (string)t["address"] == to)).ToArray();
+                if (mails.Length > 0 || i == 25)
+                    return mails;
+                Thread.Sleep(200);
+            }
         }
 
         public static string NewId(string prefix)
