@@ -53,3 +53,13 @@ INSERT INTO otl_trn_tkot (kot_gid, branch_gid, order_type, kot_tot_price, line_i
 ('VSOP0011', 'HBRM0011', 'DELIVERY', 400, 400, 'Arun', '+919840000011'),
 ('VSOP0012', 'HBRM0012', 'DELIVERY', 400, 400, 'Meena', '+919840000012'),
 ('VSOP0013', 'HBRM0013', 'DELIVERY', 400, 400, 'Karthik', '+919840000013');
+-- One active login of each role (password Demo@123, stored as its character codes, as cmnfunctions.ConvertToAscii writes it).
+INSERT INTO bsb_mst_tinstitution (institution_gid, email_id, password, passwordtext, status) VALUES
+('BINS0001', 'institution@demo.local', '6810110911164495051', 'Demo@123', 'Y');
+INSERT INTO bsb_mst_tanchorsupplier (anchorsupplier_gid, institution_gid, email_id, password, passwordtext, status) VALUES
+('BASP0001', 'BINS0001', 'anchorsupplier@demo.local', '6810110911164495051', 'Demo@123', 'Y');
+INSERT INTO bsb_mst_tanchorbuyer (anchorbuyer_gid, institution_gid, email_id, password, passwordtext, status) VALUES
+('BABY0001', 'BINS0001', 'anchorbuyer@demo.local', '6810110911164495051', 'Demo@123', 'Y');
+INSERT INTO bsb_mst_tbuyerlogindtl (buyer_gid, email_id, password, passwordtext) VALUES
+('BBYR0001', 'buyer@demo.local', '6810110911164495051', 'Demo@123');
+INSERT INTO bsb_mst_tanchorsuppliertagbuyer (buyer_gid, anchorsupplier_gid, status) VALUES ('BBYR0001', 'BASP0001', 'Y');
