@@ -63,3 +63,22 @@ INSERT INTO bsb_mst_tanchorbuyer (anchorbuyer_gid, institution_gid, email_id, pa
 INSERT INTO bsb_mst_tbuyerlogindtl (buyer_gid, email_id, password, passwordtext) VALUES
 ('BBYR0001', 'buyer@demo.local', '6810110911164495051', 'Demo@123');
 INSERT INTO bsb_mst_tanchorsuppliertagbuyer (buyer_gid, anchorsupplier_gid, status) VALUES ('BBYR0001', 'BASP0001', 'Y');
+
+-- WhatsApp online ordering (api/WosOnline): a branch with its Bird WhatsApp channel, Razorpay split link, manager and
+-- owner messages, confirmation mail through the company's SMTP account (maildev), Petpooja / EposNow keys, pincodes,
+-- order types and two products; a second branch delivering through QWQER by distance.
+UPDATE adm_mst_tcompany SET company_mail = 'orders@demo.local', pop_server = '127.0.0.1', pop_port = 1025, pop_username = 'orders@demo.local', pop_password = 'demo' WHERE company_gid = '1';
+INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, address1, default_delivery_charges, payment_gateway, key1, key2, gateway_variation, addon1, addon2, charges_amount, charges_amount_flag, delivery_partner,
+  waworkspace_id, wachannel_id, bird_token, waphone_number, manager_number, manager_mail, msgsend_manger, msgsend_owner, owner_number, owner_project_id, owner_version_id, confirm_mail,
+  PP_flag, pp_app_key, pp_app_secret, pp_access_token, pp_restid, eposnow_token)
+VALUES ('HBRM0020', 'Demo Kitchen Online', 'Usman Road, T. Nagar, Chennai, Tamil Nadu 600017', '40', 'RAZORPAY', 'rzp_test_online', 'online_secret', 'split', '0.05', '0', 0, 'Y', 'WOS',
+  'ws-demo', 'ch-demo', 'AccessKey demo-bird-key', '+919800000020', '+919800000021', 'manager@demo.local', 'Y', 'Y', '+919800000022', 'tpl-new-order', 'v1', 'Y',
+  'Y', 'pp-app-key', 'pp-app-secret', 'pp-access-token', 'PPREST20', 'ZXBvcy1rZXk6ZXBvcy1zZWNyZXQ=');
+INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, delivery_partner, latitude_from, longitude_from) VALUES ('HBRM0021', 'Demo Kitchen T Nagar (QWQER)', 'QWQER', '13.0418', '80.2341');
+INSERT INTO adm_mst_tpincode (pincode_code, deliverycost, branch_gid) VALUES ('600017', 45, 'HBRM0020'), ('600040', 60, 'HBRM0020');
+INSERT INTO otl_mst_tonlineordertype (branch_gid, order_type) VALUES ('HBRM0020', 'DELIVERY'), ('HBRM0020', 'PICK UP'), ('HBRM0020', 'DINE-IN');
+INSERT INTO pmr_mst_tproduct (product_gid, product_code, product_name, product_image, product_desc) VALUES
+('PPTM0001', '1001', 'Masala Dosa', 'dosa.png', 'Crisp dosa with potato masala'), ('PPTM0002', '1002', 'Filter Coffee', 'coffee.png', 'Madras filter coffee');
+INSERT INTO otl_trn_branch2product (branch2product_gid, branch_gid, product_gid) VALUES ('BPRO0001', 'HBRM0020', 'PPTM0001'), ('BPRO0002', 'HBRM0020', 'PPTM0002');
+INSERT INTO otl_trn_twhatsapptemplate (template_message_purpose, branch_gid, project_id, version_id) VALUES ('PAYMENT LINK', 'HBRM0020', 'tpl-payment-link', 'v1');
+INSERT INTO otl_trn_paymentlinkaccounts (account_id, branch_gid, acc_type) VALUES ('acc_ALL0020', 'HBRM0020', 'ALL');

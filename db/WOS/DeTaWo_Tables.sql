@@ -3,6 +3,11 @@ CREATE TABLE adm_mst_tcompany (
   company_code varchar(64),
   company_name varchar(255),
   pincode_base char(1) DEFAULT 'N',
+  company_mail varchar(255),
+  pop_server varchar(255),
+  pop_port int,
+  pop_username varchar(255),
+  pop_password varchar(255),
   PRIMARY KEY (company_gid)
 );
 
@@ -55,6 +60,27 @@ CREATE TABLE hrm_mst_tbranch (
   client_id varchar(64),
   msexpiry_date datetime,
   porter_req_id varchar(64),
+  default_delivery_charges varchar(16),
+  gateway_variation varchar(32),
+  charges_amount decimal(12,2) DEFAULT 0,
+  charges_amount_flag char(1) DEFAULT 'N',
+  waworkspace_id varchar(64),
+  wachannel_id varchar(64),
+  bird_token varchar(255),
+  waphone_number varchar(32),
+  msgsend_manger char(1) DEFAULT 'N',
+  msgsend_owner char(1) DEFAULT 'N',
+  owner_number varchar(255),
+  owner_project_id varchar(64),
+  owner_version_id varchar(64),
+  confirm_mail char(1) DEFAULT 'N',
+  manager_mail varchar(255),
+  PP_flag char(1) DEFAULT 'N',
+  pp_app_key varchar(255),
+  pp_app_secret varchar(255),
+  pp_access_token varchar(255),
+  pp_restid varchar(64),
+  eposnow_token varchar(255),
   PRIMARY KEY (branch_gid)
 );
 
@@ -85,6 +111,21 @@ CREATE TABLE otl_trn_tkot (
   order_creation char(1) DEFAULT 'N',
   estimated_pickup_time varchar(64),
   delivery_km decimal(12,2),
+  order_id varchar(32),
+  source char(1),
+  created_date datetime,
+  created_by varchar(32),
+  payment_method varchar(32),
+  order_status varchar(32),
+  contact_id varchar(64),
+  PP_order char(1) DEFAULT 'N',
+  payment_message char(1) DEFAULT 'N',
+  general_details char(1) DEFAULT 'N',
+  manager_message char(1) DEFAULT 'N',
+  owner_message char(1) DEFAULT 'N',
+  mail_sent char(1) DEFAULT 'N',
+  tracking_link varchar(255),
+  paymentupdated_date datetime,
   PRIMARY KEY (kot_gid)
 );
 
@@ -109,7 +150,12 @@ CREATE TABLE otl_trn_paymentlinkaccounts (
 CREATE TABLE adm_mst_tpincode (
   pincode_code varchar(16) NOT NULL,
   deliverycost decimal(12,2) DEFAULT 0,
-  branch_gid varchar(32) NOT NULL,
+  branch_gid varchar(32) NOT NULL DEFAULT '',
+  latitude varchar(32),
+  longitude varchar(32),
+  h3_index varchar(16),
+  city_h3_index varchar(16),
+  created_date datetime,
   PRIMARY KEY (pincode_code, branch_gid)
 );
 
@@ -126,6 +172,8 @@ CREATE TABLE otl_trn_additionalcharges (
   name varchar(255),
   service_charges decimal(12,2) DEFAULT 0,
   PRIMARY KEY (branch_gid, order_type)
+);
+
 CREATE TABLE bsb_mst_tinstitution (
   institution_gid varchar(32) NOT NULL,
   email_id varchar(255),
@@ -190,4 +238,68 @@ CREATE TABLE bsb_mst_tanchorsuppliertagbuyer (
   anchorsupplier_gid varchar(32) NOT NULL,
   status char(1) DEFAULT 'Y',
   PRIMARY KEY (buyer_gid, anchorsupplier_gid)
+);
+
+CREATE TABLE otl_trn_tkotdtl (
+  kot_gid varchar(32) NOT NULL,
+  kot_product_gid varchar(32) NOT NULL,
+  kot_product_price decimal(12,2) DEFAULT 0,
+  product_quantity int DEFAULT 0,
+  product_amount decimal(12,2) DEFAULT 0,
+  currency varchar(8),
+  created_date datetime,
+  created_by varchar(32),
+  PRIMARY KEY (kot_gid, kot_product_gid)
+);
+
+CREATE TABLE otl_mst_tonlineordertype (
+  branch_gid varchar(32) NOT NULL,
+  order_type varchar(32) NOT NULL,
+  PRIMARY KEY (branch_gid, order_type)
+);
+
+CREATE TABLE pmr_mst_tproduct (
+  product_gid varchar(32) NOT NULL,
+  product_code varchar(64),
+  product_name varchar(255),
+  product_image varchar(1024),
+  product_desc varchar(1024),
+  PRIMARY KEY (product_gid)
+);
+
+CREATE TABLE otl_trn_branch2product (
+  branch2product_gid varchar(32) NOT NULL,
+  branch_gid varchar(32),
+  product_gid varchar(32),
+  PRIMARY KEY (branch2product_gid)
+);
+
+CREATE TABLE otl_trn_twhatsapptemplate (
+  template_message_purpose varchar(64) NOT NULL,
+  branch_gid varchar(32) NOT NULL,
+  project_id varchar(64),
+  version_id varchar(64),
+  PRIMARY KEY (template_message_purpose, branch_gid)
+);
+
+CREATE TABLE crm_smm_whatsapp (
+  id varchar(64) NOT NULL,
+  displayName varchar(255),
+  branch_gid varchar(32),
+  wkey varchar(32),
+  wvalue varchar(32),
+  created_date datetime,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE crm_trn_twhatsappmessages (
+  message_id varchar(64) NOT NULL,
+  branch_gid varchar(32),
+  contact_id varchar(64),
+  direction varchar(16),
+  type varchar(16),
+  message_text text,
+  status varchar(32),
+  created_date datetime,
+  PRIMARY KEY (message_id)
 );

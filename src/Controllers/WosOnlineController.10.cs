@@ -10,23 +10,16 @@ using System.Web;
 using System.Net.Http;
 using System.Net;
 using System.Net.Http.Headers;
-using Storyboard.Models.MdlWebsiteInquiry;
 using ems.utilities.Functions;
-using Storyboard.Models;
 using StoryboardAPI.Models;
-using ems.utilities;
 using StoryboardAPI.Models.MdlWosOnline;
 using System.Configuration;
-using static StoryboardAPI.Models.MdlIndiamartINQ;
-using Microsoft.Owin.Security.OAuth;
-using static StoryboardAPI.Models.MdlWosOnline.mdlOrderCreation;
 using System.Web.Routing;
 using System.Threading;
 using RestSharp;
 using System.Net.Sockets;
 using static System.Net.Mime.MediaTypeNames;
 using static StoryboardAPI.Models.MdlWosOnline.MdlWosOnline;
-using Storyboard.Models.MdlStoryboardLogin;
 using System.Net.Mail;
 using System.Net.NetworkInformation;
 
@@ -492,23 +485,23 @@ namespace StoryboardAPI.Controllers
                 string commondb = ConfigurationManager.AppSettings["commondb"].ToString();
                 
                 lsserver_details = objlogin.GetWosINDConnection();
-                using (OdbcConnection OdbConnectionStock = new OdbcConnection(lsserver_details))
+                using (MySqlConnection OdbConnectionStock = new MySqlConnection(lsserver_details))
                 {
                     OdbConnectionStock.Open();
                     if (values.producttmp_list != null && values.producttmp_list.Count > 0)
                     {
                         foreach (producttmp_list list in values.producttmp_list)
                         {
-                            msSQL = "delete from " + commondb + ".pmr_tmp_tproduct where product_gid=?";
-                            OdbcCommand odbcCommand_stock_count = new OdbcCommand(msSQL, OdbConnectionStock);
+                            msSQL = "delete from " + commondb + ".pmr_tmp_tproduct where product_gid=@product_gid";
+                            MySqlCommand odbcCommand_stock_count = new MySqlCommand(msSQL, OdbConnectionStock);
                             odbcCommand_stock_count.Parameters.AddWithValue("@product_gid", list.product_gid ?? "");
                             mnResult = odbcCommand_stock_count.ExecuteNonQuery();
                         }
                     }
                     else
                     {
-                        msSQL = "delete from " + commondb + ".pmr_tmp_tproduct where product_gid=?";
-                        OdbcCommand odbcCommand_stock_count = new OdbcCommand(msSQL, OdbConnectionStock);
+                        msSQL = "delete from " + commondb + ".pmr_tmp_tproduct where product_gid=@product_gid";
+                        MySqlCommand odbcCommand_stock_count = new MySqlCommand(msSQL, OdbConnectionStock);
                         odbcCommand_stock_count.Parameters.AddWithValue("@product_gid", values.product_gid ?? "");
                         mnResult = odbcCommand_stock_count.ExecuteNonQuery();
                     }
@@ -595,11 +588,11 @@ namespace StoryboardAPI.Controllers
                         if (fileNames != "" && PhotoGalleryCName != "")
                         {
                             lsserver_details = objlogin.GetWosINDConnection();
-                            using (OdbcConnection OdbConnectionStock = new OdbcConnection(lsserver_details))
+                            using (MySqlConnection OdbConnectionStock = new MySqlConnection(lsserver_details))
                             {
                                 OdbConnectionStock.Open();
-                                msSQL = "update " + commondb + " .otl_mst_onboardform set businesspan_image = ?" + ",businessgst_image = ?" + ",Onboard_stauts = 'kyc' " +" where branch_gid = ? and bussiness_nameprefix = ?";
-                                OdbcCommand odbcCommand_stock_count = new OdbcCommand(msSQL, OdbConnectionStock);
+                                msSQL = "update " + commondb + " .otl_mst_onboardform set businesspan_image = @businesspan_image" + ",businessgst_image = @businessgst_image" + ",Onboard_stauts = 'kyc' " +" where branch_gid = @branch_gid and bussiness_nameprefix = @bussiness_nameprefix";
+                                MySqlCommand odbcCommand_stock_count = new MySqlCommand(msSQL, OdbConnectionStock);
                                 odbcCommand_stock_count.Parameters.AddWithValue("@businesspan_image", fileNames);
                                 odbcCommand_stock_count.Parameters.AddWithValue("@businessgst_image", PhotoGalleryCName);
                                 odbcCommand_stock_count.Parameters.AddWithValue("@branch_gid", branch_gid ?? "");
@@ -778,11 +771,6 @@ namespace StoryboardAPI.Controllers
                 }
             }
             return Request.CreateResponse(HttpStatusCode.OK, values);
-        }
-
-        private static string QuoteSchema(string name)
-        {
-            return "`" + (name ?? "").Replace("`", "``") + "`";
         }
     }
 }

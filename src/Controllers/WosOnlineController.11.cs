@@ -14,6 +14,7 @@ using System.Web;
 using System.Net.Mail;
 using RestSharp;
 using MySql.Data.MySqlClient;
+using StoryboardAPI.Models;
 
 namespace StoryboardAPI.Controllers
 {
@@ -32,12 +33,62 @@ namespace StoryboardAPI.Controllers
         LePontController objlepont = new LePontController();
         LoginController objlogin = new LoginController();
         private static readonly Random _random = new Random();
+        MySqlDataReader objODBCdatareader, objODBCdatareader1, objOdbcDataReader, objODBCDataReader, objOdbcDataReader2, objOdbcDataReader3;
+        MySqlDataReader objlatlongdatareader, orderobjODBCdatareader, detaworeaderinsert;
+        int mnResult, mnResult1;
+        DataTable dt_datatable;
+        string lsserver_details, lsserver_name, lsserver_gid, company_code, lsconnectionstring, msGetGid;
+        string lsSQLpath, baseDirectory, GetFilesinPath, Scripts, inserpath;
+        string[] createtables;
+        // the WOS users' database (dortavex_wos) that FetchNearbyPincodes searches
+        string ConnectionString = ConfigurationManager.ConnectionStrings["dortavex_wos"].ConnectionString;
 
         public class NearbyPincodeRequest
         {
             public double latitude { get; set; }
             public double longitude { get; set; }
             public int radius { get; set; } = 3000;
+            public string address { get; set; }
+            public DistanceFilter distanceFilter { get; set; }
+            public int deliveryType { get; set; }
+        }
+
+        public class DistanceFilter
+        {
+            public string condition { get; set; }
+            public double from { get; set; }
+            public double to { get; set; }
+        }
+
+        public class NearbyPincodeResult
+        {
+            public string user_gid { get; set; }
+            public int WOut_ET { get; set; }
+            public int user_pincode { get; set; }
+            public int W_ET { get; set; }
+            public string c_code { get; set; }
+            public int latitude_status { get; set; }
+        }
+
+        public class NearbyPincode
+        {
+            public string Pincode { get; set; }
+            public string Area { get; set; }
+            public double Latitude { get; set; }
+            public double Longitude { get; set; }
+            public double DistanceKm { get; set; }
+            public string PincodeH3 { get; set; }
+            public string CityH3 { get; set; }
+        }
+
+        public class AddressParts
+        {
+            public string Street1 { get; set; }
+            public string Street2 { get; set; }
+            public string City { get; set; }
+            public string State { get; set; }
+            public string Pincode { get; set; }
+            public string Country { get; set; }
         }
 
         public class NearbyPincodeResponse
@@ -45,6 +96,40 @@ namespace StoryboardAPI.Controllers
             public string pincode { get; set; }
             public string area { get; set; }
             public double distanceKm { get; set; }
+        }
+
+        public string getbranch(string c_code, string order_gid)
+        {
+            msSQL = "select branch_gid from " + QuoteIdentifier(c_code) + " .otl_trn_tkot where kot_gid = '" + EscapeSql(order_gid) + "'";
+            return objdbconn.GetExecuteScalar(msSQL);
+        }
+
+        // true when the number is a known WhatsApp contact of the shop (a free text may go to it);
+        // otherwise the contact is looked up in Bird and recorded, and false asks for a template message
+        public bool woscreatebirdContact(string c_code, string number, string branch_gid)
+        {
+            msSQL = "select id from " + QuoteIdentifier(c_code) + " .crm_smm_whatsapp where wvalue = '" + EscapeSql(number) + "'";
+            if (objdbconn.GetExecuteScalar(msSQL) != "")
+            {
+                return true;
+            }
+            StoryboardAPI.Models.MdlWosOnline.OOwhatsappconfiguration whatsappcredentials_Properties = whatsappcredentials(c_code, branch_gid);
+
+            string arg = "{ \"identifier\": { \"key\": \"phonenumber\", \"value\": \"" + number + "\" }, \"platformAddress\": \"text\" }";
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            var client = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
+            var request = new RestRequest("/workspaces/" + whatsappcredentials_Properties.workspace_id + "/contacts/search", Method.POST);
+            request.AddHeader("authorization", whatsappcredentials_Properties.access_token ?? "");
+            request.AddParameter("application/json", arg, ParameterType.RequestBody);
+            IRestResponse response = client.Execute(request);
+            if (response.StatusCode == HttpStatusCode.OK)
+            {
+                StoryboardAPI.Models.MdlContactResponse1 MdlContactResponse = JsonConvert.DeserializeObject<StoryboardAPI.Models.MdlContactResponse1>(response.Content);
+                msSQL = "insert into " + QuoteIdentifier(c_code) + ".crm_smm_whatsapp(id,displayName,branch_gid,wkey,wvalue,created_date )" +
+                        "values('" + EscapeSql(MdlContactResponse.results[0].id) + "','Manager','" + EscapeSql(branch_gid) + "','phonenumber','" + EscapeSql(number) + "','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "')";
+                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+            }
+            return false;
         }
 
         [HttpPost]
@@ -56,11 +141,11 @@ namespace StoryboardAPI.Controllers
                 string commondb = ConfigurationManager.AppSettings["commondb"].ToString();
                 lsserver_details = objlogin.GetWosINDConnection();
 
-                using (OdbcConnection MyConnection = new OdbcConnection(lsserver_details))
+                using (MySqlConnection MyConnection = new MySqlConnection(lsserver_details))
                 {
                     MyConnection.Open();
                     msSQL = " select poster,bussiness_name,bussiness_category, country from detawo.otl_mst_onboardform";
-                    OdbcDataAdapter objODBCDataAdapter = new OdbcDataAdapter(msSQL, MyConnection);
+                    MySqlDataAdapter objODBCDataAdapter = new MySqlDataAdapter(msSQL, MyConnection);
                     dt_datatable = new DataTable();
                     objODBCDataAdapter.Fill(dt_datatable);
                     List<mdlposterlist> li = new List<mdlposterlist>();
@@ -244,11 +329,11 @@ namespace StoryboardAPI.Controllers
                         {
 
                             lsserver_details = objlogin.GetWosINDConnection();
-                            using (OdbcConnection MyConnection4 = new OdbcConnection(lsserver_details))
+                            using (MySqlConnection MyConnection4 = new MySqlConnection(lsserver_details))
                             {
                                 MyConnection4.Open();
-                                msSQL = "update " + commondb + " .otl_mst_onboardform set agreement_url = ?,Onboard_stauts = 'agreement'  where branch_gid = ? and bussiness_nameprefix = ?";
-                                OdbcCommand MyCommand4 = new OdbcCommand(msSQL, MyConnection4);
+                                msSQL = "update " + commondb + " .otl_mst_onboardform set agreement_url = @agreement_url,Onboard_stauts = 'agreement'  where branch_gid = @branch_gid and bussiness_nameprefix = @c_code";
+                                MySqlCommand MyCommand4 = new MySqlCommand(msSQL, MyConnection4);
                                 MyCommand4.Parameters.AddWithValue("@agreement_url", file_url);
                                 MyCommand4.Parameters.AddWithValue("@branch_gid", branch_gid ?? "");
                                 MyCommand4.Parameters.AddWithValue("@c_code", c_code ?? "");

@@ -12,7 +12,7 @@ namespace StoryboardAPI.Controllers
     public partial class WosOnlineController : ApiController
     {
         #region Nearby pincodes
-        public async Task<HttpResponseMessage> FetchNearbyPincodes(NearbyPincodeRequest request)
+        public async Task<HttpResponseMessage> FetchNearbyPlacePincodes(NearbyPincodeRequest request)
         {
             try
             {

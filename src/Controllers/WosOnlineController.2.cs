@@ -1,10 +1,8 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestSharp;
-using StoryboardAPI.Controllers.WebOrders;
 using StoryboardAPI.Models;
 using StoryboardAPI.Models.MdlWosOnline;
-using StoryboardAPI.Models.POS;
 using System;
 using System.Configuration;
 using System.Data;
@@ -17,7 +15,6 @@ using System.Text;
 using System.Threading;
 using System.Web;
 using System.Web.Http;
-using static StoryboardAPI.Models.TextMsgAPI;
 using static StoryboardAPI.Models.MdlWosOnline.MdlWosOnline;
 
 namespace StoryboardAPI.Controllers

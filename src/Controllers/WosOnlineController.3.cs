@@ -13,12 +13,11 @@ using System.Web.UI.WebControls;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using RestSharp;
-using Storyboard.src.Utility.Common;
 using StoryboardAPI.Models;
-using StoryboardAPI.src.Models.WhatsAppOrders;
 using StoryboardAPI.Models.MdlWosOnline;
 using System.Threading.Tasks;
 using Option = StoryboardAPI.Models.MdlWosOnline.MdlWosOnline;
+using MdlContactResponse1 = StoryboardAPI.Models.MdlContactResponse1;
 
 
 
@@ -109,7 +108,7 @@ namespace StoryboardAPI.Controllers
             string Customer_number = objdbconn.GetExecuteScalar(msSQL);
 
             msSQL = "select id from " + QuoteDbName(c_code) + " .crm_smm_whatsapp where wvalue = '" + SqlText(Customer_number) + "'";
-            objOdbcDataReader = objdbconn.GetDataReader(msSQL);
+            MySqlDataReader objOdbcDataReader = objdbconn.GetDataReader(msSQL);
 
             if (!objOdbcDataReader.Read())
             {

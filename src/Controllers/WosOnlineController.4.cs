@@ -16,6 +16,7 @@ using Newtonsoft.Json;
 using MySql.Data.MySqlClient;
 using System.Data.Odbc;
 using OfficeOpenXml;
+using MdlWosOnline = StoryboardAPI.Models.MdlWosOnline;
 
 namespace StoryboardAPI.Controllers
 {
@@ -126,7 +127,7 @@ namespace StoryboardAPI.Controllers
                 lsserver_details = objODBCDataReader["hosting_details"].ToString();
             }
             objODBCDataReader.Close();
-            using (OdbcConnection connection = new OdbcConnection(lsserver_details))
+            using (MySqlConnection connection = new MySqlConnection(lsserver_details))
             {
                 try
                 {
@@ -134,15 +135,15 @@ namespace StoryboardAPI.Controllers
                     msGetGid = GetMasterGID_OtherServer("DYNA", "talrino", lsserver_details, "", "");
                     msSQL = " insert into talrino.sub_mst_tdynamicdbscriptmanagement( dynamicdbscriptmanagement_gid, module_name, company_code, " +
                             " server_name , productmodule_name, category, created_by, created_date )" +
-                            "values('" + msGetGid + "','kot',?,?,'KOT',?,'U1','" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "')";
-                    OdbcCommand cmd = new OdbcCommand(msSQL, connection);
+                            "values('" + msGetGid + "','kot',@bussiness_nameprefix,@server_name,'KOT',@category,'U1','" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "')";
+                    MySqlCommand cmd = new MySqlCommand(msSQL, connection);
                     cmd.Parameters.AddWithValue("bussiness_nameprefix", (object)values.bussiness_nameprefix ?? "");
                     cmd.Parameters.AddWithValue("server_name", (object)lsserver_name ?? "");
                     cmd.Parameters.AddWithValue("category", (object)values.bussiness_category ?? "");
                     int execute = cmd.ExecuteNonQuery();
                     msSQL = "insert into " + "talrino.adm_mst_tconsumer(server_gid,server_name,start_date,company_code,consumer_url,subscription_details,created_by,created_date,status) " +
-                       "values ('" + lsserver_gid + "',?,'" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "',?,'','Free','U1','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','Y')";
-                    OdbcCommand cmd1 = new OdbcCommand(msSQL, connection);
+                       "values ('" + lsserver_gid + "',@server_name,'" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "',@company_code,'','Free','U1','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','Y')";
+                    MySqlCommand cmd1 = new MySqlCommand(msSQL, connection);
                     cmd1.Parameters.AddWithValue("server_name", (object)lsserver_name ?? "");
                     cmd1.Parameters.AddWithValue("company_code", (object)company_code ?? "");
                     execute = cmd1.ExecuteNonQuery();

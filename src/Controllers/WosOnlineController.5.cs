@@ -1,11 +1,6 @@
-using CrystalDecisions.CrystalReports.Engine;
-using EMS.Valbelix.invoice;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using pocketken.H3;
-using Spire.License;
-using StoryboardAPI.MailFunction;
 using StoryboardAPI.Models;
 using StoryboardAPI.Models.MdlWosOnline;
 using System;
@@ -21,7 +16,6 @@ using System.Runtime.Remoting.Messaging;
 using System.Web;
 using System.Web.Http;
 using System.Web.UI;
-using static EMS.Valbelix.invoice.EmailFunction;
 using static StoryboardAPI.Models.MdlWosOnline.MdlWosOnline;
 using static System.Net.Mime.MediaTypeNames;
 using static System.Net.WebRequestMethods;
@@ -58,14 +52,14 @@ namespace StoryboardAPI.Controllers
 
                 // Get Product Images in one connection
                 lsserver_details = objlogin.GetWosINDConnection();
-                using (OdbcConnection con1 = new OdbcConnection(lsserver_details))
+                using (MySqlConnection con1 = new MySqlConnection(lsserver_details))
                 {
                     con1.Open();
                     string productImageSql = @"
                                   SELECT productdtl_name, image_url
                                   FROM detawo.otl_mst_tproductimagedtl";
 
-                    var productImageAdapter = new OdbcDataAdapter(productImageSql, con1);
+                    var productImageAdapter = new MySqlDataAdapter(productImageSql, con1);
                     DataTable productImageDt = new DataTable();
                     productImageAdapter.Fill(productImageDt);
 
@@ -229,8 +223,8 @@ namespace StoryboardAPI.Controllers
                     string commondb = System.Configuration.ConfigurationManager.AppSettings["commondb"];
 
                     msSQL = "update " + commondb + ".otl_mst_onboardform set Onboard_stauts ='product' " +
-                              "where bussiness_nameprefix =? and branch_gid=?";
-                    OdbcCommand objCommand = new OdbcCommand(msSQL, con1);
+                              "where bussiness_nameprefix =@bussiness_nameprefix and branch_gid=@branch_gid";
+                    MySqlCommand objCommand = new MySqlCommand(msSQL, con1);
                     objCommand.Parameters.AddWithValue("bussiness_nameprefix", c_code ?? "");
                     objCommand.Parameters.AddWithValue("branch_gid", branch ?? "");
                     mnResult1 = objCommand.ExecuteNonQuery();
@@ -352,12 +346,12 @@ namespace StoryboardAPI.Controllers
                 if (values.payment_gateway == "STRIPE" && values.stripe_account_available == "yes")
                 {
                     lsserver_details = objlogin.GetWosINDConnection();
-                    using (OdbcConnection con1 = new OdbcConnection(lsserver_details))
+                    using (MySqlConnection con1 = new MySqlConnection(lsserver_details))
                     {
                         con1.Open();
                         string commondb = System.Configuration.ConfigurationManager.AppSettings["commondb"];
-                        msSQL = "update " + commondb + ".otl_mst_onboardform set Onboard_stauts ='bank',payment_gateway=?,key1=? where bussiness_nameprefix =? and branch_gid=?";
-                        OdbcCommand objCommand = new OdbcCommand(msSQL, con1);
+                        msSQL = "update " + commondb + ".otl_mst_onboardform set Onboard_stauts ='bank',payment_gateway=@payment_gateway,key1=@key1 where bussiness_nameprefix =@bussiness_nameprefix and branch_gid=@branch_gid";
+                        MySqlCommand objCommand = new MySqlCommand(msSQL, con1);
                         objCommand.Parameters.AddWithValue("payment_gateway", values.payment_gateway ?? "");
                         objCommand.Parameters.AddWithValue("key1", values.stripe_secret_key ?? "");
                         objCommand.Parameters.AddWithValue("bussiness_nameprefix", values.c_code ?? "");
@@ -400,12 +394,12 @@ namespace StoryboardAPI.Controllers
                         values.status = false;
                     }
                     lsserver_details = objlogin.GetWosINDConnection();
-                    using (OdbcConnection con1 = new OdbcConnection(lsserver_details))
+                    using (MySqlConnection con1 = new MySqlConnection(lsserver_details))
                     {
                         con1.Open();
                         string commondb = System.Configuration.ConfigurationManager.AppSettings["commondb"];
-                        msSQL = "update " + commondb + ".otl_mst_onboardform set Onboard_stauts ='bank' where bussiness_nameprefix =? and branch_gid=?";
-                        OdbcCommand objCommand = new OdbcCommand(msSQL, con1);
+                        msSQL = "update " + commondb + ".otl_mst_onboardform set Onboard_stauts ='bank' where bussiness_nameprefix =@bussiness_nameprefix and branch_gid=@branch_gid";
+                        MySqlCommand objCommand = new MySqlCommand(msSQL, con1);
                         objCommand.Parameters.AddWithValue("bussiness_nameprefix", values.c_code ?? "");
                         objCommand.Parameters.AddWithValue("branch_gid", values.branch_gid ?? "");
                         mnResult = objCommand.ExecuteNonQuery();
@@ -449,12 +443,12 @@ namespace StoryboardAPI.Controllers
                         values.status = false;
                     }
                     lsserver_details = objlogin.GetWosINDConnection();
-                    using (OdbcConnection con1 = new OdbcConnection(lsserver_details))
+                    using (MySqlConnection con1 = new MySqlConnection(lsserver_details))
                     {
                         con1.Open();
                         string commondb = System.Configuration.ConfigurationManager.AppSettings["commondb"];
-                        msSQL = "update " + commondb + ".otl_mst_onboardform set Onboard_stauts ='bank' where bussiness_nameprefix =? and branch_gid=?";
-                        OdbcCommand objCommand = new OdbcCommand(msSQL, con1);
+                        msSQL = "update " + commondb + ".otl_mst_onboardform set Onboard_stauts ='bank' where bussiness_nameprefix =@bussiness_nameprefix and branch_gid=@branch_gid";
+                        MySqlCommand objCommand = new MySqlCommand(msSQL, con1);
                         objCommand.Parameters.AddWithValue("bussiness_nameprefix", values.c_code ?? "");
                         objCommand.Parameters.AddWithValue("branch_gid", values.branch_gid ?? "");
                         mnResult = objCommand.ExecuteNonQuery();

@@ -16,6 +16,7 @@ using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Http;
 using ems.utilities.Functions;
+using MdlOrderDispatchMode = StoryboardAPI.Models.MdlWosOnline.MdlOrderDispatchMode;
 
 
 namespace StoryboardAPI.Controllers

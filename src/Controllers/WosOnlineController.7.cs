@@ -16,7 +16,6 @@ using System.Net.Http.Headers;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using System.Configuration;
-using StoryboardAPI.Models.MdlWhatsAppBot;
 using static StoryboardAPI.Controllers.WosOnlineController;
 using StoryboardAPI.Models.MdlWosOnline;
 using System.Web.Hosting;
@@ -375,7 +374,7 @@ namespace StoryboardAPI.Controllers
                 objODBCDataReader.Close();
                 String commcrmdb = ConfigurationManager.AppSettings["commondb"].ToString();
                 //SQL Connection
-                using (OdbcConnection objConn = new OdbcConnection(my_details))
+                using (MySqlConnection objConn = new MySqlConnection(my_details))
                 {
                     try
                     {
@@ -392,21 +391,21 @@ namespace StoryboardAPI.Controllers
                             selqry = "select currency from " + schema + " .otl_trn_tkotdtl where kot_gid = '" + kot_gid + "' limit 1";
                             currency = objdbconn.GetExecuteScalar(selqry, "", null, null, "Log");
 
-                            selqry = "select status from " + commcrmdb + " .otl_mst_onboardform where bussiness_nameprefix = ?";
-                            OdbcCommand cmdget = new OdbcCommand(selqry, objConn);
+                            selqry = "select status from " + commcrmdb + " .otl_mst_onboardform where bussiness_nameprefix = @bussiness_nameprefix";
+                            MySqlCommand cmdget = new MySqlCommand(selqry, objConn);
                             cmdget.Parameters.AddWithValue("@bussiness_nameprefix", c_code);
                             bussiness_status = (string)cmdget.ExecuteScalar();
 
-                            selqry = "select version from " + commcrmdb + " .otl_mst_onboardform where bussiness_nameprefix = ?";
-                            OdbcCommand cmdget1 = new OdbcCommand(selqry, objConn);
+                            selqry = "select version from " + commcrmdb + " .otl_mst_onboardform where bussiness_nameprefix = @bussiness_nameprefix";
+                            MySqlCommand cmdget1 = new MySqlCommand(selqry, objConn);
                             cmdget1.Parameters.AddWithValue("@bussiness_nameprefix", c_code);
                             string bussiness_version = (string)cmdget1.ExecuteScalar();
 
                             if (bussiness_status== "Y" && bussiness_version != "Beta")
                             {
                                 //Push data to whatsapp orders
-                                msSQL = "insert into " + commcrmdb + " .otl_trn_tkotmyorders( kot_gid,currency,order_id,c_code,branch_gid,branch_name,line_items_total,kot_delivery_charges,kot_tot_price,  customer_phone,contactperson_name,address,order_type,payment_link,deliveryOrder_id,tracking_link,paymentupdated_date,  created_date,created_by) values( ?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,? )";
-                                OdbcCommand comd = new OdbcCommand(msSQL, objConn);
+                                msSQL = "insert into " + commcrmdb + " .otl_trn_tkotmyorders( kot_gid,currency,order_id,c_code,branch_gid,branch_name,line_items_total,kot_delivery_charges,kot_tot_price,  customer_phone,contactperson_name,address,order_type,payment_link,deliveryOrder_id,tracking_link,paymentupdated_date,  created_date,created_by) values( @kot_gid,@currency,@order_id,@c_code,@branch_gid,@branch_name,@line_items_total,@kot_delivery_charges,@kot_tot_price,@customer_phone,@contactperson_name,@address,@order_type,@payment_link,@deliveryOrder_id,@tracking_link,@paymentupdated_date,@created_date,@created_by )";
+                                MySqlCommand comd = new MySqlCommand(msSQL, objConn);
                                 comd.Parameters.AddWithValue("@kot_gid", order_gid);
                                 comd.Parameters.AddWithValue("@currency", currency);
                                 comd.Parameters.AddWithValue("@order_id", detaworeaderinsert["order_id"].ToString());

@@ -226,7 +226,7 @@ namespace StoryboardAPI.Controllers
 
             string lsserver_details = objlogin.GetWosINDConnection();
             string lscommondb = ConfigurationManager.AppSettings["commondb"].ToString();
-            using (OdbcConnection odbccon = new OdbcConnection(lsserver_details))
+            using (MySqlConnection odbccon = new MySqlConnection(lsserver_details))
             {
 
                 try

@@ -1,4 +1,3 @@
-using MimeKit;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using QRCoder;
@@ -18,10 +17,9 @@ using System.Threading;
 using System.Web;
 using System.Web.Http;
 using System.Web.Security;
-using static ems.utilities.Functions;
 using static StoryboardAPI.Controllers.LoginController;
-using static StoryboardAPI.Models.MdlWAChat;
-using static StoryboardAPI.Models.MdlWosOnline;
+using StoryboardAPI.Models.MdlWosOnline;
+using MdlWosOnline = StoryboardAPI.Models.MdlWosOnline;
 
 namespace StoryboardAPI.Controllers
 {
@@ -96,14 +94,6 @@ namespace StoryboardAPI.Controllers
         { 
             H3.H3Index h3 = H3.H3Index.FromGeoCoord(new H3.Model.GeoCoord(lat, lng), resolution);
             return h3.ToString();
-        }
-        private static string EscapeSql(string value)
-        {
-            return value == null ? null : MySqlHelper.EscapeString(value);
-        }
-        private static string QuoteIdentifier(string value)
-        {
-            return "`" + (value ?? "").Replace("`", "``") + "`";
         }
         [HttpPost]
         [ActionName("raisepayment")]

@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Web.Http;
 using System.Web.UI;
 using MySql.Data.MySqlClient;
-using pocketken.H3;
 using StoryboardAPI.Models;
 using static StoryboardAPI.Models.MdlWosOnline.MdlWosOnline;
 using ems.utilities.Functions;
@@ -15,7 +14,7 @@ using RestSharp;
 using StoryboardAPI.Models.MdlWosOnline;
 using System.Configuration;
 using Newtonsoft.Json;
-using StoryboardAPI.Models.MdlgoogleMaps;
+using static StoryboardAPI.Models.MdlgoogleMaps;
 using StoryboardAPI.Controllers;
 using System.Data.SqlClient;
 using System.Web.UI.WebControls;
@@ -314,16 +313,6 @@ namespace StoryboardAPI.Controllers
             }
 
             return Request.CreateResponse(HttpStatusCode.OK, values);
-        }
-
-        private static string EscapeSql(string value)
-        {
-            return value == null ? null : MySqlHelper.EscapeString(value);
-        }
-
-        private static string QuoteIdentifier(string name)
-        {
-            return name == null ? null : "`" + name.Replace("`", "``") + "`";
         }
 
         //*******************************PAYMENT GATEWAY***********************************************

@@ -1,5 +1,9 @@
 using ems.utilities.Models;
+using Microsoft.Azure.Storage;
+using Microsoft.Azure.Storage.Blob;
+using MySql.Data.MySqlClient;
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net.Mail;
 using System.Text;
@@ -9,7 +13,7 @@ namespace ems.utilities.Functions
 {
     /// <summary>
     /// Shared helpers of the controllers: the audit log, the ids handed out from adm_mst_tsequence, the stored
-    /// form of a password and mail.
+    /// form of a password, mail and the upload to blob storage.
     /// </summary>
     public class cmnfunctions
     {
@@ -84,6 +88,31 @@ namespace ems.utilities.Functions
                 result.status = false;
             }
             return result;
+        }
+
+        /// <summary>Hands out the next id of the sequence code in AuthConn's own database.</summary>
+        public string GetMasterGID_SP(string pModule_Code)
+        {
+            return GetMasterGID(pModule_Code, new MySqlConnectionStringBuilder(new dbconn().GetConnectionString()).Database);
+        }
+
+        /// <summary>Stores the stream as the blob path in the container of the storage account of appSetting
+        /// blob_connectionstring; false when the upload failed.</summary>
+        public bool UploadStream(string container, string path, string extension, MemoryStream stream)
+        {
+            try
+            {
+                CloudBlobContainer blobContainer = CloudStorageAccount.Parse(ConfigurationManager.AppSettings["blob_connectionstring"]).CreateCloudBlobClient().GetContainerReference(container);
+                blobContainer.CreateIfNotExists();
+                stream.Position = 0;
+                blobContainer.GetBlockBlobReference(path).UploadFromStream(stream);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                LogForAudit("*******Date*****" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "*****UploadStream*****" + ex.Message, "/ErrorLog/Blob/" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
+                return false;
+            }
         }
     }
 }
