@@ -68,10 +68,10 @@ INSERT INTO bsb_mst_tanchorsuppliertagbuyer (buyer_gid, anchorsupplier_gid, stat
 -- owner messages, confirmation mail through the company's SMTP account (maildev), Petpooja / EposNow keys, pincodes,
 -- order types and two products; a second branch delivering through QWQER by distance.
 UPDATE adm_mst_tcompany SET company_mail = 'orders@demo.local', pop_server = '127.0.0.1', pop_port = 1025, pop_username = 'orders@demo.local', pop_password = 'demo' WHERE company_gid = '1';
-INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, address1, default_delivery_charges, payment_gateway, key1, key2, gateway_variation, addon1, addon2, charges_amount, charges_amount_flag, delivery_partner,
+INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, address1, latitude_from, longitude_from, default_delivery_charges, payment_gateway, key1, key2, gateway_variation, addon1, addon2, charges_amount, charges_amount_flag, delivery_partner,
   waworkspace_id, wachannel_id, bird_token, waphone_number, manager_number, manager_mail, msgsend_manger, msgsend_owner, owner_number, owner_project_id, owner_version_id, confirm_mail,
   PP_flag, pp_app_key, pp_app_secret, pp_access_token, pp_restid, eposnow_token)
-VALUES ('HBRM0020', 'Demo Kitchen Online', 'Usman Road, T. Nagar, Chennai, Tamil Nadu 600017', '40', 'RAZORPAY', 'rzp_test_online', 'online_secret', 'split', '0.05', '0', 0, 'Y', 'WOS',
+VALUES ('HBRM0020', 'Demo Kitchen Online', 'Usman Road, T. Nagar, Chennai, Tamil Nadu 600017', '13.0418', '80.2341', '40', 'RAZORPAY', 'rzp_test_online', 'online_secret', 'split', '0.05', '0', 0, 'Y', 'WOS',
   'ws-demo', 'ch-demo', 'AccessKey demo-bird-key', '+919800000020', '+919800000021', 'manager@demo.local', 'Y', 'Y', '+919800000022', 'tpl-new-order', 'v1', 'Y',
   'Y', 'pp-app-key', 'pp-app-secret', 'pp-access-token', 'PPREST20', 'ZXBvcy1rZXk6ZXBvcy1zZWNyZXQ=');
 INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, delivery_partner, latitude_from, longitude_from) VALUES ('HBRM0021', 'Demo Kitchen T Nagar (QWQER)', 'QWQER', '13.0418', '80.2341');

@@ -1,0 +1,263 @@
+using Newtonsoft.Json.Linq;
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace StoryboardAPI.Tests
+{
+    /// <summary>Jobs 1 to 9: WhatsApp orders and payments through api/WosOnline, and the rules they rest on.</summary>
+    public class WosOnlineTests
+    {
+        // The demo branch HBRM0020 (db/demo.sql): pincodes 600017 at 45 and 600040 at 60, default delivery 40,
+        // Razorpay split with addon1 0.05, manager +919800000021, owner +919800000022, Petpooja and EposNow keys.
+        const string Branch = "HBRM0020", Commondb = "meltabex";
+        static readonly Random random = new Random();
+
+        static string Phone()
+        {
+            lock (random) return "+9197" + random.Next(10000000, 99999999);
+        }
+
+        // 2 x Masala Dosa at 80 and 1 x Filter Coffee at 25.5: 185.50 of items.
+        static JObject Order(string phone, string pin = "600017", string type = "DELIVERY", string pincodeBase = "Y", string currency = "INR", string branch = Branch)
+        {
+            return Site.Post("WosOnline/CashOnDeliveryonlineorder", new
+            {
+                c_code = Site.Shop, branch_gid = branch, contactperson_name = "Ravi", customer_phone = phone, order_type = type, order_instructions = "Less spicy",
+                address_line1 = "12 Usman Road", city = "Chennai", state = "Tamil Nadu", pin_code = pin, pincode_base = pincodeBase,
+                product_list = new[]
+                {
+                    new { branch2product_gid = "BPRO0001", p_amount = "80", p_qty = 2, currencyCode = currency },
+                    new { branch2product_gid = "BPRO0002", p_amount = "25.5", p_qty = 1, currencyCode = currency },
+                },
+            });
+        }
+
+        /// <summary>The body of the first request of the stand-in whose path and body contain the texts, waiting for a background thread to send it.</summary>
+        static string Sent(string path, params string[] texts)
+        {
+            for (int i = 0; ; i++)
+            {
+                var sent = Site.Received(path).Select(r => (string)r["body"]).FirstOrDefault(b => texts.All(b.Contains));
+                if (sent != null || i == 50)
+                    return sent;
+                Thread.Sleep(200);
+            }
+        }
+
+        static JArray PostArray(string controllerAction, object body)
+        {
+            var content = new StringContent(JObject.FromObject(body).ToString(), Encoding.UTF8, "application/json");
+            return JArray.Parse(new HttpClient().PostAsync(Site.Api + controllerAction, content).Result.Content.ReadAsStringAsync().Result);
+        }
+
+        /// <summary>As Fnazurestorage.EncryptData: AES-256 with the SHA-256 of appSetting TokenEncryptionKey, the IV first.</summary>
+        static string Encrypt(string text)
+        {
+            using (var aes = Aes.Create())
+            using (var sha = SHA256.Create())
+            {
+                aes.Key = sha.ComputeHash(Encoding.UTF8.GetBytes("wos-local-token-key"));
+                byte[] data = Encoding.UTF8.GetBytes(text);
+                return Convert.ToBase64String(aes.IV.Concat(aes.CreateEncryptor().TransformFinalBlock(data, 0, data.Length)).ToArray());
+            }
+        }
+
+        [Fact]
+        public void CashOnDeliveryOrderIsStoredWithItsLinesDeliveryCostAndTotals()
+        {
+            var answer = Order(Phone());
+
+            string gid = (string)answer["order_gid"];
+            Assert.Equal("200", (string)answer["message"]);
+            Assert.Equal("45", (string)answer["delivery_cost"]);
+            Assert.Equal("230.50|185.50|45.00|600017|W|12 Usman Road,Chennai,Tamil Nadu,600017",
+                Site.Scalar("select concat_ws('|', kot_tot_price, line_items_total, kot_delivery_charges, pincode, source, address) from otl_trn_tkot where kot_gid='" + gid + "'"));
+            Assert.Equal("BPRO0001 2 160.00 INR,BPRO0002 1 25.50 INR",
+                Site.Scalar("select group_concat(concat_ws(' ', kot_product_gid, product_quantity, product_amount, currency) order by kot_product_gid) from otl_trn_tkotdtl where kot_gid='" + gid + "'"));
+        }
+
+        [Fact]
+        public void PincodeCheckAnswersFromTheBranchPincodes()
+        {
+            var known = Site.Post("WosOnline/onlineorderpincodecheck", new { c_code = Site.Shop, branch_gid = Branch, pin_code = "600 040" });
+
+            Assert.True((bool)known["status"]);
+            Assert.Equal("200", (string)known["message"]);
+            Assert.Equal("WOS", (string)known["delivery_partner"]);
+            Assert.Equal("Y", (string)known["pincode_base"]);
+        }
+
+        [Fact]
+        public void OrderTypesAreTheBranchs()
+        {
+            var answer = Site.Post("WosOnline/Getordertypes", new { c_code = Site.Shop, branch_gid = Branch });
+
+            Assert.Equal(new[] { "DELIVERY", "DINE-IN", "PICK UP" }, answer["ordertype_list"].Select(t => (string)t["order_type"]).OrderBy(t => t));
+        }
+
+        [Fact]
+        public void PaymentModeConfirmsTheOrderAndItsThreadSendsMessagesPosOrderMailAndPush()
+        {
+            string phone = Phone();
+            string gid = (string)Order(phone)["order_gid"];
+
+            var answer = Site.Post("WosOnline/updatePaymentMode", new { c_code = Site.Shop, order_gid = gid, payment_mode = "CASH ON DELIVERY" });
+
+            Assert.True((bool)answer["status"]);
+            string orderId = Site.ScalarWhen("select concat(order_status, ' ', order_id) from otl_trn_tkot where kot_gid='" + gid + "'", v => v.Contains(" SOR")).Split(' ')[1];
+            Assert.Contains("Your Order No is *" + orderId + "*", Sent("/bird/workspaces/ws-demo/channels/ch-demo/messages", phone));
+            Assert.NotNull(Sent("/messages", "\"+919800000021\"", orderId));                          // manager
+            Assert.Contains("\"tpl-new-order\"", Sent("/messages", "\"+919800000022\"", orderId));      // owner
+            var pos = JObject.Parse(Sent("/petpooja/save_order", orderId))["orderinfo"]["OrderInfo"];
+            Assert.Equal("PPREST20|H|230.50|1001 x 2", pos["Restaurant"]["details"]["restID"] + "|" + pos["Order"]["details"]["order_type"] + "|"
+                + pos["Order"]["details"]["total"] + "|" + pos["OrderItem"]["details"][0]["id"] + " x " + pos["OrderItem"]["details"][0]["quantity"]);
+            var push = JObject.Parse(Sent("/firebase/v1/projects/demo-wos/messages:send", gid))["message"];
+            Assert.Equal("demo_HBRM0020 " + orderId, push["topic"] + " " + push["data"]["order_id"]);
+            Assert.Contains(Site.Mails("manager@demo.local"), m => ((string)m["subject"]).Contains(orderId));
+            Assert.Equal("Y Y Y Y Y", Site.ScalarWhen("select concat_ws(' ', payment_message, manager_message, PP_order, owner_message, mail_sent) from otl_trn_tkot where kot_gid='" + gid + "'", v => v == "Y Y Y Y Y"));
+            Assert.Equal(orderId + " 230.50", Site.ScalarWhen("select concat(order_id, ' ', kot_tot_price) from " + Commondb + ".otl_trn_tkotmyorders where kot_gid='" + gid + "'", v => v != ""));
+        }
+
+        [Fact]
+        public void MyOrdersListStatusAndViewAnswerFromTheStoredOrders()
+        {
+            string phone = Phone();
+            string gid = (string)Order(phone)["order_gid"];
+            Site.Exec("insert into " + Commondb + ".otl_trn_tkotmyorders (kot_gid, currency, order_id, c_code, branch_name, kot_tot_price, customer_phone, order_type) values ('"
+                + gid + "','INR','SOR1','demo','Demo Kitchen Online',230.50,'" + phone + "','DELIVERY')");
+
+            var list = Site.Post("WosOnline/myorderlist", new { customer_phone = phone });
+            var check = Site.Post("WosOnline/myorderstatuscheck", new { customer_phone = phone });
+            var none = Site.Post("WosOnline/myorderstatuscheck", new { customer_phone = Phone() });
+            var view = Site.Post("WosOnline/viewmyorder", new { c_code = Site.Shop, kot_gid = gid });
+
+            Assert.Equal(gid + " SOR1 230.50 ONLINE", string.Join(" ", list["order_list"].Single().Value<string>("kot_gid"), list["order_list"][0]["order_id"], list["order_list"][0]["kot_tot_price"], list["order_list"][0]["payment_mode"]));
+            Assert.Equal("200", (string)check["message"]);
+            Assert.Equal("102", (string)none["message"]);
+            Assert.Equal("230.50 185.50 45.00", view["kot_tot_price"] + " " + view["line_items_total"] + " " + view["kot_delivery_charges"]);
+            Assert.Equal(new[] { "Masala Dosa 2 160.00", "Filter Coffee 1 25.50" }, view["reorderproduct_list"].Select(p => p["product_name"] + " " + p["p_qty"] + " " + p["p_amount"]));
+        }
+
+        [Fact]
+        public void TrackingGivesTheBranchAndDeliveryCoordinatesOfTheEncryptedOrder()
+        {
+            string gid = (string)Order(Phone())["order_gid"];
+            Site.Exec("update otl_trn_tkot set latitude_to='13.0339', longitude_to='80.2619' where kot_gid='" + gid + "'");
+
+            var answer = Site.Post("WosOnline/GETTracking", new { c_code = Encrypt(Site.Shop), order_id = Encrypt(gid) });
+            var unknown = Site.Post("WosOnline/GETTracking", new { c_code = Encrypt(Site.Shop), order_id = Encrypt("VSOP-unknown") });
+
+            Assert.Equal("13.0418,80.2341 -> 13.0339,80.2619", answer["latitude_from"] + "," + answer["longitude_from"] + " -> " + answer["latitude_to"] + "," + answer["longitude_to"]);
+            Assert.Null((string)unknown["latitude_to"]);
+        }
+
+        [Fact]
+        public void NearbyPincodesComeFromTheWosUsersAndFromThePlaceSearchAndGetpincodeStoresThem()
+        {
+            var users = Site.Post("WosOnline/FetchNearbyPincodes", new { address = "Usman Road, T. Nagar, Chennai, Tamil Nadu 600017, India", latitude = 13.0418, longitude = 80.2341, deliveryType = 0, distanceFilter = new { condition = ">=", from = 0, to = 10 } });
+            var places = PostArray("WosOnline/FetchNearbyPlacePincodes", new { latitude = 13.0418, longitude = 80.2341, radius = 5000 });
+            var stored = new HttpClient().GetAsync(Site.Api + "WosOnline/Getpincode?c_code=demo&address=" + Uri.EscapeDataString("Usman Road, T. Nagar, Chennai 600017")).Result;
+
+            Assert.Equal("WUSR0001 600017 45 30", string.Join(" ", users["message_data"].Single().Value<string>("user_gid"), users["message_data"][0]["user_pincode"], users["message_data"][0]["WOut_ET"], users["message_data"][0]["W_ET"]));
+            Assert.Equal(new[] { "600017 0", "600004 3.14" }, places.Select(p => p["pincode"] + " " + p["distanceKm"]));
+            Assert.Equal(HttpStatusCode.NoContent, stored.StatusCode);
+            Assert.Equal("13.04,80.23 1", Site.Scalar("select concat(round(latitude,2), ',', round(longitude,2), ' ', h3_index = city_h3_index) from adm_mst_tpincode where pincode_code='600017' and branch_gid=''"));   // the post office of the address itself
+        }
+
+        [Fact]
+        public void SplitPaymentLinkOfAnOnlineOrderComesFromRazorpayAndGoesToTheCustomer()
+        {
+            string phone = Phone();
+            string gid = (string)Order(phone, "600040")["order_gid"];
+
+            var answer = Site.Post("WosOnline/OOPrimarysplitpaymentlinkrp", new { c_code = Site.Shop, order_gid = gid, currency_code = "INR" });
+
+            Assert.True((bool)answer["status"], (string)answer["message"]);
+            Assert.Equal("245.5 185.5", answer["kot_total_price"] + " " + answer["estimate_total"]);
+            var sent = JObject.Parse(Sent("/razorpay/v1/payment_links", gid));
+            Assert.Equal(24550, (double)sent["amount"]);
+            Assert.Equal(17322, (double)sent["options"]["order"]["transfers"][0]["amount"], 2);   // less delivery 60 and round(245.5 * addon1 0.05, 2)
+            Assert.Contains("\"" + (string)answer["payment_link"] + "\"", Sent("/bird/workspaces/ws-demo/channels/ch-demo/messages", phone));
+            Assert.StartsWith("plink_", Site.ScalarWhen("select payment_link from otl_trn_tkot where kot_gid='" + gid + "'", v => v.StartsWith("plink_")));
+        }
+
+        [Fact]
+        public void PaymentRequestIsRaisedLinkedAnnouncedCheckedAndPaid()
+        {
+            string mobile = Phone();
+
+            var raised = Site.Post("WosOnline/raisepayment", new { region = "India", bussiness_ownername = "Kumar", bussiness_name = "Kumar Sweets", bussiness_mobilenumber = mobile, details = "Onboarding fee", payment_gateway = "RAZORPAY", raisedby_number = "+919800000101", paid_amount = 1499.50 });
+            string gid = (string)raised["payment_gid"];
+            string link = Site.ScalarWhen("select concat(payment_flag, ' ', payment_link) from " + Commondb + ".otl_trn_tpayment where payment_gid='" + gid + "'", v => v.StartsWith("Y "));
+            var allowed = Site.Post("WosOnline/paymentnumbercheck", new { mobilenumber = "+919800000101" }, Commondb);
+            var paid = Site.Post("WosOnline/updatepaymentstatus", new { c_code = Commondb, payment_gid = gid });
+
+            Assert.Equal("Record captured", (string)raised["message"]);
+            Assert.Equal(149950, (double)JObject.Parse(Sent("/razorpay/v1/payment_links", gid))["amount"]);
+            Assert.Contains(link.Substring(2), Sent("/bird/workspaces/ws-wos-common/channels/ch-wos-common/messages", mobile, "tpl-rzp-request"));
+            Assert.NotNull(Sent("/messages", "\"+919800000101\"", "tpl-payment-raised", mobile));
+            Assert.Equal("200", (string)allowed["message"]);
+            Assert.True((bool)paid["status"]);
+            Assert.Equal("https://wa.me/919800000100", (string)paid["redirect_URL"]);
+            Assert.Equal("Paid Y", Site.ScalarWhen("select concat(payment_status, ' ', send_confirmation) from " + Commondb + ".otl_trn_tpayment where payment_gid='" + gid + "'", v => v == "Paid Y"));
+            Assert.NotNull(Sent("/messages", mobile, "tpl-payment-confirm"));
+        }
+
+        // ---------- rules ----------
+
+        [Fact]
+        public void WithoutPincodeBaseTheBranchDefaultDeliveryChargeApplies()
+        {
+            var answer = Order(Phone(), "110001", pincodeBase: "N");
+
+            Assert.Equal("40", (string)answer["delivery_cost"]);
+            Assert.Equal("225.50", Site.Scalar("select kot_tot_price from otl_trn_tkot where kot_gid='" + answer["order_gid"] + "'"));
+        }
+
+        [Fact]
+        public void UnknownPincodeUnknownOrderAndANumberNotAllowedGetTheCodesAnswers()
+        {
+            var check = Site.Post("WosOnline/onlineorderpincodecheck", new { c_code = Site.Shop, branch_gid = Branch, pin_code = "110001" });
+            var order = Order(Phone(), "110001");
+            var link = Site.Post("WosOnline/OOPrimarysplitpaymentlinkrp", new { c_code = Site.Shop, order_gid = "VSOP-unknown", currency_code = "INR" });
+            var number = Site.Post("WosOnline/paymentnumbercheck", new { mobilenumber = Phone() }, Commondb);
+
+            Assert.Equal("False 102", check["status"] + " " + check["message"]);
+            Assert.Equal("False 102", order["status"] + " " + order["message"]);
+            Assert.Contains("Order values is 0 for the order: VSOP-unknown", (string)link["message"]);
+            Assert.Equal("False 201", number["status"] + " " + number["message"]);
+        }
+
+        [Fact]
+        public void QwqerBranchDeliversWithinTheDistanceSetting()
+        {
+            var near = Site.Post("WosOnline/onlineorderpincodecheck", new { c_code = Site.Shop, branch_gid = "HBRM0021", address = "Royapettah High Road, Mylapore, Chennai 600004" });
+            var far = Site.Post("WosOnline/onlineorderpincodecheck", new { c_code = Site.Shop, branch_gid = "HBRM0021", address = "2nd Avenue, Anna Nagar, Chennai 600040" });
+
+            Assert.Equal("True 200", near["status"] + " " + near["message"]);    // 3.1 km
+            Assert.Equal("False 102", far["status"] + " " + far["message"]);    // 5.5 km, QWQER_distance 5
+        }
+
+        [Fact]
+        public void PoundOrderGoesToEposNowAndAKnownManagerGetsTheItemsAsText()
+        {
+            Site.Exec("insert into crm_smm_whatsapp (id, displayName, branch_gid, wkey, wvalue) values ('" + Site.NewId("CT") + "','Manager','" + Branch + "','phonenumber','+919800000021')");
+            string gid = (string)Order(Phone(), currency: "GBP")["order_gid"];
+
+            Site.Post("WosOnline/updatePaymentMode", new { c_code = Site.Shop, order_gid = gid, payment_mode = "CASH ON DELIVERY" });
+
+            string orderId = Site.ScalarWhen("select order_id from otl_trn_tkot where kot_gid='" + gid + "' and PP_order='Y'", v => v != "");
+            var tx = JObject.Parse(Sent("/eposnow/api/v4/Transaction", orderId));
+            Assert.Equal("2 230.5 1001:2,1002:1", tx["ServiceType"] + " " + tx["TotalAmount"] + " " + string.Join(",", tx["TransactionItems"].Select(i => i["ProductId"] + ":" + i["Quantity"])));
+            Assert.Empty(Site.Received("/petpooja/").Where(r => ((string)r["body"]).Contains(orderId)));
+            var text = (string)JObject.Parse(Sent("/messages", "\"+919800000021\"", orderId))["body"]["text"]["text"];
+            Assert.Contains("2 Masala Dosa\n1 Filter Coffee", text);
+        }
+    }
+}
