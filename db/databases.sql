@@ -70,8 +70,7 @@ CREATE TABLE IF NOT EXISTS meltabex.otl_trn_tkotmyorders (
   tracking_link varchar(255),
   paymentupdated_date varchar(32),
   created_date varchar(32),
-  created_by varchar(32),
-  PRIMARY KEY (kot_gid)
+  created_by varchar(32)
 );
 CREATE TABLE IF NOT EXISTS meltabex.otl_mst_tpayment (
   payment_gateway varchar(32) NOT NULL,

@@ -112,7 +112,7 @@ namespace StoryboardAPI.Controllers
                         switch (gateway_variation)
                         {
                             case "split":
-                                msSQL = "select account_id from " + c_code + " .otl_trn_paymentlinkaccounts where branch_gid = '" + branch_gid + "' and order_type = 'ALL' ";
+                                msSQL = "select account_id from " + c_code + " .otl_trn_paymentlinkaccounts where branch_gid = '" + branch_gid + "' and acc_type = 'ALL' ";
                                 acc_id = objdbconn.GetExecuteScalar(msSQL, "", null, null, "Log");
                                 if (order_type == "DINE-IN")
                                 {

@@ -119,9 +119,9 @@ namespace StoryboardAPI.Tests
                 + pos["Order"]["details"]["total"] + "|" + pos["OrderItem"]["details"][0]["id"] + " x " + pos["OrderItem"]["details"][0]["quantity"]);
             var push = JObject.Parse(Sent("/firebase/v1/projects/demo-wos/messages:send", gid))["message"];
             Assert.Equal("demo_HBRM0020 " + orderId, push["topic"] + " " + push["data"]["order_id"]);
-            Assert.Contains(Site.Mails("manager@demo.local"), m => ((string)m["subject"]).Contains(orderId));
             Assert.Equal("Y Y Y Y Y", Site.ScalarWhen("select concat_ws(' ', payment_message, manager_message, PP_order, owner_message, mail_sent) from otl_trn_tkot where kot_gid='" + gid + "'", v => v == "Y Y Y Y Y"));
-            Assert.Equal(orderId + " 230.50", Site.ScalarWhen("select concat(order_id, ' ', kot_tot_price) from " + Commondb + ".otl_trn_tkotmyorders where kot_gid='" + gid + "'", v => v != ""));
+            Assert.Contains(Site.Mails("manager@demo.local"), m => ((string)m["subject"]).Contains(orderId) && ((string)m["html"]).Contains(phone));
+            Assert.Equal(orderId + " 230.50", Site.ScalarWhen("select concat(order_id, ' ', kot_tot_price) from " + Commondb + ".otl_trn_tkotmyorders where kot_gid='" + gid + "' and customer_phone='" + phone + "'", v => v != ""));
         }
 
         [Fact]
@@ -235,6 +235,22 @@ namespace StoryboardAPI.Tests
         }
 
         [Fact]
+        public void StripeBranchSplitsTheCheckoutToItsAccount()
+        {
+            string branch = Site.NewId("HB"), phone = Phone();
+            Site.Exec("create temporary table b select * from hrm_mst_tbranch where branch_gid='" + Branch + "'; update b set branch_gid='" + branch + "', payment_gateway='STRIPE', key1='sk_test_demo';"
+                + "insert into hrm_mst_tbranch select * from b; insert into otl_trn_paymentlinkaccounts (account_id, branch_gid, acc_type) values ('acct_" + branch + "','" + branch + "','ALL');"
+                + "insert into otl_trn_tkot (kot_gid, branch_gid, order_type, kot_tot_price, kot_delivery_charges, customer_phone) values ('" + branch + "','" + branch + "','DELIVERY',300,50,'" + phone + "')");
+
+            var answer = Site.Post("WosOnline/OOPrimarysplitpaymentlinkrp", new { c_code = Site.Shop, order_gid = branch, currency_code = "INR" });
+
+            Assert.StartsWith("c/pay/cs_test_", (string)answer["payment_link"]);
+            string sent = Uri.UnescapeDataString(Sent("/stripe/v1/checkout/sessions", "v1%3D" + branch + "%26"));
+            Assert.Contains("[unit_amount]=30000&", sent);
+            Assert.Contains("[destination]=acct_" + branch + "&payment_intent_data[transfer_data][amount]=6500&", sent);   // 5 % of 300 and the delivery 50
+        }
+
+        [Fact]
         public void QwqerBranchDeliversWithinTheDistanceSetting()
         {
             var near = Site.Post("WosOnline/onlineorderpincodecheck", new { c_code = Site.Shop, branch_gid = "HBRM0021", address = "Royapettah High Road, Mylapore, Chennai 600004" });
@@ -255,7 +271,7 @@ namespace StoryboardAPI.Tests
             string orderId = Site.ScalarWhen("select order_id from otl_trn_tkot where kot_gid='" + gid + "' and PP_order='Y'", v => v != "");
             var tx = JObject.Parse(Sent("/eposnow/api/v4/Transaction", orderId));
             Assert.Equal("2 230.5 1001:2,1002:1", tx["ServiceType"] + " " + tx["TotalAmount"] + " " + string.Join(",", tx["TransactionItems"].Select(i => i["ProductId"] + ":" + i["Quantity"])));
-            Assert.Empty(Site.Received("/petpooja/").Where(r => ((string)r["body"]).Contains(orderId)));
+            Assert.DoesNotContain(Site.Received("/petpooja/"), r => ((string)r["body"]).Contains(orderId));
             var text = (string)JObject.Parse(Sent("/messages", "\"+919800000021\"", orderId))["body"]["text"]["text"];
             Assert.Contains("2 Masala Dosa\n1 Filter Coffee", text);
         }
