@@ -126,6 +126,8 @@ CREATE TABLE otl_trn_additionalcharges (
   name varchar(255),
   service_charges decimal(12,2) DEFAULT 0,
   PRIMARY KEY (branch_gid, order_type)
+);
+
 CREATE TABLE bsb_mst_tinstitution (
   institution_gid varchar(32) NOT NULL,
   email_id varchar(255),
