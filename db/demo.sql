@@ -24,3 +24,28 @@ INSERT INTO otl_trn_paymentlinkaccounts (account_id, branch_gid, acc_type) VALUE
 ('acc_DEL0002', 'HBRM0002', 'DELIVERYCHARGES'),
 ('acc_SRV0002', 'HBRM0002', 'SERVICECHARGES'),
 ('acc_RST0002', 'HBRM0002', 'RESTAURANTCHARGES');
+
+-- Delivery charges (api/WOSCustomize): pincode costs below the free-delivery total, weight tiers, minimum order, B2B customers.
+INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, default_tot_amount, default_delivery_charges, order_value)
+VALUES ('HBRM0020', 'Demo Kitchen Velachery', '1000', '40', '300');
+
+INSERT INTO adm_mst_tpincode (pincode_code, branch_gid, deliverycost) VALUES
+('600042', 'HBRM0020', 60),
+('600100', 'HBRM0020', 35);
+
+INSERT INTO otl_trn_tshippingconfig (branch_gid, min_amount, max_amount, min_delivery_charges, max_delivery_charges, default_kg, kg_per_price)
+VALUES ('HBRM0020', 500, 1000, 30, 50, 5, 8);
+
+INSERT INTO pmr_mst_tproduct (product_gid, product_name, product_weight) VALUES
+('PRDT0020', 'Ponni Rice 5 kg', 5),
+('PRDT0021', 'Sugar 1 kg', 1),
+('PRDT0022', 'Tea Dust 250 g', 0.25);
+
+INSERT INTO otl_trn_branch2product (branch2product_gid, product_gid) VALUES
+('B2PR0020', 'PRDT0020'),
+('B2PR0021', 'PRDT0021'),
+('B2PR0022', 'PRDT0022');
+
+INSERT INTO crm_smm_whatsapp (wvalue, branch_gid, B2B) VALUES
+('919840000020', 'HBRM0020', 'Y'),
+('919840000021', 'HBRM0020', 'N');

@@ -30,12 +30,14 @@ if ! running mariadb; then
 fi
 SQL() { mariadb --socket="$SOCK" -uroot "$@"; }
 
-# Databases, and the demo shop built from the onboarding SQL files.
+# Databases, and the demo shops built from the onboarding SQL files, each with its rows from db/<shop>.sql.
 SQL < "$ROOT/db/databases.sql"
-SQL -e "DROP DATABASE IF EXISTS demo; CREATE DATABASE demo;"
-sed 's/CREATE TABLE /CREATE TABLE `demo`./' "$ROOT"/db/WOS/*DeTaWo_Tables.sql | SQL
-sed 's/INSERT INTO /INSERT INTO `demo`./' "$ROOT"/db/WOS/MetaData/*.sql | SQL
-SQL demo < "$ROOT/db/demo.sql"
+for SHOP in demo demo2; do
+  SQL -e "DROP DATABASE IF EXISTS $SHOP; CREATE DATABASE $SHOP;"
+  sed "s/CREATE TABLE /CREATE TABLE \`$SHOP\`./" "$ROOT"/db/WOS/*DeTaWo_Tables.sql | SQL
+  sed "s/INSERT INTO /INSERT INTO \`$SHOP\`./" "$ROOT"/db/WOS/MetaData/*.sql | SQL
+  SQL "$SHOP" < "$ROOT/db/$SHOP.sql"
+done
 
 # Outside services stand-in
 if ! running outside; then

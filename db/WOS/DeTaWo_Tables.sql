@@ -3,6 +3,7 @@ CREATE TABLE adm_mst_tcompany (
   company_code varchar(64),
   company_name varchar(255),
   pincode_base char(1) DEFAULT 'N',
+  roundoffweight char(1) DEFAULT 'N',
   PRIMARY KEY (company_gid)
 );
 
@@ -39,6 +40,8 @@ CREATE TABLE hrm_mst_tbranch (
   addon1 varchar(16) DEFAULT '0',
   default_tot_amount varchar(16) DEFAULT '0',
   split_flag char(1) DEFAULT 'N',
+  default_delivery_charges varchar(16) DEFAULT '0',
+  order_value varchar(16) DEFAULT '0',
   PRIMARY KEY (branch_gid)
 );
 
@@ -54,6 +57,14 @@ CREATE TABLE otl_trn_tkot (
   discount_amount decimal(12,2) DEFAULT 0,
   promo_code varchar(64),
   payment_link varchar(255),
+  customer_phone varchar(32),
+  pincode varchar(16),
+  address varchar(512),
+  contactperson_name varchar(255),
+  order_instructions varchar(512),
+  contact_email varchar(255),
+  dayof_delivery varchar(64),
+  opt_in varchar(8),
   PRIMARY KEY (kot_gid)
 );
 
@@ -73,4 +84,64 @@ CREATE TABLE otl_trn_paymentlinkaccounts (
   branch_gid varchar(32),
   acc_type varchar(32),
   PRIMARY KEY (account_id)
+);
+
+CREATE TABLE adm_mst_tpincode (
+  pincode_code varchar(16) NOT NULL,
+  branch_gid varchar(32) NOT NULL,
+  deliverycost decimal(12,2) DEFAULT 0,
+  PRIMARY KEY (pincode_code, branch_gid)
+);
+
+CREATE TABLE pmr_mst_tproduct (
+  product_gid varchar(32) NOT NULL,
+  product_name varchar(255),
+  product_weight decimal(12,3) DEFAULT 0,
+  PRIMARY KEY (product_gid)
+);
+
+CREATE TABLE otl_trn_branch2product (
+  branch2product_gid varchar(32) NOT NULL,
+  product_gid varchar(32),
+  PRIMARY KEY (branch2product_gid)
+);
+
+CREATE TABLE otl_trn_tkotdtl (
+  kot_gid varchar(32) NOT NULL,
+  kot_product_gid varchar(32) NOT NULL,
+  product_quantity int DEFAULT 0,
+  PRIMARY KEY (kot_gid, kot_product_gid)
+);
+
+CREATE TABLE otl_trn_tshippingconfig (
+  branch_gid varchar(32) NOT NULL,
+  min_amount decimal(12,2) DEFAULT 0,
+  max_amount decimal(12,2) DEFAULT 0,
+  min_delivery_charges decimal(12,2) DEFAULT 0,
+  max_delivery_charges decimal(12,2) DEFAULT 0,
+  default_kg decimal(12,3) DEFAULT 0,
+  kg_per_price decimal(12,2) DEFAULT 0,
+  PRIMARY KEY (branch_gid)
+);
+
+CREATE TABLE crm_trn_twhatsappmessages (
+  message_id varchar(64) NOT NULL,
+  branch_gid varchar(32),
+  contact_id varchar(64),
+  direction varchar(16),
+  type varchar(32),
+  message_text text,
+  lat varchar(32),
+  lon varchar(32),
+  content_type varchar(128),
+  status varchar(32),
+  created_date datetime,
+  PRIMARY KEY (message_id)
+);
+
+CREATE TABLE crm_smm_whatsapp (
+  wvalue varchar(32) NOT NULL,
+  branch_gid varchar(32) NOT NULL,
+  B2B char(1) DEFAULT 'N',
+  PRIMARY KEY (wvalue, branch_gid)
 );

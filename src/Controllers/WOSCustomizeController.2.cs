@@ -314,6 +314,7 @@ namespace StoryboardAPI.Controllers
                         {
                             values.status = false;
                             values.message = "102";
+                            return Request.CreateResponse(HttpStatusCode.OK, values);
                         }
                         objcheckdatareader.Close();
                     }
@@ -532,6 +533,7 @@ namespace StoryboardAPI.Controllers
                         {
                             values.status = false;
                             values.message = "102";
+                            return Request.CreateResponse(HttpStatusCode.OK, values);
                         }
                         objcheckdatareader.Close();
                     }

@@ -281,6 +281,7 @@ namespace StoryboardAPI.Controllers
                     {
                         values.status = false;
                         values.message = "102";
+                        return Request.CreateResponse(HttpStatusCode.OK, values);
                     }
                     objODBCdatareader.Close();
 

@@ -1,5 +1,3 @@
-using pocketken.H3;
-using Spire.License;
 using StoryboardAPI.Models;
 using StoryboardAPI.Controllers;
 using System;
@@ -13,21 +11,15 @@ using System.Web.Http;
 using System.Net;
 using System.Net.Mail;
 using ems.utilities.Functions;
-using Google.Apis.Auth;
 using System.Security.Cryptography;
 using System.Data.SqlClient;
 using System.Data.Common;
-using FirebaseAdmin.Messaging;
-using FirebaseAdmin;
 using Message = StoryboardAPI.Models.Message;
 using Newtonsoft.Json;
 using RestSharp;
 using MySql.Data.MySqlClient;
 using System.Drawing;
-using CrystalDecisions.CrystalReports.Engine;
-using CrystalDecisions.Shared;
 using System.Net.Http.Headers;
-using QRCoder;
 
 namespace StoryboardAPI.Controllers
 {
@@ -57,6 +49,9 @@ namespace StoryboardAPI.Controllers
         MySqlDataReader orderobjODBCdatareader;
         int mnResult2;
         int mnResult3;
+        string msSQL;
+        dbconn objdbconn = new dbconn();
+        cmnfunctions objcmnfunctions = new cmnfunctions();
 
         private static string SqlEscapeValue(string value)
         {
@@ -345,6 +340,7 @@ namespace StoryboardAPI.Controllers
                             {
                                 values.status = false;
                                 values.message = "102";
+                                return Request.CreateResponse(HttpStatusCode.OK, values);
                             }
                             objODBCdatareader.Close();
                         }
@@ -466,6 +462,7 @@ namespace StoryboardAPI.Controllers
                             {
                                 values.status = false;
                                 values.message = "102";
+                                return Request.CreateResponse(HttpStatusCode.OK, values);
                             }
                             objODBCdatareader.Close();
                         }
