@@ -3,6 +3,7 @@ CREATE TABLE adm_mst_tcompany (
   company_code varchar(64),
   company_name varchar(255),
   pincode_base char(1) DEFAULT 'N',
+  roundoffweight char(1) DEFAULT 'N',
   PRIMARY KEY (company_gid)
 );
 
@@ -55,6 +56,8 @@ CREATE TABLE hrm_mst_tbranch (
   client_id varchar(64),
   msexpiry_date datetime,
   porter_req_id varchar(64),
+  default_delivery_charges varchar(16) DEFAULT '0',
+  order_value varchar(16) DEFAULT '0',
   PRIMARY KEY (branch_gid)
 );
 
@@ -115,8 +118,12 @@ CREATE TABLE adm_mst_tpincode (
 
 CREATE TABLE otl_trn_tshippingconfig (
   branch_gid varchar(32) NOT NULL,
+  min_amount decimal(12,2) DEFAULT 0,
+  max_amount decimal(12,2) DEFAULT 0,
   min_delivery_charges decimal(12,2) DEFAULT 0,
   max_delivery_charges decimal(12,2) DEFAULT 0,
+  default_kg decimal(12,3) DEFAULT 0,
+  kg_per_price decimal(12,2) DEFAULT 0,
   PRIMARY KEY (branch_gid)
 );
 
@@ -192,4 +199,47 @@ CREATE TABLE bsb_mst_tanchorsuppliertagbuyer (
   anchorsupplier_gid varchar(32) NOT NULL,
   status char(1) DEFAULT 'Y',
   PRIMARY KEY (buyer_gid, anchorsupplier_gid)
+
+);
+
+CREATE TABLE pmr_mst_tproduct (
+  product_gid varchar(32) NOT NULL,
+  product_name varchar(255),
+  product_weight decimal(12,3) DEFAULT 0,
+  PRIMARY KEY (product_gid)
+);
+
+CREATE TABLE otl_trn_branch2product (
+  branch2product_gid varchar(32) NOT NULL,
+  product_gid varchar(32),
+  PRIMARY KEY (branch2product_gid)
+);
+
+CREATE TABLE otl_trn_tkotdtl (
+  kot_gid varchar(32) NOT NULL,
+  kot_product_gid varchar(32) NOT NULL,
+  product_quantity int DEFAULT 0,
+  PRIMARY KEY (kot_gid, kot_product_gid)
+);
+
+CREATE TABLE crm_trn_twhatsappmessages (
+  message_id varchar(64) NOT NULL,
+  branch_gid varchar(32),
+  contact_id varchar(64),
+  direction varchar(16),
+  type varchar(32),
+  message_text text,
+  lat varchar(32),
+  lon varchar(32),
+  content_type varchar(128),
+  status varchar(32),
+  created_date datetime,
+  PRIMARY KEY (message_id)
+);
+
+CREATE TABLE crm_smm_whatsapp (
+  wvalue varchar(32) NOT NULL,
+  branch_gid varchar(32) NOT NULL,
+  B2B char(1) DEFAULT 'N',
+  PRIMARY KEY (wvalue, branch_gid)
 );
