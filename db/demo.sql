@@ -64,6 +64,32 @@ INSERT INTO bsb_mst_tbuyerlogindtl (buyer_gid, email_id, password, passwordtext)
 ('BBYR0001', 'buyer@demo.local', '6810110911164495051', 'Demo@123');
 INSERT INTO bsb_mst_tanchorsuppliertagbuyer (buyer_gid, anchorsupplier_gid, status) VALUES ('BBYR0001', 'BASP0001', 'Y');
 
+-- Delivery charges (api/WOSCustomize): pincode costs below the free-delivery total, weight tiers, minimum order, B2B customers.
+INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, default_tot_amount, default_delivery_charges, order_value)
+VALUES ('HBRM0020', 'Demo Kitchen Velachery', '1000', '40', '300');
+
+INSERT INTO adm_mst_tpincode (pincode_code, branch_gid, deliverycost) VALUES
+('600042', 'HBRM0020', 60),
+('600100', 'HBRM0020', 35);
+
+INSERT INTO otl_trn_tshippingconfig (branch_gid, min_amount, max_amount, min_delivery_charges, max_delivery_charges, default_kg, kg_per_price)
+VALUES ('HBRM0020', 500, 1000, 30, 50, 5, 8);
+
+INSERT INTO pmr_mst_tproduct (product_gid, product_name, product_weight) VALUES
+('PRDT0020', 'Ponni Rice 5 kg', 5),
+('PRDT0021', 'Sugar 1 kg', 1),
+('PRDT0022', 'Tea Dust 250 g', 0.25);
+
+INSERT INTO otl_trn_branch2product (branch2product_gid, product_gid) VALUES
+('B2PR0020', 'PRDT0020'),
+('B2PR0021', 'PRDT0021'),
+('B2PR0022', 'PRDT0022');
+
+INSERT INTO crm_smm_whatsapp (wvalue, branch_gid, B2B) VALUES
+('919840000020', 'HBRM0020', 'Y'),
+('919840000021', 'HBRM0020', 'N');
+
+
 -- WhatsApp online ordering (api/WosOnline): a branch with its Bird WhatsApp channel, Razorpay split link, manager and
 -- owner messages, confirmation mail through the company's SMTP account (maildev), Petpooja / EposNow keys, pincodes,
 -- order types and two products; a second branch delivering through QWQER by distance.
@@ -71,14 +97,14 @@ UPDATE adm_mst_tcompany SET company_mail = 'orders@demo.local', pop_server = '12
 INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, address1, latitude_from, longitude_from, default_delivery_charges, payment_gateway, key1, key2, gateway_variation, addon1, addon2, charges_amount, charges_amount_flag, delivery_partner,
   waworkspace_id, wachannel_id, bird_token, waphone_number, manager_number, manager_mail, msgsend_manger, msgsend_owner, owner_number, owner_project_id, owner_version_id, confirm_mail,
   PP_flag, pp_app_key, pp_app_secret, pp_access_token, pp_restid, eposnow_token)
-VALUES ('HBRM0020', 'Demo Kitchen Online', 'Usman Road, T. Nagar, Chennai, Tamil Nadu 600017', '13.0418', '80.2341', '40', 'RAZORPAY', 'rzp_test_online', 'online_secret', 'split', '0.05', '0', 0, 'Y', 'WOS',
+VALUES ('HBRM0080', 'Demo Kitchen Online', 'Usman Road, T. Nagar, Chennai, Tamil Nadu 600017', '13.0418', '80.2341', '40', 'RAZORPAY', 'rzp_test_online', 'online_secret', 'split', '0.05', '0', 0, 'Y', 'WOS',
   'ws-demo', 'ch-demo', 'AccessKey demo-bird-key', '+919800000020', '+919800000021', 'manager@demo.local', 'Y', 'Y', '+919800000022', 'tpl-new-order', 'v1', 'Y',
   'Y', 'pp-app-key', 'pp-app-secret', 'pp-access-token', 'PPREST20', 'ZXBvcy1rZXk6ZXBvcy1zZWNyZXQ=');
-INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, delivery_partner, latitude_from, longitude_from) VALUES ('HBRM0021', 'Demo Kitchen T Nagar (QWQER)', 'QWQER', '13.0418', '80.2341');
-INSERT INTO adm_mst_tpincode (pincode_code, deliverycost, branch_gid) VALUES ('600017', 45, 'HBRM0020'), ('600040', 60, 'HBRM0020');
-INSERT INTO otl_mst_tonlineordertype (branch_gid, order_type) VALUES ('HBRM0020', 'DELIVERY'), ('HBRM0020', 'PICK UP'), ('HBRM0020', 'DINE-IN');
+INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, delivery_partner, latitude_from, longitude_from) VALUES ('HBRM0081', 'Demo Kitchen T Nagar (QWQER)', 'QWQER', '13.0418', '80.2341');
+INSERT INTO adm_mst_tpincode (pincode_code, deliverycost, branch_gid) VALUES ('600017', 45, 'HBRM0080'), ('600040', 60, 'HBRM0080');
+INSERT INTO otl_mst_tonlineordertype (branch_gid, order_type) VALUES ('HBRM0080', 'DELIVERY'), ('HBRM0080', 'PICK UP'), ('HBRM0080', 'DINE-IN');
 INSERT INTO pmr_mst_tproduct (product_gid, product_code, product_name, product_image, product_desc) VALUES
 ('PPTM0001', '1001', 'Masala Dosa', 'dosa.png', 'Crisp dosa with potato masala'), ('PPTM0002', '1002', 'Filter Coffee', 'coffee.png', 'Madras filter coffee');
-INSERT INTO otl_trn_branch2product (branch2product_gid, branch_gid, product_gid) VALUES ('BPRO0001', 'HBRM0020', 'PPTM0001'), ('BPRO0002', 'HBRM0020', 'PPTM0002');
-INSERT INTO otl_trn_twhatsapptemplate (template_message_purpose, branch_gid, project_id, version_id) VALUES ('PAYMENT LINK', 'HBRM0020', 'tpl-payment-link', 'v1');
-INSERT INTO otl_trn_paymentlinkaccounts (account_id, branch_gid, acc_type) VALUES ('acc_ALL0020', 'HBRM0020', 'ALL');
+INSERT INTO otl_trn_branch2product (branch2product_gid, branch_gid, product_gid) VALUES ('BPRO0001', 'HBRM0080', 'PPTM0001'), ('BPRO0002', 'HBRM0080', 'PPTM0002');
+INSERT INTO otl_trn_twhatsapptemplate (template_message_purpose, branch_gid, project_id, version_id) VALUES ('PAYMENT LINK', 'HBRM0080', 'tpl-payment-link', 'v1');
+INSERT INTO otl_trn_paymentlinkaccounts (account_id, branch_gid, acc_type) VALUES ('acc_ALL0020', 'HBRM0080', 'ALL');

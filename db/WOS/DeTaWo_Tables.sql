@@ -3,6 +3,7 @@ CREATE TABLE adm_mst_tcompany (
   company_code varchar(64),
   company_name varchar(255),
   pincode_base char(1) DEFAULT 'N',
+  roundoffweight char(1) DEFAULT 'N',
   company_mail varchar(255),
   pop_server varchar(255),
   pop_port int,
@@ -60,7 +61,8 @@ CREATE TABLE hrm_mst_tbranch (
   client_id varchar(64),
   msexpiry_date datetime,
   porter_req_id varchar(64),
-  default_delivery_charges varchar(16),
+  default_delivery_charges varchar(16) DEFAULT '0',
+  order_value varchar(16) DEFAULT '0',
   gateway_variation varchar(32),
   charges_amount decimal(12,2) DEFAULT 0,
   charges_amount_flag char(1) DEFAULT 'N',
@@ -161,8 +163,12 @@ CREATE TABLE adm_mst_tpincode (
 
 CREATE TABLE otl_trn_tshippingconfig (
   branch_gid varchar(32) NOT NULL,
+  min_amount decimal(12,2) DEFAULT 0,
+  max_amount decimal(12,2) DEFAULT 0,
   min_delivery_charges decimal(12,2) DEFAULT 0,
   max_delivery_charges decimal(12,2) DEFAULT 0,
+  default_kg decimal(12,3) DEFAULT 0,
+  kg_per_price decimal(12,2) DEFAULT 0,
   PRIMARY KEY (branch_gid)
 );
 
@@ -238,18 +244,62 @@ CREATE TABLE bsb_mst_tanchorsuppliertagbuyer (
   anchorsupplier_gid varchar(32) NOT NULL,
   status char(1) DEFAULT 'Y',
   PRIMARY KEY (buyer_gid, anchorsupplier_gid)
+
+);
+
+CREATE TABLE pmr_mst_tproduct (
+  product_gid varchar(32) NOT NULL,
+  product_name varchar(255),
+  product_weight decimal(12,3) DEFAULT 0,
+  product_code varchar(64),
+  product_image varchar(1024),
+  product_desc varchar(1024),
+  PRIMARY KEY (product_gid)
+);
+
+CREATE TABLE otl_trn_branch2product (
+  branch2product_gid varchar(32) NOT NULL,
+  product_gid varchar(32),
+  branch_gid varchar(32),
+  PRIMARY KEY (branch2product_gid)
 );
 
 CREATE TABLE otl_trn_tkotdtl (
   kot_gid varchar(32) NOT NULL,
   kot_product_gid varchar(32) NOT NULL,
-  kot_product_price decimal(12,2) DEFAULT 0,
   product_quantity int DEFAULT 0,
+  kot_product_price decimal(12,2) DEFAULT 0,
   product_amount decimal(12,2) DEFAULT 0,
   currency varchar(8),
   created_date datetime,
   created_by varchar(32),
   PRIMARY KEY (kot_gid, kot_product_gid)
+);
+
+CREATE TABLE crm_trn_twhatsappmessages (
+  message_id varchar(64) NOT NULL,
+  branch_gid varchar(32),
+  contact_id varchar(64),
+  direction varchar(16),
+  type varchar(32),
+  message_text text,
+  lat varchar(32),
+  lon varchar(32),
+  content_type varchar(128),
+  status varchar(32),
+  created_date datetime,
+  PRIMARY KEY (message_id)
+);
+
+CREATE TABLE crm_smm_whatsapp (
+  wvalue varchar(32) NOT NULL,
+  branch_gid varchar(32) NOT NULL,
+  B2B char(1) DEFAULT 'N',
+  id varchar(64),
+  displayName varchar(255),
+  wkey varchar(32),
+  created_date datetime,
+  PRIMARY KEY (wvalue, branch_gid)
 );
 
 CREATE TABLE otl_mst_tonlineordertype (
@@ -258,48 +308,10 @@ CREATE TABLE otl_mst_tonlineordertype (
   PRIMARY KEY (branch_gid, order_type)
 );
 
-CREATE TABLE pmr_mst_tproduct (
-  product_gid varchar(32) NOT NULL,
-  product_code varchar(64),
-  product_name varchar(255),
-  product_image varchar(1024),
-  product_desc varchar(1024),
-  PRIMARY KEY (product_gid)
-);
-
-CREATE TABLE otl_trn_branch2product (
-  branch2product_gid varchar(32) NOT NULL,
-  branch_gid varchar(32),
-  product_gid varchar(32),
-  PRIMARY KEY (branch2product_gid)
-);
-
 CREATE TABLE otl_trn_twhatsapptemplate (
   template_message_purpose varchar(64) NOT NULL,
   branch_gid varchar(32) NOT NULL,
   project_id varchar(64),
   version_id varchar(64),
   PRIMARY KEY (template_message_purpose, branch_gid)
-);
-
-CREATE TABLE crm_smm_whatsapp (
-  id varchar(64) NOT NULL,
-  displayName varchar(255),
-  branch_gid varchar(32),
-  wkey varchar(32),
-  wvalue varchar(32),
-  created_date datetime,
-  PRIMARY KEY (id)
-);
-
-CREATE TABLE crm_trn_twhatsappmessages (
-  message_id varchar(64) NOT NULL,
-  branch_gid varchar(32),
-  contact_id varchar(64),
-  direction varchar(16),
-  type varchar(16),
-  message_text text,
-  status varchar(32),
-  created_date datetime,
-  PRIMARY KEY (message_id)
 );

@@ -13,9 +13,9 @@ namespace StoryboardAPI.Tests
     /// <summary>Jobs 1 to 9: WhatsApp orders and payments through api/WosOnline, and the rules they rest on.</summary>
     public class WosOnlineTests
     {
-        // The demo branch HBRM0020 (db/demo.sql): pincodes 600017 at 45 and 600040 at 60, default delivery 40,
+        // The demo branch HBRM0080 (db/demo.sql): pincodes 600017 at 45 and 600040 at 60, default delivery 40,
         // Razorpay split with addon1 0.05, manager +919800000021, owner +919800000022, Petpooja and EposNow keys.
-        const string Branch = "HBRM0020", Commondb = "meltabex";
+        const string Branch = "HBRM0080", Commondb = "meltabex";
         static readonly Random random = new Random();
 
         static string Phone()
@@ -118,7 +118,7 @@ namespace StoryboardAPI.Tests
             Assert.Equal("PPREST20|H|230.50|1001 x 2", pos["Restaurant"]["details"]["restID"] + "|" + pos["Order"]["details"]["order_type"] + "|"
                 + pos["Order"]["details"]["total"] + "|" + pos["OrderItem"]["details"][0]["id"] + " x " + pos["OrderItem"]["details"][0]["quantity"]);
             var push = JObject.Parse(Sent("/firebase/v1/projects/demo-wos/messages:send", gid))["message"];
-            Assert.Equal("demo_HBRM0020 " + orderId, push["topic"] + " " + push["data"]["order_id"]);
+            Assert.Equal("demo_HBRM0080 " + orderId, push["topic"] + " " + push["data"]["order_id"]);
             Assert.Equal("Y Y Y Y Y", Site.ScalarWhen("select concat_ws(' ', payment_message, manager_message, PP_order, owner_message, mail_sent) from otl_trn_tkot where kot_gid='" + gid + "'", v => v == "Y Y Y Y Y"));
             Assert.Contains(Site.Mails("manager@demo.local"), m => ((string)m["subject"]).Contains(orderId) && ((string)m["html"]).Contains(phone));
             Assert.Equal(orderId + " 230.50", Site.ScalarWhen("select concat(order_id, ' ', kot_tot_price) from " + Commondb + ".otl_trn_tkotmyorders where kot_gid='" + gid + "' and customer_phone='" + phone + "'", v => v != ""));
@@ -253,8 +253,8 @@ namespace StoryboardAPI.Tests
         [Fact]
         public void QwqerBranchDeliversWithinTheDistanceSetting()
         {
-            var near = Site.Post("WosOnline/onlineorderpincodecheck", new { c_code = Site.Shop, branch_gid = "HBRM0021", address = "Royapettah High Road, Mylapore, Chennai 600004" });
-            var far = Site.Post("WosOnline/onlineorderpincodecheck", new { c_code = Site.Shop, branch_gid = "HBRM0021", address = "2nd Avenue, Anna Nagar, Chennai 600040" });
+            var near = Site.Post("WosOnline/onlineorderpincodecheck", new { c_code = Site.Shop, branch_gid = "HBRM0081", address = "Royapettah High Road, Mylapore, Chennai 600004" });
+            var far = Site.Post("WosOnline/onlineorderpincodecheck", new { c_code = Site.Shop, branch_gid = "HBRM0081", address = "2nd Avenue, Anna Nagar, Chennai 600040" });
 
             Assert.Equal("True 200", near["status"] + " " + near["message"]);    // 3.1 km
             Assert.Equal("False 102", far["status"] + " " + far["message"]);    // 5.5 km, QWQER_distance 5
@@ -263,7 +263,7 @@ namespace StoryboardAPI.Tests
         [Fact]
         public void PoundOrderGoesToEposNowAndAKnownManagerGetsTheItemsAsText()
         {
-            Site.Exec("insert into crm_smm_whatsapp (id, displayName, branch_gid, wkey, wvalue) values ('" + Site.NewId("CT") + "','Manager','" + Branch + "','phonenumber','+919800000021')");
+            Site.Exec("insert ignore into crm_smm_whatsapp (id, displayName, branch_gid, wkey, wvalue) values ('" + Site.NewId("CT") + "','Manager','" + Branch + "','phonenumber','+919800000021')");
             string gid = (string)Order(Phone(), currency: "GBP")["order_gid"];
 
             Site.Post("WosOnline/updatePaymentMode", new { c_code = Site.Shop, order_gid = gid, payment_mode = "CASH ON DELIVERY" });
