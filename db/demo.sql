@@ -53,3 +53,40 @@ INSERT INTO otl_trn_tkot (kot_gid, branch_gid, order_type, kot_tot_price, line_i
 ('VSOP0011', 'HBRM0011', 'DELIVERY', 400, 400, 'Arun', '+919840000011'),
 ('VSOP0012', 'HBRM0012', 'DELIVERY', 400, 400, 'Meena', '+919840000012'),
 ('VSOP0013', 'HBRM0013', 'DELIVERY', 400, 400, 'Karthik', '+919840000013');
+
+-- Multi-branch WhatsApp ordering (api/WosINmultibranches, api/INbranchwise): three branches, each serving one pincode of
+-- the Google stand-in's places with its zone, products with a stock list, and the company's mail server (maildev).
+UPDATE adm_mst_tcompany SET company_mail = 'orders@demo.test', pop_server = '127.0.0.1', pop_port = 1025, pop_username = 'orders@demo.test', pop_password = 'demo-mail' WHERE company_gid = '1';
+
+INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, created_date, payment_gateway, key1, key2, promo_flag, addon1, additional_charges, delivery_partner, delivery_token,
+  latitude_from, longitude_from, default_tot_amount, waworkspace_id, wachannel_id, bird_token, waphone_number, msgsend_manger, manager_number,
+  msgsend_owner, owner_number, owner_project_id, owner_version_id, confirm_mail, manager_mail, address1, branch_location) VALUES
+('HBRM0070', 'Demo Kitchen Adyar', '2024-01-01 09:00:00', 'RAZORPAY', 'rzp_test_inmb70', 'inmb_secret70', 'N', '0.10', 'N', 'PORTER', 'porter-inmb-key',
+  '13.0012', '80.2565', '1000', 'ws-demo-inmb', 'ch-demo-inmb', 'AccessKey demo-inmb-key', '+919800000070', 'Y', '+919800000071,+919800000072',
+  'Y', '+919800000073', 'prj-owner-demo', 'ver-1', 'Y', 'adyar.manager@demo.test', 'Lattice Bridge Road, Adyar', 'Adyar'),
+('HBRM0071', 'Demo Kitchen Anna Nagar West', '2024-02-01 09:00:00', 'RAZORPAY', 'rzp_test_inmb71', 'inmb_secret71', 'Y', '0', 'N', 'LEPONT', 'lepont-inmb-key',
+  '13.0850', '80.2101', '1000', 'ws-demo-inmb', 'ch-demo-inmb', 'AccessKey demo-inmb-key', '+919800000074', 'N', '+919800000075',
+  'N', '', '', '', 'N', 'annanagar.manager@demo.test', '2nd Avenue, Anna Nagar', 'Anna Nagar'),
+('HBRM0072', 'Demo Kitchen Indiranagar', '2024-03-01 09:00:00', 'RAZORPAY', 'rzp_test_inmb72', 'inmb_secret72', 'N', '0', 'Y', '', '',
+  '12.9784', '77.6408', '1000', 'ws-demo-inmb', 'ch-demo-inmb', 'AccessKey demo-inmb-key', '+919800000076', 'N', '+919800000077',
+  'N', '', '', '', 'N', 'indiranagar.manager@demo.test', '100 Feet Road, Indiranagar', 'Indiranagar');
+
+INSERT INTO otl_trn_paymentlinkaccounts (account_id, branch_gid, acc_type) VALUES
+('acc_ALL0070', 'HBRM0070', 'ALL'),
+('acc_ALL0071', 'HBRM0071', 'ALL'),
+('acc_ALL0072', 'HBRM0072', 'ALL');
+
+INSERT INTO adm_mst_tpincode (pincode_code, deliverycost, branch_gid, zone_gid) VALUES
+('600042', 40, 'HBRM0070', 'ZONE-SOUTH'),
+('600001', 50, 'HBRM0071', 'ZONE-NORTH'),
+('560034', 30, 'HBRM0072', 'ZONE-BLR');
+
+INSERT INTO otl_trn_additionalcharges (branch_gid, order_type, name, service_charges) VALUES
+('HBRM0071', 'DELIVERY', 'Packing', 10),
+('HBRM0072', 'DELIVERY', 'Packing', 15);
+
+INSERT INTO pmr_mst_tproduct (product_gid, product_name) VALUES ('PPRT0070', 'Masala Dosa'), ('PPRT0071', 'Filter Coffee'), ('PPRT0072', 'Idli Vada');
+INSERT INTO otl_trn_branch2product (branch2product_gid, product_gid) VALUES ('OB2P0070', 'PPRT0070'), ('OB2P0071', 'PPRT0071'), ('OB2P0072', 'PPRT0072');
+INSERT INTO otl_trn_branch2productstock (product_gid, branch_gid) VALUES ('PPRT0072', 'HBRM0071');
+
+INSERT INTO crm_trn_tcurrencyexchange (symbol, default_currency) VALUES ('Rs.', 'Y');

@@ -3,6 +3,11 @@ CREATE TABLE adm_mst_tcompany (
   company_code varchar(64),
   company_name varchar(255),
   pincode_base char(1) DEFAULT 'N',
+  company_mail varchar(255),
+  pop_server varchar(255),
+  pop_port int,
+  pop_username varchar(255),
+  pop_password varchar(255),
   PRIMARY KEY (company_gid)
 );
 
@@ -55,6 +60,23 @@ CREATE TABLE hrm_mst_tbranch (
   client_id varchar(64),
   msexpiry_date datetime,
   porter_req_id varchar(64),
+  created_date datetime,
+  waworkspace_id varchar(64),
+  waaccess_token varchar(255),
+  wacatalouge_id varchar(64),
+  meta_phone_id varchar(64),
+  wachannel_id varchar(64),
+  bird_token varchar(255),
+  waphone_number varchar(32),
+  msgsend_manger char(1) DEFAULT 'N',
+  PP_flag char(1) DEFAULT 'N',
+  msgsend_owner char(1) DEFAULT 'N',
+  owner_number varchar(32),
+  owner_project_id varchar(64),
+  owner_version_id varchar(64),
+  confirm_mail char(1) DEFAULT 'N',
+  manager_mail varchar(255),
+  branch_location varchar(255),
   PRIMARY KEY (branch_gid)
 );
 
@@ -85,6 +107,24 @@ CREATE TABLE otl_trn_tkot (
   order_creation char(1) DEFAULT 'N',
   estimated_pickup_time varchar(64),
   delivery_km decimal(12,2),
+  order_id varchar(32),
+  contact_id varchar(64),
+  source char(1),
+  message_id varchar(64),
+  created_date datetime,
+  created_by varchar(32),
+  payment_id varchar(64),
+  payment_status varchar(16),
+  paymentupdated_date datetime,
+  order_status varchar(32),
+  PP_order char(1) DEFAULT 'N',
+  payment_message char(1) DEFAULT 'N',
+  dp_order varchar(64),
+  general_details varchar(512),
+  manager_message char(1) DEFAULT 'N',
+  owner_message char(1) DEFAULT 'N',
+  table_number varchar(16),
+  mail_sent char(1) DEFAULT 'N',
   PRIMARY KEY (kot_gid)
 );
 
@@ -110,6 +150,7 @@ CREATE TABLE adm_mst_tpincode (
   pincode_code varchar(16) NOT NULL,
   deliverycost decimal(12,2) DEFAULT 0,
   branch_gid varchar(32) NOT NULL,
+  zone_gid varchar(32),
   PRIMARY KEY (pincode_code, branch_gid)
 );
 
@@ -120,10 +161,82 @@ CREATE TABLE otl_trn_tshippingconfig (
   PRIMARY KEY (branch_gid)
 );
 
+CREATE TABLE otl_trn_tkotdtl (
+  kot_gid varchar(32) NOT NULL,
+  kot_product_gid varchar(64) NOT NULL,
+  kot_product_price decimal(12,2) DEFAULT 0,
+  product_quantity int DEFAULT 0,
+  product_amount decimal(12,2) DEFAULT 0,
+  currency varchar(8),
+  created_date datetime,
+  created_by varchar(32),
+  stock_status char(1) DEFAULT 'Y',
+  PRIMARY KEY (kot_gid, kot_product_gid)
+);
+
+CREATE TABLE crm_trn_twhatsappmessages (
+  message_id varchar(64) NOT NULL,
+  branch_gid varchar(32),
+  contact_id varchar(64),
+  direction varchar(16),
+  type varchar(16),
+  message_text text,
+  lat varchar(32),
+  lon varchar(32),
+  content_type varchar(64),
+  status varchar(32),
+  created_date datetime,
+  PRIMARY KEY (message_id)
+);
+
+CREATE TABLE crm_smm_whatsapp (
+  id varchar(64) NOT NULL,
+  displayName varchar(255),
+  branch_gid varchar(32),
+  wkey varchar(32),
+  wvalue varchar(64),
+  created_date datetime,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE crm_trn_tfiles (
+  file_gid varchar(32) NOT NULL,
+  message_gid varchar(64),
+  branch_gid varchar(32),
+  contact_gid varchar(64),
+  document_name varchar(255),
+  document_path varchar(512),
+  PRIMARY KEY (file_gid)
+);
+
 CREATE TABLE otl_trn_additionalcharges (
   branch_gid varchar(32) NOT NULL,
   order_type varchar(32) NOT NULL,
   name varchar(255),
   service_charges decimal(12,2) DEFAULT 0,
   PRIMARY KEY (branch_gid, order_type)
+);
+
+CREATE TABLE pmr_mst_tproduct (
+  product_gid varchar(64) NOT NULL,
+  product_name varchar(255),
+  PRIMARY KEY (product_gid)
+);
+
+CREATE TABLE otl_trn_branch2product (
+  branch2product_gid varchar(64) NOT NULL,
+  product_gid varchar(64),
+  PRIMARY KEY (branch2product_gid)
+);
+
+CREATE TABLE otl_trn_branch2productstock (
+  product_gid varchar(64) NOT NULL,
+  branch_gid varchar(32) NOT NULL,
+  PRIMARY KEY (product_gid, branch_gid)
+);
+
+CREATE TABLE crm_trn_tcurrencyexchange (
+  symbol varchar(8) NOT NULL,
+  default_currency char(1) DEFAULT 'N',
+  PRIMARY KEY (symbol)
 );

@@ -8,7 +8,7 @@ using Newtonsoft.Json.Linq;
 using StoryboardAPI.Models;
 using ems.utilities.Functions;
 using System.Data;
-using StoryboardAPI.Models.MdlgoogleMaps;
+using static StoryboardAPI.Models.MdlgoogleMaps;
 using System.Configuration;
 using MySql.Data.MySqlClient;
 using RestSharp;
@@ -17,7 +17,7 @@ namespace StoryboardAPI.Controllers
 {
     [RoutePrefix("api/INbranchwise")]
     [AllowAnonymous]
-    public class WosINmultibranches : ApiController
+    public class INbranchwiseController : ApiController
     {
         dbconn objdbconn = new dbconn();
         MySqlDataReader objMySqlDataReader;

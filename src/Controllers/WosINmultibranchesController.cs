@@ -2,6 +2,7 @@ using ems.utilities.Functions;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using RestSharp;
+using StoryboardAPI.Models;
 using StoryboardAPI.Models.MdlWosINmultibranches;
 using System;
 using System.Collections.Generic;
@@ -1912,7 +1913,7 @@ namespace StoryboardAPI.Controllers
                     values.formResponse.jsonResponse.contact_email = values.formResponse.jsonResponse.contact_email == null ? "" : values.formResponse.jsonResponse.contact_email.Replace("'", "\\'");
                     values.formResponse.jsonResponse.pincode = values.formResponse.jsonResponse.pincode == null ? "" : values.formResponse.jsonResponse.pincode.Replace("'", "\\'");
 
-                    msSQL = "update " + c_code + ".otl_trn_tkot set pincode='" + values.formResponse.jsonResponse.pin_code + "',order_instructions = '" + values.formResponse.jsonResponse.order_instructions + "',contactperson_name = '" + values.formResponse.jsonResponse.contactperson_name + "', contact_email='" + values.formResponse.jsonResponse.contact_email + "' ,opt_in='" + values.formResponse.jsonResponse.opt_in + "' where kot_gid = '" + values.order_gid + "'";
+                    msSQL = "update " + c_code + ".otl_trn_tkot set pincode='" + values.formResponse.jsonResponse.pincode + "',order_instructions = '" + values.formResponse.jsonResponse.order_instructions + "',contactperson_name = '" + values.formResponse.jsonResponse.contactperson_name + "', contact_email='" + values.formResponse.jsonResponse.contact_email + "' ,opt_in='" + values.formResponse.jsonResponse.opt_in + "' where kot_gid = '" + values.order_gid + "'";
                     mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
                     if (mnResult == 0)
                     {

@@ -41,6 +41,8 @@ namespace StoryboardAPI.Models
         public string kot_total_price { get; set; }
         public string estimate_total { get; set; }
         public string cashback_amt { get; set; }
+        public string zone_gid { get; set; }
+        public string out_of_stock { get; set; }
 
 
 

@@ -14,6 +14,7 @@ namespace StoryboardAPI.Models
         public string formatted_address { get; set; }
          
         public string pincode { get; set; }
+        public string zone_gid { get; set; }
        
 
     }
