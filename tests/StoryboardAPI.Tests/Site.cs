@@ -28,6 +28,18 @@ namespace StoryboardAPI.Tests
             return JObject.Parse(response.Content.ReadAsStringAsync().Result);
         }
 
+        /// <summary>Posts with the order_type header too, as the order forms send it.</summary>
+        public static JObject Post(string controllerAction, object body, string c_code, string order_type)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, Api + controllerAction)
+            {
+                Content = new StringContent(JObject.FromObject(body).ToString(), Encoding.UTF8, "application/json")
+            };
+            request.Headers.Add("c_code", c_code);
+            request.Headers.Add("order_type", order_type);
+            return JObject.Parse(http.SendAsync(request).Result.Content.ReadAsStringAsync().Result);
+        }
+
         public static void Exec(string sql)
         {
             using (var connection = new MySqlConnection(Conn))
