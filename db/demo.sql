@@ -53,23 +53,58 @@ INSERT INTO otl_trn_tkot (kot_gid, branch_gid, order_type, kot_tot_price, line_i
 ('VSOP0011', 'HBRM0011', 'DELIVERY', 400, 400, 'Arun', '+919840000011'),
 ('VSOP0012', 'HBRM0012', 'DELIVERY', 400, 400, 'Meena', '+919840000012'),
 ('VSOP0013', 'HBRM0013', 'DELIVERY', 400, 400, 'Karthik', '+919840000013');
+-- One active login of each role (password Demo@123, stored as its character codes, as cmnfunctions.ConvertToAscii writes it).
+INSERT INTO bsb_mst_tinstitution (institution_gid, email_id, password, passwordtext, status) VALUES
+('BINS0001', 'institution@demo.local', '6810110911164495051', 'Demo@123', 'Y');
+INSERT INTO bsb_mst_tanchorsupplier (anchorsupplier_gid, institution_gid, email_id, password, passwordtext, status) VALUES
+('BASP0001', 'BINS0001', 'anchorsupplier@demo.local', '6810110911164495051', 'Demo@123', 'Y');
+INSERT INTO bsb_mst_tanchorbuyer (anchorbuyer_gid, institution_gid, email_id, password, passwordtext, status) VALUES
+('BABY0001', 'BINS0001', 'anchorbuyer@demo.local', '6810110911164495051', 'Demo@123', 'Y');
+INSERT INTO bsb_mst_tbuyerlogindtl (buyer_gid, email_id, password, passwordtext) VALUES
+('BBYR0001', 'buyer@demo.local', '6810110911164495051', 'Demo@123');
+INSERT INTO bsb_mst_tanchorsuppliertagbuyer (buyer_gid, anchorsupplier_gid, status) VALUES ('BBYR0001', 'BASP0001', 'Y');
+
+-- Delivery charges (api/WOSCustomize): pincode costs below the free-delivery total, weight tiers, minimum order, B2B customers.
+INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, default_tot_amount, default_delivery_charges, order_value)
+VALUES ('HBRM0020', 'Demo Kitchen Velachery', '1000', '40', '300');
+
+INSERT INTO adm_mst_tpincode (pincode_code, branch_gid, deliverycost) VALUES
+('600042', 'HBRM0020', 60),
+('600100', 'HBRM0020', 35);
+
+INSERT INTO otl_trn_tshippingconfig (branch_gid, min_amount, max_amount, min_delivery_charges, max_delivery_charges, default_kg, kg_per_price)
+VALUES ('HBRM0020', 500, 1000, 30, 50, 5, 8);
+
+INSERT INTO pmr_mst_tproduct (product_gid, product_name, product_weight) VALUES
+('PRDT0020', 'Ponni Rice 5 kg', 5),
+('PRDT0021', 'Sugar 1 kg', 1),
+('PRDT0022', 'Tea Dust 250 g', 0.25);
+
+INSERT INTO otl_trn_branch2product (branch2product_gid, product_gid) VALUES
+('B2PR0020', 'PRDT0020'),
+('B2PR0021', 'PRDT0021'),
+('B2PR0022', 'PRDT0022');
+
+INSERT INTO crm_smm_whatsapp (wvalue, branch_gid, B2B) VALUES
+('919840000020', 'HBRM0020', 'Y'),
+('919840000021', 'HBRM0020', 'N');
 
 -- Multi-branch WhatsApp ordering (api/WosINmultibranches, api/INbranchwise): three branches, each serving one pincode of
 -- the Google stand-in's places with its zone, products with a stock list, and the company's mail server (maildev).
-UPDATE adm_mst_tcompany SET company_mail = 'orders@demo.test', pop_server = '127.0.0.1', pop_port = 1025, pop_username = 'orders@demo.test', pop_password = 'demo-mail' WHERE company_gid = '1';
+UPDATE adm_mst_tcompany SET company_mail = 'orders@demo.test', pop_server = 'localhost', pop_port = 1025, pop_username = 'orders@demo.test', pop_password = 'demo-mail' WHERE company_gid = '1';
 
 INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, created_date, payment_gateway, key1, key2, promo_flag, addon1, additional_charges, delivery_partner, delivery_token,
   latitude_from, longitude_from, default_tot_amount, waworkspace_id, wachannel_id, bird_token, waphone_number, msgsend_manger, manager_number,
   msgsend_owner, owner_number, owner_project_id, owner_version_id, confirm_mail, manager_mail, address1, branch_location) VALUES
-('HBRM0070', 'Demo Kitchen Adyar', '2024-01-01 09:00:00', 'RAZORPAY', 'rzp_test_inmb70', 'inmb_secret70', 'N', '0.10', 'N', 'PORTER', 'porter-inmb-key',
-  '13.0012', '80.2565', '1000', 'ws-demo-inmb', 'ch-demo-inmb', 'AccessKey demo-inmb-key', '+919800000070', 'Y', '+919800000071,+919800000072',
-  'Y', '+919800000073', 'prj-owner-demo', 'ver-1', 'Y', 'adyar.manager@demo.test', 'Lattice Bridge Road, Adyar', 'Adyar'),
+('HBRM0070', 'Demo Kitchen Koramangala', '2024-01-01 09:00:00', 'RAZORPAY', 'rzp_test_inmb70', 'inmb_secret70', 'N', '0.10', 'N', 'PORTER', 'porter-inmb-key',
+  '12.9352', '77.6245', '1000', 'ws-demo-inmb', 'ch-demo-inmb', 'AccessKey demo-inmb-key', '+919800000070', 'Y', '+919800000071,+919800000072',
+  'Y', '+919800000073', 'prj-owner-demo', 'ver-1', 'Y', 'koramangala.manager@demo.test', '80 Feet Road, Koramangala', 'Koramangala'),
 ('HBRM0071', 'Demo Kitchen Anna Nagar West', '2024-02-01 09:00:00', 'RAZORPAY', 'rzp_test_inmb71', 'inmb_secret71', 'Y', '0', 'N', 'LEPONT', 'lepont-inmb-key',
   '13.0850', '80.2101', '1000', 'ws-demo-inmb', 'ch-demo-inmb', 'AccessKey demo-inmb-key', '+919800000074', 'N', '+919800000075',
   'N', '', '', '', 'N', 'annanagar.manager@demo.test', '2nd Avenue, Anna Nagar', 'Anna Nagar'),
-('HBRM0072', 'Demo Kitchen Indiranagar', '2024-03-01 09:00:00', 'RAZORPAY', 'rzp_test_inmb72', 'inmb_secret72', 'N', '0', 'Y', '', '',
-  '12.9784', '77.6408', '1000', 'ws-demo-inmb', 'ch-demo-inmb', 'AccessKey demo-inmb-key', '+919800000076', 'N', '+919800000077',
-  'N', '', '', '', 'N', 'indiranagar.manager@demo.test', '100 Feet Road, Indiranagar', 'Indiranagar');
+('HBRM0072', 'Demo Kitchen Malleshwaram', '2024-03-01 09:00:00', 'RAZORPAY', 'rzp_test_inmb72', 'inmb_secret72', 'N', '0', 'Y', '', '',
+  '13.0035', '77.5709', '1000', 'ws-demo-inmb', 'ch-demo-inmb', 'AccessKey demo-inmb-key', '+919800000076', 'N', '+919800000077',
+  'N', '', '', '', 'N', 'malleshwaram.manager@demo.test', 'Sampige Road, Malleshwaram', 'Malleshwaram');
 
 INSERT INTO otl_trn_paymentlinkaccounts (account_id, branch_gid, acc_type) VALUES
 ('acc_ALL0070', 'HBRM0070', 'ALL'),
@@ -77,7 +112,7 @@ INSERT INTO otl_trn_paymentlinkaccounts (account_id, branch_gid, acc_type) VALUE
 ('acc_ALL0072', 'HBRM0072', 'ALL');
 
 INSERT INTO adm_mst_tpincode (pincode_code, deliverycost, branch_gid, zone_gid) VALUES
-('600042', 40, 'HBRM0070', 'ZONE-SOUTH'),
+('560038', 40, 'HBRM0070', 'ZONE-EAST'),
 ('600001', 50, 'HBRM0071', 'ZONE-NORTH'),
 ('560034', 30, 'HBRM0072', 'ZONE-BLR');
 
@@ -90,3 +125,5 @@ INSERT INTO otl_trn_branch2product (branch2product_gid, product_gid) VALUES ('OB
 INSERT INTO otl_trn_branch2productstock (product_gid, branch_gid) VALUES ('PPRT0072', 'HBRM0071');
 
 INSERT INTO crm_trn_tcurrencyexchange (symbol, default_currency) VALUES ('Rs.', 'Y');
+
+INSERT INTO otl_trn_tkot (kot_gid, kot_tot_price, line_items_total, contactperson_name, customer_phone) VALUES ('VSOP0070', 280, 280, 'Ravi', '+919840000070');

@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Starts MariaDB (own data folder), the databases and the demo shop, the outside-services stand-in,
+# Starts MariaDB (own data folder), the databases and the demo shop, the outside-services stand-in, maildev,
 # fastcgi-mono-server4 and nginx: http://127.0.0.1:8080/StoryboardAPI/api/{controller}/{action}.
 # What is already running is not started twice; the demo shop's data is laid anew on each call.
 set -euo pipefail
@@ -30,12 +30,15 @@ if ! running mariadb; then
 fi
 SQL() { mariadb --socket="$SOCK" -uroot "$@"; }
 
-# Databases, and the demo shop built from the onboarding SQL files.
+# Databases, and the demo shops built from the onboarding SQL files, each with its rows from db/<shop>.sql.
 SQL < "$ROOT/db/databases.sql"
-SQL -e "DROP DATABASE IF EXISTS demo; CREATE DATABASE demo;"
-sed 's/CREATE TABLE /CREATE TABLE `demo`./' "$ROOT"/db/WOS/*DeTaWo_Tables.sql | SQL
-sed 's/INSERT INTO /INSERT INTO `demo`./' "$ROOT"/db/WOS/MetaData/*.sql | SQL
-SQL demo < "$ROOT/db/demo.sql"
+SQL < "$ROOT/db/storyboard_sp.sql"
+for SHOP in demo demo2; do
+  SQL -e "DROP DATABASE IF EXISTS $SHOP; CREATE DATABASE $SHOP;"
+  sed "s/CREATE TABLE /CREATE TABLE \`$SHOP\`./" "$ROOT"/db/WOS/*DeTaWo_Tables.sql | SQL
+  sed "s/INSERT INTO /INSERT INTO \`$SHOP\`./" "$ROOT"/db/WOS/MetaData/*.sql | SQL
+  SQL "$SHOP" < "$ROOT/db/$SHOP.sql"
+done
 
 # Outside services stand-in
 if ! running outside; then
@@ -43,6 +46,27 @@ if ! running outside; then
   echo $! >"$RUN/outside.pid"
 fi
 wait_for "curl -sf http://127.0.0.1:9100/health" 60
+
+# Mail stand-in: maildev, SMTP on 127.0.0.1:1025, what arrived at GET http://127.0.0.1:1080/api/email.
+# Mail sent with EnableSsl (STARTTLS) reaches it as localhost: its certificate comes from a local CA that Mono trusts for
+# this user (made once per .run), and Mono's SmtpClient speaks only TLS 1.0, which node allows at security level 0.
+TLS="$RUN/mail-tls"
+if [ ! -f "$TLS/localhost.pem" ]; then
+  mkdir -p "$TLS"
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=StoryboardAPI local mail CA" -addext "basicConstraints=critical,CA:TRUE" \
+    -addext "keyUsage=critical,keyCertSign,cRLSign" -keyout "$TLS/ca.key" -out "$TLS/ca.pem" 2>/dev/null
+  openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout "$TLS/localhost.key" -out "$TLS/localhost.csr" 2>/dev/null
+  printf 'subjectAltName=DNS:localhost,IP:127.0.0.1\nextendedKeyUsage=serverAuth\n' >"$TLS/ext.cnf"
+  openssl x509 -req -in "$TLS/localhost.csr" -CA "$TLS/ca.pem" -CAkey "$TLS/ca.key" -CAcreateserial -days 3650 -sha256 \
+    -extfile "$TLS/ext.cnf" -out "$TLS/localhost.pem" 2>/dev/null
+  cert-sync --user "$TLS/ca.pem" >/dev/null
+fi
+if ! running maildev; then
+  NODE_OPTIONS="--tls-cipher-list=DEFAULT:@SECLEVEL=0" nohup "$ROOT/stubs/node_modules/.bin/maildev" --ip 127.0.0.1 --web-ip 127.0.0.1 \
+    --incoming-cert "$TLS/localhost.pem" --incoming-key "$TLS/localhost.key" --mail-directory "$RUN/maildev" >"$RUN/maildev.log" 2>&1 &
+  echo $! >"$RUN/maildev.pid"
+fi
+wait_for "curl -sf http://127.0.0.1:1080/api/email" 60
 
 # ASP.NET under fastcgi-mono-server4
 if ! running fastcgi; then

@@ -3,6 +3,7 @@ CREATE TABLE adm_mst_tcompany (
   company_code varchar(64),
   company_name varchar(255),
   pincode_base char(1) DEFAULT 'N',
+  roundoffweight char(1) DEFAULT 'N',
   company_mail varchar(255),
   pop_server varchar(255),
   pop_port int,
@@ -60,6 +61,8 @@ CREATE TABLE hrm_mst_tbranch (
   client_id varchar(64),
   msexpiry_date datetime,
   porter_req_id varchar(64),
+  default_delivery_charges varchar(16) DEFAULT '0',
+  order_value varchar(16) DEFAULT '0',
   created_date datetime,
   waworkspace_id varchar(64),
   waaccess_token varchar(255),
@@ -156,16 +159,108 @@ CREATE TABLE adm_mst_tpincode (
 
 CREATE TABLE otl_trn_tshippingconfig (
   branch_gid varchar(32) NOT NULL,
+  min_amount decimal(12,2) DEFAULT 0,
+  max_amount decimal(12,2) DEFAULT 0,
   min_delivery_charges decimal(12,2) DEFAULT 0,
   max_delivery_charges decimal(12,2) DEFAULT 0,
+  default_kg decimal(12,3) DEFAULT 0,
+  kg_per_price decimal(12,2) DEFAULT 0,
   PRIMARY KEY (branch_gid)
+);
+
+CREATE TABLE otl_trn_additionalcharges (
+  branch_gid varchar(32) NOT NULL,
+  order_type varchar(32) NOT NULL,
+  name varchar(255),
+  service_charges decimal(12,2) DEFAULT 0,
+  PRIMARY KEY (branch_gid, order_type)
+);
+
+CREATE TABLE bsb_mst_tinstitution (
+  institution_gid varchar(32) NOT NULL,
+  email_id varchar(255),
+  password varchar(1024),
+  passwordtext varchar(255),
+  forgot_code varchar(16),
+  token text,
+  status char(1) DEFAULT 'Y',
+  PRIMARY KEY (institution_gid)
+);
+
+CREATE TABLE bsb_mst_tanchorsupplier (
+  anchorsupplier_gid varchar(32) NOT NULL,
+  institution_gid varchar(32),
+  email_id varchar(255),
+  password varchar(1024),
+  passwordtext varchar(255),
+  forgot_code varchar(16),
+  token text,
+  status char(1) DEFAULT 'Y',
+  PRIMARY KEY (anchorsupplier_gid)
+);
+
+CREATE TABLE bsb_mst_tanchorsupplierforinstitution (
+  anchorsupplier_gid varchar(32) NOT NULL,
+  institution_gid varchar(32) NOT NULL,
+  status char(1) DEFAULT 'Y',
+  PRIMARY KEY (anchorsupplier_gid, institution_gid)
+);
+
+CREATE TABLE bsb_mst_tanchorbuyer (
+  anchorbuyer_gid varchar(32) NOT NULL,
+  institution_gid varchar(32),
+  email_id varchar(255),
+  password varchar(1024),
+  passwordtext varchar(255),
+  forgot_code varchar(16),
+  token text,
+  status char(1) DEFAULT 'Y',
+  PRIMARY KEY (anchorbuyer_gid)
+);
+
+CREATE TABLE bsb_mst_tanchorbuyerforinstitution (
+  anchorbuyer_gid varchar(32) NOT NULL,
+  institution_gid varchar(32) NOT NULL,
+  status char(1) DEFAULT 'Y',
+  PRIMARY KEY (anchorbuyer_gid, institution_gid)
+);
+
+CREATE TABLE bsb_mst_tbuyerlogindtl (
+  buyer_gid varchar(32) NOT NULL,
+  email_id varchar(255),
+  password varchar(1024),
+  passwordtext varchar(255),
+  forgot_code varchar(16),
+  token text,
+  PRIMARY KEY (buyer_gid)
+);
+
+CREATE TABLE bsb_mst_tanchorsuppliertagbuyer (
+  buyer_gid varchar(32) NOT NULL,
+  anchorsupplier_gid varchar(32) NOT NULL,
+  status char(1) DEFAULT 'Y',
+  PRIMARY KEY (buyer_gid, anchorsupplier_gid)
+
+);
+
+CREATE TABLE pmr_mst_tproduct (
+  product_gid varchar(32) NOT NULL,
+  product_name varchar(255),
+  product_weight decimal(12,3) DEFAULT 0,
+  PRIMARY KEY (product_gid)
+);
+
+CREATE TABLE otl_trn_branch2product (
+  branch2product_gid varchar(32) NOT NULL,
+  product_gid varchar(32),
+  PRIMARY KEY (branch2product_gid)
 );
 
 CREATE TABLE otl_trn_tkotdtl (
   kot_gid varchar(32) NOT NULL,
-  kot_product_gid varchar(64) NOT NULL,
-  kot_product_price decimal(12,2) DEFAULT 0,
+  kot_product_gid varchar(32) NOT NULL,
   product_quantity int DEFAULT 0,
+  kot_product_price decimal(12,2) DEFAULT 0,
   product_amount decimal(12,2) DEFAULT 0,
   currency varchar(8),
   created_date datetime,
@@ -179,24 +274,25 @@ CREATE TABLE crm_trn_twhatsappmessages (
   branch_gid varchar(32),
   contact_id varchar(64),
   direction varchar(16),
-  type varchar(16),
+  type varchar(32),
   message_text text,
   lat varchar(32),
   lon varchar(32),
-  content_type varchar(64),
+  content_type varchar(128),
   status varchar(32),
   created_date datetime,
   PRIMARY KEY (message_id)
 );
 
 CREATE TABLE crm_smm_whatsapp (
-  id varchar(64) NOT NULL,
+  wvalue varchar(32) NOT NULL,
+  branch_gid varchar(32) NOT NULL,
+  B2B char(1) DEFAULT 'N',
+  id varchar(64),
   displayName varchar(255),
-  branch_gid varchar(32),
   wkey varchar(32),
-  wvalue varchar(64),
   created_date datetime,
-  PRIMARY KEY (id)
+  PRIMARY KEY (wvalue, branch_gid)
 );
 
 CREATE TABLE crm_trn_tfiles (
@@ -207,26 +303,6 @@ CREATE TABLE crm_trn_tfiles (
   document_name varchar(255),
   document_path varchar(512),
   PRIMARY KEY (file_gid)
-);
-
-CREATE TABLE otl_trn_additionalcharges (
-  branch_gid varchar(32) NOT NULL,
-  order_type varchar(32) NOT NULL,
-  name varchar(255),
-  service_charges decimal(12,2) DEFAULT 0,
-  PRIMARY KEY (branch_gid, order_type)
-);
-
-CREATE TABLE pmr_mst_tproduct (
-  product_gid varchar(64) NOT NULL,
-  product_name varchar(255),
-  PRIMARY KEY (product_gid)
-);
-
-CREATE TABLE otl_trn_branch2product (
-  branch2product_gid varchar(64) NOT NULL,
-  product_gid varchar(64),
-  PRIMARY KEY (branch2product_gid)
 );
 
 CREATE TABLE otl_trn_branch2productstock (

@@ -9,9 +9,9 @@ namespace StoryboardAPI.Tests
     /// they rest on.</summary>
     public class MultiBranchTests
     {
-        // Demo branches: HBRM0070 Adyar (Porter, addon1 0.10, managers, owner and mail told) serves 600042 Velachery in ZONE-SOUTH,
-        // HBRM0071 Anna Nagar West (LePont, packing 10, promo) serves 600001 George Town in ZONE-NORTH, HBRM0072 Indiranagar
-        // (own delivery, packing 15) serves 560034 Koramangala in ZONE-BLR. Stand-in fares: Porter 30 + 10/km, LePont 35 + 9/km.
+        // Demo branches: HBRM0070 Koramangala (Porter, addon1 0.10, managers, owner and mail told) serves 560038 Indiranagar in ZONE-EAST,
+        // HBRM0071 Anna Nagar West (LePont, packing 10, promo) serves 600001 George Town in ZONE-NORTH, HBRM0072
+        // Malleshwaram (own delivery, packing 15) serves 560034 Koramangala in ZONE-BLR. Stand-in fares: Porter 30 + 10/km, LePont 35 + 9/km.
         const string Wa = "WosINmultibranches/";
         const string Files = "/tmp/StoryboardAPI/files";   // appSettings file_path
 
@@ -38,7 +38,7 @@ namespace StoryboardAPI.Tests
         {
             order_gid = gid,
             branch_gid = branch,
-            formResponse = new { jsonResponse = new { address_line1 = line1, city = "Chennai", pin_code = pin, contactperson_name = "Ravi", contact_email = "ravi@demo.test", dayof_delivery = "Today", opt_in = true } }
+            formResponse = new { jsonResponse = new { address_line1 = line1, pin_code = pin, contactperson_name = "Ravi", contact_email = "ravi@demo.test", dayof_delivery = "Today", opt_in = true } }
         };
 
         static JObject[] BirdMessagesTo(string phone) => Site.Received("/channels/ch-demo-inmb/messages").Where(r => ((string)r["body"]).Contains("\"identifierValue\":\"" + phone + "\"")).ToArray();
@@ -85,31 +85,31 @@ namespace StoryboardAPI.Tests
         {
             string participant = Site.NewId("pt-");
             Site.Exec("insert into otl_trn_tkot (kot_gid, contact_id, address, pincode, contactperson_name, created_date) values ('" + Site.NewId("VSOP") + "','" + participant
-                + "','Velachery Main Road,Chennai,600042','600042','Meera', now() - interval 1 day)");
+                + "','100 Feet Road,Bengaluru,560038','560038','Meera', now() - interval 1 day)");
 
             var answer = Site.Post(Wa + "InmbincomingOrderfromWhatsApp", Incoming(participant, Site.NewId("cm-"), new { type = "order" }, new { order = new { products = new[] { Product("OB2P0070", 1, 120) } } }));
 
-            Assert.Equal("Velachery Main Road,Chennai,600042|600042|40.00|Meera", string.Join("|", answer["address"], answer["pin_code"], answer["delivery_cost"], answer["contactperson_name"]));
+            Assert.Equal("100 Feet Road,Bengaluru,560038|560038|40.00|Meera", string.Join("|", answer["address"], answer["pin_code"], answer["delivery_cost"], answer["contactperson_name"]));
             Assert.Equal("Meera", Row((string)answer["order_gid"], "contactperson_name"));
         }
 
         [Fact]
         public void DeliveryFormsPickTheServingBranchAndWriteThePorterCharge()
         {
-            // Porter quotes 75.73 for the 4.6 km from Adyar to Velachery; addon1 0.10 adds round(7.573) = 8: charge 84.
+            // Porter quotes 81.18 for the 5.1 km from Koramangala to Indiranagar; addon1 0.10 adds round(8.118) = 8: charge 89.
             string fresh = Order(null, 280), existing = Order(null, 280), located = Order("HBRM0070", 280);
-            Site.Exec("update otl_trn_tkot set latitude_to='12.9791', longitude_to='80.2209' where kot_gid='" + located + "'");
+            Site.Exec("update otl_trn_tkot set latitude_to='12.9784', longitude_to='77.6408' where kot_gid='" + located + "'");
 
-            var answer = Site.Post(Wa + "InmbDeliveryForm", Form(fresh, "Velachery Main Road", "600042"), Site.Shop, "DELIVERY");
-            Site.Post(Wa + "InmbExistingCustomerDeliveryform", new { order_gid = existing, address = "Velachery Main Road,Chennai,600042", formResponse = new { jsonResponse = new { opt_in = true } } }, Site.Shop, "DELIVERY");
+            var answer = Site.Post(Wa + "InmbDeliveryForm", Form(fresh, "100 Feet Road", "560038"), Site.Shop, "DELIVERY");
+            Site.Post(Wa + "InmbExistingCustomerDeliveryform", new { order_gid = existing, address = "100 Feet Road,Bengaluru,560038", formResponse = new { jsonResponse = new { opt_in = true } } }, Site.Shop, "DELIVERY");
             Site.Post(Wa + "InmbExistingCustomerlocDeliveryform", new { order_gid = located, formResponse = new { jsonResponse = new { contactperson_name = "Ravi", opt_in = true } } }, Site.Shop, "PICK UP");
 
             Assert.True((bool)answer["status"], (string)answer["message"]);
-            Assert.Equal("84|364|280", string.Join("|", answer["delivery_cost"], answer["kot_total_price"], answer["estimate_total"]));
-            Assert.Equal("HBRM0070|DELIVERY|364.00|84.00|8.00|600042|Velachery Main Road,Chennai,600042|12.9791|80.2209|Ravi|ravi@demo.test|Today|True",
+            Assert.Equal("89|369|280", string.Join("|", answer["delivery_cost"], answer["kot_total_price"], answer["estimate_total"]));
+            Assert.Equal("HBRM0070|DELIVERY|369.00|89.00|8.00|560038|100 Feet Road,560038|12.9784|77.6408|Ravi|ravi@demo.test|Today|True",
                 Row(fresh, "branch_gid,order_type,kot_tot_price,kot_delivery_charges,addon_charges,pincode,address,latitude_to,longitude_to,contactperson_name,contact_email,dayof_delivery,opt_in"));
-            Assert.Equal("HBRM0070|DELIVERY|364.00|84.00|12.9791", Row(existing, "branch_gid,order_type,kot_tot_price,kot_delivery_charges,latitude_to"));
-            Assert.Equal("HBRM0070|PICK UP|364.00|84.00|Ravi", Row(located, "branch_gid,order_type,kot_tot_price,kot_delivery_charges,contactperson_name"));
+            Assert.Equal("HBRM0070|DELIVERY|369.00|89.00|12.9784", Row(existing, "branch_gid,order_type,kot_tot_price,kot_delivery_charges,latitude_to"));
+            Assert.Equal("HBRM0070|PICK UP|369.00|89.00|Ravi", Row(located, "branch_gid,order_type,kot_tot_price,kot_delivery_charges,contactperson_name"));
             Assert.Contains(Site.Received("/porter/v1/get_quote"), r => (string)r["headers"]["x-api-key"] == "porter-inmb-key");
         }
 
@@ -125,7 +125,7 @@ namespace StoryboardAPI.Tests
 
             Assert.True((bool)answer["status"], (string)answer["message"]);
             Assert.Equal("323.00|123.00|600001|13.0905", Row(lepont, "kot_tot_price,kot_delivery_charges,pincode,latitude_to"));
-            Assert.Equal("245.00|45.00|15.00|80 Feet Road,Chennai,560034", Row(own, "kot_tot_price,kot_delivery_charges,addon_charges,address"));   // pincode 30 + packing 15
+            Assert.Equal("245.00|45.00|15.00|80 Feet Road,560034", Row(own, "kot_tot_price,kot_delivery_charges,addon_charges,address"));   // pincode 30 + packing 15
             Assert.Equal("102", (string)refused["message"]);
             Assert.Equal("200.00|0.00", Row(unserved, "kot_tot_price,kot_delivery_charges"));
         }
@@ -136,15 +136,15 @@ namespace StoryboardAPI.Tests
             string typed = Order(null, 300), pinned = Order(null, 300), priced = Order("HBRM0070", 300, 40);
 
             var zone = Site.Post(Wa + "InmbupdateOrderAddress", new { order_gid = typed, address = "Rajaji Salai, George Town", pin_code = "600001" }, Site.Shop, "DELIVERY");
-            var located = Site.Post(Wa + "Inmbgetaddressfromlatandlong", new { order_gid = pinned, latitude = "12.98", longtitude = "80.22" });
+            var located = Site.Post(Wa + "Inmbgetaddressfromlatandlong", new { order_gid = pinned, latitude = "12.978", longtitude = "77.641" });
             var details = Site.Post(Wa + "Inmbgetlocdetails", new { order_gid = priced });
 
             Assert.Equal("ZONE-NORTH|200", zone["zone_gid"] + "|" + zone["message"]);
             Assert.Equal("Rajaji Salai, George Town|600001|DELIVERY", Row(typed, "address,pincode,order_type"));
-            Assert.Equal("Velachery Main Road, Velachery, Chennai, Tamil Nadu 600042, India|600042|200", located["formatted_address"] + "|" + located["pincode"] + "|" + located["message"]);
-            Assert.Equal("HBRM0070|12.98|80.22|600042|Velachery Main Road, Velachery, Chennai, Tamil Nadu 600042, India", Row(pinned, "branch_gid,latitude_to,longitude_to,pincode,address"));
+            Assert.Equal("100 Feet Road, Indiranagar, Bengaluru, Karnataka 560038, India|560038|200", located["formatted_address"] + "|" + located["pincode"] + "|" + located["message"]);
+            Assert.Equal("HBRM0070|12.978|77.641|560038|100 Feet Road, Indiranagar, Bengaluru, Karnataka 560038, India", Row(pinned, "branch_gid,latitude_to,longitude_to,pincode,address"));
             // appSettings temppromo=Y applies the DELIVERY promo (10 % of the items) first.
-            Assert.Equal("40.00|340.00|30.00|Lattice Bridge Road, Adyar|Adyar|+919800000071,+919800000072|True",
+            Assert.Equal("40.00|340.00|30.00|80 Feet Road, Koramangala|Koramangala|+919800000071,+919800000072|True",
                 string.Join("|", details["delivery_cost"], details["kot_tot_price"], details["discount_amount"], details["address1"], details["branch_location"], details["msgsend_manger"], details["api_message"]));
         }
 
@@ -152,7 +152,7 @@ namespace StoryboardAPI.Tests
         public void PaymentLinksComeFromRazorpayAndAPaidOrderIsConfirmed()
         {
             string split = Order("HBRM0070", 300, 40), plain = Order("HBRM0072", 300, 50);
-            Site.Exec("update otl_trn_tkot set contactperson_name='Ravi', address='Velachery Main Road,600042', created_date=now() where kot_gid='" + split + "'");
+            Site.Exec("update otl_trn_tkot set contactperson_name='Ravi', address='100 Feet Road,560038', created_date=now() where kot_gid='" + split + "'");
             Site.Exec("insert into otl_trn_tkotdtl (kot_gid, kot_product_gid, kot_product_price, product_quantity, product_amount) values ('" + split + "','OB2P0070',120,2,240),('" + split + "','OB2P0071',60,1,60)");
             string phone = Row(split, "customer_phone");
 
@@ -173,7 +173,7 @@ namespace StoryboardAPI.Tests
             var paid = Site.Post(Wa + "InmbupdateOrderPayment", new { c_code = "demo", order_gid = split });
 
             Assert.Equal("https://wa.me/919800000070", (string)paid["redirect_URL"]);
-            Assert.Equal("Y|Y|Y", Site.ScalarWhen("select concat_ws('|',payment_message,manager_message,owner_message) from otl_trn_tkot where kot_gid='" + split + "'", v => v == "Y|Y|Y"));
+            Assert.Equal("Y|Y|Y|Y", Site.ScalarWhen("select concat_ws('|',payment_message,manager_message,owner_message,mail_sent) from otl_trn_tkot where kot_gid='" + split + "'", v => v == "Y|Y|Y|Y"));
             string orderId = Row(split, "order_id");
             Assert.Equal("PAID|CONFIRMED", Row(split, "payment_status,order_status"));
             Assert.StartsWith("SOR", orderId);
@@ -183,6 +183,10 @@ namespace StoryboardAPI.Tests
             Assert.Equal(new[] { "+919800000071", "+919800000072" }, managers.Select(m => (string)m["receiver"]["contacts"][0]["identifierValue"]).OrderBy(n => n));
             Assert.Contains("2 Masala Dosa\n1 Filter Coffee", (string)managers[0]["body"]["text"]["text"]);
             var owner = JObject.Parse((string)Site.Received("/channels/ch-demo-inmb/messages").Single(r => ((string)r["body"]).Contains("\"template\"") && ((string)r["body"]).Contains("\"" + orderId + "\""))["body"]);
+            var mail = Site.Mails("koramangala.manager@demo.test").Single(m => ((string)m["html"]).Contains("Order #" + orderId + " "));
+            Assert.Equal("New Order Arrival|orders@demo.test", mail["subject"] + "|" + mail["from"][0]["address"]);
+            Assert.Contains("<td>Masala Dosa</td><td style='text-align: center;'>2</td><td style='text-align: right;'>Rs.240.00</td>", (string)mail["html"]);
+            Assert.Contains("<strong>Total:</strong> Rs.340.00", (string)mail["html"]);
             Assert.Equal("+919800000073|prj-owner-demo|" + phone, owner["receiver"]["contacts"][0]["identifierValue"] + "|" + owner["template"]["projectId"] + "|" + owner["template"]["parameters"][3]["value"]);
         }
 
@@ -233,21 +237,21 @@ namespace StoryboardAPI.Tests
         public void ZoneActionsWriteTheZoneTheBranchAndThePorterCharge()
         {
             string form = Order(null, 200), located = Order(null, 200), existing = Order(null, 200);
-            Site.Exec("update otl_trn_tkot set pincode='600042' where kot_gid='" + existing + "'");
+            Site.Exec("update otl_trn_tkot set pincode='560038' where kot_gid='" + existing + "'");
 
-            var zone = Site.Post(Wa + "Inmbzonedeliveryform", Form(form, "Velachery Main Road", "600042"), Site.Shop, "DELIVERY");
+            var zone = Site.Post(Wa + "Inmbzonedeliveryform", Form(form, "100 Feet Road", "560038"), Site.Shop, "DELIVERY");
             var detail = Site.Post(Wa + "Inmbgetzonedtl", Form(form, "", "560034"));
-            var priced = Site.Post(Wa + "Inmbzonebranchupdate", Form(form, "Velachery Main Road", "600042", "HBRM0070"), Site.Shop, "DELIVERY");
+            var priced = Site.Post(Wa + "Inmbzonebranchupdate", Form(form, "100 Feet Road", "560038", "HBRM0070"), Site.Shop, "DELIVERY");
             var pinned = Site.Post(Wa + "Inmbzoneadressfromlatandlong", new { order_gid = located, latitude = "13.09", longtitude = "80.29" });
-            var again = Site.Post(Wa + "InmbzoneExistingCustomer", new { order_gid = existing, branch_gid = "HBRM0070", address = "Velachery Main Road,Chennai,600042", formResponse = new { jsonResponse = new { contactperson_name = "Old", opt_in = true } } }, Site.Shop, "DELIVERY");
+            var again = Site.Post(Wa + "InmbzoneExistingCustomer", new { order_gid = existing, branch_gid = "HBRM0070", address = "100 Feet Road,Bengaluru,560038", formResponse = new { jsonResponse = new { contactperson_name = "Old", opt_in = true } } }, Site.Shop, "DELIVERY");
 
-            Assert.Equal("ZONE-SOUTH|200|ZONE-BLR|200", string.Join("|", zone["zone_gid"], zone["message"], detail["zone_gid"], detail["message"]));
-            Assert.Equal("84|284", priced["delivery_cost"] + "|" + priced["kot_total_price"]);
-            Assert.Equal("HBRM0070|DELIVERY|284.00|84.00|8.00|600042|Velachery Main Road,Chennai,600042|Ravi", Row(form, "branch_gid,order_type,kot_tot_price,kot_delivery_charges,addon_charges,pincode,address,contactperson_name"));
+            Assert.Equal("ZONE-EAST|200|ZONE-BLR|200", string.Join("|", zone["zone_gid"], zone["message"], detail["zone_gid"], detail["message"]));
+            Assert.Equal("89|289", priced["delivery_cost"] + "|" + priced["kot_total_price"]);
+            Assert.Equal("HBRM0070|DELIVERY|289.00|89.00|8.00|560038|100 Feet Road,560038|Ravi", Row(form, "branch_gid,order_type,kot_tot_price,kot_delivery_charges,addon_charges,pincode,address,contactperson_name"));
             Assert.Equal("ZONE-NORTH|600001|200", pinned["zone_gid"] + "|" + pinned["pincode"] + "|" + pinned["message"]);
             Assert.Equal("13.09|80.29|600001|Rajaji Salai, George Town, Chennai, Tamil Nadu 600001, India", Row(located, "latitude_to,longitude_to,pincode,address"));
-            Assert.Equal("84|284", again["delivery_cost"] + "|" + again["kot_total_price"]);
-            Assert.Equal("HBRM0070|284.00|84.00|Old", Row(existing, "branch_gid,kot_tot_price,kot_delivery_charges,contactperson_name"));
+            Assert.Equal("89|289", again["delivery_cost"] + "|" + again["kot_total_price"]);
+            Assert.Equal("HBRM0070|289.00|89.00|Old", Row(existing, "branch_gid,kot_tot_price,kot_delivery_charges,contactperson_name"));
         }
 
         [Fact]
@@ -274,7 +278,7 @@ namespace StoryboardAPI.Tests
             var form = Site.Post(Wa + "InmbDeliveryForm", Form(gid, "MG Road", "411001"), Site.Shop, "DELIVERY");
             var located = Site.Post(Wa + "Inmbgetaddressfromlatandlong", new { order_gid = gid, latitude = "12.925", longtitude = "77.584" });   // Jayanagar, 560011
             var zone = Site.Post(Wa + "Inmbzonebranchupdate", Form(gid, "80 Feet Road", "560034", "HBRM0070"), Site.Shop, "DELIVERY");
-            var existing = Site.Post(Wa + "InmbzoneExistingCustomer", new { order_gid = gid, branch_gid = "HBRM0071", address = "Velachery Main Road,600042", formResponse = new { jsonResponse = new { opt_in = true } } }, Site.Shop, "DELIVERY");
+            var existing = Site.Post(Wa + "InmbzoneExistingCustomer", new { order_gid = gid, branch_gid = "HBRM0071", address = "100 Feet Road,560038", formResponse = new { jsonResponse = new { opt_in = true } } }, Site.Shop, "DELIVERY");
 
             Assert.Equal("104|104|206|104", string.Join("|", form["message"], located["message"], zone["message"], existing["message"]));
             Assert.Equal("200.00|0.00", Row(gid, "kot_tot_price,kot_delivery_charges"));
