@@ -47,9 +47,23 @@ if ! running outside; then
 fi
 wait_for "curl -sf http://127.0.0.1:9100/health" 60
 
-# Mail stand-in: maildev, SMTP on 127.0.0.1:1025, what arrived at GET http://127.0.0.1:1080/api/email
+# Mail stand-in: maildev, SMTP on 127.0.0.1:1025, what arrived at GET http://127.0.0.1:1080/api/email.
+# Mail sent with EnableSsl (STARTTLS) reaches it as localhost: its certificate comes from a local CA that Mono trusts for
+# this user (made once per .run), and Mono's SmtpClient speaks only TLS 1.0, which node allows at security level 0.
+TLS="$RUN/mail-tls"
+if [ ! -f "$TLS/localhost.pem" ]; then
+  mkdir -p "$TLS"
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=StoryboardAPI local mail CA" -addext "basicConstraints=critical,CA:TRUE" \
+    -addext "keyUsage=critical,keyCertSign,cRLSign" -keyout "$TLS/ca.key" -out "$TLS/ca.pem" 2>/dev/null
+  openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout "$TLS/localhost.key" -out "$TLS/localhost.csr" 2>/dev/null
+  printf 'subjectAltName=DNS:localhost,IP:127.0.0.1\nextendedKeyUsage=serverAuth\n' >"$TLS/ext.cnf"
+  openssl x509 -req -in "$TLS/localhost.csr" -CA "$TLS/ca.pem" -CAkey "$TLS/ca.key" -CAcreateserial -days 3650 -sha256 \
+    -extfile "$TLS/ext.cnf" -out "$TLS/localhost.pem" 2>/dev/null
+  cert-sync --user "$TLS/ca.pem" >/dev/null
+fi
 if ! running maildev; then
-  nohup "$ROOT/stubs/node_modules/.bin/maildev" --ip 127.0.0.1 --web-ip 127.0.0.1 --mail-directory "$RUN/maildev" >"$RUN/maildev.log" 2>&1 &
+  NODE_OPTIONS="--tls-cipher-list=DEFAULT:@SECLEVEL=0" nohup "$ROOT/stubs/node_modules/.bin/maildev" --ip 127.0.0.1 --web-ip 127.0.0.1 \
+    --incoming-cert "$TLS/localhost.pem" --incoming-key "$TLS/localhost.key" --mail-directory "$RUN/maildev" >"$RUN/maildev.log" 2>&1 &
   echo $! >"$RUN/maildev.pid"
 fi
 wait_for "curl -sf http://127.0.0.1:1080/api/email" 60

@@ -67,22 +67,27 @@ CREATE TABLE hrm_mst_tbranch (
   charges_amount decimal(12,2) DEFAULT 0,
   charges_amount_flag char(1) DEFAULT 'N',
   waworkspace_id varchar(64),
+  created_date datetime,
+  waaccess_token varchar(255),
+  wacatalouge_id varchar(64),
+  meta_phone_id varchar(64),
   wachannel_id varchar(64),
   bird_token varchar(255),
   waphone_number varchar(32),
   msgsend_manger char(1) DEFAULT 'N',
   msgsend_owner char(1) DEFAULT 'N',
   owner_number varchar(255),
+  PP_flag char(1) DEFAULT 'N',
   owner_project_id varchar(64),
   owner_version_id varchar(64),
   confirm_mail char(1) DEFAULT 'N',
   manager_mail varchar(255),
-  PP_flag char(1) DEFAULT 'N',
   pp_app_key varchar(255),
   pp_app_secret varchar(255),
   pp_access_token varchar(255),
   pp_restid varchar(64),
   eposnow_token varchar(255),
+  branch_location varchar(255),
   PRIMARY KEY (branch_gid)
 );
 
@@ -128,6 +133,11 @@ CREATE TABLE otl_trn_tkot (
   mail_sent char(1) DEFAULT 'N',
   tracking_link varchar(255),
   paymentupdated_date datetime,
+  message_id varchar(64),
+  payment_id varchar(64),
+  payment_status varchar(16),
+  dp_order varchar(64),
+  table_number varchar(16),
   PRIMARY KEY (kot_gid)
 );
 
@@ -158,6 +168,7 @@ CREATE TABLE adm_mst_tpincode (
   h3_index varchar(16),
   city_h3_index varchar(16),
   created_date datetime,
+  zone_gid varchar(32),
   PRIMARY KEY (pincode_code, branch_gid)
 );
 
@@ -273,6 +284,7 @@ CREATE TABLE otl_trn_tkotdtl (
   currency varchar(8),
   created_date datetime,
   created_by varchar(32),
+  stock_status char(1) DEFAULT 'Y',
   PRIMARY KEY (kot_gid, kot_product_gid)
 );
 
@@ -314,4 +326,27 @@ CREATE TABLE otl_trn_twhatsapptemplate (
   project_id varchar(64),
   version_id varchar(64),
   PRIMARY KEY (template_message_purpose, branch_gid)
+
+);
+
+CREATE TABLE crm_trn_tfiles (
+  file_gid varchar(32) NOT NULL,
+  message_gid varchar(64),
+  branch_gid varchar(32),
+  contact_gid varchar(64),
+  document_name varchar(255),
+  document_path varchar(512),
+  PRIMARY KEY (file_gid)
+);
+
+CREATE TABLE otl_trn_branch2productstock (
+  product_gid varchar(64) NOT NULL,
+  branch_gid varchar(32) NOT NULL,
+  PRIMARY KEY (product_gid, branch_gid)
+);
+
+CREATE TABLE crm_trn_tcurrencyexchange (
+  symbol varchar(8) NOT NULL,
+  default_currency char(1) DEFAULT 'N',
+  PRIMARY KEY (symbol)
 );
