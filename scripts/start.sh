@@ -49,11 +49,11 @@ wait_for "curl -sf http://127.0.0.1:9100/health" 60
 
 # Mail stand-in: maildev, SMTP on 127.0.0.1:1025, what arrived at GET http://127.0.0.1:1080/api/email.
 # Mail sent with EnableSsl (STARTTLS) reaches it as localhost: its certificate comes from a local CA that Mono trusts for
-# this user (made once per .run), and Mono's SmtpClient speaks only TLS 1.0, which node allows at security level 0.
+# this user (made once per .run, its name unique so that each CA gets its own entry in the store), and Mono's SmtpClient speaks only TLS 1.0, which node allows at security level 0.
 TLS="$RUN/mail-tls"
 if [ ! -f "$TLS/localhost.pem" ]; then
   mkdir -p "$TLS"
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=StoryboardAPI local mail CA" -addext "basicConstraints=critical,CA:TRUE" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=StoryboardAPI local mail CA $(date +%s%N)" -addext "basicConstraints=critical,CA:TRUE" \
     -addext "keyUsage=critical,keyCertSign,cRLSign" -keyout "$TLS/ca.key" -out "$TLS/ca.pem" 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout "$TLS/localhost.key" -out "$TLS/localhost.csr" 2>/dev/null
   printf 'subjectAltName=DNS:localhost,IP:127.0.0.1\nextendedKeyUsage=serverAuth\n' >"$TLS/ext.cnf"
