@@ -62,6 +62,7 @@ if [ ! -f "$TLS/localhost.pem" ]; then
   cert-sync --user "$TLS/ca.pem" >/dev/null
 fi
 if ! running maildev; then
+  rm -rf "$RUN/maildev"   # maildev would list again the mails an earlier run left in its folder
   NODE_OPTIONS="--tls-cipher-list=DEFAULT:@SECLEVEL=0" nohup "$ROOT/stubs/node_modules/.bin/maildev" --ip 127.0.0.1 --web-ip 127.0.0.1 \
     --incoming-cert "$TLS/localhost.pem" --incoming-key "$TLS/localhost.key" --mail-directory "$RUN/maildev" >"$RUN/maildev.log" 2>&1 &
   echo $! >"$RUN/maildev.pid"
