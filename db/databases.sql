@@ -163,3 +163,108 @@ INSERT IGNORE INTO dortavex_wos.wos_users_details (user_gid, c_code, user_status
 INSERT IGNORE INTO dortavex_wos.which_uses_delivery (user_gid, DeliveryType, isactive_wud) VALUES ('WUSR0001', 0, 1), ('WUSR0002', 0, 1);
 INSERT IGNORE INTO dortavex_wos.wos_radius_setting (c_code, DelType, isactive_wrs, radius_km, WOut_ET, W_ET, P_ET) VALUES ('demo', 0, 1, 3, 45, 30, 20);
 INSERT IGNORE INTO dortavex_wos.mdl_wos_pincode_setting (user_gid, pincode, isactive_wps) VALUES ('WUSR0001', '600017', 1), ('WUSR0002', '560034', 1);
+
+-- Merchant sign-up (api/WosOnline/detawoonboardform): the server registries of vcxcontroller and talrino name this machine's
+-- MariaDB, the new shop is registered in storyboard.adm_mst_tconsumerdb and in talrino's script log and consumers, its shop
+-- number comes from meltabex's SHN sequence, and the common branch HBRM0100 sends the sign-up and menu messages.
+ALTER TABLE meltabex.hrm_mst_tbranch ADD COLUMN IF NOT EXISTS owner_number varchar(255), ADD COLUMN IF NOT EXISTS msgsend_owner char(1) DEFAULT 'N';
+ALTER TABLE meltabex.otl_mst_onboardform
+  ADD COLUMN IF NOT EXISTS onboard_gid int NOT NULL AUTO_INCREMENT UNIQUE,
+  ADD COLUMN IF NOT EXISTS branch_gid varchar(32),
+  ADD COLUMN IF NOT EXISTS bussiness_name varchar(255),
+  ADD COLUMN IF NOT EXISTS bussiness_ownername varchar(255),
+  ADD COLUMN IF NOT EXISTS bussiness_mobilenumber varchar(32),
+  ADD COLUMN IF NOT EXISTS bussiness_email varchar(255),
+  ADD COLUMN IF NOT EXISTS bussiness_address varchar(1024),
+  ADD COLUMN IF NOT EXISTS bussiness_category varchar(128),
+  ADD COLUMN IF NOT EXISTS bussiness_type varchar(128),
+  ADD COLUMN IF NOT EXISTS raisedby_number varchar(32),
+  ADD COLUMN IF NOT EXISTS raised_date datetime,
+  ADD COLUMN IF NOT EXISTS bussiness_delivery varchar(128),
+  ADD COLUMN IF NOT EXISTS opt_in varchar(8),
+  ADD COLUMN IF NOT EXISTS Onboard_stauts varchar(32),
+  ADD COLUMN IF NOT EXISTS partner_id varchar(32),
+  ADD COLUMN IF NOT EXISTS country varchar(64),
+  ADD COLUMN IF NOT EXISTS shop_no varchar(32),
+  ADD COLUMN IF NOT EXISTS payment_gateway varchar(32),
+  ADD COLUMN IF NOT EXISTS key1 varchar(255),
+  ADD COLUMN IF NOT EXISTS businesspan_image varchar(1024),
+  ADD COLUMN IF NOT EXISTS businessgst_image varchar(1024),
+  ADD COLUMN IF NOT EXISTS agreement_url varchar(1024),
+  ADD COLUMN IF NOT EXISTS poster varchar(1024);
+CREATE DATABASE IF NOT EXISTS vcxcontroller;
+CREATE DATABASE IF NOT EXISTS ralmemex;
+CREATE TABLE IF NOT EXISTS vcxcontroller.adm_mst_tserver (
+  server_gid varchar(16) NOT NULL,
+  server_status varchar(16),
+  hosting_details varchar(1024),
+  PRIMARY KEY (server_gid)
+);
+CREATE TABLE IF NOT EXISTS storyboard.adm_mst_tconsumerdb (
+  company_code varchar(64) NOT NULL,
+  server_name varchar(255),
+  db_name varchar(64),
+  user_name varchar(64),
+  password varchar(255),
+  connection_string varchar(1024),
+  created_date date,
+  created_by varchar(32),
+  PRIMARY KEY (company_code)
+);
+CREATE TABLE IF NOT EXISTS talrino.adm_mst_tcompany (
+  company_gid varchar(32) NOT NULL,
+  company_code varchar(64),
+  PRIMARY KEY (company_gid)
+);
+CREATE TABLE IF NOT EXISTS talrino.adm_mst_tyearendactivities (
+  finyear_gid int NOT NULL AUTO_INCREMENT,
+  fyear_start date,
+  PRIMARY KEY (finyear_gid)
+);
+CREATE TABLE IF NOT EXISTS talrino.adm_mst_tsequence (
+  sequence_code varchar(16) NOT NULL,
+  finyear varchar(8) NOT NULL,
+  sequence_flag char(1) DEFAULT 'N',
+  sequence_curval int DEFAULT 0,
+  PRIMARY KEY (sequence_code, finyear)
+);
+CREATE TABLE IF NOT EXISTS talrino.sub_mst_tdynamicdbscriptmanagement (
+  dynamicdbscriptmanagement_gid varchar(32) NOT NULL,
+  module_name varchar(64),
+  company_code varchar(64),
+  server_name varchar(255),
+  productmodule_name varchar(64),
+  category varchar(128),
+  created_by varchar(32),
+  created_date datetime,
+  PRIMARY KEY (dynamicdbscriptmanagement_gid)
+);
+CREATE TABLE IF NOT EXISTS talrino.adm_mst_tconsumer (
+  company_code varchar(64) NOT NULL,
+  server_gid varchar(16),
+  server_name varchar(255),
+  start_date datetime,
+  consumer_url varchar(255),
+  subscription_details varchar(64),
+  created_by varchar(32),
+  created_date datetime,
+  status char(1),
+  PRIMARY KEY (company_code)
+);
+CREATE TABLE IF NOT EXISTS meltabex.adm_mst_tcompany (
+  company_gid varchar(32) NOT NULL,
+  company_code varchar(64),
+  PRIMARY KEY (company_gid)
+);
+INSERT IGNORE INTO vcxcontroller.adm_mst_tserver (server_gid, server_status, hosting_details) VALUES
+('1006', 'Open', 'Server=127.0.0.1;Port=3306;Uid=storyboard;Pwd=storyboard;SslMode=None;Convert Zero Datetime=True;');
+INSERT IGNORE INTO talrino.adm_mst_tserver (server_gid, server_status, hosting_details) VALUES
+('1024', 'Open', 'Server=127.0.0.1;Port=3306;Uid=storyboard;Pwd=storyboard;SslMode=None;Convert Zero Datetime=True;');
+INSERT IGNORE INTO talrino.adm_mst_tcompany (company_gid, company_code) VALUES ('1', 'talrino');
+INSERT IGNORE INTO talrino.adm_mst_tyearendactivities (finyear_gid, fyear_start) VALUES (1, '2025-04-01');
+INSERT IGNORE INTO talrino.adm_mst_tsequence (sequence_code, finyear, sequence_flag, sequence_curval) VALUES ('DYNA', '2025', 'N', 0);
+INSERT IGNORE INTO meltabex.adm_mst_tcompany (company_gid, company_code) VALUES ('1', 'meltabex');
+INSERT IGNORE INTO meltabex.adm_mst_tsequence (sequence_code, finyear, sequence_flag, sequence_curval) VALUES ('SHN', '2025', 'N', 0);
+UPDATE meltabex.hrm_mst_tbranch SET owner_number = '+919800000102,+919800000103', msgsend_owner = 'Y' WHERE branch_gid = 'HBRM0100';
+INSERT IGNORE INTO meltabex.otl_trn_twhatsapptemplate (template_message_purpose, branch_gid, project_id, version_id) VALUES
+('SIGN UP RECEIVED', 'HBRM0100', 'tpl-signup-received', 'v1'), ('MENU URL', 'HBRM0100', 'tpl-menu-url', 'v1');

@@ -6,6 +6,7 @@ set -euo pipefail
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 RUN="$ROOT/.run"
 mkdir -p "$RUN"
+cd "$ROOT"   # the site's relative paths (Web.config dynamicdbpath) start here
 export MONO_IOMAP=all
 
 running() { [ -f "$RUN/$1.pid" ] && kill -0 "$(cat "$RUN/$1.pid")" 2>/dev/null; }

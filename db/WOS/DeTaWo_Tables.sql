@@ -9,6 +9,18 @@ CREATE TABLE adm_mst_tcompany (
   pop_port int,
   pop_username varchar(255),
   pop_password varchar(255),
+  finyear_start date,
+  finyear_end date,
+  company_phone varchar(32),
+  contact_person varchar(255),
+  auth_code varchar(255),
+  salary_startdate date,
+  enable_kot char(1),
+  google_maps_key varchar(255),
+  channelpartner_prefix varchar(64),
+  condition_flag char(1),
+  setting_flag char(1),
+  wosaccept_num varchar(32),
   PRIMARY KEY (company_gid)
 );
 
@@ -156,6 +168,8 @@ CREATE TABLE otl_trn_paymentlinkaccounts (
   account_id varchar(64) NOT NULL,
   branch_gid varchar(32),
   acc_type varchar(32),
+  name varchar(255),
+  phone_no varchar(32),
   PRIMARY KEY (account_id)
 );
 
@@ -348,5 +362,28 @@ CREATE TABLE otl_trn_branch2productstock (
 CREATE TABLE crm_trn_tcurrencyexchange (
   symbol varchar(8) NOT NULL,
   default_currency char(1) DEFAULT 'N',
+  country varchar(64),
   PRIMARY KEY (symbol)
+);
+
+CREATE TABLE adm_mst_tentity (
+  entity_name varchar(255)
+);
+
+CREATE TABLE adm_mst_tuser (
+  user_gid varchar(32) NOT NULL,
+  user_code varchar(64),
+  PRIMARY KEY (user_gid)
+);
+
+CREATE TABLE otl_trn_twebtoken (
+  token_gid varchar(32) NOT NULL,
+  mobile_number varchar(32),
+  token varchar(64),
+  branch_gid varchar(32),
+  url_token varchar(1024),
+  flag char(1),
+  expiry_time datetime,
+  created_date datetime,
+  PRIMARY KEY (token_gid)
 );

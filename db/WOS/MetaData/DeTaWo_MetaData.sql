@@ -3,3 +3,8 @@ INSERT INTO adm_mst_tsequence (sequence_code, finyear, sequence_flag, sequence_c
 INSERT INTO adm_mst_tsequence (sequence_code, finyear, sequence_flag, sequence_curval) VALUES ('VSOP', '2025', 'N', 0);
 INSERT INTO adm_mst_tsequence (sequence_code, finyear, sequence_flag, sequence_curval) VALUES ('UPLF', '2025', 'N', 0);
 INSERT INTO adm_mst_tsequence (sequence_code, finyear, sequence_flag, sequence_curval) VALUES ('SOR', '2025', 'N', 0);
+INSERT INTO adm_mst_tsequence (sequence_code, finyear, sequence_flag, sequence_curval) VALUES ('OWT', '2025', 'N', 0);
+INSERT INTO hrm_mst_tbranch (branch_gid, branch_name) VALUES ('HBRM0500', 'Main Branch');
+INSERT INTO adm_mst_tentity (entity_name) VALUES ('Storyboard WOS');
+INSERT INTO adm_mst_tuser (user_gid, user_code) VALUES ('SUSM26030815', 'admin');
+INSERT INTO adm_mst_tuser (user_gid, user_code) VALUES ('SUSM26030816', 'kot');

@@ -1,0 +1,105 @@
+using Newtonsoft.Json.Linq;
+using System;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace StoryboardAPI.Tests
+{
+    /// <summary>Jobs 10 to 18: merchant onboarding through api/WosOnline, and the rules they rest on.</summary>
+    public class OnboardingTests
+    {
+        // The common database meltabex, its branch HBRM0100 (Bird channel ch-wos-common, owners +919800000102/103), and the
+        // branch every new shop starts with (appSetting branch_value).
+        const string Commondb = "meltabex", Branch = "HBRM0500", Channel = "/bird/workspaces/ws-wos-common/channels/ch-wos-common/messages";
+
+        /// <summary>A sign-up form as Bird posts it; waits for the background task to finish the new shop (its web token).</summary>
+        static JObject SignUp(string prefix, string mobile, bool wait = true)
+        {
+            var answer = Site.Post("WosOnline/detawoonboardform", new
+            {
+                message = new { channelId = "ch-wos-common" },
+                identifierValue = mobile, bussiness_mobilenumber = mobile,
+                formResponse = new
+                {
+                    jsonResponse = new
+                    {
+                        bussiness_nameprefix = prefix, bussiness_name = "Kumar Sweets", bussiness_ownername = "Kumar", bussiness_email = prefix + "@shop.test",
+                        bussiness_category = "Sweets", bussiness_type = "Shop", address_line1 = "12 Usman Road", city = "Chennai", state = "Tamil Nadu", pin_code = "600017",
+                    },
+                },
+            });
+            if (wait && (bool)answer["status"])
+                Site.ScalarWhen("select count(*) from information_schema.tables where table_schema='" + prefix + "' and table_name='otl_trn_twebtoken'", v => v == "1");
+            if (wait && (bool)answer["status"])
+                Site.ScalarWhen("select count(*) from `" + prefix + "`.otl_trn_twebtoken", v => v == "1");
+            return answer;
+        }
+
+        static string Mobile()
+        {
+            return "+9196" + new Random(Guid.NewGuid().GetHashCode()).Next(10000000, 99999999);
+        }
+
+        /// <summary>The body of the first request of the stand-in whose path and body contain the texts, waiting for a background task to send it.</summary>
+        static string Sent(string path, params string[] texts)
+        {
+            for (int i = 0; ; i++)
+            {
+                var sent = Site.Received(path).Select(r => (string)r["body"]).FirstOrDefault(b => texts.All(b.Contains));
+                if (sent != null || i == 50)
+                    return sent;
+                Thread.Sleep(200);
+            }
+        }
+
+        /// <summary>As Fnazurestorage.DecryptData: AES-256 with the SHA-256 of appSetting TokenEncryptionKey, the IV first.</summary>
+        static string Decrypt(string token)
+        {
+            byte[] data = Convert.FromBase64String(Uri.UnescapeDataString(token));
+            using (var aes = Aes.Create())
+            using (var sha = SHA256.Create())
+            {
+                aes.Key = sha.ComputeHash(Encoding.UTF8.GetBytes("wos-local-token-key"));
+                aes.IV = data.Take(16).ToArray();
+                return Encoding.UTF8.GetString(aes.CreateDecryptor().TransformFinalBlock(data, 16, data.Length - 16));
+            }
+        }
+
+        [Fact]
+        public void SignUpBuildsTheShopsDatabaseRegistersItAndSendsItsMessagesAndTheSamePrefixExists()
+        {
+            string prefix = Site.NewId("ks"), mobile = Mobile();
+
+            var answer = SignUp(prefix, mobile);
+            var again = SignUp(prefix, Mobile());
+
+            Assert.Equal("True 200", answer["status"] + " " + answer["api_message"]);
+            string shopNo = (string)answer["shop_no"];
+            Assert.StartsWith("SHN", shopNo);
+            Assert.Equal(Site.Scalar("select count(*) from information_schema.tables where table_schema='demo'"),
+                Site.Scalar("select count(*) from information_schema.tables where table_schema='" + prefix + "'"));   // one schema with the demo shop
+            string db = "`" + prefix + "`.";
+            Assert.Equal("Kumar Sweets " + mobile + " Kumar", Site.Scalar("select concat_ws(' ', company_name, company_phone, contact_person) from " + db + "adm_mst_tcompany where company_code='" + prefix + "'"));
+            Assert.Equal("Kumar Sweets|12 Usman Road,Chennai,Tamil Nadu,600017|" + mobile, Site.Scalar("select concat_ws('|', branch_name, address1, manager_number) from " + db + "hrm_mst_tbranch where branch_gid='" + Branch + "'"));
+            string code = prefix.Substring(0, 1) + prefix.Substring(prefix.Length - 2);
+            Assert.Equal(code + "A001 " + code + "K001", Site.Scalar("select group_concat(user_code order by user_gid separator ' ') from " + db + "adm_mst_tuser"));
+            Assert.Equal("Kumar Sweets", Site.Scalar("select entity_name from " + db + "adm_mst_tentity"));
+            Assert.NotEqual("0", Site.Scalar("select count(*) from " + db + "adm_mst_tpincode where pincode_code='600017'"));
+            Assert.Equal(prefix + " onboard " + shopNo + " " + Branch, Site.Scalar("select concat_ws(' ', bussiness_nameprefix, Onboard_stauts, shop_no, branch_gid) from " + Commondb + ".otl_mst_onboardform where bussiness_nameprefix='" + prefix + "'"));
+            Assert.Contains("Database=" + prefix + ";", Site.Scalar("select connection_string from storyboard.adm_mst_tconsumerdb where company_code='" + prefix + "'"));
+            Assert.Equal("Free Y Sweets", Site.Scalar("select concat_ws(' ', c.subscription_details, c.status, s.category) from talrino.adm_mst_tconsumer c join talrino.sub_mst_tdynamicdbscriptmanagement s on s.company_code=c.company_code where c.company_code='" + prefix + "'"));
+            foreach (string owner in new[] { "+919800000102", "+919800000103" })
+                Assert.NotNull(Sent(Channel, "\"" + owner + "\"", "tpl-signup-received", mobile));
+            string token = Site.Scalar("select url_token from " + db + "otl_trn_twebtoken where mobile_number='" + mobile + "' and flag='C'");
+            Assert.NotNull(Sent(Channel, "\"" + mobile + "\"", "tpl-menu-url", token, shopNo));
+            var parts = Decrypt(token).Split('&');
+            Assert.Equal(prefix + " " + Branch + " " + mobile, string.Join(" ", parts.Take(3)));
+            Assert.Equal(parts[3] + " " + parts[4], Site.Scalar("select concat(token, ' ', token_gid) from " + db + "otl_trn_twebtoken where url_token='" + token + "'"));
+            Assert.Equal("False 201", again["status"] + " " + again["api_message"]);
+            Assert.Equal("1", Site.Scalar("select count(*) from " + Commondb + ".otl_mst_onboardform where bussiness_nameprefix='" + prefix + "'"));
+        }
+    }
+}
