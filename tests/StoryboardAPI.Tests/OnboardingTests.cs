@@ -101,5 +101,27 @@ namespace StoryboardAPI.Tests
             Assert.Equal("False 201", again["status"] + " " + again["api_message"]);
             Assert.Equal("1", Site.Scalar("select count(*) from " + Commondb + ".otl_mst_onboardform where bussiness_nameprefix='" + prefix + "'"));
         }
+    
+
+        [Fact]
+        public void ShopNumberGivesTheShopAndAWebTokenAndThePrefixIsKnown()
+        {
+            string prefix = Site.NewId("sn"), customer = Mobile();
+            string shopNo = (string)SignUp(prefix, Mobile())["shop_no"];
+
+            var shop = Site.Post("WosOnline/shopnumbercheck", new { text = shopNo, customer_number = customer });
+            var unknownShop = Site.Post("WosOnline/shopnumbercheck", new { text = "SHN-unknown", customer_number = customer });
+            var known = Site.Post("WosOnline/checkprefix", new { c_code = prefix });
+            var unknown = Site.Post("WosOnline/checkprefix", new { c_code = Site.NewId("none") });
+
+            Assert.Equal("True 200 " + prefix + " " + Branch, shop["status"] + " " + shop["api_message"] + " " + shop["c_code"] + " " + shop["branch_gid"]);
+            string token = (string)shop["token_main"];
+            var parts = Decrypt(token).Split('&');
+            Assert.Equal(prefix + " " + Branch + " " + customer, string.Join(" ", parts.Take(3)));
+            Assert.Equal(parts[3] + " " + parts[4] + " S", Site.Scalar("select concat_ws(' ', token, token_gid, flag) from `" + prefix + "`.otl_trn_twebtoken where url_token='" + token + "'"));
+            Assert.Equal("False 202", unknownShop["status"] + " " + unknownShop["api_message"]);
+            Assert.Equal("True 200", known["status"] + " " + known["message"]);
+            Assert.Equal("False Error Occured", unknown["status"] + " " + unknown["message"]);
+        }
     }
 }
