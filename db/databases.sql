@@ -268,3 +268,15 @@ INSERT IGNORE INTO meltabex.adm_mst_tsequence (sequence_code, finyear, sequence_
 UPDATE meltabex.hrm_mst_tbranch SET owner_number = '+919800000102,+919800000103', msgsend_owner = 'Y' WHERE branch_gid = 'HBRM0100';
 INSERT IGNORE INTO meltabex.otl_trn_twhatsapptemplate (template_message_purpose, branch_gid, project_id, version_id) VALUES
 ('SIGN UP RECEIVED', 'HBRM0100', 'tpl-signup-received', 'v1'), ('MENU URL', 'HBRM0100', 'tpl-menu-url', 'v1');
+
+-- Referral OTP (api/WosOnline/sendotpmessage, verifyotpmessage): the referred friends and their OTP, sent with the common branch's template.
+CREATE TABLE IF NOT EXISTS meltabex.otl_mst_wosreferfriends (
+  customer_phone varchar(32) NOT NULL,
+  name varchar(255),
+  email_id varchar(255),
+  created_by varchar(32),
+  created_date datetime,
+  otp varchar(8),
+  PRIMARY KEY (customer_phone)
+);
+INSERT IGNORE INTO meltabex.otl_trn_twhatsapptemplate (template_message_purpose, branch_gid, project_id, version_id) VALUES ('REFERRAL OTP', 'HBRM0100', 'tpl-referral-otp', 'v1');

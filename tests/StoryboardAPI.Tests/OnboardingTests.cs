@@ -123,5 +123,23 @@ namespace StoryboardAPI.Tests
             Assert.Equal("True 200", known["status"] + " " + known["message"]);
             Assert.Equal("False Error Occured", unknown["status"] + " " + unknown["message"]);
         }
+    
+
+        [Fact]
+        public void ReferralOtpIsSentByWhatsAppAndOnlyItVerifies()
+        {
+            string mobile = Mobile();
+
+            var sent = Site.Post("WosOnline/sendotpmessage", new { mobile_no = mobile, Name = "Anita", email_id = "anita@refer.test" });
+            string otp = Site.Scalar("select otp from " + Commondb + ".otl_mst_wosreferfriends where customer_phone='" + mobile + "'");
+            var right = Site.Post("WosOnline/verifyotpmessage", new { mobile_no = mobile, otp });
+            var wrong = Site.Post("WosOnline/verifyotpmessage", new { mobile_no = mobile, otp = otp == "123456" ? "654321" : "123456" });
+
+            Assert.Equal("True Please check your WhatsApp message for OTP ch-wos-common", sent["status"] + " " + sent["message"] + " " + sent["chennal_id"]);
+            Assert.Matches("^[1-9][0-9]{5}$", otp);
+            Assert.NotNull(Sent(Channel, "\"" + mobile + "\"", "tpl-referral-otp", "\"otp\",\"value\":\"" + otp + "\""));
+            Assert.Equal("True OTP Verified Successfully!!", right["status"] + " " + right["message"]);
+            Assert.Equal("False Invaild OTP", wrong["status"] + " " + wrong["message"]);
+        }
     }
 }
