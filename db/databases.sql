@@ -280,3 +280,42 @@ CREATE TABLE IF NOT EXISTS meltabex.otl_mst_wosreferfriends (
   PRIMARY KEY (customer_phone)
 );
 INSERT IGNORE INTO meltabex.otl_trn_twhatsapptemplate (template_message_purpose, branch_gid, project_id, version_id) VALUES ('REFERRAL OTP', 'HBRM0100', 'tpl-referral-otp', 'v1');
+
+-- Product import (api/WosOnline/ImportExcel): the product image library it picks images from (detawo, through WosINDConn), the
+-- tax-to-product ids of the default database (GetMasterGID_SP), and the onboarding's temporary products (Getproducttemplist).
+CREATE TABLE IF NOT EXISTS detawo.otl_mst_tproductimagedtl (
+  productdtl_name varchar(255) NOT NULL,
+  image_url varchar(1024),
+  PRIMARY KEY (productdtl_name)
+);
+CREATE TABLE IF NOT EXISTS storyboard.adm_mst_tyearendactivities (
+  finyear_gid int NOT NULL AUTO_INCREMENT,
+  fyear_start date,
+  PRIMARY KEY (finyear_gid)
+);
+CREATE TABLE IF NOT EXISTS storyboard.adm_mst_tsequence (
+  sequence_code varchar(16) NOT NULL,
+  finyear varchar(8) NOT NULL,
+  sequence_flag char(1) DEFAULT 'N',
+  sequence_curval int DEFAULT 0,
+  PRIMARY KEY (sequence_code, finyear)
+);
+CREATE TABLE IF NOT EXISTS meltabex.pmr_tmp_tproduct (
+  product_gid varchar(32) NOT NULL,
+  product_code varchar(64),
+  product_name varchar(255),
+  productuom_gid varchar(32),
+  productuom_name varchar(255),
+  branch_gid varchar(32),
+  product_price decimal(12,2),
+  cost_price decimal(12,2),
+  productgroup_name varchar(255),
+  product_image varchar(1024),
+  c_code varchar(64),
+  PRIMARY KEY (product_gid)
+);
+INSERT IGNORE INTO detawo.otl_mst_tproductimagedtl (productdtl_name, image_url) VALUES
+('Kara Boondi', 'http://127.0.0.1:10000/devstoreaccount1/storyboard/products/kara-boondi.png'),
+('defaultimage', 'http://127.0.0.1:10000/devstoreaccount1/storyboard/products/default.png');
+INSERT IGNORE INTO storyboard.adm_mst_tyearendactivities (finyear_gid, fyear_start) VALUES (1, '2025-04-01');
+INSERT IGNORE INTO storyboard.adm_mst_tsequence (sequence_code, finyear, sequence_flag, sequence_curval) VALUES ('TS2P', '2025', 'N', 0);

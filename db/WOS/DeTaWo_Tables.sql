@@ -279,6 +279,21 @@ CREATE TABLE pmr_mst_tproduct (
   product_code varchar(64),
   product_image varchar(1024),
   product_desc varchar(1024),
+  productgroup_gid varchar(32),
+  productuom_gid varchar(32),
+  customerproduct_code varchar(64),
+  producttype_name varchar(64),
+  producttype_gid varchar(32),
+  status varchar(8),
+  cost_price decimal(12,2),
+  mrp_price decimal(12,2),
+  strike_price decimal(12,2),
+  tax_gid varchar(32),
+  tax_gid1 varchar(32),
+  serial_flag char(1),
+  serialtracking_flag char(1),
+  created_by varchar(32),
+  created_date datetime,
   PRIMARY KEY (product_gid)
 );
 
@@ -286,6 +301,13 @@ CREATE TABLE otl_trn_branch2product (
   branch2product_gid varchar(32) NOT NULL,
   product_gid varchar(32),
   branch_gid varchar(32),
+  cost_price decimal(12,2),
+  created_by varchar(32),
+  created_date datetime,
+  whatsapp_id varchar(64),
+  whatsappstock_status char(1),
+  whatsapp_price decimal(12,2),
+  Website_flag char(1),
   PRIMARY KEY (branch2product_gid)
 );
 
@@ -386,4 +408,55 @@ CREATE TABLE otl_trn_twebtoken (
   expiry_time datetime,
   created_date datetime,
   PRIMARY KEY (token_gid)
+);
+
+CREATE TABLE pmr_mst_tproductgroup (
+  productgroup_gid varchar(32) NOT NULL,
+  productgroup_code varchar(64),
+  productgroup_name varchar(255),
+  PRIMARY KEY (productgroup_gid)
+);
+
+CREATE TABLE pmr_mst_tproductuom (
+  productuom_gid varchar(32) NOT NULL,
+  productuom_code varchar(64),
+  productuom_name varchar(255),
+  productuomclass_gid varchar(32),
+  PRIMARY KEY (productuom_gid)
+);
+
+CREATE TABLE acp_mst_ttaxsegment (
+  taxsegment_gid varchar(32) NOT NULL,
+  taxsegment_code varchar(64),
+  taxsegment_name varchar(255),
+  taxsegment_description varchar(255),
+  reference_type varchar(32),
+  active_flag char(1),
+  created_by varchar(32),
+  created_date date,
+  PRIMARY KEY (taxsegment_gid)
+);
+
+CREATE TABLE acp_mst_ttax (
+  tax_gid varchar(32) NOT NULL,
+  taxsegment_gid varchar(32),
+  tax_prefix varchar(64),
+  percentage decimal(6,2),
+  reference_type varchar(32),
+  active_flag char(1),
+  tax_name varchar(64),
+  gl_code varchar(64),
+  PRIMARY KEY (tax_gid)
+);
+
+CREATE TABLE acp_mst_ttaxsegment2product (
+  taxsegment2product_gid varchar(32) NOT NULL,
+  taxsegment_gid varchar(32),
+  tax_gid varchar(32),
+  tax_name varchar(64),
+  tax_percentage decimal(6,2),
+  product_gid varchar(32),
+  created_by varchar(32),
+  created_date date,
+  PRIMARY KEY (taxsegment2product_gid)
 );

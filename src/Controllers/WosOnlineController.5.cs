@@ -117,7 +117,7 @@ namespace StoryboardAPI.Controllers
                                 : (taxes[taxgid] = CreateNewTax(taxgid, c_code));
                             string taxGid2 = taxes.ContainsKey(taxgid2)
                                 ? taxes[taxgid2]
-                                : (taxes[taxgid2] = CreateNewTax(taxgid, c_code));
+                                : (taxes[taxgid2] = CreateNewTax(taxgid2, c_code));
                             insertValues.Add($@"('{productGid}','{productGroupGid}','{productUomGid}','{productCode}',
                         '{productDesc.Replace("'", "\\'")}','{product_code}',
                         '{productName.Replace("'", "\\'")}','Tradable Goods','PG003',
@@ -145,14 +145,14 @@ namespace StoryboardAPI.Controllers
                                 foreach (var val in taxValues)
                                 {
                                     // Step 1: Look up the actual GID from the Name (tax_name)
-                                    taxGid = objdbconn.GetExecuteScalar($"SELECT tax_gid FROM acp_mst_ttax WHERE tax_name = '{val.Replace("'", "\\'")}'");
+                                    taxGid = objdbconn.GetExecuteScalar($"SELECT tax_gid FROM {schema}.acp_mst_ttax WHERE tax_name = '{val.Replace("'", "\\'")}'");
 
                                     if (!string.IsNullOrEmpty(taxGid))
                                     {
                                         // Step 2: Fetch segment and percentage details for this specific Tax GID
                                         DataTable taxDetails = objdbconn.GetDataTable($@"
                                             SELECT taxsegment_gid, tax_prefix, percentage 
-                                            FROM acp_mst_ttax 
+                                            FROM {schema}.acp_mst_ttax 
                                             WHERE tax_gid = '{taxGid}' AND reference_type = 'Customer'");
 
                                         if (taxDetails.Rows.Count > 0)
@@ -211,8 +211,8 @@ namespace StoryboardAPI.Controllers
 
                     if (taxInserts.Count > 0)
                     {
-                        string bulkTaxSQL = @"
-                        INSERT INTO acp_mst_ttaxsegment2product (
+                        string bulkTaxSQL = $@"
+                        INSERT INTO {schema}.acp_mst_ttaxsegment2product (
                             taxsegment2product_gid, taxsegment_gid, tax_gid,
                             tax_name, tax_percentage, product_gid,
                             created_by, created_date

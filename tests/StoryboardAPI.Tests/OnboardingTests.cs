@@ -1,6 +1,9 @@
 using Newtonsoft.Json.Linq;
+using OfficeOpenXml;
 using System;
+using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -53,6 +56,17 @@ namespace StoryboardAPI.Tests
                     return sent;
                 Thread.Sleep(200);
             }
+        }
+
+        /// <summary>Posts the files as a multipart form with the shop's c_code (and branch_gid), as the onboarding pages upload them.</summary>
+        static JObject Upload(string controllerAction, string c_code, string branch_gid, params (string name, byte[] data)[] files)
+        {
+            var form = new MultipartFormDataContent { { new StringContent(c_code), "c_code" } };
+            if (branch_gid != null)
+                form.Add(new StringContent(branch_gid), "branch_gid");
+            foreach (var file in files)
+                form.Add(new ByteArrayContent(file.data), "files", file.name);
+            return JObject.Parse(new HttpClient().PostAsync(Site.Api + controllerAction, form).Result.Content.ReadAsStringAsync().Result);
         }
 
         /// <summary>As Fnazurestorage.DecryptData: AES-256 with the SHA-256 of appSetting TokenEncryptionKey, the IV first.</summary>
@@ -140,6 +154,52 @@ namespace StoryboardAPI.Tests
             Assert.NotNull(Sent(Channel, "\"" + mobile + "\"", "tpl-referral-otp", "\"otp\",\"value\":\"" + otp + "\""));
             Assert.Equal("True OTP Verified Successfully!!", right["status"] + " " + right["message"]);
             Assert.Equal("False Invaild OTP", wrong["status"] + " " + wrong["message"]);
+        }
+    
+
+        [Fact]
+        public void ProductTemplateIsFilledAndImportedIntoTheShopAndTheTempProductsAreListedAndDeleted()
+        {
+            string prefix = Site.NewId("pr"), db = "`" + prefix + "`.";
+            SignUp(prefix, Mobile());
+            byte[] template = Convert.FromBase64String((string)JToken.Parse(new HttpClient().GetStringAsync(Site.Api + "WosOnline/productExcelDownload").Result));
+            byte[] sheet;
+            using (var package = new ExcelPackage(new MemoryStream(template)))
+            {
+                var cells = package.Workbook.Worksheets["Sheet1"].Cells;
+                Assert.Equal("ProductGroup*|ProductCode|SKU*|Product*|Description|ProductUnit*|ProductPrice*|CostPrice*|StrikeoutPrice*|Product Type|TaxName*|TaxName2|weight",
+                    string.Join("|", Enumerable.Range(1, 13).Select(c => cells[1, c].Text)));
+                object[][] rows =
+                {
+                    new object[] { "Sweets", "", "SKU-1", "Mysore Pak", "Ghee sweet", "Box", 250, 180, 300, "", "GST 5%", "", 0.5 },
+                    new object[] { "Snacks", "", "SKU-2", "Kara Boondi", "Spicy", "Pack", 120, 80, 150, "", "GST 12%", "Cess 1%", 0.25 },
+                };
+                for (int r = 0; r < rows.Length; r++)
+                    for (int c = 0; c < 13; c++)
+                        cells[r + 2, c + 1].Value = rows[r][c];
+                sheet = package.GetAsByteArray();
+            }
+
+            var answer = Upload("WosOnline/ImportExcel", prefix, null, ("products.xlsx", sheet));
+
+            Assert.Equal("True Product Add Inprogress...", answer["status"] + " " + answer["message"]);
+            Assert.Equal("product", Site.ScalarWhen("select Onboard_stauts from " + Commondb + ".otl_mst_onboardform where bussiness_nameprefix='" + prefix + "'", v => v == "product"));
+            Assert.Single(Directory.GetFiles("/tmp/StoryboardAPI/erp_documents/" + prefix + "/Wos_module/Import_Excel/Product_Details", "UPLF*.xlsx", SearchOption.AllDirectories));   // appSetting importexcelfile1
+            Assert.Equal(new[] { "SKU-1|Mysore Pak|Sweets|Box|250.00|180.00|300.00|0.500|GST 5%||default.png", "SKU-2|Kara Boondi|Snacks|Pack|120.00|80.00|150.00|0.250|GST 12%|Cess 1%|kara-boondi.png" },
+                Site.Scalar("select group_concat(concat_ws('|', p.customerproduct_code, p.product_name, g.productgroup_name, u.productuom_name, p.mrp_price, p.cost_price, p.strike_price, p.product_weight, t.tax_name, ifnull(t1.tax_name, ''), substring_index(p.product_image, '/', -1)) order by p.customerproduct_code separator '\n') from "
+                    + db + "pmr_mst_tproduct p join " + db + "pmr_mst_tproductgroup g on g.productgroup_gid=p.productgroup_gid join " + db + "pmr_mst_tproductuom u on u.productuom_gid=p.productuom_gid join "
+                    + db + "acp_mst_ttax t on t.tax_gid=p.tax_gid left join " + db + "acp_mst_ttax t1 on t1.tax_gid=p.tax_gid1").Split('\n'));
+            Assert.Equal("Mysore Pak 250.00 300.00 GST 5% 5.00,Kara Boondi 120.00 150.00 GST 12% 12.00", Site.Scalar("select group_concat(concat_ws(' ', p.product_name, b.whatsapp_price, b.cost_price, s.tax_name, s.tax_percentage) order by p.customerproduct_code) from "
+                + db + "otl_trn_branch2product b join " + db + "pmr_mst_tproduct p on p.product_gid=b.product_gid join " + db + "acp_mst_ttaxsegment2product s on s.product_gid=p.product_gid where b.branch_gid='" + Branch + "'"));
+
+            Site.Exec("insert into " + Commondb + ".pmr_tmp_tproduct (product_gid, product_name, productuom_name, branch_gid, product_price, c_code) values ('" + prefix + "1','Jangiri','Box','" + Branch + "',200,'" + prefix + "'),('" + prefix + "2','Laddu','Box','" + Branch + "',180,'" + prefix + "')");
+            var list = Site.Post("WosOnline/Getproducttemplist", new { c_code = prefix, branch_gid = Branch });
+            var deleted = Site.Post("WosOnline/Getproducttempdelete", new { product_gid = prefix + "1" });
+            var after = Site.Post("WosOnline/Getproducttemplist", new { c_code = prefix, branch_gid = Branch });
+
+            Assert.Equal("product Jangiri 200.00,Laddu 180.00", list["Onboard_stauts"] + " " + string.Join(",", list["producttmp_list"].Select(p => p["product_name"] + " " + p["product_price"])));
+            Assert.True((bool)deleted["status"]);
+            Assert.Equal("Laddu", after["producttmp_list"].Single().Value<string>("product_name"));
         }
     }
 }

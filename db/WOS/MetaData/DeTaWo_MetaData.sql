@@ -8,3 +8,9 @@ INSERT INTO hrm_mst_tbranch (branch_gid, branch_name) VALUES ('HBRM0500', 'Main 
 INSERT INTO adm_mst_tentity (entity_name) VALUES ('Storyboard WOS');
 INSERT INTO adm_mst_tuser (user_gid, user_code) VALUES ('SUSM26030815', 'admin');
 INSERT INTO adm_mst_tuser (user_gid, user_code) VALUES ('SUSM26030816', 'kot');
+INSERT INTO adm_mst_tsequence (sequence_code, finyear, sequence_flag, sequence_curval) VALUES ('PPTM', '2025', 'N', 0);
+INSERT INTO adm_mst_tsequence (sequence_code, finyear, sequence_flag, sequence_curval) VALUES ('BPRO', '2025', 'N', 0);
+INSERT INTO adm_mst_tsequence (sequence_code, finyear, sequence_flag, sequence_curval) VALUES ('PPGM', '2025', 'N', 0);
+INSERT INTO adm_mst_tsequence (sequence_code, finyear, sequence_flag, sequence_curval) VALUES ('PPMM', '2025', 'N', 0);
+INSERT INTO adm_mst_tsequence (sequence_code, finyear, sequence_flag, sequence_curval) VALUES ('STXM', '2025', 'N', 0);
+INSERT INTO adm_mst_tsequence (sequence_code, finyear, sequence_flag, sequence_curval) VALUES ('TXSG', '2025', 'N', 0);
