@@ -165,12 +165,18 @@ CREATE TABLE otl_mst_tpromocode (
 );
 
 CREATE TABLE otl_trn_paymentlinkaccounts (
-  account_id varchar(64) NOT NULL,
+  account_id varchar(64),
   branch_gid varchar(32),
   acc_type varchar(32),
   name varchar(255),
   phone_no varchar(32),
-  PRIMARY KEY (account_id)
+  email varchar(255),
+  bank_name varchar(255),
+  bank_branch varchar(255),
+  account_no varchar(64),
+  ifsc_code varchar(32),
+  created_by varchar(32),
+  created_date datetime
 );
 
 CREATE TABLE adm_mst_tpincode (

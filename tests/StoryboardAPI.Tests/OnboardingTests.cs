@@ -201,5 +201,23 @@ namespace StoryboardAPI.Tests
             Assert.True((bool)deleted["status"]);
             Assert.Equal("Laddu", after["producttmp_list"].Single().Value<string>("product_name"));
         }
+    
+
+        [Fact]
+        public void BankAccountAndManagerAreStoredForTheShopsBranch()
+        {
+            string prefix = Site.NewId("bk"), db = "`" + prefix + "`.";
+            SignUp(prefix, Mobile());
+
+            var bank = Site.Post("WosOnline/bankdtladd", new { c_code = prefix, branch_gid = Branch, payment_gateway = "RAZORPAY", name = "Kumar", email = "kumar@bank.test", phone_no = "+919811100009",
+                bank_name = "State Bank", bank_branch = "T Nagar", account_no = "30012345678", ifsc_code = "SBIN0000123" });
+            var manager = Site.Post("WosOnline/managerdtlupdate", new { c_code = prefix, branch_gid = Branch, manager_number = "+919811100010", manager_mail = "manager@" + prefix + ".test" });
+
+            Assert.Equal("True Bank Details Added Kumar Sweets", bank["status"] + " " + bank["message"] + " " + bank["branch_name"]);
+            Assert.Equal("All Kumar kumar@bank.test State Bank T Nagar 30012345678 SBIN0000123", Site.Scalar("select concat_ws(' ', acc_type, name, email, bank_name, bank_branch, account_no, ifsc_code) from " + db + "otl_trn_paymentlinkaccounts where branch_gid='" + Branch + "'"));
+            Assert.Equal("bank", Site.Scalar("select Onboard_stauts from " + Commondb + ".otl_mst_onboardform where bussiness_nameprefix='" + prefix + "'"));
+            Assert.Equal("True Manager Details Added", manager["status"] + " " + manager["message"]);
+            Assert.Equal("+919811100010 manager@" + prefix + ".test Y Y", Site.Scalar("select concat_ws(' ', manager_number, manager_mail, msgsend_manger, confirm_mail) from " + db + "hrm_mst_tbranch where branch_gid='" + Branch + "'"));
+        }
     }
 }
