@@ -319,3 +319,14 @@ INSERT IGNORE INTO detawo.otl_mst_tproductimagedtl (productdtl_name, image_url) 
 ('defaultimage', 'http://127.0.0.1:10000/devstoreaccount1/storyboard/products/default.png');
 INSERT IGNORE INTO storyboard.adm_mst_tyearendactivities (finyear_gid, fyear_start) VALUES (1, '2025-04-01');
 INSERT IGNORE INTO storyboard.adm_mst_tsequence (sequence_code, finyear, sequence_flag, sequence_curval) VALUES ('TS2P', '2025', 'N', 0);
+
+-- Channel partners (api/WosOnline/addchannelpartner, checkchannelpartner), numbered one after another.
+CREATE TABLE IF NOT EXISTS meltabex.otl_trn_channelpartner (
+  partner_id int NOT NULL,
+  partner_name varchar(255),
+  partner_phone varchar(32),
+  created_by varchar(32),
+  created_date datetime,
+  type char(1),
+  PRIMARY KEY (partner_id, type)
+);

@@ -219,5 +219,27 @@ namespace StoryboardAPI.Tests
             Assert.Equal("True Manager Details Added", manager["status"] + " " + manager["message"]);
             Assert.Equal("+919811100010 manager@" + prefix + ".test Y Y", Site.Scalar("select concat_ws(' ', manager_number, manager_mail, msgsend_manger, confirm_mail) from " + db + "hrm_mst_tbranch where branch_gid='" + Branch + "'"));
         }
+    
+
+        [Fact]
+        public void ChannelPartnerIsAddedWithTheNextIdAndFoundByPhoneAndARegisteredBusinessIsKnown()
+        {
+            string phone = Mobile(), registered = Mobile();
+            Site.Exec("insert into " + Commondb + ".otl_mst_onboardform (bussiness_nameprefix, bussiness_mobilenumber) values ('" + Site.NewId("cp") + "','" + registered + "')");
+            int last = int.Parse("0" + Site.Scalar("select max(partner_id) from " + Commondb + ".otl_trn_channelpartner where type='P'"));
+
+            var added = Site.Post("WosOnline/addchannelpartner", new { partner_name = "Selvi Agencies", partner_phone = phone });
+            var found = Site.Post("WosOnline/checkchannelpartner", new { partner_phone = phone });
+            var notFound = Site.Post("WosOnline/checkchannelpartner", new { partner_phone = Mobile() });
+            var isRegistered = Site.Post("WosOnline/checkregister", new { partner_phone = registered });
+            var notRegistered = Site.Post("WosOnline/checkregister", new { partner_phone = phone });
+
+            Assert.Equal("True 201 " + (last + 1), added["status"] + " " + added["message"] + " " + added["partner_id"]);
+            Assert.Equal("Selvi Agencies U1", Site.Scalar("select concat_ws(' ', partner_name, created_by) from " + Commondb + ".otl_trn_channelpartner where partner_id=" + (last + 1) + " and type='P'"));
+            Assert.Equal("True 200 Selvi Agencies " + (last + 1), found["status"] + " " + found["message"] + " " + found["partner_name"] + " " + found["partner_id"]);
+            Assert.Equal("False Error Occured", notFound["status"] + " " + notFound["message"]);
+            Assert.Equal("True 200", isRegistered["status"] + " " + isRegistered["message"]);
+            Assert.Equal("False Error Occured", notRegistered["status"] + " " + notRegistered["message"]);
+        }
     }
 }
