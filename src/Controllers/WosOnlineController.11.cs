@@ -144,7 +144,7 @@ namespace StoryboardAPI.Controllers
                 using (MySqlConnection MyConnection = new MySqlConnection(lsserver_details))
                 {
                     MyConnection.Open();
-                    msSQL = " select poster,bussiness_name,bussiness_category, country from detawo.otl_mst_onboardform";
+                    msSQL = " select poster,bussiness_name,bussiness_category, country from " + commondb + ".otl_mst_onboardform";
                     MySqlDataAdapter objODBCDataAdapter = new MySqlDataAdapter(msSQL, MyConnection);
                     dt_datatable = new DataTable();
                     objODBCDataAdapter.Fill(dt_datatable);

@@ -241,5 +241,18 @@ namespace StoryboardAPI.Tests
             Assert.Equal("True 200", isRegistered["status"] + " " + isRegistered["message"]);
             Assert.Equal("False Error Occured", notRegistered["status"] + " " + notRegistered["message"]);
         }
+    
+
+        [Fact]
+        public void ClientPostersAreThoseOfTheOnboardedShops()
+        {
+            string prefix = Site.NewId("po");
+            Site.Exec("insert into " + Commondb + ".otl_mst_onboardform (bussiness_nameprefix, bussiness_name, bussiness_category, country, poster) values ('" + prefix + "','Poster Bakery " + prefix + "','Bakery','India','http://posters.test/" + prefix + ".png')");
+
+            var answer = Site.Post("WosOnline/Getclientposter", new { });
+
+            var poster = answer["mdlposterlist"].Single(p => (string)p["title"] == "Poster Bakery " + prefix);
+            Assert.Equal("http://posters.test/" + prefix + ".png Bakery India", poster["image"] + " " + poster["category"] + " " + poster["country"]);
+        }
     }
 }
