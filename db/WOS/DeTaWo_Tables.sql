@@ -127,7 +127,7 @@ CREATE TABLE otl_trn_tkot (
   contact_id varchar(64),
   PP_order char(1) DEFAULT 'N',
   payment_message char(1) DEFAULT 'N',
-  general_details char(1) DEFAULT 'N',
+  general_details varchar(512),
   manager_message char(1) DEFAULT 'N',
   owner_message char(1) DEFAULT 'N',
   mail_sent char(1) DEFAULT 'N',
