@@ -1,11 +1,12 @@
 #!/usr/bin/env bash
 # Starts MariaDB (own data folder), the databases and the demo shop, the outside-services stand-in, maildev,
-# fastcgi-mono-server4 and nginx: http://127.0.0.1:8080/StoryboardAPI/api/{controller}/{action}.
+# Azurite's blob service, fastcgi-mono-server4 and nginx: http://127.0.0.1:8080/StoryboardAPI/api/{controller}/{action}.
 # What is already running is not started twice; the demo shop's data is laid anew on each call.
 set -euo pipefail
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 RUN="$ROOT/.run"
 mkdir -p "$RUN"
+cd "$ROOT"   # the site's relative paths (Web.config localUI_path, report_path) start here
 export MONO_IOMAP=all
 
 running() { [ -f "$RUN/$1.pid" ] && kill -0 "$(cat "$RUN/$1.pid")" 2>/dev/null; }
@@ -53,6 +54,13 @@ if ! running maildev; then
   echo $! >"$RUN/maildev.pid"
 fi
 wait_for "curl -sf http://127.0.0.1:1080/api/email" 60
+
+# Blob storage stand-in: Azurite's blob service on 127.0.0.1:10000 (account devstoreaccount1), kept in .run/azurite
+if ! running azurite; then
+  nohup "$ROOT/stubs/node_modules/.bin/azurite-blob" --blobHost 127.0.0.1 --blobPort 10000 --location "$RUN/azurite" --silent >"$RUN/azurite.log" 2>&1 &
+  echo $! >"$RUN/azurite.pid"
+fi
+wait_for "curl -s -o /dev/null http://127.0.0.1:10000/devstoreaccount1?comp=list" 60
 
 # ASP.NET under fastcgi-mono-server4
 if ! running fastcgi; then

@@ -3,7 +3,7 @@
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 RUN="$ROOT/.run"
 [ -f "$RUN/nginx.pid" ] && nginx -c "$RUN/nginx.conf" -p "$RUN" -s stop 2>/dev/null
-for name in fastcgi outside maildev mariadb; do
+for name in fastcgi outside maildev azurite mariadb; do
   if [ -f "$RUN/$name.pid" ]; then
     pid=$(cat "$RUN/$name.pid")
     kill "$pid" 2>/dev/null

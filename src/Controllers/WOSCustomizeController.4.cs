@@ -9,7 +9,6 @@ using System.Web.Http;
 using System.Data;
 using System.Configuration;
 using System.Reflection;
-using Spire.License;
 using System.Web.UI.WebControls;
 using System.Dynamic;
 using System.Threading;
@@ -17,9 +16,7 @@ using StoryboardAPI.Models;
 using MySql.Data.MySqlClient;
 using RestSharp;
 using Newtonsoft.Json;
-using ems.utilities.Service;
 using ems.utilities.Functions;
-using ems.storyboard.BusinessLogicLayer;
 using System.Web;
 using Google.Apis.Auth.OAuth2;
 

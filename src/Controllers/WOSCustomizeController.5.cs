@@ -15,6 +15,9 @@ using System.Text;
 using MySql.Data.MySqlClient;
 using System.Threading;
 using System.Web;
+using System.IO;
+using System.Globalization;
+using QRCoder;
 
 namespace StoryboardAPI.Controllers
 {
@@ -525,9 +528,71 @@ namespace StoryboardAPI.Controllers
             }
         }
 
-        private static string QuoteSchemaName(string c_code)
+        public void UPIInvoiceGenerateqrcode(Mdlinvoiceform values, string c_code, string currency_code)
         {
-            return "`" + (c_code ?? "").Replace("`", "``") + "`";
+            try
+            {
+                values.request_ID = objcmnfunctions.GetMasterGID("RQST", c_code, "", "");
+                values.transaction_refid = c_code + '|' + values.request_ID;
+
+                string upi_id = "";
+                string branch_name = "";
+                msSQL = $"select upi_id,branch_name from {QuoteSchemaName(c_code)}.hrm_mst_tbranch where branch_gid = @branch_gid";
+                using (MySqlConnection connection = new MySqlConnection(objdbconn.GetConnectionString()))
+                {
+                    connection.Open();
+                    MySqlCommand command = new MySqlCommand(msSQL, connection);
+                    command.Parameters.AddWithValue("@branch_gid", values.branch_gid);
+                    using (MySqlDataReader reader = command.ExecuteReader())
+                    {
+                        if (reader.Read())
+                        {
+                            upi_id = reader["upi_id"].ToString();
+                            branch_name = reader["branch_name"].ToString();
+                        }
+                    }
+                }
+
+                // UPI payment link: payee, payee name, amount, currency, note and the transaction reference
+                values.upiLink = "upi://pay?pa=" + Uri.EscapeDataString(upi_id) + "&pn=" + Uri.EscapeDataString(branch_name) +
+                    "&am=" + decimal.Parse(values.amount, CultureInfo.InvariantCulture).ToString("0.00", CultureInfo.InvariantCulture) +
+                    "&cu=" + currency_code + "&tn=" + Uri.EscapeDataString("Invoice " + values.pinvoice_gid) + "&tr=" + Uri.EscapeDataString(values.transaction_refid);
+
+                QRCodeGenerator qrGenerator = new QRCodeGenerator();
+                QRCodeData qrCodeData = qrGenerator.CreateQrCode(values.upiLink, QRCodeGenerator.ECCLevel.Q);
+                byte[] qrCodeImage = new PngByteQRCode(qrCodeData).GetGraphic(10);
+
+                string qrFileName = BlobFileNameConvert(values.pinvoice_gid) + ".png";
+                string qrPath = c_code + "/WOS/InvoiceQR/" + DateTime.Now.Year + "/" + DateTime.Now.Month + "/";
+                MemoryStream ms = new MemoryStream(qrCodeImage);
+                if (objcmnfunctions.UploadStream(ConfigurationManager.AppSettings["blob_containername"], qrPath + qrFileName, ".png", ms))
+                {
+                    values.qr_code = ConfigurationManager.AppSettings["blob_containername"] + "/" + qrPath + qrFileName + ConfigurationManager.AppSettings["blob_imagepath2"] + "&" + ConfigurationManager.AppSettings["blob_imagepath3"] + "&" + ConfigurationManager.AppSettings["blob_imagepath4"] + "&" + ConfigurationManager.AppSettings["blob_imagepath5"] + "&" + ConfigurationManager.AppSettings["blob_imagepath6"] + "&" + ConfigurationManager.AppSettings["blob_imagepath7"] + "&" + ConfigurationManager.AppSettings["blob_imagepath8"];
+                    values.payment_link = values.qr_code;
+                    msSQL = $"update {QuoteSchemaName(c_code)}.otl_trn_whatsappinvoice set payment_link = @payment_link, payment_id = @payment_id where pinvoice_gid = @pinvoice_gid";
+                    using (MySqlConnection connection = new MySqlConnection(objdbconn.GetConnectionString()))
+                    {
+                        connection.Open();
+                        MySqlCommand command = new MySqlCommand(msSQL, connection);
+                        command.Parameters.AddWithValue("@payment_link", values.payment_link);
+                        command.Parameters.AddWithValue("@payment_id", values.transaction_refid);
+                        command.Parameters.AddWithValue("@pinvoice_gid", values.pinvoice_gid);
+                        mnResult = command.ExecuteNonQuery();
+                    }
+                    if (mnResult == 0)
+                    {
+                        objcmnfunctions.LogForAudit("Invoice UPI QR code Update failed: " + msSQL, "/WhatsAppOrders/ErrorLog/Update/UPIInvoiceGenerateqrcode.txt");
+                    }
+                }
+                else
+                {
+                    objcmnfunctions.LogForAudit("Error occured while uploading UPI QR code: " + values.upiLink, c_code + "/errorLog/UPIInvoiceGenerateqrcode/Log" + DateTime.Now.ToString("yyyy-MM-dd HH") + ".txt");
+                }
+            }
+            catch (Exception ex)
+            {
+                objcmnfunctions.LogForAudit("Exception occured while creating UPI QR code " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/UPIInvoiceGenerateqrcode.txt");
+            }
         }
 
     }

@@ -219,8 +219,8 @@ namespace StoryboardAPI.Controllers
                     System.Data.DataSet SqlDs = new System.Data.DataSet();
                     OdbcDataAdapter da = new OdbcDataAdapter();
 
-                    Image logoimage = Image.FromFile(values.branch_logo_path);
-                    Image authorizedimage = Image.FromFile(values.authorized_sign_path);
+                    System.Drawing.Image logoimage = System.Drawing.Image.FromFile(values.branch_logo_path);
+                    System.Drawing.Image authorizedimage = System.Drawing.Image.FromFile(values.authorized_sign_path);
                     byte[] logo_byteimage = (byte[])new ImageConverter().ConvertTo(logoimage, typeof(byte[]));
                     byte[] authorized_byteimage = (byte[])new ImageConverter().ConvertTo(authorizedimage, typeof(byte[]));
                     DataRow drNewRow11 = DataTable1.NewRow();

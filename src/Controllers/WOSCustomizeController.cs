@@ -50,6 +50,11 @@ namespace StoryboardAPI.Controllers
         int mnResult2;
         int mnResult3;
         string msSQL;
+        string WamsSQL;
+        string WamsSQL1;
+        string tempsql;
+        DataTable dt1;
+        DataTable DataTable1 = new DataTable();
         dbconn objdbconn = new dbconn();
         cmnfunctions objcmnfunctions = new cmnfunctions();
 
@@ -83,6 +88,47 @@ namespace StoryboardAPI.Controllers
         {
             msSQL = "select branch_gid from " + SqlSchemaName(c_code) + " .otl_trn_whatsappinvoice where pinvoice_gid = '" + SqlEscapeValue(pinvoice_gid) + "'";
             return objdbconn.GetExecuteScalar(msSQL);
+        }
+
+        public string getBranchGID(string channel_id, string c_code)
+        {
+            msSQL = "select branch_gid from " + SqlSchemaName(c_code) + ".hrm_mst_tbranch where wachannel_id = @channel_id";
+            using (MySqlConnection connection = new MySqlConnection(objdbconn.GetConnectionString()))
+            {
+                connection.Open();
+                MySqlCommand command = new MySqlCommand(msSQL, connection);
+                command.Parameters.AddWithValue("@channel_id", channel_id);
+                return Convert.ToString(command.ExecuteScalar());
+            }
+        }
+
+        public whatsappconfiguration1 whatsappcredentials(string c_code, string branch_gid)
+        {
+            whatsappconfiguration1 values = new whatsappconfiguration1();
+            try
+            {
+                msSQL = "select waworkspace_id,wachannel_id,bird_token from " + SqlSchemaName(c_code) + ".hrm_mst_tbranch where branch_gid = @branch_gid";
+                using (MySqlConnection connection = new MySqlConnection(objdbconn.GetConnectionString()))
+                {
+                    connection.Open();
+                    MySqlCommand command = new MySqlCommand(msSQL, connection);
+                    command.Parameters.AddWithValue("@branch_gid", branch_gid);
+                    using (MySqlDataReader reader = command.ExecuteReader())
+                    {
+                        if (reader.Read())
+                        {
+                            values.workspace_id = reader["waworkspace_id"].ToString();
+                            values.channel_id = reader["wachannel_id"].ToString();
+                            values.access_token = reader["bird_token"].ToString();
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                objcmnfunctions.LogForAudit("*******Date*****" + DateTime.Now.ToString("yyyy - MM - dd HH: mm:ss") + "***********DataAccess:whatsappcredentials***********" + e.Message.ToString() + "*****Query****" + msSQL + "*******Apiref********", "/WhatsAppOrders/ErrorLog/Configuartionwhatsappcredentials " + DateTime.Now.ToString("yyyy-MM-dd HH") + ".txt");
+            }
+            return values;
         }
 
         public result fnWhatsAppMessage1(string branch_gid, Message values)

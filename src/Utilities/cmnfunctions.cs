@@ -1,5 +1,8 @@
 using ems.utilities.Models;
+using Microsoft.Azure.Storage;
+using Microsoft.Azure.Storage.Blob;
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net.Mail;
 using System.Text;
@@ -9,7 +12,7 @@ namespace ems.utilities.Functions
 {
     /// <summary>
     /// Shared helpers of the controllers: the audit log, the ids handed out from adm_mst_tsequence, the stored
-    /// form of a password and mail.
+    /// form of a password, mail, amounts in words and uploads to blob storage.
     /// </summary>
     public class cmnfunctions
     {
@@ -57,6 +60,54 @@ namespace ems.utilities.Functions
             foreach (char c in text)
                 ascii.Append((int)c);
             return ascii.ToString();
+        }
+
+        static readonly string[] units = { "zero", "one", "two", "three", "four", "five", "six", "seven", "eight", "nine", "ten",
+            "eleven", "twelve", "thirteen", "fourteen", "fifteen", "sixteen", "seventeen", "eighteen", "nineteen" };
+        static readonly string[] tens = { "", "", "twenty", "thirty", "forty", "fifty", "sixty", "seventy", "eighty", "ninety" };
+
+        /// <summary>The number in English words: 1250 is "one thousand two hundred and fifty".</summary>
+        public string NumberToWords(int number)
+        {
+            if (number < 0)
+                return "minus " + NumberToWords(-number);
+            if (number < 20)
+                return units[number];
+            if (number < 100)
+                return tens[number / 10] + (number % 10 > 0 ? "-" + units[number % 10] : "");
+            int[] scales = { 1000000000, 1000000, 1000, 100 };
+            string[] names = { "billion", "million", "thousand", "hundred" };
+            for (int i = 0; ; i++)
+            {
+                if (number >= scales[i])
+                {
+                    int rest = number % scales[i];
+                    return NumberToWords(number / scales[i]) + " " + names[i] +
+                        (rest == 0 ? "" : (rest < 100 ? " and " : " ") + NumberToWords(rest));
+                }
+            }
+        }
+
+        /// <summary>Uploads the stream as the blob blobName of the container (made when missing) of the storage
+        /// account that appSettings blob_connectionstring names. True when it is stored.</summary>
+        public bool UploadStream(string containerName, string blobName, string fileExtension, MemoryStream stream)
+        {
+            try
+            {
+                CloudStorageAccount account = CloudStorageAccount.Parse(ConfigurationManager.AppSettings["blob_connectionstring"]);
+                CloudBlobContainer container = account.CreateCloudBlobClient().GetContainerReference(containerName);
+                container.CreateIfNotExists();
+                CloudBlockBlob blob = container.GetBlockBlobReference(blobName);
+                blob.Properties.ContentType = MimeMapping.GetMimeMapping("file" + fileExtension);
+                stream.Position = 0;
+                blob.UploadFromStream(stream);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                LogForAudit("*******Date*****" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "*****UploadStream*****" + containerName + "/" + blobName + "*****" + ex.Message, "/ErrorLog/Blob/" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
+                return false;
+            }
         }
 
         /// <summary>Sends the mail as HTML through the SMTP server of Web.config's system.net/mailSettings.</summary>
