@@ -88,3 +88,9 @@ INSERT INTO otl_trn_branch2product (branch2product_gid, product_gid) VALUES
 INSERT INTO crm_smm_whatsapp (wvalue, branch_gid, B2B) VALUES
 ('919840000020', 'HBRM0020', 'Y'),
 ('919840000021', 'HBRM0020', 'N');
+
+-- Promo codes (api/WOSCustomize/PromoCodeApply): besides the DELIVERY promo above, a flat 25 off PICK UP orders of 200 to 600,
+-- and a DINE-IN promo that has ended.
+INSERT INTO otl_mst_tpromocode (promo_code, discount_amount, min_amount, max_amount, is_percentage, status, end_date) VALUES
+('PICK UP', 25, 200, 600, 'N', 'Y', '2099-12-31 23:59:59'),
+('DINE-IN', 15, 0, 0, 'Y', 'Y', '2024-12-31 23:59:59');

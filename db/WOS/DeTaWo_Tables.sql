@@ -88,6 +88,8 @@ CREATE TABLE otl_trn_tkot (
   order_creation char(1) DEFAULT 'N',
   estimated_pickup_time varchar(64),
   delivery_km decimal(12,2),
+  order_status varchar(32),
+  payment_status varchar(32),
   PRIMARY KEY (kot_gid)
 );
 

@@ -126,7 +126,7 @@ namespace StoryboardAPI.Controllers
         {
             string c_code = SchemaNameConvert(Request.Headers.GetValues("c_code").FirstOrDefault());
             string promo_count = Request.Headers.GetValues("promo_count").FirstOrDefault();
-            msSQL = "SELECT customer_phone, COUNT(kot_gid) AS total_orders FROM " + c_code + " .otl_trn_tkot " + "WHERE  customer_phone = '" + SqlEscape(values.order_gid) + "' AND order_status = 'CONFIRMED' AND payment_status = 'PAID'" + " " + "GROUP BY customer_phone HAVING COUNT(kot_gid) = '" + SqlEscape(promo_count) + "'";
+            msSQL = "SELECT customer_phone, COUNT(kot_gid) AS total_orders FROM " + c_code + " .otl_trn_tkot " + "WHERE  customer_phone = (select customer_phone from " + c_code + ".otl_trn_tkot where kot_gid = '" + SqlEscape(values.order_gid) + "') AND order_status = 'CONFIRMED' AND payment_status = 'PAID'" + " " + "GROUP BY customer_phone HAVING COUNT(kot_gid) >= '" + SqlEscape(promo_count) + "'";
             promoreader = objdbconn.GetDataReader(msSQL);
             if (promoreader.Read())
             {

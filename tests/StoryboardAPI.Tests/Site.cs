@@ -29,6 +29,19 @@ namespace StoryboardAPI.Tests
             return JObject.Parse(response.Content.ReadAsStringAsync().Result);
         }
 
+        /// <summary>Post with more request headers, given as name, value pairs.</summary>
+        public static JObject PostWith(string controllerAction, object body, string c_code, params string[] headers)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, Api + controllerAction)
+            {
+                Content = new StringContent(JObject.FromObject(body).ToString(), Encoding.UTF8, "application/json")
+            };
+            request.Headers.Add("c_code", c_code);
+            for (int i = 0; i < headers.Length; i += 2)
+                request.Headers.Add(headers[i], headers[i + 1]);
+            return JObject.Parse(http.SendAsync(request).Result.Content.ReadAsStringAsync().Result);
+        }
+
         public static void Exec(string sql)
         {
             using (var connection = new MySqlConnection(Conn))
