@@ -94,3 +94,13 @@ INSERT INTO crm_smm_whatsapp (wvalue, branch_gid, B2B) VALUES
 INSERT INTO otl_mst_tpromocode (promo_code, discount_amount, min_amount, max_amount, is_percentage, status, end_date) VALUES
 ('PICK UP', 25, 200, 600, 'N', 'Y', '2099-12-31 23:59:59'),
 ('DINE-IN', 15, 0, 0, 'Y', 'Y', '2024-12-31 23:59:59');
+
+-- Expense tracker and WhatsApp invoices (api/WOSCustomize): the branch of WhatsApp channel ch-demo-30, whose manager
+-- +919800000030 gets order summaries, the shop's WhatsApp keys and one employee of the expense tracker.
+INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, manager_number, order_detailsmsg, waworkspace_id, wachannel_id, bird_token)
+VALUES ('HBRM0030', 'Demo Kitchen Nungambakkam', '+919800000030', 'Y', 'ws-demo', 'ch-demo-30', 'AccessKey demo-bird-key');
+
+INSERT INTO otl_mst_whatsappkeys (waworkspace_id, waaccess_token, wacatalouge_id, manager_number, meta_phone_id, wachannel_id, bird_token)
+VALUES ('ws-demo', '', '', '+919800000030', '', 'ch-demo-30', 'AccessKey demo-bird-key');
+
+INSERT INTO vcx_mst_texpense2employee (employee_number, company_code, user_gid) VALUES ('+919800000031', 'demo', 'USR0031');

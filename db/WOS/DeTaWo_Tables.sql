@@ -58,6 +58,10 @@ CREATE TABLE hrm_mst_tbranch (
   porter_req_id varchar(64),
   default_delivery_charges varchar(16) DEFAULT '0',
   order_value varchar(16) DEFAULT '0',
+  order_detailsmsg char(1) DEFAULT 'N',
+  waworkspace_id varchar(64),
+  wachannel_id varchar(64),
+  bird_token varchar(255),
   PRIMARY KEY (branch_gid)
 );
 
@@ -90,6 +94,13 @@ CREATE TABLE otl_trn_tkot (
   delivery_km decimal(12,2),
   order_status varchar(32),
   payment_status varchar(32),
+  order_id varchar(32),
+  created_date datetime,
+  payment_message text,
+  general_details text,
+  manager_message text,
+  owner_message text,
+  table_number varchar(16),
   PRIMARY KEY (kot_gid)
 );
 
@@ -244,4 +255,22 @@ CREATE TABLE crm_smm_whatsapp (
   branch_gid varchar(32) NOT NULL,
   B2B char(1) DEFAULT 'N',
   PRIMARY KEY (wvalue, branch_gid)
+);
+
+CREATE TABLE otl_mst_whatsappkeys (
+  waworkspace_id varchar(64) NOT NULL,
+  waaccess_token varchar(255),
+  wacatalouge_id varchar(64),
+  manager_number varchar(32),
+  meta_phone_id varchar(64),
+  wachannel_id varchar(64),
+  bird_token varchar(255),
+  PRIMARY KEY (waworkspace_id)
+);
+
+CREATE TABLE vcx_mst_texpense2employee (
+  employee_number varchar(32) NOT NULL,
+  company_code varchar(64) NOT NULL,
+  user_gid varchar(32),
+  PRIMARY KEY (employee_number, company_code)
 );
