@@ -62,6 +62,9 @@ CREATE TABLE hrm_mst_tbranch (
   waworkspace_id varchar(64),
   wachannel_id varchar(64),
   bird_token varchar(255),
+  upi_id varchar(64),
+  upi_project_id varchar(64),
+  upi_version_id varchar(64),
   PRIMARY KEY (branch_gid)
 );
 
@@ -273,4 +276,44 @@ CREATE TABLE vcx_mst_texpense2employee (
   company_code varchar(64) NOT NULL,
   user_gid varchar(32),
   PRIMARY KEY (employee_number, company_code)
+);
+
+CREATE TABLE otl_trn_whatsappinvoice (
+  pinvoice_gid varchar(32) NOT NULL,
+  invoice_date date,
+  customer_name varchar(255),
+  customer_contactnumber varchar(32),
+  customer_address varchar(1024),
+  customer_email varchar(255),
+  invoice_details text,
+  qty_invoice int DEFAULT 1,
+  invoice_amount varchar(32),
+  raisedby_number varchar(32),
+  raised_date datetime,
+  branch_gid varchar(32),
+  currency_gid varchar(32),
+  currency_code varchar(8),
+  payment_link varchar(1024),
+  payment_id varchar(64),
+  pdf_url varchar(1024),
+  invoice_send char(1) DEFAULT 'N',
+  payment_status varchar(16),
+  paid_on datetime,
+  payment_send char(1) DEFAULT 'N',
+  PRIMARY KEY (pinvoice_gid)
+);
+
+CREATE TABLE otl_trn_twhatsapptemplate (
+  branch_gid varchar(32) NOT NULL,
+  template_message_purpose varchar(64) NOT NULL,
+  project_id varchar(64),
+  version_id varchar(64),
+  PRIMARY KEY (branch_gid, template_message_purpose)
+);
+
+CREATE TABLE crm_trn_tcurrencyexchange (
+  currencyexchange_gid varchar(32) NOT NULL,
+  currency_code varchar(8),
+  default_currency char(1) DEFAULT 'N',
+  PRIMARY KEY (currencyexchange_gid)
 );

@@ -1,4 +1,5 @@
 using Newtonsoft.Json.Linq;
+using QRCoder;
 using System;
 using System.Linq;
 using System.Net.Http;
@@ -148,6 +149,87 @@ namespace StoryboardAPI.Tests
             Site.Post("WOSCustomize/sendorderdetails", new { order_id, identifierValue = Manager });
 
             Assert.Contains("Order Type:*DINE-IN*\nCustomer No:*+919840001111*\nTable No:*7*", (string)Sent("Order No:*" + order_id + "*").Single()["body"]["text"]["text"]);
+        }
+
+        // Invoices of channel ch-demo-30 (HBRM0030) are paid by Razorpay or UPI (demokitchen@okaxis), of ch-demo-31 (HBRM0031) by Stripe.
+        const string Blob = "http://127.0.0.1:10000/devstoreaccount1/";
+
+        static JObject Invoice(string payment_gateway, string channelId, string phone, string amount = "1250.50")
+        {
+            var answer = Site.PostWith("WOSCustomize/whatsappinvoiceform", new
+            {
+                identifierValue = Manager,
+                message = new { channelId },
+                formResponse = new { jsonResponse = new { customer_name = "Anitha", customer_contactnumber = phone, customer_address = "12 Lake Road, Chennai", details = "Catering for 20", amount } }
+            }, Site.Shop, "payment_gateway", payment_gateway);
+            Assert.Equal("200", (string)answer["api_message"]);
+            return answer;
+        }
+
+        static string Invoiced(string pinvoice_gid, string column)
+        {
+            return Site.ScalarWhen("select " + column + " from otl_trn_whatsappinvoice where pinvoice_gid='" + pinvoice_gid + "'", v => v != "");
+        }
+
+        static JObject[] Templates(string phone)
+        {
+            return Sent("\"identifierValue\": \"+91" + phone + "\"").Where(b => b["template"] != null).ToArray();
+        }
+
+        [Fact]
+        public void WhatsAppInvoiceIsStoredWithItsPaymentLinkAndSentToTheCustomer()
+        {
+            string phone = Site.NewId("98").Substring(0, 10);
+            var form = Invoice("RAZORPAY", "ch-demo-30", phone);
+            string gid = (string)form["pinvoice_gid"];
+
+            Assert.Equal("HBRM0030|200|invoice-project|invoice-v1", form["branch_gid"] + "|" + form["template_status"] + "|" + form["project_id"] + "|" + form["version_id"]);
+            Assert.StartsWith("i/", Invoiced(gid, "payment_link"));
+            Assert.Equal("Anitha|+91" + phone + "|12 Lake Road, Chennai|Catering for 20|1250.50|" + Manager + "|HBRM0030|INR", Invoiced(gid,
+                "concat_ws('|', customer_name, customer_contactnumber, customer_address, invoice_details, invoice_amount, raisedby_number, branch_gid, currency_code)"));
+            var link = JObject.Parse((string)Site.Received("/razorpay/v1/payment_links").Single(r => ((string)r["body"]).Contains(gid))["body"]);
+            Assert.Equal(125050, (double)link["amount"]);
+            Assert.Equal(Invoiced(gid, "payment_id"), (string)link["reference_id"]);
+            Assert.Equal("201", (string)Site.Post("WOSCustomize/Checkpdfandpaymenturl", new { pinvoice_gid = gid })["api_message"]);   // no PDF yet
+
+            var sent = Site.Post("WOSCustomize/Sendinvoicetocustomer", new { pinvoice_gid = gid, branch_gid = "HBRM0030", project_id = "invoice-project", version_id = "invoice-v1" });
+
+            Assert.Equal("200", (string)sent["api_message"]);
+            Assert.Equal("Y", Invoiced(gid, "invoice_send"));
+            var template = Templates(phone).Single()["template"];
+            Assert.Equal("invoice-project", (string)template["projectId"]);
+            Assert.Equal(Invoiced(gid, "payment_link") + "|1250.50|Anitha", template["parameters"][2]["value"] + "|" + template["parameters"][3]["value"] + "|" + template["parameters"][1]["value"]);
+        }
+
+        [Fact]
+        public void StripeInvoiceKeepsItsPaymentLinkId()
+        {
+            string gid = (string)Invoice("STRIPE", "ch-demo-31", Site.NewId("98").Substring(0, 10), "99.99")["pinvoice_gid"];
+
+            string link = Invoiced(gid, "payment_link");
+            Assert.StartsWith("plink_", link);
+            Assert.Equal(link, Invoiced(gid, "payment_id"));
+            string form = Uri.UnescapeDataString((string)Site.Received("/stripe/v1/payment_links").Single(r => ((string)r["body"]).Contains(gid))["body"]);
+            Assert.Contains("line_items[0][price_data][currency]=INR&line_items[0][price_data][unit_amount]=9999&", form);
+        }
+
+        [Fact]
+        public void UpiInvoiceIsPaidThroughAQrCodeOfItsUpiLink()
+        {
+            string phone = Site.NewId("98").Substring(0, 10);
+            string gid = (string)Invoice("QR_UPI", "ch-demo-30", phone)["pinvoice_gid"];
+
+            string link = Invoiced(gid, "payment_link");
+            string reference = Invoiced(gid, "payment_id");
+            Assert.StartsWith("storyboard/demo/WOS/InvoiceQR/", link);
+            Assert.StartsWith("demo|RQST", reference);
+            string upi = "upi://pay?pa=demokitchen%40okaxis&pn=Demo%20Kitchen%20Nungambakkam&am=1250.50&cu=INR&tn=Invoice%20" + gid + "&tr=demo%7C" + reference.Substring(5);
+            Assert.Equal(new PngByteQRCode(new QRCodeGenerator().CreateQrCode(upi, QRCodeGenerator.ECCLevel.Q)).GetGraphic(10), bird.GetByteArrayAsync(Blob + link).Result);
+
+            Assert.Equal("200", (string)Site.Post("WOSCustomize/UPISendinvoicetocustomer", new { pinvoice_gid = gid, branch_gid = "HBRM0030", project_id = "invoice-project", version_id = "invoice-v1" })["api_message"]);
+            var templates = Templates(phone);
+            Assert.Equal("invoice-project|upi-project", templates[0]["template"]["projectId"] + "|" + templates[1]["template"]["projectId"]);
+            Assert.Equal(link, (string)templates[1]["template"]["parameters"][0]["value"]);
         }
     }
 }
