@@ -65,6 +65,8 @@ CREATE TABLE hrm_mst_tbranch (
   upi_id varchar(64),
   upi_project_id varchar(64),
   upi_version_id varchar(64),
+  branch_logo_path varchar(255),
+  authorized_sign_path varchar(255),
   PRIMARY KEY (branch_gid)
 );
 

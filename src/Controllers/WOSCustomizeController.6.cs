@@ -212,12 +212,12 @@ namespace StoryboardAPI.Controllers
                 
                     // create datasource for invoice(crystal report) 
 
-                    OdbcConnection DbConnection = new OdbcConnection();
+                    MySqlConnection DbConnection = new MySqlConnection();
                     DbConnection.ConnectionString = objdbconn.GetConnectionString();
-                    OdbcCommand DbCommand = new OdbcCommand();
+                    MySqlCommand DbCommand = new MySqlCommand();
                     DbCommand.Connection = DbConnection;
                     System.Data.DataSet SqlDs = new System.Data.DataSet();
-                    OdbcDataAdapter da = new OdbcDataAdapter();
+                    MySqlDataAdapter da = new MySqlDataAdapter();
 
                     System.Drawing.Image logoimage = System.Drawing.Image.FromFile(values.branch_logo_path);
                     System.Drawing.Image authorizedimage = System.Drawing.Image.FromFile(values.authorized_sign_path);

@@ -3,6 +3,7 @@ using QRCoder;
 using System;
 using System.Linq;
 using System.Net.Http;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -187,7 +188,7 @@ namespace StoryboardAPI.Tests
             Assert.StartsWith("i/", Invoiced(gid, "payment_link"));
             Assert.Equal("Anitha|+91" + phone + "|12 Lake Road, Chennai|Catering for 20|1250.50|" + Manager + "|HBRM0030|INR", Invoiced(gid,
                 "concat_ws('|', customer_name, customer_contactnumber, customer_address, invoice_details, invoice_amount, raisedby_number, branch_gid, currency_code)"));
-            var link = JObject.Parse((string)Site.Received("/razorpay/v1/payment_links").Single(r => ((string)r["body"]).Contains(gid))["body"]);
+            var link = JObject.Parse((string)Site.Received("/razorpay/v1/payment_links").Last(r => ((string)r["body"]).Contains("v1=" + gid + "&v2=demo"))["body"]);
             Assert.Equal(125050, (double)link["amount"]);
             Assert.Equal(Invoiced(gid, "payment_id"), (string)link["reference_id"]);
             Assert.Equal("201", (string)Site.Post("WOSCustomize/Checkpdfandpaymenturl", new { pinvoice_gid = gid })["api_message"]);   // no PDF yet
@@ -209,7 +210,7 @@ namespace StoryboardAPI.Tests
             string link = Invoiced(gid, "payment_link");
             Assert.StartsWith("plink_", link);
             Assert.Equal(link, Invoiced(gid, "payment_id"));
-            string form = Uri.UnescapeDataString((string)Site.Received("/stripe/v1/payment_links").Single(r => ((string)r["body"]).Contains(gid))["body"]);
+            string form = Site.Received("/stripe/v1/payment_links").Select(r => Uri.UnescapeDataString((string)r["body"])).Last(b => b.Contains("v1=" + gid + "&v2=demo"));
             Assert.Contains("line_items[0][price_data][currency]=INR&line_items[0][price_data][unit_amount]=9999&", form);
         }
 
@@ -230,6 +231,65 @@ namespace StoryboardAPI.Tests
             var templates = Templates(phone);
             Assert.Equal("invoice-project|upi-project", templates[0]["template"]["projectId"] + "|" + templates[1]["template"]["projectId"]);
             Assert.Equal(link, (string)templates[1]["template"]["parameters"][0]["value"]);
+        }
+
+        static string RaisedInvoice(string branch, string amount, string currency = "INR")
+        {
+            string gid = Site.NewId("VSOP");
+            Site.Exec("insert into otl_trn_whatsappinvoice (pinvoice_gid, invoice_date, customer_name, customer_contactnumber, customer_address, invoice_details, invoice_amount, raisedby_number, raised_date, branch_gid, currency_code, payment_link) values ('"
+                + gid + "', curdate(), 'Anitha', '+919840012345', '12 Lake Road, Chennai', 'Catering for 20', '" + amount + "', '" + Manager + "', now(), '" + branch + "', '" + currency + "', 'i/demo')");
+            return gid;
+        }
+
+        /// <summary>The text of the invoice's PDF in blob storage, once generatepdf's thread has stored its link.</summary>
+        static string Pdf(string pinvoice_gid)
+        {
+            string url = Invoiced(pinvoice_gid, "pdf_url");
+            Assert.StartsWith("storyboard/demo/WOS/Invoice/", url);
+            byte[] pdf = bird.GetByteArrayAsync(Blob + url).Result;
+            Assert.Equal("%PDF-", Encoding.ASCII.GetString(pdf, 0, 5));
+            return Encoding.ASCII.GetString(pdf);
+        }
+
+        [Fact]
+        public void InvoicePdfWithItsRowsAndAmountInWordsGoesToBlobStorage()
+        {
+            string gid = RaisedInvoice("HBRM0030", "1250.50");
+
+            Assert.Equal("200", (string)Site.Post("WOSCustomize/generatepdf", new { pinvoice_gid = gid })["api_message"]);
+
+            string pdf = Pdf(gid);
+            foreach (var line in new[] { "amount_in_words: ONE THOUSAND TWO HUNDRED AND FIFTY RUPEES AND FIFTY PAISA ONLY", "invoice_amount: 1,250.50",
+                "customer_name: Anitha", "customer_mobile: +919840012345", "billing_address: 12 Lake Road, Chennai", "invoice_refno: " + gid,
+                "product_name: Catering for 20", "qty: 1", "product_total: 1,250.50", "branch_logo: \\(image, " })
+                Assert.Contains("(  " + line, pdf);
+            Assert.Equal("200", (string)Site.Post("WOSCustomize/Checkpdfandpaymenturl", new { pinvoice_gid = gid })["api_message"]);
+        }
+
+        [Fact]
+        public void AmountInWordsFollowsTheInvoiceCurrency()
+        {
+            string pounds = RaisedInvoice("HBRM0030", "2005", "GBP");
+            string rupees = RaisedInvoice("HBRM0030", "1000000.05");
+
+            Site.Post("WOSCustomize/generatepdf", new { pinvoice_gid = pounds });
+            Site.Post("WOSCustomize/generatepdf", new { pinvoice_gid = rupees });
+
+            Assert.Contains("amount_in_words: TWO THOUSAND AND FIVE POUNDS ONLY)", Pdf(pounds));
+            Assert.Contains("amount_in_words: ONE MILLION RUPEES AND FIVE PAISA ONLY)", Pdf(rupees));
+        }
+
+        [Fact]
+        public void NoPdfWithoutTheBranchLogoAndSignature()
+        {
+            string branch = Site.NewId("HBRM");
+            Site.Exec("insert into hrm_mst_tbranch (branch_gid, branch_logo_path, authorized_sign_path) values ('" + branch + "', './branch/HBRM0030/logo.png', './branch/" + branch + "/sign.png')");
+            string missingFile = RaisedInvoice(branch, "100");
+            string noPaths = RaisedInvoice("HBRM0031", "100");
+
+            Assert.Equal("201", (string)Site.Post("WOSCustomize/generatepdf", new { pinvoice_gid = missingFile })["api_message"]);
+            Assert.Equal("202", (string)Site.Post("WOSCustomize/generatepdf", new { pinvoice_gid = noPaths })["api_message"]);
+            Assert.Null((string)Site.Post("WOSCustomize/generatepdf", new { pinvoice_gid = "VSOP-unknown" })["api_message"]);
         }
     }
 }
