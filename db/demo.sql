@@ -98,10 +98,11 @@ INSERT INTO otl_mst_tpromocode (promo_code, discount_amount, min_amount, max_amo
 -- Expense tracker and WhatsApp invoices (api/WOSCustomize): the branch of WhatsApp channel ch-demo-30, whose manager
 -- +919800000030 gets order summaries, paid by Razorpay or UPI (its invoice templates below); the branch of channel ch-demo-31,
 -- paid by Stripe; the shop's WhatsApp keys and one employee of the expense tracker. Invoices are in rupees; HBRM0030's
--- logo and signature for the invoice PDF are in the UI folder (Web.config localUI_path: db/ui).
-INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, manager_number, order_detailsmsg, waworkspace_id, wachannel_id, bird_token, payment_gateway, key1, key2, upi_id, upi_project_id, upi_version_id, branch_logo_path, authorized_sign_path)
-VALUES ('HBRM0030', 'Demo Kitchen Nungambakkam', '+919800000030', 'Y', 'ws-demo', 'ch-demo-30', 'AccessKey demo-bird-key', 'RAZORPAY', 'rzp_test_demo30', 'demo_secret30', 'demokitchen@okaxis', 'upi-project', 'upi-v1', './branch/HBRM0030/logo.png', './branch/HBRM0030/sign.png'),
-('HBRM0031', 'Demo Kitchen Besant Nagar', '+919800000031', 'N', 'ws-demo', 'ch-demo-31', 'AccessKey demo-bird-key', 'STRIPE', 'sk_test_demo31', '', '', '', '', '', '');
+-- logo and signature for the invoice PDF are in the UI folder (Web.config localUI_path: db/ui); paid customers are sent back
+-- to the branches' WhatsApp numbers.
+INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, manager_number, order_detailsmsg, waworkspace_id, wachannel_id, bird_token, payment_gateway, key1, key2, upi_id, upi_project_id, upi_version_id, branch_logo_path, authorized_sign_path, waphone_number)
+VALUES ('HBRM0030', 'Demo Kitchen Nungambakkam', '+919800000030', 'Y', 'ws-demo', 'ch-demo-30', 'AccessKey demo-bird-key', 'RAZORPAY', 'rzp_test_demo30', 'demo_secret30', 'demokitchen@okaxis', 'upi-project', 'upi-v1', './branch/HBRM0030/logo.png', './branch/HBRM0030/sign.png', '+919800000039'),
+('HBRM0031', 'Demo Kitchen Besant Nagar', '+919800000031', 'N', 'ws-demo', 'ch-demo-31', 'AccessKey demo-bird-key', 'STRIPE', 'sk_test_demo31', '', '', '', '', '', '', '+919800000038');
 
 INSERT INTO otl_trn_twhatsapptemplate (branch_gid, template_message_purpose, project_id, version_id) VALUES
 ('HBRM0030', 'WHATSAPP INVOICE', 'invoice-project', 'invoice-v1'),

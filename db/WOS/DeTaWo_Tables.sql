@@ -67,6 +67,7 @@ CREATE TABLE hrm_mst_tbranch (
   upi_version_id varchar(64),
   branch_logo_path varchar(255),
   authorized_sign_path varchar(255),
+  waphone_number varchar(32),
   PRIMARY KEY (branch_gid)
 );
 

@@ -94,7 +94,7 @@ namespace StoryboardAPI.Tests
         {
             for (int i = 0; ; i++)
             {
-                var sent = Site.Received("/channels/ch-demo-30/messages").Select(r => JObject.Parse((string)r["body"])).Where(b => b.ToString().Contains(text)).ToArray();
+                var sent = Site.Received("/bird/workspaces/ws-demo/channels/").Select(r => JObject.Parse((string)r["body"])).Where(b => b.ToString().Contains(text)).ToArray();
                 if (sent.Length > 0 || i == 25)
                     return sent;
                 Thread.Sleep(200);
@@ -233,11 +233,11 @@ namespace StoryboardAPI.Tests
             Assert.Equal(link, (string)templates[1]["template"]["parameters"][0]["value"]);
         }
 
-        static string RaisedInvoice(string branch, string amount, string currency = "INR")
+        static string RaisedInvoice(string branch, string amount, string currency = "INR", string phone = "+919840012345")
         {
             string gid = Site.NewId("VSOP");
             Site.Exec("insert into otl_trn_whatsappinvoice (pinvoice_gid, invoice_date, customer_name, customer_contactnumber, customer_address, invoice_details, invoice_amount, raisedby_number, raised_date, branch_gid, currency_code, payment_link) values ('"
-                + gid + "', curdate(), 'Anitha', '+919840012345', '12 Lake Road, Chennai', 'Catering for 20', '" + amount + "', '" + Manager + "', now(), '" + branch + "', '" + currency + "', 'i/demo')");
+                + gid + "', curdate(), 'Anitha', '" + phone + "', '12 Lake Road, Chennai', 'Catering for 20', '" + amount + "', '" + Manager + "', now(), '" + branch + "', '" + currency + "', 'i/demo')");
             return gid;
         }
 
@@ -290,6 +290,50 @@ namespace StoryboardAPI.Tests
             Assert.Equal("201", (string)Site.Post("WOSCustomize/generatepdf", new { pinvoice_gid = missingFile })["api_message"]);
             Assert.Equal("202", (string)Site.Post("WOSCustomize/generatepdf", new { pinvoice_gid = noPaths })["api_message"]);
             Assert.Null((string)Site.Post("WOSCustomize/generatepdf", new { pinvoice_gid = "VSOP-unknown" })["api_message"]);
+        }
+
+        static JObject Paid(string pinvoice_gid)
+        {
+            return Site.Post("WOSCustomize/updateInvoicePayment", new { c_code = Site.Shop, pinvoice_gid });
+        }
+
+        [Fact]
+        public void PaidInvoiceIsMarkedAndConfirmedToCustomerAndRaiser()
+        {
+            string phone = Site.NewId("98").Substring(0, 10);
+            string gid = RaisedInvoice("HBRM0030", "1250.50", phone: "+91" + phone);
+
+            var answer = Paid(gid);
+
+            Assert.True((bool)answer["status"]);
+            Assert.Equal("https://wa.me/919800000039", (string)answer["redirect_URL"]);
+            Assert.Equal("Paid|1", Invoiced(gid, "concat_ws('|', payment_status, paid_on > now() - interval 1 minute)"));
+            Assert.Equal("Y", Site.ScalarWhen("select payment_send from otl_trn_whatsappinvoice where pinvoice_gid='" + gid + "'", v => v == "Y"));
+            var template = Templates(phone).Single()["template"];
+            Assert.Equal("paid-project|pinvoice_gid", template["projectId"] + "|" + template["parameters"][0]["key"]);
+            Assert.Contains(gid, (string)template["parameters"][0]["value"]);
+            var raiser = Sent("Invoice No:*" + gid + "*").Single();
+            Assert.Equal(Manager, (string)raiser["receiver"]["contacts"][0]["identifierValue"]);
+            Assert.Contains("Customer No:*+91" + phone + "*\n\nPaid Amount:*1250.50*", (string)raiser["body"]["text"]["text"]);
+            Assert.Equal("HBRM0030|outgoing|text|accepted", Site.Scalar("select concat_ws('|', branch_gid, direction, type, status) from crm_trn_twhatsappmessages where message_text like '%No is " + gid + ". %'"));
+        }
+
+        [Fact]
+        public void CustomerIsConfirmedOnceAndOnlyWithATemplate()
+        {
+            string phone = Site.NewId("98").Substring(0, 10);
+            string twice = RaisedInvoice("HBRM0030", "100", phone: "+91" + phone);
+            string noTemplate = RaisedInvoice("HBRM0031", "100", phone: "+91" + phone);
+
+            Paid(twice);
+            Sent("Invoice No:*" + twice + "*");
+            Paid(twice);
+            Paid(noTemplate);
+
+            Assert.Single(Sent("Invoice No:*" + noTemplate + "*"));       // the raiser hears of it all the same
+            Assert.Single(Sent("Invoice No:*" + twice + "*"));
+            Assert.Single(Templates(phone));
+            Assert.Equal("N", Invoiced(noTemplate, "payment_send"));
         }
     }
 }
