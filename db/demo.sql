@@ -89,6 +89,63 @@ INSERT INTO crm_smm_whatsapp (wvalue, branch_gid, B2B) VALUES
 ('919840000020', 'HBRM0020', 'Y'),
 ('919840000021', 'HBRM0020', 'N');
 
+-- WhatsApp online ordering (api/WosOnline): a branch with its Bird WhatsApp channel, Razorpay split link, manager and
+-- owner messages, confirmation mail through the company's SMTP account (maildev), Petpooja / EposNow keys, pincodes,
+-- order types and two products; a second branch delivering through QWQER by distance.
+INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, address1, latitude_from, longitude_from, default_delivery_charges, payment_gateway, key1, key2, gateway_variation, addon1, addon2, charges_amount, charges_amount_flag, delivery_partner,
+  waworkspace_id, wachannel_id, bird_token, waphone_number, manager_number, manager_mail, msgsend_manger, msgsend_owner, owner_number, owner_project_id, owner_version_id, confirm_mail,
+  PP_flag, pp_app_key, pp_app_secret, pp_access_token, pp_restid, eposnow_token)
+VALUES ('HBRM0080', 'Demo Kitchen Online', 'Usman Road, T. Nagar, Chennai, Tamil Nadu 600017', '13.0418', '80.2341', '40', 'RAZORPAY', 'rzp_test_online', 'online_secret', 'split', '0.05', '0', 0, 'Y', 'WOS',
+  'ws-demo', 'ch-demo', 'AccessKey demo-bird-key', '+919800000020', '+919800000021', 'manager@demo.local', 'Y', 'Y', '+919800000022', 'tpl-new-order', 'v1', 'Y',
+  'Y', 'pp-app-key', 'pp-app-secret', 'pp-access-token', 'PPREST20', 'ZXBvcy1rZXk6ZXBvcy1zZWNyZXQ=');
+INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, delivery_partner, latitude_from, longitude_from) VALUES ('HBRM0081', 'Demo Kitchen T Nagar (QWQER)', 'QWQER', '13.0418', '80.2341');
+INSERT INTO adm_mst_tpincode (pincode_code, deliverycost, branch_gid) VALUES ('600017', 45, 'HBRM0080'), ('600040', 60, 'HBRM0080');
+INSERT INTO otl_mst_tonlineordertype (branch_gid, order_type) VALUES ('HBRM0080', 'DELIVERY'), ('HBRM0080', 'PICK UP'), ('HBRM0080', 'DINE-IN');
+INSERT INTO pmr_mst_tproduct (product_gid, product_code, product_name, product_image, product_desc) VALUES
+('PPTM0001', '1001', 'Masala Dosa', 'dosa.png', 'Crisp dosa with potato masala'), ('PPTM0002', '1002', 'Filter Coffee', 'coffee.png', 'Madras filter coffee');
+INSERT INTO otl_trn_branch2product (branch2product_gid, branch_gid, product_gid) VALUES ('BPRO0001', 'HBRM0080', 'PPTM0001'), ('BPRO0002', 'HBRM0080', 'PPTM0002');
+INSERT INTO otl_trn_twhatsapptemplate (template_message_purpose, branch_gid, project_id, version_id) VALUES ('PAYMENT LINK', 'HBRM0080', 'tpl-payment-link', 'v1');
+INSERT INTO otl_trn_paymentlinkaccounts (account_id, branch_gid, acc_type) VALUES ('acc_ALL0020', 'HBRM0080', 'ALL');
+
+-- Multi-branch WhatsApp ordering (api/WosINmultibranches, api/INbranchwise): three branches, each serving one pincode of
+-- the Google stand-in's places with its zone, products with a stock list, and the company's mail server (maildev).
+UPDATE adm_mst_tcompany SET company_mail = 'orders@demo.test', pop_server = 'localhost', pop_port = 1025, pop_username = 'orders@demo.test', pop_password = 'demo-mail' WHERE company_gid = '1';
+
+INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, created_date, payment_gateway, key1, key2, promo_flag, addon1, additional_charges, delivery_partner, delivery_token,
+  latitude_from, longitude_from, default_tot_amount, waworkspace_id, wachannel_id, bird_token, waphone_number, msgsend_manger, manager_number,
+  msgsend_owner, owner_number, owner_project_id, owner_version_id, confirm_mail, manager_mail, address1, branch_location) VALUES
+('HBRM0070', 'Demo Kitchen Koramangala', '2024-01-01 09:00:00', 'RAZORPAY', 'rzp_test_inmb70', 'inmb_secret70', 'N', '0.10', 'N', 'PORTER', 'porter-inmb-key',
+  '12.9352', '77.6245', '1000', 'ws-demo-inmb', 'ch-demo-inmb', 'AccessKey demo-inmb-key', '+919800000070', 'Y', '+919800000071,+919800000072',
+  'Y', '+919800000073', 'prj-owner-demo', 'ver-1', 'Y', 'koramangala.manager@demo.test', '80 Feet Road, Koramangala', 'Koramangala'),
+('HBRM0071', 'Demo Kitchen Anna Nagar West', '2024-02-01 09:00:00', 'RAZORPAY', 'rzp_test_inmb71', 'inmb_secret71', 'Y', '0', 'N', 'LEPONT', 'lepont-inmb-key',
+  '13.0850', '80.2101', '1000', 'ws-demo-inmb', 'ch-demo-inmb', 'AccessKey demo-inmb-key', '+919800000074', 'N', '+919800000075',
+  'N', '', '', '', 'N', 'annanagar.manager@demo.test', '2nd Avenue, Anna Nagar', 'Anna Nagar'),
+('HBRM0072', 'Demo Kitchen Malleshwaram', '2024-03-01 09:00:00', 'RAZORPAY', 'rzp_test_inmb72', 'inmb_secret72', 'N', '0', 'Y', '', '',
+  '13.0035', '77.5709', '1000', 'ws-demo-inmb', 'ch-demo-inmb', 'AccessKey demo-inmb-key', '+919800000076', 'N', '+919800000077',
+  'N', '', '', '', 'N', 'malleshwaram.manager@demo.test', 'Sampige Road, Malleshwaram', 'Malleshwaram');
+
+INSERT INTO otl_trn_paymentlinkaccounts (account_id, branch_gid, acc_type) VALUES
+('acc_ALL0070', 'HBRM0070', 'ALL'),
+('acc_ALL0071', 'HBRM0071', 'ALL'),
+('acc_ALL0072', 'HBRM0072', 'ALL');
+
+INSERT INTO adm_mst_tpincode (pincode_code, deliverycost, branch_gid, zone_gid) VALUES
+('560038', 40, 'HBRM0070', 'ZONE-EAST'),
+('600001', 50, 'HBRM0071', 'ZONE-NORTH'),
+('560034', 30, 'HBRM0072', 'ZONE-BLR');
+
+INSERT INTO otl_trn_additionalcharges (branch_gid, order_type, name, service_charges) VALUES
+('HBRM0071', 'DELIVERY', 'Packing', 10),
+('HBRM0072', 'DELIVERY', 'Packing', 15);
+
+INSERT INTO pmr_mst_tproduct (product_gid, product_name) VALUES ('PPRT0070', 'Masala Dosa'), ('PPRT0071', 'Filter Coffee'), ('PPRT0072', 'Idli Vada');
+INSERT INTO otl_trn_branch2product (branch2product_gid, product_gid) VALUES ('OB2P0070', 'PPRT0070'), ('OB2P0071', 'PPRT0071'), ('OB2P0072', 'PPRT0072');
+INSERT INTO otl_trn_branch2productstock (product_gid, branch_gid) VALUES ('PPRT0072', 'HBRM0071');
+
+INSERT INTO crm_trn_tcurrencyexchange (symbol, default_currency) VALUES ('Rs.', 'Y');
+
+INSERT INTO otl_trn_tkot (kot_gid, kot_tot_price, line_items_total, contactperson_name, customer_phone) VALUES ('VSOP0070', 280, 280, 'Ravi', '+919840000070');
+
 -- Promo codes (api/WOSCustomize/PromoCodeApply): besides the DELIVERY promo above, a flat 25 off PICK UP orders of 200 to 600,
 -- and a DINE-IN promo that has ended.
 INSERT INTO otl_mst_tpromocode (promo_code, discount_amount, min_amount, max_amount, is_percentage, status, end_date) VALUES
@@ -109,7 +166,7 @@ INSERT INTO otl_trn_twhatsapptemplate (branch_gid, template_message_purpose, pro
 ('HBRM0030', 'INVOICE CONFIRMATION', 'paid-project', 'paid-v1'),
 ('HBRM0031', 'WHATSAPP INVOICE', 'invoice-project', 'invoice-v1');
 
-INSERT INTO crm_trn_tcurrencyexchange (currencyexchange_gid, currency_code, default_currency) VALUES ('CUEX0001', 'INR', 'Y');
+UPDATE crm_trn_tcurrencyexchange SET currencyexchange_gid = 'CUEX0001', currency_code = 'INR' WHERE default_currency = 'Y';
 
 INSERT INTO otl_mst_whatsappkeys (waworkspace_id, waaccess_token, wacatalouge_id, manager_number, meta_phone_id, wachannel_id, bird_token)
 VALUES ('ws-demo', '', '', '+919800000030', '', 'ch-demo-30', 'AccessKey demo-bird-key');

@@ -4,6 +4,11 @@ CREATE TABLE adm_mst_tcompany (
   company_name varchar(255),
   pincode_base char(1) DEFAULT 'N',
   roundoffweight char(1) DEFAULT 'N',
+  company_mail varchar(255),
+  pop_server varchar(255),
+  pop_port int,
+  pop_username varchar(255),
+  pop_password varchar(255),
   PRIMARY KEY (company_gid)
 );
 
@@ -58,16 +63,37 @@ CREATE TABLE hrm_mst_tbranch (
   porter_req_id varchar(64),
   default_delivery_charges varchar(16) DEFAULT '0',
   order_value varchar(16) DEFAULT '0',
-  order_detailsmsg char(1) DEFAULT 'N',
+  gateway_variation varchar(32),
+  charges_amount decimal(12,2) DEFAULT 0,
+  charges_amount_flag char(1) DEFAULT 'N',
   waworkspace_id varchar(64),
+  created_date datetime,
+  waaccess_token varchar(255),
+  wacatalouge_id varchar(64),
+  meta_phone_id varchar(64),
   wachannel_id varchar(64),
   bird_token varchar(255),
+  waphone_number varchar(32),
+  msgsend_manger char(1) DEFAULT 'N',
+  msgsend_owner char(1) DEFAULT 'N',
+  owner_number varchar(255),
+  PP_flag char(1) DEFAULT 'N',
+  owner_project_id varchar(64),
+  owner_version_id varchar(64),
+  confirm_mail char(1) DEFAULT 'N',
+  manager_mail varchar(255),
+  pp_app_key varchar(255),
+  pp_app_secret varchar(255),
+  pp_access_token varchar(255),
+  pp_restid varchar(64),
+  eposnow_token varchar(255),
+  branch_location varchar(255),
+  order_detailsmsg char(1) DEFAULT 'N',
   upi_id varchar(64),
   upi_project_id varchar(64),
   upi_version_id varchar(64),
   branch_logo_path varchar(255),
   authorized_sign_path varchar(255),
-  waphone_number varchar(32),
   PRIMARY KEY (branch_gid)
 );
 
@@ -98,14 +124,25 @@ CREATE TABLE otl_trn_tkot (
   order_creation char(1) DEFAULT 'N',
   estimated_pickup_time varchar(64),
   delivery_km decimal(12,2),
-  order_status varchar(32),
-  payment_status varchar(32),
   order_id varchar(32),
+  source char(1),
   created_date datetime,
-  payment_message text,
-  general_details text,
-  manager_message text,
-  owner_message text,
+  created_by varchar(32),
+  payment_method varchar(32),
+  order_status varchar(32),
+  contact_id varchar(64),
+  PP_order char(1) DEFAULT 'N',
+  payment_message char(1) DEFAULT 'N',
+  general_details char(1) DEFAULT 'N',
+  manager_message char(1) DEFAULT 'N',
+  owner_message char(1) DEFAULT 'N',
+  mail_sent char(1) DEFAULT 'N',
+  tracking_link varchar(255),
+  paymentupdated_date datetime,
+  message_id varchar(64),
+  payment_id varchar(64),
+  payment_status varchar(16),
+  dp_order varchar(64),
   table_number varchar(16),
   PRIMARY KEY (kot_gid)
 );
@@ -131,7 +168,13 @@ CREATE TABLE otl_trn_paymentlinkaccounts (
 CREATE TABLE adm_mst_tpincode (
   pincode_code varchar(16) NOT NULL,
   deliverycost decimal(12,2) DEFAULT 0,
-  branch_gid varchar(32) NOT NULL,
+  branch_gid varchar(32) NOT NULL DEFAULT '',
+  latitude varchar(32),
+  longitude varchar(32),
+  h3_index varchar(16),
+  city_h3_index varchar(16),
+  created_date datetime,
+  zone_gid varchar(32),
   PRIMARY KEY (pincode_code, branch_gid)
 );
 
@@ -225,12 +268,16 @@ CREATE TABLE pmr_mst_tproduct (
   product_gid varchar(32) NOT NULL,
   product_name varchar(255),
   product_weight decimal(12,3) DEFAULT 0,
+  product_code varchar(64),
+  product_image varchar(1024),
+  product_desc varchar(1024),
   PRIMARY KEY (product_gid)
 );
 
 CREATE TABLE otl_trn_branch2product (
   branch2product_gid varchar(32) NOT NULL,
   product_gid varchar(32),
+  branch_gid varchar(32),
   PRIMARY KEY (branch2product_gid)
 );
 
@@ -238,6 +285,12 @@ CREATE TABLE otl_trn_tkotdtl (
   kot_gid varchar(32) NOT NULL,
   kot_product_gid varchar(32) NOT NULL,
   product_quantity int DEFAULT 0,
+  kot_product_price decimal(12,2) DEFAULT 0,
+  product_amount decimal(12,2) DEFAULT 0,
+  currency varchar(8),
+  created_date datetime,
+  created_by varchar(32),
+  stock_status char(1) DEFAULT 'Y',
   PRIMARY KEY (kot_gid, kot_product_gid)
 );
 
@@ -260,7 +313,50 @@ CREATE TABLE crm_smm_whatsapp (
   wvalue varchar(32) NOT NULL,
   branch_gid varchar(32) NOT NULL,
   B2B char(1) DEFAULT 'N',
+  id varchar(64),
+  displayName varchar(255),
+  wkey varchar(32),
+  created_date datetime,
   PRIMARY KEY (wvalue, branch_gid)
+);
+
+CREATE TABLE otl_mst_tonlineordertype (
+  branch_gid varchar(32) NOT NULL,
+  order_type varchar(32) NOT NULL,
+  PRIMARY KEY (branch_gid, order_type)
+);
+
+CREATE TABLE otl_trn_twhatsapptemplate (
+  template_message_purpose varchar(64) NOT NULL,
+  branch_gid varchar(32) NOT NULL,
+  project_id varchar(64),
+  version_id varchar(64),
+  PRIMARY KEY (template_message_purpose, branch_gid)
+
+);
+
+CREATE TABLE crm_trn_tfiles (
+  file_gid varchar(32) NOT NULL,
+  message_gid varchar(64),
+  branch_gid varchar(32),
+  contact_gid varchar(64),
+  document_name varchar(255),
+  document_path varchar(512),
+  PRIMARY KEY (file_gid)
+);
+
+CREATE TABLE otl_trn_branch2productstock (
+  product_gid varchar(64) NOT NULL,
+  branch_gid varchar(32) NOT NULL,
+  PRIMARY KEY (product_gid, branch_gid)
+);
+
+CREATE TABLE crm_trn_tcurrencyexchange (
+  symbol varchar(8) NOT NULL,
+  default_currency char(1) DEFAULT 'N',
+  currencyexchange_gid varchar(32),
+  currency_code varchar(8),
+  PRIMARY KEY (symbol)
 );
 
 CREATE TABLE otl_mst_whatsappkeys (
@@ -304,19 +400,4 @@ CREATE TABLE otl_trn_whatsappinvoice (
   paid_on datetime,
   payment_send char(1) DEFAULT 'N',
   PRIMARY KEY (pinvoice_gid)
-);
-
-CREATE TABLE otl_trn_twhatsapptemplate (
-  branch_gid varchar(32) NOT NULL,
-  template_message_purpose varchar(64) NOT NULL,
-  project_id varchar(64),
-  version_id varchar(64),
-  PRIMARY KEY (branch_gid, template_message_purpose)
-);
-
-CREATE TABLE crm_trn_tcurrencyexchange (
-  currencyexchange_gid varchar(32) NOT NULL,
-  currency_code varchar(8),
-  default_currency char(1) DEFAULT 'N',
-  PRIMARY KEY (currencyexchange_gid)
 );

@@ -1,6 +1,7 @@
 using ems.utilities.Models;
 using Microsoft.Azure.Storage;
 using Microsoft.Azure.Storage.Blob;
+using MySql.Data.MySqlClient;
 using System;
 using System.Configuration;
 using System.IO;
@@ -12,7 +13,7 @@ namespace ems.utilities.Functions
 {
     /// <summary>
     /// Shared helpers of the controllers: the audit log, the ids handed out from adm_mst_tsequence, the stored
-    /// form of a password, mail, amounts in words and uploads to blob storage.
+    /// form of a password, mail, amounts in words and the upload to blob storage.
     /// </summary>
     public class cmnfunctions
     {
@@ -88,28 +89,6 @@ namespace ems.utilities.Functions
             }
         }
 
-        /// <summary>Uploads the stream as the blob blobName of the container (made when missing) of the storage
-        /// account that appSettings blob_connectionstring names. True when it is stored.</summary>
-        public bool UploadStream(string containerName, string blobName, string fileExtension, MemoryStream stream)
-        {
-            try
-            {
-                CloudStorageAccount account = CloudStorageAccount.Parse(ConfigurationManager.AppSettings["blob_connectionstring"]);
-                CloudBlobContainer container = account.CreateCloudBlobClient().GetContainerReference(containerName);
-                container.CreateIfNotExists();
-                CloudBlockBlob blob = container.GetBlockBlobReference(blobName);
-                blob.Properties.ContentType = MimeMapping.GetMimeMapping("file" + fileExtension);
-                stream.Position = 0;
-                blob.UploadFromStream(stream);
-                return true;
-            }
-            catch (Exception ex)
-            {
-                LogForAudit("*******Date*****" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "*****UploadStream*****" + containerName + "/" + blobName + "*****" + ex.Message, "/ErrorLog/Blob/" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
-                return false;
-            }
-        }
-
         /// <summary>Sends the mail as HTML through the SMTP server of Web.config's system.net/mailSettings.</summary>
         public result1 sendMail(MdlSendMail values)
         {
@@ -135,6 +114,31 @@ namespace ems.utilities.Functions
                 result.status = false;
             }
             return result;
+        }
+
+        /// <summary>Hands out the next id of the sequence code in AuthConn's own database.</summary>
+        public string GetMasterGID_SP(string pModule_Code)
+        {
+            return GetMasterGID(pModule_Code, new MySqlConnectionStringBuilder(new dbconn().GetConnectionString()).Database);
+        }
+
+        /// <summary>Stores the stream as the blob path in the container of the storage account of appSetting
+        /// blob_connectionstring; false when the upload failed.</summary>
+        public bool UploadStream(string container, string path, string extension, MemoryStream stream)
+        {
+            try
+            {
+                CloudBlobContainer blobContainer = CloudStorageAccount.Parse(ConfigurationManager.AppSettings["blob_connectionstring"]).CreateCloudBlobClient().GetContainerReference(container);
+                blobContainer.CreateIfNotExists();
+                stream.Position = 0;
+                blobContainer.GetBlockBlobReference(path).UploadFromStream(stream);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                LogForAudit("*******Date*****" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "*****UploadStream*****" + ex.Message, "/ErrorLog/Blob/" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
+                return false;
+            }
         }
     }
 }
