@@ -88,6 +88,12 @@ CREATE TABLE hrm_mst_tbranch (
   pp_restid varchar(64),
   eposnow_token varchar(255),
   branch_location varchar(255),
+  order_detailsmsg char(1) DEFAULT 'N',
+  upi_id varchar(64),
+  upi_project_id varchar(64),
+  upi_version_id varchar(64),
+  branch_logo_path varchar(255),
+  authorized_sign_path varchar(255),
   PRIMARY KEY (branch_gid)
 );
 
@@ -348,5 +354,50 @@ CREATE TABLE otl_trn_branch2productstock (
 CREATE TABLE crm_trn_tcurrencyexchange (
   symbol varchar(8) NOT NULL,
   default_currency char(1) DEFAULT 'N',
+  currencyexchange_gid varchar(32),
+  currency_code varchar(8),
   PRIMARY KEY (symbol)
+);
+
+CREATE TABLE otl_mst_whatsappkeys (
+  waworkspace_id varchar(64) NOT NULL,
+  waaccess_token varchar(255),
+  wacatalouge_id varchar(64),
+  manager_number varchar(32),
+  meta_phone_id varchar(64),
+  wachannel_id varchar(64),
+  bird_token varchar(255),
+  PRIMARY KEY (waworkspace_id)
+);
+
+CREATE TABLE vcx_mst_texpense2employee (
+  employee_number varchar(32) NOT NULL,
+  company_code varchar(64) NOT NULL,
+  user_gid varchar(32),
+  PRIMARY KEY (employee_number, company_code)
+);
+
+CREATE TABLE otl_trn_whatsappinvoice (
+  pinvoice_gid varchar(32) NOT NULL,
+  invoice_date date,
+  customer_name varchar(255),
+  customer_contactnumber varchar(32),
+  customer_address varchar(1024),
+  customer_email varchar(255),
+  invoice_details text,
+  qty_invoice int DEFAULT 1,
+  invoice_amount varchar(32),
+  raisedby_number varchar(32),
+  raised_date datetime,
+  branch_gid varchar(32),
+  currency_gid varchar(32),
+  currency_code varchar(8),
+  payment_link varchar(1024),
+  payment_id varchar(64),
+  pdf_url varchar(1024),
+  invoice_send char(1) DEFAULT 'N',
+  payment_status varchar(16),
+  paid_on datetime,
+  payment_send char(1) DEFAULT 'N',
+  PRIMARY KEY (pinvoice_gid)
 );
