@@ -89,7 +89,6 @@ INSERT INTO crm_smm_whatsapp (wvalue, branch_gid, B2B) VALUES
 ('919840000020', 'HBRM0020', 'Y'),
 ('919840000021', 'HBRM0020', 'N');
 
-
 -- WhatsApp online ordering (api/WosOnline): a branch with its Bird WhatsApp channel, Razorpay split link, manager and
 -- owner messages, confirmation mail through the company's SMTP account (maildev), Petpooja / EposNow keys, pincodes,
 -- order types and two products; a second branch delivering through QWQER by distance.
@@ -146,3 +145,30 @@ INSERT INTO otl_trn_branch2productstock (product_gid, branch_gid) VALUES ('PPRT0
 INSERT INTO crm_trn_tcurrencyexchange (symbol, default_currency) VALUES ('Rs.', 'Y');
 
 INSERT INTO otl_trn_tkot (kot_gid, kot_tot_price, line_items_total, contactperson_name, customer_phone) VALUES ('VSOP0070', 280, 280, 'Ravi', '+919840000070');
+
+-- Promo codes (api/WOSCustomize/PromoCodeApply): besides the DELIVERY promo above, a flat 25 off PICK UP orders of 200 to 600,
+-- and a DINE-IN promo that has ended.
+INSERT INTO otl_mst_tpromocode (promo_code, discount_amount, min_amount, max_amount, is_percentage, status, end_date) VALUES
+('PICK UP', 25, 200, 600, 'N', 'Y', '2099-12-31 23:59:59'),
+('DINE-IN', 15, 0, 0, 'Y', 'Y', '2024-12-31 23:59:59');
+
+-- Expense tracker and WhatsApp invoices (api/WOSCustomize): the branch of WhatsApp channel ch-demo-30, whose manager
+-- +919800000030 gets order summaries, paid by Razorpay or UPI (its invoice templates below); the branch of channel ch-demo-31,
+-- paid by Stripe; the shop's WhatsApp keys and one employee of the expense tracker. Invoices are in rupees; HBRM0030's
+-- logo and signature for the invoice PDF are in the UI folder (Web.config localUI_path: db/ui); paid customers are sent back
+-- to the branches' WhatsApp numbers.
+INSERT INTO hrm_mst_tbranch (branch_gid, branch_name, manager_number, order_detailsmsg, waworkspace_id, wachannel_id, bird_token, payment_gateway, key1, key2, upi_id, upi_project_id, upi_version_id, branch_logo_path, authorized_sign_path, waphone_number)
+VALUES ('HBRM0030', 'Demo Kitchen Nungambakkam', '+919800000030', 'Y', 'ws-demo', 'ch-demo-30', 'AccessKey demo-bird-key', 'RAZORPAY', 'rzp_test_demo30', 'demo_secret30', 'demokitchen@okaxis', 'upi-project', 'upi-v1', './branch/HBRM0030/logo.png', './branch/HBRM0030/sign.png', '+919800000039'),
+('HBRM0031', 'Demo Kitchen Besant Nagar', '+919800000031', 'N', 'ws-demo', 'ch-demo-31', 'AccessKey demo-bird-key', 'STRIPE', 'sk_test_demo31', '', '', '', '', '', '', '+919800000038');
+
+INSERT INTO otl_trn_twhatsapptemplate (branch_gid, template_message_purpose, project_id, version_id) VALUES
+('HBRM0030', 'WHATSAPP INVOICE', 'invoice-project', 'invoice-v1'),
+('HBRM0030', 'INVOICE CONFIRMATION', 'paid-project', 'paid-v1'),
+('HBRM0031', 'WHATSAPP INVOICE', 'invoice-project', 'invoice-v1');
+
+UPDATE crm_trn_tcurrencyexchange SET currencyexchange_gid = 'CUEX0001', currency_code = 'INR' WHERE default_currency = 'Y';
+
+INSERT INTO otl_mst_whatsappkeys (waworkspace_id, waaccess_token, wacatalouge_id, manager_number, meta_phone_id, wachannel_id, bird_token)
+VALUES ('ws-demo', '', '', '+919800000030', '', 'ch-demo-30', 'AccessKey demo-bird-key');
+
+INSERT INTO vcx_mst_texpense2employee (employee_number, company_code, user_gid) VALUES ('+919800000031', 'demo', 'USR0031');

@@ -126,7 +126,7 @@ namespace StoryboardAPI.Controllers
         {
             string c_code = SchemaNameConvert(Request.Headers.GetValues("c_code").FirstOrDefault());
             string promo_count = Request.Headers.GetValues("promo_count").FirstOrDefault();
-            msSQL = "SELECT customer_phone, COUNT(kot_gid) AS total_orders FROM " + c_code + " .otl_trn_tkot " + "WHERE  customer_phone = '" + SqlEscape(values.order_gid) + "' AND order_status = 'CONFIRMED' AND payment_status = 'PAID'" + " " + "GROUP BY customer_phone HAVING COUNT(kot_gid) = '" + SqlEscape(promo_count) + "'";
+            msSQL = "SELECT customer_phone, COUNT(kot_gid) AS total_orders FROM " + c_code + " .otl_trn_tkot " + "WHERE  customer_phone = (select customer_phone from " + c_code + ".otl_trn_tkot where kot_gid = '" + SqlEscape(values.order_gid) + "') AND order_status = 'CONFIRMED' AND payment_status = 'PAID'" + " " + "GROUP BY customer_phone HAVING COUNT(kot_gid) >= '" + SqlEscape(promo_count) + "'";
             promoreader = objdbconn.GetDataReader(msSQL);
             if (promoreader.Read())
             {
@@ -212,15 +212,15 @@ namespace StoryboardAPI.Controllers
                 
                     // create datasource for invoice(crystal report) 
 
-                    OdbcConnection DbConnection = new OdbcConnection();
+                    MySqlConnection DbConnection = new MySqlConnection();
                     DbConnection.ConnectionString = objdbconn.GetConnectionString();
-                    OdbcCommand DbCommand = new OdbcCommand();
+                    MySqlCommand DbCommand = new MySqlCommand();
                     DbCommand.Connection = DbConnection;
                     System.Data.DataSet SqlDs = new System.Data.DataSet();
-                    OdbcDataAdapter da = new OdbcDataAdapter();
+                    MySqlDataAdapter da = new MySqlDataAdapter();
 
-                    Image logoimage = Image.FromFile(values.branch_logo_path);
-                    Image authorizedimage = Image.FromFile(values.authorized_sign_path);
+                    System.Drawing.Image logoimage = System.Drawing.Image.FromFile(values.branch_logo_path);
+                    System.Drawing.Image authorizedimage = System.Drawing.Image.FromFile(values.authorized_sign_path);
                     byte[] logo_byteimage = (byte[])new ImageConverter().ConvertTo(logoimage, typeof(byte[]));
                     byte[] authorized_byteimage = (byte[])new ImageConverter().ConvertTo(authorizedimage, typeof(byte[]));
                     DataRow drNewRow11 = DataTable1.NewRow();
