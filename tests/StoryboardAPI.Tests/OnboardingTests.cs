@@ -254,5 +254,23 @@ namespace StoryboardAPI.Tests
             var poster = answer["mdlposterlist"].Single(p => (string)p["title"] == "Poster Bakery " + prefix);
             Assert.Equal("http://posters.test/" + prefix + ".png Bakery India", poster["image"] + " " + poster["category"] + " " + poster["country"]);
         }
+    
+
+        [Fact]
+        public void KycDocumentsGoToBlobStorageAndTheirLinksToTheOnboarding()
+        {
+            string prefix = Site.NewId("ky");
+            Site.Exec("insert into " + Commondb + ".otl_mst_onboardform (bussiness_nameprefix, branch_gid, Onboard_stauts) values ('" + prefix + "','" + Branch + "','bank')");
+            byte[] pan = Encoding.UTF8.GetBytes("PAN card of " + prefix), gst = Encoding.UTF8.GetBytes("GST certificate of " + prefix);
+
+            var answer = Upload("WosOnline/KYCdocumentsUpload", prefix, Branch, ("PAN.png", pan), ("gst.pdf", gst));
+
+            Assert.Equal("True KYC Updated Successfully", answer["status"] + " " + answer["message"]);
+            var row = Site.Scalar("select concat_ws(' ', Onboard_stauts, businesspan_image, businessgst_image) from " + Commondb + ".otl_mst_onboardform where bussiness_nameprefix='" + prefix + "'").Split(' ');
+            Assert.Equal("kyc", row[0]);
+            Assert.StartsWith("http://127.0.0.1:10000/devstoreaccount1/storyboard/detawo/KYC//" + prefix + "/pan.png?sv=", row[1]);
+            Assert.Equal(pan, new HttpClient().GetByteArrayAsync(row[1]).Result);
+            Assert.Equal(gst, new HttpClient().GetByteArrayAsync(row[2]).Result);
+        }
     }
 }
