@@ -254,6 +254,11 @@ CREATE TABLE IF NOT EXISTS talrino.adm_mst_tconsumer (
 CREATE TABLE IF NOT EXISTS meltabex.adm_mst_tcompany (
   company_gid varchar(32) NOT NULL,
   company_code varchar(64),
+  company_mail varchar(255),
+  pop_server varchar(255),
+  pop_port int,
+  pop_username varchar(255),
+  pop_password varchar(255),
   PRIMARY KEY (company_gid)
 );
 INSERT IGNORE INTO vcxcontroller.adm_mst_tserver (server_gid, server_status, hosting_details) VALUES
@@ -263,7 +268,8 @@ INSERT IGNORE INTO talrino.adm_mst_tserver (server_gid, server_status, hosting_d
 INSERT IGNORE INTO talrino.adm_mst_tcompany (company_gid, company_code) VALUES ('1', 'talrino');
 INSERT IGNORE INTO talrino.adm_mst_tyearendactivities (finyear_gid, fyear_start) VALUES (1, '2025-04-01');
 INSERT IGNORE INTO talrino.adm_mst_tsequence (sequence_code, finyear, sequence_flag, sequence_curval) VALUES ('DYNA', '2025', 'N', 0);
-INSERT IGNORE INTO meltabex.adm_mst_tcompany (company_gid, company_code) VALUES ('1', 'meltabex');
+INSERT IGNORE INTO meltabex.adm_mst_tcompany (company_gid, company_code, company_mail, pop_server, pop_port, pop_username, pop_password) VALUES
+('1', 'meltabex', 'onboarding@storyboard.test', 'localhost', 1025, 'onboarding@storyboard.test', 'onboarding-mail');
 INSERT IGNORE INTO meltabex.adm_mst_tsequence (sequence_code, finyear, sequence_flag, sequence_curval) VALUES ('SHN', '2025', 'N', 0);
 UPDATE meltabex.hrm_mst_tbranch SET owner_number = '+919800000102,+919800000103', msgsend_owner = 'Y' WHERE branch_gid = 'HBRM0100';
 INSERT IGNORE INTO meltabex.otl_trn_twhatsapptemplate (template_message_purpose, branch_gid, project_id, version_id) VALUES
@@ -330,3 +336,37 @@ CREATE TABLE IF NOT EXISTS meltabex.otl_trn_channelpartner (
   type char(1),
   PRIMARY KEY (partner_id, type)
 );
+
+-- Agreement (api/WosOnline/wosagreementmetadata, wosagreementsubmit, AgreementSend): the agreement's terms and template for the
+-- shops of India, mailed (CC agreement_mail) through the common company's mail account (maildev, STARTTLS) and sent on WhatsApp.
+CREATE TABLE IF NOT EXISTS meltabex.otl_mst_tagreementmetadata (
+  region varchar(64) NOT NULL,
+  alais_name varchar(255),
+  company_name varchar(255),
+  address varchar(1024),
+  currency varchar(8),
+  cost int,
+  tax varchar(64),
+  l3support_number varchar(32),
+  l3support_mail varchar(255),
+  website varchar(255),
+  login_url varchar(255),
+  support_timing varchar(255),
+  logo varchar(1024),
+  agreement_mail varchar(1024),
+  agreement_body text,
+  PRIMARY KEY (region)
+);
+CREATE TABLE IF NOT EXISTS meltabex.wos_mst_tagreementtemplate (
+  region_name varchar(64) NOT NULL,
+  agreement_content text,
+  PRIMARY KEY (region_name)
+);
+INSERT IGNORE INTO meltabex.otl_mst_tagreementmetadata (region, alais_name, company_name, address, currency, cost, tax, l3support_number, l3support_mail, website, login_url,
+  support_timing, logo, agreement_mail, agreement_body) VALUES
+('India', 'WOS', 'Storyboard Technologies', '1 Mount Road, Chennai 600002', 'INR', 4999, '18% GST', '+914400000100', 'support@storyboard.test', 'https://storyboard.test',
+  'https://storyboard.test/login', '9 am to 9 pm', 'https://storyboard.test/logo.png', 'onboarding@storyboard.test,accounts@storyboard.test',
+  '<p>Dear {{business_owner_name}},</p><p>Welcome to WOS. Your signed agreement: <a href="{{agreement_url}}">agreement</a></p>');
+INSERT IGNORE INTO meltabex.wos_mst_tagreementtemplate (region_name, agreement_content) VALUES
+('India', 'Agreement of {{date}} ({{month}}) between {{company_name}} ({{alais_name}}), {{address}}, and {{bussiness_name}}, {{bussiness_address}}, owned by {{bussiness_ownername}}: {{currency}} {{cost}} a month plus {{tax}}. Support {{l3support_number}} / {{l3support_mail}}, {{support_timing}}; {{website}}, login at {{login_url}}. {{logo}}');
+INSERT IGNORE INTO meltabex.otl_trn_twhatsapptemplate (template_message_purpose, branch_gid, project_id, version_id) VALUES ('AGREEMENT PDF', 'HBRM0100', 'tpl-agreement-pdf', 'v1');

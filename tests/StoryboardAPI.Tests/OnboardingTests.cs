@@ -272,5 +272,34 @@ namespace StoryboardAPI.Tests
             Assert.Equal(pan, new HttpClient().GetByteArrayAsync(row[1]).Result);
             Assert.Equal(gst, new HttpClient().GetByteArrayAsync(row[2]).Result);
         }
+    
+
+        [Fact]
+        public void AgreementIsFilledSignedStoredMailedAndSentAndFinishesTheOnboarding()
+        {
+            string prefix = Site.NewId("ag"), mobile = Mobile(), email = prefix + "@shop.test";
+            Site.Exec("insert into " + Commondb + ".otl_mst_onboardform (bussiness_nameprefix, branch_gid, bussiness_name, bussiness_address, bussiness_ownername, bussiness_mobilenumber, bussiness_email, country, Onboard_stauts) values ('"
+                + prefix + "','" + Branch + "','Kumar Sweets','12 Usman Road,Chennai','Kumar','" + mobile + "','" + email + "','India','kyc');"
+                + "insert into " + Commondb + ".pmr_tmp_tproduct (product_gid, product_name, c_code) values ('" + prefix + "','Jangiri','" + prefix + "')");
+            byte[] signed = Encoding.UTF8.GetBytes("%PDF- signed agreement of " + prefix);
+
+            var metadata = Site.Post("WosOnline/wosagreementmetadata", new { c_code = prefix });
+            var submitted = Upload("WosOnline/wosagreementsubmit", prefix, Branch, ("Agreement.PDF", signed));
+            string url = Site.Scalar("select agreement_url from " + Commondb + ".otl_mst_onboardform where bussiness_nameprefix='" + prefix + "'");
+            var send = Site.Post("WosOnline/AgreementSend", new { c_code = prefix, branch_gid = Branch });
+
+            Assert.Equal("Agreement of " + DateTime.Now.ToString("yyyy-MM-dd") + " (" + DateTime.Now.ToString("MMMM") + ") between Storyboard Technologies (WOS), 1 Mount Road, Chennai 600002, and Kumar Sweets, 12 Usman Road,Chennai, owned by Kumar: INR 4999 a month plus 18% GST. "
+                + "Support +914400000100 / support@storyboard.test, 9 am to 9 pm; https://storyboard.test, login at https://storyboard.test/login. https://storyboard.test/logo.png", (string)metadata["agreement_content"]);
+            Assert.Equal("True KYC Updated Successfully", submitted["status"] + " " + submitted["message"]);
+            Assert.StartsWith("http://127.0.0.1:10000/devstoreaccount1/storyboard/detawo/Agreement//" + prefix + "/agreement.pdf?sv=", url);
+            Assert.Equal(signed, new HttpClient().GetByteArrayAsync(url).Result);
+            Assert.True((bool)send["status"]);
+            var mail = Site.Mails(email).Single();
+            Assert.Equal("WOS Onboarding Completed - Agreement Confirmation|onboarding@storyboard.test|onboarding@storyboard.test accounts@storyboard.test",
+                mail["subject"] + "|" + mail["from"][0]["address"] + "|" + string.Join(" ", mail["cc"].Select(c => c["address"])));
+            Assert.Contains("<p>Dear Kumar,</p><p>Welcome to WOS. Your signed agreement: <a href=\"" + url + "\">", (string)mail["html"]);
+            Assert.NotNull(Sent(Channel, "\"" + mobile + "\"", "tpl-agreement-pdf", "\"pdf_url\",\"value\":\"" + url.Substring("http://127.0.0.1:10000/devstoreaccount1/".Length) + "\"", "\"value\":\"Kumar\""));
+            Assert.Equal("confirm 0", Site.Scalar("select concat(Onboard_stauts, ' ', (select count(*) from " + Commondb + ".pmr_tmp_tproduct where c_code='" + prefix + "')) from " + Commondb + ".otl_mst_onboardform where bussiness_nameprefix='" + prefix + "'"));
+        }
     }
 }
