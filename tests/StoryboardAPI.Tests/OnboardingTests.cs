@@ -69,6 +69,21 @@ namespace StoryboardAPI.Tests
             return JObject.Parse(new HttpClient().PostAsync(Site.Api + controllerAction, form).Result.Content.ReadAsStringAsync().Result);
         }
 
+        /// <summary>The product template of productExcelDownload (its header row in headers), filled with the rows.</summary>
+        static byte[] Sheet(out string headers, params object[][] rows)
+        {
+            byte[] template = Convert.FromBase64String((string)JToken.Parse(new HttpClient().GetStringAsync(Site.Api + "WosOnline/productExcelDownload").Result));
+            using (var package = new ExcelPackage(new MemoryStream(template)))
+            {
+                var cells = package.Workbook.Worksheets["Sheet1"].Cells;
+                headers = string.Join("|", Enumerable.Range(1, 13).Select(c => cells[1, c].Text));
+                for (int r = 0; r < rows.Length; r++)
+                    for (int c = 0; c < rows[r].Length; c++)
+                        cells[r + 2, c + 1].Value = rows[r][c];
+                return package.GetAsByteArray();
+            }
+        }
+
         /// <summary>As Fnazurestorage.DecryptData: AES-256 with the SHA-256 of appSetting TokenEncryptionKey, the IV first.</summary>
         static string Decrypt(string token)
         {
@@ -162,26 +177,13 @@ namespace StoryboardAPI.Tests
         {
             string prefix = Site.NewId("pr"), db = "`" + prefix + "`.";
             SignUp(prefix, Mobile());
-            byte[] template = Convert.FromBase64String((string)JToken.Parse(new HttpClient().GetStringAsync(Site.Api + "WosOnline/productExcelDownload").Result));
-            byte[] sheet;
-            using (var package = new ExcelPackage(new MemoryStream(template)))
-            {
-                var cells = package.Workbook.Worksheets["Sheet1"].Cells;
-                Assert.Equal("ProductGroup*|ProductCode|SKU*|Product*|Description|ProductUnit*|ProductPrice*|CostPrice*|StrikeoutPrice*|Product Type|TaxName*|TaxName2|weight",
-                    string.Join("|", Enumerable.Range(1, 13).Select(c => cells[1, c].Text)));
-                object[][] rows =
-                {
-                    new object[] { "Sweets", "", "SKU-1", "Mysore Pak", "Ghee sweet", "Box", 250, 180, 300, "", "GST 5%", "", 0.5 },
-                    new object[] { "Snacks", "", "SKU-2", "Kara Boondi", "Spicy", "Pack", 120, 80, 150, "", "GST 12%", "Cess 1%", 0.25 },
-                };
-                for (int r = 0; r < rows.Length; r++)
-                    for (int c = 0; c < 13; c++)
-                        cells[r + 2, c + 1].Value = rows[r][c];
-                sheet = package.GetAsByteArray();
-            }
+            byte[] sheet = Sheet(out string headers,
+                new object[] { "Sweets", "", "SKU-1", "Mysore Pak", "Ghee sweet", "Box", 250, 180, 300, "", "GST 5%", "", 0.5 },
+                new object[] { "Snacks", "", "SKU-2", "Kara Boondi", "Spicy", "Pack", 120, 80, 150, "", "GST 12%", "Cess 1%", 0.25 });
 
             var answer = Upload("WosOnline/ImportExcel", prefix, null, ("products.xlsx", sheet));
 
+            Assert.Equal("ProductGroup*|ProductCode|SKU*|Product*|Description|ProductUnit*|ProductPrice*|CostPrice*|StrikeoutPrice*|Product Type|TaxName*|TaxName2|weight", headers);
             Assert.Equal("True Product Add Inprogress...", answer["status"] + " " + answer["message"]);
             Assert.Equal("product", Site.ScalarWhen("select Onboard_stauts from " + Commondb + ".otl_mst_onboardform where bussiness_nameprefix='" + prefix + "'", v => v == "product"));
             Assert.Single(Directory.GetFiles("/tmp/StoryboardAPI/erp_documents/" + prefix + "/Wos_module/Import_Excel/Product_Details", "UPLF*.xlsx", SearchOption.AllDirectories));   // appSetting importexcelfile1
@@ -300,6 +302,76 @@ namespace StoryboardAPI.Tests
             Assert.Contains("<p>Dear Kumar,</p><p>Welcome to WOS. Your signed agreement: <a href=\"" + url + "\">", (string)mail["html"]);
             Assert.NotNull(Sent(Channel, "\"" + mobile + "\"", "tpl-agreement-pdf", "\"pdf_url\",\"value\":\"" + url.Substring("http://127.0.0.1:10000/devstoreaccount1/".Length) + "\"", "\"value\":\"Kumar\""));
             Assert.Equal("confirm 0", Site.Scalar("select concat(Onboard_stauts, ' ', (select count(*) from " + Commondb + ".pmr_tmp_tproduct where c_code='" + prefix + "')) from " + Commondb + ".otl_mst_onboardform where bussiness_nameprefix='" + prefix + "'"));
+        }
+    
+
+        // ---------- rules ----------
+
+        [Fact]
+        public void AnotherOtpReplacesTheFirstAndAnotherShopTokenTheCustomersLast()
+        {
+            string mobile = Mobile(), prefix = Site.NewId("rn"), customer = Mobile();
+            string sql = "select otp from " + Commondb + ".otl_mst_wosreferfriends where customer_phone='" + mobile + "'";
+            Site.Post("WosOnline/sendotpmessage", new { mobile_no = mobile, Name = "Anita" });
+            string first = Site.Scalar(sql);
+            Site.Post("WosOnline/sendotpmessage", new { mobile_no = mobile, Name = "Anita" });
+            string second = Site.Scalar(sql);
+            string shopNo = (string)SignUp(prefix, Mobile())["shop_no"];
+
+            var old = Site.Post("WosOnline/verifyotpmessage", new { mobile_no = mobile, otp = first });
+            var current = Site.Post("WosOnline/verifyotpmessage", new { mobile_no = mobile, otp = second });
+            Site.Post("WosOnline/shopnumbercheck", new { text = shopNo, customer_number = customer });
+            var last = Site.Post("WosOnline/shopnumbercheck", new { text = shopNo, customer_number = customer });
+
+            Assert.Equal(first == second, (bool)old["status"]);
+            Assert.True((bool)current["status"]);
+            Assert.Equal(last["token_main"] + " 4", Site.Scalar("select group_concat(concat(url_token, ' ', timestampdiff(hour, created_date, expiry_time))) from `" + prefix + "`.otl_trn_twebtoken where mobile_number='" + customer + "' and flag='S'"));
+        }
+
+        [Fact]
+        public void ImportMakesEachGroupUnitAndTaxOnceAndARequestWithoutASheetIsRefused()
+        {
+            string prefix = Site.NewId("im"), db = "`" + prefix + "`.";
+            SignUp(prefix, Mobile());
+            byte[] sheet = Sheet(out _,
+                new object[] { "Sweets", "", "SKU-1", "Mysore Pak", "", "Box", 250, 180, 300, "", "GST 5%", "GST 5%" },
+                new object[] { "Sweets", "", "SKU-2", "Jangiri", "", "Box", 200, 150, 240, "", "GST 5%", "GST 5%" });
+
+            var answer = Upload("WosOnline/ImportExcel", prefix, null, ("products.xlsx", sheet));
+            var none = Upload("WosOnline/ImportExcel", prefix, null);
+
+            Assert.True((bool)answer["status"]);
+            Site.ScalarWhen("select Onboard_stauts from " + Commondb + ".otl_mst_onboardform where bussiness_nameprefix='" + prefix + "'", v => v == "product");
+            Assert.Equal("2 1 1 1", Site.Scalar("select concat_ws(' ', count(*), count(distinct productgroup_gid), count(distinct productuom_gid), count(distinct tax_gid, tax_gid1)) from " + db + "pmr_mst_tproduct"));
+            Assert.Equal("1 1 1", Site.Scalar("select concat_ws(' ', (select count(*) from " + db + "pmr_mst_tproductgroup), (select count(*) from " + db + "pmr_mst_tproductuom), (select count(*) from " + db + "acp_mst_ttax))"));
+            Assert.False((bool)none["status"]);
+        }
+
+        [Fact]
+        public void StripeWithItsOwnAccountKeepsItsKeyOnTheOnboarding()
+        {
+            string prefix = Site.NewId("st");
+            Site.Exec("insert into " + Commondb + ".otl_mst_onboardform (bussiness_nameprefix, branch_gid, Onboard_stauts) values ('" + prefix + "','" + Branch + "','product')");
+
+            var answer = Site.Post("WosOnline/bankdtladd", new { c_code = prefix, branch_gid = Branch, payment_gateway = "STRIPE", stripe_account_available = "yes", stripe_secret_key = "sk_test_" + prefix });
+
+            Assert.Equal("True Bank Details Added", answer["status"] + " " + answer["message"]);
+            Assert.Equal("bank STRIPE sk_test_" + prefix, Site.Scalar("select concat_ws(' ', Onboard_stauts, payment_gateway, key1) from " + Commondb + ".otl_mst_onboardform where bussiness_nameprefix='" + prefix + "'"));
+        }
+
+        [Fact]
+        public void OneKycDocumentAndAnAgreementOfAPathLikePrefixAreNotRecorded()
+        {
+            string prefix = Site.NewId("nr");
+            Site.Exec("insert into " + Commondb + ".otl_mst_onboardform (bussiness_nameprefix, branch_gid, Onboard_stauts) values ('" + prefix + "','" + Branch + "','bank')");
+            byte[] file = Encoding.UTF8.GetBytes("document of " + prefix);
+
+            var kyc = Upload("WosOnline/KYCdocumentsUpload", prefix, Branch, ("pan.png", file));
+            var agreement = Upload("WosOnline/wosagreementsubmit", "../" + prefix, Branch, ("agreement.pdf", file));
+
+            Assert.False((bool)kyc["status"]);
+            Assert.Equal("False Invalid business prefix", agreement["status"] + " " + agreement["message"]);
+            Assert.Equal("bank", Site.Scalar("select concat_ws(' ', Onboard_stauts, businesspan_image, agreement_url) from " + Commondb + ".otl_mst_onboardform where bussiness_nameprefix='" + prefix + "'"));
         }
     }
 }
