@@ -142,7 +142,7 @@ INSERT INTO pmr_mst_tproduct (product_gid, product_name) VALUES ('PPRT0070', 'Ma
 INSERT INTO otl_trn_branch2product (branch2product_gid, product_gid) VALUES ('OB2P0070', 'PPRT0070'), ('OB2P0071', 'PPRT0071'), ('OB2P0072', 'PPRT0072');
 INSERT INTO otl_trn_branch2productstock (product_gid, branch_gid) VALUES ('PPRT0072', 'HBRM0071');
 
-INSERT INTO crm_trn_tcurrencyexchange (symbol, default_currency) VALUES ('Rs.', 'Y');
+UPDATE crm_trn_tcurrencyexchange SET default_currency = 'Y' WHERE symbol = 'Rs.';
 
 INSERT INTO otl_trn_tkot (kot_gid, kot_tot_price, line_items_total, contactperson_name, customer_phone) VALUES ('VSOP0070', 280, 280, 'Ravi', '+919840000070');
 

@@ -116,6 +116,7 @@ namespace StoryboardAPI.Tests
             string code = prefix.Substring(0, 1) + prefix.Substring(prefix.Length - 2);
             Assert.Equal(code + "A001 " + code + "K001", Site.Scalar("select group_concat(user_code order by user_gid separator ' ') from " + db + "adm_mst_tuser"));
             Assert.Equal("Kumar Sweets", Site.Scalar("select entity_name from " + db + "adm_mst_tentity"));
+            Assert.Equal("Rs. INR", Site.Scalar("select group_concat(concat_ws(' ', symbol, currency_code)) from " + db + "crm_trn_tcurrencyexchange where default_currency='Y'"));
             Assert.NotEqual("0", Site.Scalar("select count(*) from " + db + "adm_mst_tpincode where pincode_code='600017'"));
             Assert.Equal(prefix + " onboard " + shopNo + " " + Branch, Site.Scalar("select concat_ws(' ', bussiness_nameprefix, Onboard_stauts, shop_no, branch_gid) from " + Commondb + ".otl_mst_onboardform where bussiness_nameprefix='" + prefix + "'"));
             Assert.Contains("Database=" + prefix + ";", Site.Scalar("select connection_string from storyboard.adm_mst_tconsumerdb where company_code='" + prefix + "'"));

@@ -14,3 +14,5 @@ INSERT INTO adm_mst_tsequence (sequence_code, finyear, sequence_flag, sequence_c
 INSERT INTO adm_mst_tsequence (sequence_code, finyear, sequence_flag, sequence_curval) VALUES ('PPMM', '2025', 'N', 0);
 INSERT INTO adm_mst_tsequence (sequence_code, finyear, sequence_flag, sequence_curval) VALUES ('STXM', '2025', 'N', 0);
 INSERT INTO adm_mst_tsequence (sequence_code, finyear, sequence_flag, sequence_curval) VALUES ('TXSG', '2025', 'N', 0);
+INSERT INTO crm_trn_tcurrencyexchange (symbol, default_currency, currencyexchange_gid, currency_code, country) VALUES ('Rs.', 'N', 'CUEX0001', 'INR', 'India');
+INSERT INTO crm_trn_tcurrencyexchange (symbol, default_currency, currencyexchange_gid, currency_code, country) VALUES ('£', 'N', 'CUEX0002', 'GBP', 'United Kingdom');
