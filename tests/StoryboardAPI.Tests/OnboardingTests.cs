@@ -19,7 +19,7 @@ namespace StoryboardAPI.Tests
         const string Commondb = "meltabex", Branch = "HBRM0500", Channel = "/bird/workspaces/ws-wos-common/channels/ch-wos-common/messages";
 
         /// <summary>A sign-up form as Bird posts it; waits for the background task to finish the new shop (its web token).</summary>
-        static JObject SignUp(string prefix, string mobile, bool wait = true)
+        static JObject SignUp(string prefix, string mobile, string country = null)
         {
             var answer = Site.Post("WosOnline/detawoonboardform", new
             {
@@ -30,14 +30,15 @@ namespace StoryboardAPI.Tests
                     jsonResponse = new
                     {
                         bussiness_nameprefix = prefix, bussiness_name = "Kumar Sweets", bussiness_ownername = "Kumar", bussiness_email = prefix + "@shop.test",
-                        bussiness_category = "Sweets", bussiness_type = "Shop", address_line1 = "12 Usman Road", city = "Chennai", state = "Tamil Nadu", pin_code = "600017",
+                        bussiness_category = "Sweets", bussiness_type = "Shop", address_line1 = "12 Usman Road", city = "Chennai", state = "Tamil Nadu", pin_code = "600017", country,
                     },
                 },
             });
-            if (wait && (bool)answer["status"])
+            if ((bool)answer["status"])
+            {
                 Site.ScalarWhen("select count(*) from information_schema.tables where table_schema='" + prefix + "' and table_name='otl_trn_twebtoken'", v => v == "1");
-            if (wait && (bool)answer["status"])
                 Site.ScalarWhen("select count(*) from `" + prefix + "`.otl_trn_twebtoken", v => v == "1");
+            }
             return answer;
         }
 
@@ -373,6 +374,18 @@ namespace StoryboardAPI.Tests
             Assert.False((bool)kyc["status"]);
             Assert.Equal("False Invalid business prefix", agreement["status"] + " " + agreement["message"]);
             Assert.Equal("bank", Site.Scalar("select concat_ws(' ', Onboard_stauts, businesspan_image, agreement_url) from " + Commondb + ".otl_mst_onboardform where bussiness_nameprefix='" + prefix + "'"));
+        }
+    
+
+        [Fact]
+        public void ASignUpFromTheUnitedKingdomGetsTheUkMetadataWithThePound()
+        {
+            string prefix = Site.NewId("uk");
+
+            var answer = SignUp(prefix, Mobile(), country: "United Kingdom");
+
+            Assert.Equal("True United Kingdom", answer["status"] + " " + answer["country"]);
+            Assert.Equal("£ GBP", Site.Scalar("select group_concat(concat_ws(' ', symbol, currency_code)) from `" + prefix + "`.crm_trn_tcurrencyexchange where default_currency='Y'"));
         }
     }
 }
