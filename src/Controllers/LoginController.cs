@@ -33,6 +33,19 @@ namespace StoryboardAPI.Controllers
             public double Lng { get; set; }
         }
 
+        // The rows of an order query, its kot_gid given as the parameter @kot_gid.
+        private DataTable OrderTable(string sql, string order_gid)
+        {
+            DataTable table = new DataTable();
+            using (MySqlConnection connection = new MySqlConnection(objdbconn.GetConnectionString()))
+            {
+                MySqlCommand command = new MySqlCommand(sql, connection);
+                command.Parameters.AddWithValue("@kot_gid", order_gid);
+                new MySqlDataAdapter(command).Fill(table);
+            }
+            return table;
+        }
+
         private static string QuoteSchema(string name)
         {
             return "`" + (name ?? "").Replace("`", "``") + "`";
@@ -75,20 +88,19 @@ namespace StoryboardAPI.Controllers
             try
             {
                 string schema = QuoteSchema(c_code);
-                string kot_gid = MySqlHelper.EscapeString(order_gid ?? "");
                 msSQL = "select a.order_id,a.order_type,a.contactperson_name,a.customer_phone,a.address,a.kot_delivery_charges,a.kot_tot_price,b.manager_mail " +
-                        "from " + schema + ".otl_trn_tkot a left join " + schema + ".hrm_mst_tbranch b on a.branch_gid = b.branch_gid where a.kot_gid = '" + kot_gid + "'";
-                DataTable order = objdbconn.GetDataTable(msSQL);
+                        "from " + schema + ".otl_trn_tkot a left join " + schema + ".hrm_mst_tbranch b on a.branch_gid = b.branch_gid where a.kot_gid = @kot_gid";
+                DataTable order = OrderTable(msSQL, order_gid);
                 if (order.Rows.Count == 0)
                     return false;
                 DataRow kot = order.Rows[0];
 
                 msSQL = "select c.product_name,a.product_quantity,a.product_amount,a.currency from " + schema + ".otl_trn_tkotdtl a " +
                         "left join " + schema + ".otl_trn_branch2product b on a.kot_product_gid = b.branch2product_gid " +
-                        "left join " + schema + ".pmr_mst_tproduct c on c.product_gid = b.product_gid where a.kot_gid = '" + kot_gid + "'";
+                        "left join " + schema + ".pmr_mst_tproduct c on c.product_gid = b.product_gid where a.kot_gid = @kot_gid";
                 string body = "<p>Order <b>#" + kot["order_id"] + "</b> (" + kot["order_type"] + ") is confirmed.</p>" +
                               "<table border='1' cellspacing='0' cellpadding='5'><tr><th>Product</th><th>Quantity</th><th>Amount</th></tr>";
-                foreach (DataRow item in objdbconn.GetDataTable(msSQL).Rows)
+                foreach (DataRow item in OrderTable(msSQL, order_gid).Rows)
                     body += "<tr><td>" + item["product_name"] + "</td><td>" + item["product_quantity"] + "</td><td>" + item["currency"] + " " + item["product_amount"] + "</td></tr>";
                 body += "</table><p>Delivery Cost: " + kot["kot_delivery_charges"] + "<br/>Total: " + kot["kot_tot_price"] + "</p>" +
                         "<p>" + kot["contactperson_name"] + "<br/>" + kot["address"] + "<br/>" + kot["customer_phone"] + "</p>";
@@ -129,14 +141,13 @@ namespace StoryboardAPI.Controllers
         private DataTable posorder(string c_code, string order_gid, out DataTable lines)
         {
             string schema = QuoteSchema(c_code);
-            string kot_gid = MySqlHelper.EscapeString(order_gid ?? "");
             msSQL = "select a.*,b.branch_name,b.address1,b.waphone_number,b.pp_app_key,b.pp_app_secret,b.pp_access_token,b.pp_restid,b.eposnow_token " +
-                    "from " + schema + ".otl_trn_tkot a left join " + schema + ".hrm_mst_tbranch b on a.branch_gid = b.branch_gid where a.kot_gid = '" + kot_gid + "'";
-            DataTable order = objdbconn.GetDataTable(msSQL);
+                    "from " + schema + ".otl_trn_tkot a left join " + schema + ".hrm_mst_tbranch b on a.branch_gid = b.branch_gid where a.kot_gid = @kot_gid";
+            DataTable order = OrderTable(msSQL, order_gid);
             msSQL = "select c.product_code,c.product_name,a.kot_product_price,a.product_quantity,a.product_amount from " + schema + ".otl_trn_tkotdtl a " +
                     "left join " + schema + ".otl_trn_branch2product b on a.kot_product_gid = b.branch2product_gid " +
-                    "left join " + schema + ".pmr_mst_tproduct c on c.product_gid = b.product_gid where a.kot_gid = '" + kot_gid + "'";
-            lines = objdbconn.GetDataTable(msSQL);
+                    "left join " + schema + ".pmr_mst_tproduct c on c.product_gid = b.product_gid where a.kot_gid = @kot_gid";
+            lines = OrderTable(msSQL, order_gid);
             return order;
         }
 

@@ -100,16 +100,28 @@ namespace StoryboardAPI.Controllers
 
         public string getbranch(string c_code, string order_gid)
         {
-            msSQL = "select branch_gid from " + QuoteIdentifier(c_code) + " .otl_trn_tkot where kot_gid = '" + EscapeSql(order_gid) + "'";
-            return objdbconn.GetExecuteScalar(msSQL);
+            msSQL = "select branch_gid from " + QuoteIdentifier(c_code) + " .otl_trn_tkot where kot_gid = @kot_gid";
+            return ScalarWithValue(msSQL, "@kot_gid", order_gid);
+        }
+
+        // The first value the statement selects, with one value given as a parameter; "" when none.
+        private string ScalarWithValue(string sql, string name, string value)
+        {
+            using (MySqlConnection connection = new MySqlConnection(objdbconn.GetConnectionString()))
+            {
+                connection.Open();
+                MySqlCommand command = new MySqlCommand(sql, connection);
+                command.Parameters.AddWithValue(name, value);
+                return Convert.ToString(command.ExecuteScalar());
+            }
         }
 
         // true when the number is a known WhatsApp contact of the shop (a free text may go to it);
         // otherwise the contact is looked up in Bird and recorded, and false asks for a template message
         public bool woscreatebirdContact(string c_code, string number, string branch_gid)
         {
-            msSQL = "select id from " + QuoteIdentifier(c_code) + " .crm_smm_whatsapp where wvalue = '" + EscapeSql(number) + "'";
-            if (objdbconn.GetExecuteScalar(msSQL) != "")
+            msSQL = "select id from " + QuoteIdentifier(c_code) + " .crm_smm_whatsapp where wvalue = @wvalue";
+            if (ScalarWithValue(msSQL, "@wvalue", number) != "")
             {
                 return true;
             }
@@ -126,8 +138,16 @@ namespace StoryboardAPI.Controllers
             {
                 StoryboardAPI.Models.MdlContactResponse1 MdlContactResponse = JsonConvert.DeserializeObject<StoryboardAPI.Models.MdlContactResponse1>(response.Content);
                 msSQL = "insert into " + QuoteIdentifier(c_code) + ".crm_smm_whatsapp(id,displayName,branch_gid,wkey,wvalue,created_date )" +
-                        "values('" + EscapeSql(MdlContactResponse.results[0].id) + "','Manager','" + EscapeSql(branch_gid) + "','phonenumber','" + EscapeSql(number) + "','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "')";
-                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                        "values(@id,'Manager',@branch_gid,'phonenumber',@wvalue,now())";
+                using (MySqlConnection connection = new MySqlConnection(objdbconn.GetConnectionString()))
+                {
+                    connection.Open();
+                    MySqlCommand command = new MySqlCommand(msSQL, connection);
+                    command.Parameters.AddWithValue("@id", MdlContactResponse.results[0].id);
+                    command.Parameters.AddWithValue("@branch_gid", branch_gid);
+                    command.Parameters.AddWithValue("@wvalue", number);
+                    mnResult = command.ExecuteNonQuery();
+                }
             }
             return false;
         }

@@ -41,17 +41,29 @@ namespace ems.utilities.Functions
         /// <summary>Hands out the next id of the sequence code in the shop's database c_code.</summary>
         public string GetMasterGID(string pModule_Code, string c_code = null, string branch = null, string user_gid = null)
         {
-            dbconn objdbconn = new dbconn();
-            string finyear = objdbconn.GetExecuteScalar("select year(fyear_start) as finyear from " + c_code + ".adm_mst_tyearendactivities order by finyear_gid desc limit 0,1");
-            string where = " where sequence_code='" + pModule_Code + "' and finyear='" + finyear + "'";
-            string sequence_flag = objdbconn.GetExecuteScalar("select sequence_flag from " + c_code + ".adm_mst_tsequence" + where);
-            string mcurrval = objdbconn.GetExecuteScalar("select sequence_curval from " + c_code + ".adm_mst_tsequence" + where);
-            if (mcurrval == "")
+            try
+            {
+                using (MySqlConnection connection = new MySqlConnection(new dbconn().GetConnectionString()))
+                {
+                    connection.Open();
+                    MySqlCommand command = new MySqlCommand("select year(fyear_start) from " + c_code + ".adm_mst_tyearendactivities order by finyear_gid desc limit 0,1", connection);
+                    string finyear = Convert.ToString(command.ExecuteScalar());
+                    string where = " where sequence_code = @code and finyear = @finyear";
+                    command = new MySqlCommand("update " + c_code + ".adm_mst_tsequence set sequence_curval = last_insert_id(sequence_curval + 1)" + where, connection);
+                    command.Parameters.AddWithValue("@code", pModule_Code);
+                    command.Parameters.AddWithValue("@finyear", finyear);
+                    if (command.ExecuteNonQuery() != 1)
+                        return "E";
+                    string mgetNewNumber = Convert.ToString(new MySqlCommand("select last_insert_id()", connection).ExecuteScalar());
+                    command.CommandText = "select sequence_flag from " + c_code + ".adm_mst_tsequence" + where;
+                    return Convert.ToString(command.ExecuteScalar()) == "N" ? pModule_Code + DateTime.Now.ToString("yyMMdd") + mgetNewNumber : mgetNewNumber;
+                }
+            }
+            catch (Exception ex)
+            {
+                LogForAudit("GetMasterGID " + pModule_Code + " " + c_code + ": " + ex.Message);
                 return "E";
-            int mgetNewNumber = Convert.ToInt32(mcurrval) + 1;
-            if (objdbconn.ExecuteNonQuerySQL("update " + c_code + ".adm_mst_tsequence set sequence_curval='" + mgetNewNumber + "'" + where) != 1)
-                return "E";
-            return sequence_flag == "N" ? pModule_Code + DateTime.Now.ToString("yyMMdd") + mgetNewNumber : mgetNewNumber.ToString();
+            }
         }
 
         /// <summary>The form a password is stored and compared in: the character codes of the text, one after another.</summary>
