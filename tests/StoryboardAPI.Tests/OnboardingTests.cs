@@ -47,17 +47,6 @@ namespace StoryboardAPI.Tests
             return "+9196" + new Random(Guid.NewGuid().GetHashCode()).Next(10000000, 99999999);
         }
 
-        /// <summary>The body of the first request of the stand-in whose path and body contain the texts, waiting for a background task to send it.</summary>
-        static string Sent(string path, params string[] texts)
-        {
-            for (int i = 0; ; i++)
-            {
-                var sent = Site.Received(path).Select(r => (string)r["body"]).FirstOrDefault(b => texts.All(b.Contains));
-                if (sent != null || i == 50)
-                    return sent;
-                Thread.Sleep(200);
-            }
-        }
 
         /// <summary>Posts the files as a multipart form with the shop's c_code (and branch_gid), as the onboarding pages upload them.</summary>
         static JObject Upload(string controllerAction, string c_code, string branch_gid, params (string name, byte[] data)[] files)
@@ -123,9 +112,9 @@ namespace StoryboardAPI.Tests
             Assert.Contains("Database=" + prefix + ";", Site.Scalar("select connection_string from storyboard.adm_mst_tconsumerdb where company_code='" + prefix + "'"));
             Assert.Equal("Free Y Sweets", Site.Scalar("select concat_ws(' ', c.subscription_details, c.status, s.category) from talrino.adm_mst_tconsumer c join talrino.sub_mst_tdynamicdbscriptmanagement s on s.company_code=c.company_code where c.company_code='" + prefix + "'"));
             foreach (string owner in new[] { "+919800000102", "+919800000103" })
-                Assert.NotNull(Sent(Channel, "\"" + owner + "\"", "tpl-signup-received", mobile));
+                Assert.NotNull(Site.Sent(Channel, "\"" + owner + "\"", "tpl-signup-received", mobile));
             string token = Site.Scalar("select url_token from " + db + "otl_trn_twebtoken where mobile_number='" + mobile + "' and flag='C'");
-            Assert.NotNull(Sent(Channel, "\"" + mobile + "\"", "tpl-menu-url", token, shopNo));
+            Assert.NotNull(Site.Sent(Channel, "\"" + mobile + "\"", "tpl-menu-url", token, shopNo));
             var parts = Decrypt(token).Split('&');
             Assert.Equal(prefix + " " + Branch + " " + mobile, string.Join(" ", parts.Take(3)));
             Assert.Equal(parts[3] + " " + parts[4], Site.Scalar("select concat(token, ' ', token_gid) from " + db + "otl_trn_twebtoken where url_token='" + token + "'"));
@@ -168,7 +157,7 @@ namespace StoryboardAPI.Tests
 
             Assert.Equal("True Please check your WhatsApp message for OTP ch-wos-common", sent["status"] + " " + sent["message"] + " " + sent["chennal_id"]);
             Assert.Matches("^[1-9][0-9]{5}$", otp);
-            Assert.NotNull(Sent(Channel, "\"" + mobile + "\"", "tpl-referral-otp", "\"otp\",\"value\":\"" + otp + "\""));
+            Assert.NotNull(Site.Sent(Channel, "\"" + mobile + "\"", "tpl-referral-otp", "\"otp\",\"value\":\"" + otp + "\""));
             Assert.Equal("True OTP Verified Successfully!!", right["status"] + " " + right["message"]);
             Assert.Equal("False Invaild OTP", wrong["status"] + " " + wrong["message"]);
         }
@@ -302,7 +291,7 @@ namespace StoryboardAPI.Tests
             Assert.Equal("WOS Onboarding Completed - Agreement Confirmation|onboarding@storyboard.test|onboarding@storyboard.test accounts@storyboard.test",
                 mail["subject"] + "|" + mail["from"][0]["address"] + "|" + string.Join(" ", mail["cc"].Select(c => c["address"])));
             Assert.Contains("<p>Dear Kumar,</p><p>Welcome to WOS. Your signed agreement: <a href=\"" + url + "\">", (string)mail["html"]);
-            Assert.NotNull(Sent(Channel, "\"" + mobile + "\"", "tpl-agreement-pdf", "\"pdf_url\",\"value\":\"" + url.Substring("http://127.0.0.1:10000/devstoreaccount1/".Length) + "\"", "\"value\":\"Kumar\""));
+            Assert.NotNull(Site.Sent(Channel, "\"" + mobile + "\"", "tpl-agreement-pdf", "\"pdf_url\",\"value\":\"" + url.Substring("http://127.0.0.1:10000/devstoreaccount1/".Length) + "\"", "\"value\":\"Kumar\""));
             Assert.Equal("confirm 0", Site.Scalar("select concat(Onboard_stauts, ' ', (select count(*) from " + Commondb + ".pmr_tmp_tproduct where c_code='" + prefix + "')) from " + Commondb + ".otl_mst_onboardform where bussiness_nameprefix='" + prefix + "'"));
         }
     

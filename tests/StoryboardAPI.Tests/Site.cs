@@ -104,6 +104,18 @@ namespace StoryboardAPI.Tests
             }
         }
 
+        /// <summary>The body of the first request of the stand-in whose path and body contain the texts, waiting for a background thread to send it.</summary>
+        public static string Sent(string path, params string[] texts)
+        {
+            for (int i = 0; ; i++)
+            {
+                var sent = Received(path).Select(r => (string)r["body"]).FirstOrDefault(b => texts.All(b.Contains));
+                if (sent != null || i == 50)
+                    return sent;
+                Thread.Sleep(200);
+            }
+        }
+
         public static string NewId(string prefix)
         {
             return prefix + Guid.NewGuid().ToString("N").Substring(0, 10);

@@ -38,17 +38,6 @@ namespace StoryboardAPI.Tests
             });
         }
 
-        /// <summary>The body of the first request of the stand-in whose path and body contain the texts, waiting for a background thread to send it.</summary>
-        static string Sent(string path, params string[] texts)
-        {
-            for (int i = 0; ; i++)
-            {
-                var sent = Site.Received(path).Select(r => (string)r["body"]).FirstOrDefault(b => texts.All(b.Contains));
-                if (sent != null || i == 50)
-                    return sent;
-                Thread.Sleep(200);
-            }
-        }
 
         static JArray PostArray(string controllerAction, object body)
         {
@@ -111,13 +100,13 @@ namespace StoryboardAPI.Tests
 
             Assert.True((bool)answer["status"]);
             string orderId = Site.ScalarWhen("select concat(order_status, ' ', order_id) from otl_trn_tkot where kot_gid='" + gid + "'", v => v.Contains(" SOR")).Split(' ')[1];
-            Assert.Contains("Your Order No is *" + orderId + "*", Sent("/bird/workspaces/ws-demo/channels/ch-demo/messages", phone));
-            Assert.NotNull(Sent("/messages", "\"+919800000021\"", orderId));                          // manager
-            Assert.Contains("\"tpl-new-order\"", Sent("/messages", "\"+919800000022\"", orderId));      // owner
-            var pos = JObject.Parse(Sent("/petpooja/save_order", orderId))["orderinfo"]["OrderInfo"];
+            Assert.Contains("Your Order No is *" + orderId + "*", Site.Sent("/bird/workspaces/ws-demo/channels/ch-demo/messages", phone));
+            Assert.NotNull(Site.Sent("/messages", "\"+919800000021\"", orderId));                          // manager
+            Assert.Contains("\"tpl-new-order\"", Site.Sent("/messages", "\"+919800000022\"", orderId));      // owner
+            var pos = JObject.Parse(Site.Sent("/petpooja/save_order", orderId))["orderinfo"]["OrderInfo"];
             Assert.Equal("PPREST20|H|230.50|1001 x 2", pos["Restaurant"]["details"]["restID"] + "|" + pos["Order"]["details"]["order_type"] + "|"
                 + pos["Order"]["details"]["total"] + "|" + pos["OrderItem"]["details"][0]["id"] + " x " + pos["OrderItem"]["details"][0]["quantity"]);
-            var push = JObject.Parse(Sent("/firebase/v1/projects/demo-wos/messages:send", gid))["message"];
+            var push = JObject.Parse(Site.Sent("/firebase/v1/projects/demo-wos/messages:send", gid))["message"];
             Assert.Equal("demo_HBRM0080 " + orderId, push["topic"] + " " + push["data"]["order_id"]);
             Assert.Equal("Y Y Y Y Y", Site.ScalarWhen("select concat_ws(' ', payment_message, manager_message, PP_order, owner_message, mail_sent) from otl_trn_tkot where kot_gid='" + gid + "'", v => v == "Y Y Y Y Y"));
             Assert.Contains(Site.Mails("manager@demo.local"), m => ((string)m["subject"]).Contains(orderId) && ((string)m["html"]).Contains(phone));
@@ -180,10 +169,10 @@ namespace StoryboardAPI.Tests
 
             Assert.True((bool)answer["status"], (string)answer["message"]);
             Assert.Equal("245.5 185.5", answer["kot_total_price"] + " " + answer["estimate_total"]);
-            var sent = JObject.Parse(Sent("/razorpay/v1/payment_links", gid));
+            var sent = JObject.Parse(Site.Sent("/razorpay/v1/payment_links", gid));
             Assert.Equal(24550, (double)sent["amount"]);
             Assert.Equal(17322, (double)sent["options"]["order"]["transfers"][0]["amount"], 2);   // less delivery 60 and round(245.5 * addon1 0.05, 2)
-            Assert.Contains("\"" + (string)answer["payment_link"] + "\"", Sent("/bird/workspaces/ws-demo/channels/ch-demo/messages", phone));
+            Assert.Contains("\"" + (string)answer["payment_link"] + "\"", Site.Sent("/bird/workspaces/ws-demo/channels/ch-demo/messages", phone));
             Assert.StartsWith("plink_", Site.ScalarWhen("select payment_link from otl_trn_tkot where kot_gid='" + gid + "'", v => v.StartsWith("plink_")));
         }
 
@@ -199,14 +188,14 @@ namespace StoryboardAPI.Tests
             var paid = Site.Post("WosOnline/updatepaymentstatus", new { c_code = Commondb, payment_gid = gid });
 
             Assert.Equal("Record captured", (string)raised["message"]);
-            Assert.Equal(149950, (double)JObject.Parse(Sent("/razorpay/v1/payment_links", gid))["amount"]);
-            Assert.Contains(link.Substring(2), Sent("/bird/workspaces/ws-wos-common/channels/ch-wos-common/messages", mobile, "tpl-rzp-request"));
-            Assert.NotNull(Sent("/messages", "\"+919800000101\"", "tpl-payment-raised", mobile));
+            Assert.Equal(149950, (double)JObject.Parse(Site.Sent("/razorpay/v1/payment_links", gid))["amount"]);
+            Assert.Contains(link.Substring(2), Site.Sent("/bird/workspaces/ws-wos-common/channels/ch-wos-common/messages", mobile, "tpl-rzp-request"));
+            Assert.NotNull(Site.Sent("/messages", "\"+919800000101\"", "tpl-payment-raised", mobile));
             Assert.Equal("200", (string)allowed["message"]);
             Assert.True((bool)paid["status"]);
             Assert.Equal("https://wa.me/919800000100", (string)paid["redirect_URL"]);
             Assert.Equal("Paid Y", Site.ScalarWhen("select concat(payment_status, ' ', send_confirmation) from " + Commondb + ".otl_trn_tpayment where payment_gid='" + gid + "'", v => v == "Paid Y"));
-            Assert.NotNull(Sent("/messages", mobile, "tpl-payment-confirm"));
+            Assert.NotNull(Site.Sent("/messages", mobile, "tpl-payment-confirm"));
         }
 
         // ---------- rules ----------
@@ -245,7 +234,7 @@ namespace StoryboardAPI.Tests
             var answer = Site.Post("WosOnline/OOPrimarysplitpaymentlinkrp", new { c_code = Site.Shop, order_gid = branch, currency_code = "INR" });
 
             Assert.StartsWith("c/pay/cs_test_", (string)answer["payment_link"]);
-            string sent = Uri.UnescapeDataString(Sent("/stripe/v1/checkout/sessions", "v1%3D" + branch + "%26"));
+            string sent = Uri.UnescapeDataString(Site.Sent("/stripe/v1/checkout/sessions", "v1%3D" + branch + "%26"));
             Assert.Contains("[unit_amount]=30000&", sent);
             Assert.Contains("[destination]=acct_" + branch + "&payment_intent_data[transfer_data][amount]=6500&", sent);   // 5 % of 300 and the delivery 50
         }
@@ -269,10 +258,10 @@ namespace StoryboardAPI.Tests
             Site.Post("WosOnline/updatePaymentMode", new { c_code = Site.Shop, order_gid = gid, payment_mode = "CASH ON DELIVERY" });
 
             string orderId = Site.ScalarWhen("select order_id from otl_trn_tkot where kot_gid='" + gid + "' and PP_order='Y'", v => v != "");
-            var tx = JObject.Parse(Sent("/eposnow/api/v4/Transaction", orderId));
+            var tx = JObject.Parse(Site.Sent("/eposnow/api/v4/Transaction", orderId));
             Assert.Equal("2 230.5 1001:2,1002:1", tx["ServiceType"] + " " + tx["TotalAmount"] + " " + string.Join(",", tx["TransactionItems"].Select(i => i["ProductId"] + ":" + i["Quantity"])));
             Assert.DoesNotContain(Site.Received("/petpooja/"), r => ((string)r["body"]).Contains(orderId));
-            var text = (string)JObject.Parse(Sent("/messages", "\"+919800000021\"", orderId))["body"]["text"]["text"];
+            var text = (string)JObject.Parse(Site.Sent("/messages", "\"+919800000021\"", orderId))["body"]["text"]["text"];
             Assert.Contains("2 Masala Dosa\n1 Filter Coffee", text);
         }
     }
