@@ -8,6 +8,7 @@ for name in fastcgi outside maildev azurite mariadb; do
     pid=$(cat "$RUN/$name.pid")
     kill "$pid" 2>/dev/null
     for _ in $(seq 1 30); do kill -0 "$pid" 2>/dev/null || break; sleep 1; done
+    kill -9 "$pid" 2>/dev/null  # Azurite can stay after closing its service
     rm -f "$RUN/$name.pid"
   fi
 done
