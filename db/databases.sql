@@ -36,6 +36,8 @@ CREATE TABLE IF NOT EXISTS meltabex.hrm_mst_tbranch (
   wachannel_id varchar(64),
   bird_token varchar(255),
   waphone_number varchar(32),
+  owner_number varchar(255),
+  msgsend_owner char(1) DEFAULT 'N',
   PRIMARY KEY (branch_gid)
 );
 CREATE TABLE IF NOT EXISTS meltabex.otl_trn_twhatsapptemplate (
@@ -49,6 +51,29 @@ CREATE TABLE IF NOT EXISTS meltabex.otl_mst_onboardform (
   bussiness_nameprefix varchar(64) NOT NULL,
   status char(1),
   version varchar(16),
+  onboard_gid int NOT NULL AUTO_INCREMENT UNIQUE,
+  branch_gid varchar(32),
+  bussiness_name varchar(255),
+  bussiness_ownername varchar(255),
+  bussiness_mobilenumber varchar(32),
+  bussiness_email varchar(255),
+  bussiness_address varchar(1024),
+  bussiness_category varchar(128),
+  bussiness_type varchar(128),
+  raisedby_number varchar(32),
+  raised_date datetime,
+  bussiness_delivery varchar(128),
+  opt_in varchar(8),
+  Onboard_stauts varchar(32),
+  partner_id varchar(32),
+  country varchar(64),
+  shop_no varchar(32),
+  payment_gateway varchar(32),
+  key1 varchar(255),
+  businesspan_image varchar(1024),
+  businessgst_image varchar(1024),
+  agreement_url varchar(1024),
+  poster varchar(1024),
   PRIMARY KEY (bussiness_nameprefix)
 );
 CREATE TABLE IF NOT EXISTS meltabex.otl_trn_tkotmyorders (
@@ -167,31 +192,6 @@ INSERT IGNORE INTO dortavex_wos.mdl_wos_pincode_setting (user_gid, pincode, isac
 -- Merchant sign-up (api/WosOnline/detawoonboardform): the server registries of vcxcontroller and talrino name this machine's
 -- MariaDB, the new shop is registered in storyboard.adm_mst_tconsumerdb and in talrino's script log and consumers, its shop
 -- number comes from meltabex's SHN sequence, and the common branch HBRM0100 sends the sign-up and menu messages.
-ALTER TABLE meltabex.hrm_mst_tbranch ADD COLUMN IF NOT EXISTS owner_number varchar(255), ADD COLUMN IF NOT EXISTS msgsend_owner char(1) DEFAULT 'N';
-ALTER TABLE meltabex.otl_mst_onboardform
-  ADD COLUMN IF NOT EXISTS onboard_gid int NOT NULL AUTO_INCREMENT UNIQUE,
-  ADD COLUMN IF NOT EXISTS branch_gid varchar(32),
-  ADD COLUMN IF NOT EXISTS bussiness_name varchar(255),
-  ADD COLUMN IF NOT EXISTS bussiness_ownername varchar(255),
-  ADD COLUMN IF NOT EXISTS bussiness_mobilenumber varchar(32),
-  ADD COLUMN IF NOT EXISTS bussiness_email varchar(255),
-  ADD COLUMN IF NOT EXISTS bussiness_address varchar(1024),
-  ADD COLUMN IF NOT EXISTS bussiness_category varchar(128),
-  ADD COLUMN IF NOT EXISTS bussiness_type varchar(128),
-  ADD COLUMN IF NOT EXISTS raisedby_number varchar(32),
-  ADD COLUMN IF NOT EXISTS raised_date datetime,
-  ADD COLUMN IF NOT EXISTS bussiness_delivery varchar(128),
-  ADD COLUMN IF NOT EXISTS opt_in varchar(8),
-  ADD COLUMN IF NOT EXISTS Onboard_stauts varchar(32),
-  ADD COLUMN IF NOT EXISTS partner_id varchar(32),
-  ADD COLUMN IF NOT EXISTS country varchar(64),
-  ADD COLUMN IF NOT EXISTS shop_no varchar(32),
-  ADD COLUMN IF NOT EXISTS payment_gateway varchar(32),
-  ADD COLUMN IF NOT EXISTS key1 varchar(255),
-  ADD COLUMN IF NOT EXISTS businesspan_image varchar(1024),
-  ADD COLUMN IF NOT EXISTS businessgst_image varchar(1024),
-  ADD COLUMN IF NOT EXISTS agreement_url varchar(1024),
-  ADD COLUMN IF NOT EXISTS poster varchar(1024);
 CREATE DATABASE IF NOT EXISTS vcxcontroller;
 CREATE DATABASE IF NOT EXISTS ralmemex;
 CREATE TABLE IF NOT EXISTS vcxcontroller.adm_mst_tserver (
