@@ -52,15 +52,6 @@ static class Bird
 
         ws.MapGet("/contacts/{id}", (string id) => Results.Json(Json(ById(id))));
 
-        ws.MapPost("/contacts", (HttpContext c) =>
-        {
-            if (H.Json(c) is not JsonObject req) return Invalid("the request body is not valid JSON");
-            var phone = (req["identifiers"] as JsonArray)?.OfType<JsonObject>()
-                .Select(i => H.Str(i["identifierValue"] ?? i["value"])).FirstOrDefault(v => v != "") ?? "";
-            if (phone == "") return Invalid("identifiers with a phonenumber value are required");
-            return Results.Json(Json(ByPhone(phone, H.Str(req["displayName"]))), statusCode: 201);
-        });
-
         ws.MapPost("/contacts/search", (HttpContext c) =>
         {
             if (H.Json(c) is not JsonObject req) return Invalid("the request body is not valid JSON");
@@ -68,8 +59,6 @@ static class Bird
             if (phone == "") return Invalid("identifier.value is required");
             return Results.Json(new { results = new[] { Json(ByPhone(phone, "")) } });
         });
-
-        ws.MapGet("/contacts/identifiers/{key}/{value}", (string value) => Results.Json(Json(ByPhone(value, ""))));
 
         app.MapGet("/bird/media/{**path}", (HttpContext c, string path) =>
         {

@@ -92,14 +92,7 @@ static class Google
         {
             var query = c.Request.Query["query"].ToString();
             if (string.IsNullOrWhiteSpace(query)) return Status("INVALID_REQUEST");
-            return Search(c, query, false);
-        });
-
-        g.MapGet("/place/nearbysearch/json", (HttpContext c) =>
-        {
-            if (Places.LatLng(c.Request.Query["location"]) is null || string.IsNullOrWhiteSpace(c.Request.Query["radius"]))
-                return Status("INVALID_REQUEST");
-            return Search(c, c.Request.Query["keyword"].ToString(), true);
+            return Search(c, query);
         });
     }
 
@@ -144,7 +137,7 @@ static class Google
         };
     }
 
-    static IResult Search(HttpContext c, string text, bool nearby)
+    static IResult Search(HttpContext c, string text)
     {
         var words = Regex.Split(text.ToLowerInvariant(), @"[\s+,]+").Where(w => w != "").ToArray();
         var at = Places.LatLng(c.Request.Query["location"]);
@@ -154,9 +147,7 @@ static class Google
             .Select(p => (p, m: at is { } l ? Places.Km(l.lat, l.lng, p.lat, p.lng) * 1000 : 0))
             .Where(x => at is null || radius <= 0 || x.m <= radius)
             .OrderBy(x => x.m)
-            .Select(x => nearby
-                ? (object)new { name = x.p.name, vicinity = $"{x.p.area}, {x.p.city}", geometry = new { location = new { x.p.lat, x.p.lng } }, place_id = PlaceId(x.p), types = new[] { "point_of_interest", "establishment" } }
-                : new { name = x.p.name, formatted_address = x.p.formatted_address, geometry = new { location = new { x.p.lat, x.p.lng } }, place_id = PlaceId(x.p), types = new[] { "point_of_interest", "establishment" } })
+            .Select(x => new { name = x.p.name, formatted_address = x.p.formatted_address, geometry = new { location = new { x.p.lat, x.p.lng } }, place_id = PlaceId(x.p), types = new[] { "point_of_interest", "establishment" } })
             .ToArray();
         return Results.Json(new { html_attributions = Array.Empty<object>(), results = hits, status = hits.Length > 0 ? "OK" : "ZERO_RESULTS" });
     }

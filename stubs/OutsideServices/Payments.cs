@@ -1,13 +1,10 @@
 // Test stand-in for the Razorpay payment-links API (/razorpay) and the Stripe checkout-session
 // and payment-link API (/stripe), as called by the back end's payment-link code.
-using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json.Nodes;
 
 static class Payments
 {
-    static readonly ConcurrentDictionary<string, JsonObject> links = new();
-    static readonly ConcurrentDictionary<string, JsonObject> stripe = new();
 
     public static void Map(WebApplication app)
     {
@@ -56,20 +53,6 @@ static class Payments
                 ["first_min_partial_amount"] = (long)(H.Num(req["first_min_partial_amount"]) ?? 0),
                 ["updated_at"] = 0,
             };
-            links[id] = link;
-            return Results.Json(link);
-        });
-
-        app.MapGet("/razorpay/v1/payment_links/{id}", (HttpContext c, string id) =>
-            RazorpayDenied(c) ?? (links.TryGetValue(id, out var link) ? Results.Json(link) : RazorpayNotFound(id)));
-
-        app.MapPost("/razorpay/v1/payment_links/{id}/pay", (string id) =>
-        {
-            if (!links.TryGetValue(id, out var link)) return RazorpayNotFound(id);
-            var now = H.Unix(DateTime.UtcNow);
-            link["status"] = "paid";
-            link["amount_paid"] = link["amount"]!.GetValue<long>();
-            link["updated_at"] = now;
             return Results.Json(link);
         });
 
@@ -97,7 +80,6 @@ static class Payments
                 ["created"] = H.Unix(DateTime.UtcNow),
                 ["metadata"] = new JsonObject(),
             };
-            stripe[id] = session;
             return Results.Json(session);
         });
 
@@ -125,12 +107,8 @@ static class Payments
                 },
                 ["metadata"] = new JsonObject(),
             };
-            stripe[id] = link;
             return Results.Json(link);
         });
-
-        app.MapGet("/stripe/v1/checkout/sessions/{id}", (HttpContext c, string id) => StripeGet(c, id));
-        app.MapGet("/stripe/v1/payment_links/{id}", (HttpContext c, string id) => StripeGet(c, id));
     }
 
     static IResult? RazorpayDenied(HttpContext c)
@@ -151,9 +129,6 @@ static class Payments
     static IResult RazorpayError(string description, string? field) =>
         H.Err(400, new { error = new { code = "BAD_REQUEST_ERROR", description, field, source = "business", step = "payment_initiation", reason = "input_validation_failed" } });
 
-    static IResult RazorpayNotFound(string id) =>
-        H.Err(400, new { error = new { code = "BAD_REQUEST_ERROR", description = "The id provided does not exist", field = "id", value = id } });
-
     static IResult? StripeDenied(HttpContext c)
     {
         var auth = H.Header(c, "Authorization");
@@ -169,10 +144,6 @@ static class Payments
 
     static IResult StripeError(string message, string param) =>
         H.Err(400, new { error = new { message, param, type = "invalid_request_error" } });
-
-    static IResult StripeGet(HttpContext c, string id) =>
-        StripeDenied(c) ?? (stripe.TryGetValue(id, out var o) ? Results.Json(o)
-            : H.Err(404, new { error = new { message = $"No such object: '{id}'", type = "invalid_request_error" } }));
 
     static IResult? LineItems(Dictionary<string, string> f, out long total)
     {

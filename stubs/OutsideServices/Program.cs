@@ -49,7 +49,6 @@ app.Use(async (ctx, next) =>
 
 app.MapGet("/health", () => "ok");
 app.MapGet("/received", () => { lock (received) return Results.Json(received.ToArray()); });
-app.MapDelete("/received", () => { lock (received) received.Clear(); return Results.NoContent(); });
 
 Payments.Map(app);
 Bird.Map(app);

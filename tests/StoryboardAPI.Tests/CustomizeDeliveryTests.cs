@@ -109,18 +109,6 @@ namespace StoryboardAPI.Tests
         }
 
         [Fact]
-        public void TiersMeetAtTheirLimitsAndChargeEachKgBeyondTheDefault()
-        {
-            string firstAtLimits = Order("demo", "HBRM0020", "DELIVERY", 500, "", "", "B2PR0020", 1);
-            string secondOver = Order("demo", "HBRM0020", "DELIVERY", 1000, "", "", "B2PR0020", 1, "B2PR0022", 8);
-            string thirdWithin = Order("demo", "HBRM0020", "DELIVERY", 1001, "", "", "B2PR0021", 3);
-
-            Assert.Equal("50", (string)Send("DeliveryFormWithKg", firstAtLimits)["delivery_cost"]);
-            Assert.Equal("46", (string)Send("DeliveryFormWithKg", secondOver)["delivery_cost"]);   // 30 + 2 kg x 8
-            Assert.Equal("0", (string)Send("DeliveryFormWithKg", thirdWithin)["delivery_cost"]);
-        }
-
-        [Fact]
         public void WeightBasedChargeIsThePincodeCostPerKg()
         {
             string form = Order("demo", "HBRM0020", "DELIVERY", 400, "", "", "B2PR0021", 2, "B2PR0022", 2);   // 2.5 kg

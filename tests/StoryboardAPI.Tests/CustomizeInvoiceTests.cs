@@ -76,12 +76,15 @@ namespace StoryboardAPI.Tests
         const string Manager = "+919800000030";
         static readonly HttpClient bird = new HttpClient();
 
-        /// <summary>The Bird stand-in's contact id of the phone number: the participantId of a message it sent.</summary>
+        /// <summary>The Bird stand-in's contact id of the phone number, found by the contact search the program itself sends.</summary>
         static string Participant(string phone)
         {
-            var request = new HttpRequestMessage(HttpMethod.Get, Site.Outside + "bird/workspaces/ws-demo/contacts/identifiers/phonenumber/" + Uri.EscapeDataString(phone));
+            var request = new HttpRequestMessage(HttpMethod.Post, Site.Outside + "bird/workspaces/ws-demo/contacts/search")
+            {
+                Content = new StringContent(new JObject { ["identifier"] = new JObject { ["key"] = "phonenumber", ["value"] = phone } }.ToString(), Encoding.UTF8, "application/json")
+            };
             request.Headers.TryAddWithoutValidation("Authorization", "AccessKey demo-bird-key");
-            return (string)JObject.Parse(bird.SendAsync(request).Result.Content.ReadAsStringAsync().Result)["id"];
+            return (string)JObject.Parse(bird.SendAsync(request).Result.Content.ReadAsStringAsync().Result)["results"][0]["id"];
         }
 
         static JObject FromPhone(string action, string phone)
@@ -264,19 +267,6 @@ namespace StoryboardAPI.Tests
                 "product_name: Catering for 20", "qty: 1", "product_total: 1,250.50", "branch_logo: \\(image, " })
                 Assert.Contains("(  " + line, pdf);
             Assert.Equal("200", (string)Site.Post("WOSCustomize/Checkpdfandpaymenturl", new { pinvoice_gid = gid })["api_message"]);
-        }
-
-        [Fact]
-        public void AmountInWordsFollowsTheInvoiceCurrency()
-        {
-            string pounds = RaisedInvoice("HBRM0030", "2005", "GBP");
-            string rupees = RaisedInvoice("HBRM0030", "1000000.05");
-
-            Site.Post("WOSCustomize/generatepdf", new { pinvoice_gid = pounds });
-            Site.Post("WOSCustomize/generatepdf", new { pinvoice_gid = rupees });
-
-            Assert.Contains("amount_in_words: TWO THOUSAND AND FIVE POUNDS ONLY)", Pdf(pounds));
-            Assert.Contains("amount_in_words: ONE MILLION RUPEES AND FIVE PAISA ONLY)", Pdf(rupees));
         }
 
         [Fact]

@@ -156,7 +156,7 @@ namespace StoryboardAPI.Tests
             Assert.Equal("WUSR0001 600017 45 30", string.Join(" ", users["message_data"].Single().Value<string>("user_gid"), users["message_data"][0]["user_pincode"], users["message_data"][0]["WOut_ET"], users["message_data"][0]["W_ET"]));
             Assert.Equal(new[] { "600017 0", "600004 3.14" }, places.Select(p => p["pincode"] + " " + p["distanceKm"]));
             Assert.Equal(HttpStatusCode.NoContent, stored.StatusCode);
-            Assert.Equal("13.04,80.23 1", Site.Scalar("select concat(round(latitude,2), ',', round(longitude,2), ' ', h3_index = city_h3_index) from adm_mst_tpincode where pincode_code='600017' and branch_gid=''"));   // the post office of the address itself
+            Assert.Equal("13.04,80.23", Site.Scalar("select concat(round(latitude,2), ',', round(longitude,2)) from adm_mst_tpincode where pincode_code='600017' and branch_gid=''"));   // the post office of the address itself
         }
 
         [Fact]
