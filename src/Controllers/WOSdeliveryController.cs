@@ -416,6 +416,8 @@ namespace StoryboardAPI.Controllers
                             {
                                 values.status = false;
                                 values.message = "102";
+                                objODBCdatareader.Close();
+                                return Request.CreateResponse(HttpStatusCode.OK, values);
                             }
                             objODBCdatareader.Close();
                         }
@@ -591,6 +593,8 @@ namespace StoryboardAPI.Controllers
                             {
                                 values.status = false;
                                 values.message = "102";
+                                objODBCdatareader.Close();
+                                return Request.CreateResponse(HttpStatusCode.OK, values);
                             }
                             objODBCdatareader.Close();
                         }
@@ -977,6 +981,8 @@ namespace StoryboardAPI.Controllers
                             {
                                 values.status = false;
                                 values.message = "102";
+                                objODBCdatareader.Close();
+                                return Request.CreateResponse(HttpStatusCode.OK, values);
                             }
                             objODBCdatareader.Close();
                         }
@@ -1156,6 +1162,8 @@ namespace StoryboardAPI.Controllers
                             {
                                 values.status = false;
                                 values.message = "102";
+                                objODBCdatareader.Close();
+                                return Request.CreateResponse(HttpStatusCode.OK, values);
                             }
                             objODBCdatareader.Close();
                         }

@@ -203,7 +203,7 @@ namespace StoryboardAPI.Controllers
                         request.AddHeader("Content-Type", "application/x-www-form-urlencoded");
 
                         request.AddParameter("line_items[0][price_data][currency]", "gbp");
-                        request.AddParameter("line_items[0][price_data][unit_amount]", values.paid_amount * 100);
+                        request.AddParameter("line_items[0][price_data][unit_amount]", (int)(values.paid_amount * 100));
                         request.AddParameter("line_items[0][price_data][product_data][name]", values.bussiness_name);
                         request.AddParameter("line_items[0][quantity]", "1");
                         request.AddParameter("allow_promotion_codes", "true");

@@ -21,11 +21,11 @@ namespace StoryboardAPI.Tests
         }
 
         // The WhatsApp form (read by the WOSDelivery... actions) and the saved address (read by the Existing... actions).
-        static JObject Deliver(string action, string gid, string area, string pin)
+        static JObject Deliver(string action, string gid, string area, string pin, string delivery_cost = null)
         {
             return Site.Post("WOSdelivery/" + action, new
             {
-                order_gid = gid,
+                order_gid = gid, delivery_cost,
                 address = gid + "," + area + ",Chennai," + pin,
                 formResponse = new { jsonResponse = new { address_line1 = gid, address_line2 = area, city = "Chennai", state = "Tamil Nadu", pin_code = pin, contactperson_name = gid, opt_in = true } }
             });
@@ -142,16 +142,18 @@ namespace StoryboardAPI.Tests
         public void OrdersTheBranchDoesNotDeliverAreNotCharged()
         {
             string unserved = Order("HBRM0010");
-            string unservedSaved = Order("HBRM0013");
             string pickUp = Order("HBRM0013", "PICK UP");
 
             var form = Deliver("WOSDeliveryPartnerForm", unserved, "Velachery", "600042");
-            var saved = Deliver("ExistingCustomerDeliveryCODPartnerform", unservedSaved, "Velachery", "600042");
             var notDelivery = Deliver("ExistingCustomerDeliveryCODPartnerform", pickUp, "Adyar", "600020");
+            // the existing-customer actions stop at an unserved pincode, whether or not the request brings a delivery cost
+            var saved = new[] { "ExistingCustomerDeliveryCODPartnerform", "ExistingCustomerDeliveryCODPartner", "ExistingCustomerDeliveryCODPartnerformwithaddon",
+                "ExistingCustomerDeliveryCODPartnerwithaddon" }.SelectMany(action => new[] { null, "25" }.Select(cost =>
+                { string gid = Order("HBRM0013"); return (gid, Deliver(action, gid, "Velachery", "600042", cost)); })).ToArray();
 
-            Assert.Equal("102", (string)form["message"]);
             Assert.Equal("103", (string)notDelivery["message"]);
-            foreach (var (gid, answer) in new[] { (unserved, form), (unservedSaved, saved), (pickUp, notDelivery) })
+            Assert.All(saved.Concat(new[] { (unserved, form) }), x => Assert.Equal("102", (string)x.Item2["message"]));
+            foreach (var (gid, answer) in saved.Concat(new[] { (unserved, form), (pickUp, notDelivery) }))
             {
                 Assert.False((bool)answer["status"]);
                 Assert.Equal("300.00|0.00", Kot(gid, "concat(kot_tot_price, '|', kot_delivery_charges)"));

@@ -198,6 +198,20 @@ namespace StoryboardAPI.Tests
             Assert.NotNull(Site.Sent("/messages", mobile, "tpl-payment-confirm"));
         }
 
+        [Fact]
+        public void StripePaymentRequestAsksForWholePenceAndItsLinkReachesTheCustomer()
+        {
+            string mobile = Phone();
+
+            var raised = Site.Post("WosOnline/raisepayment", new { region = "United Kingdom", bussiness_ownername = "Kumar", bussiness_name = "Kumar Sweets", bussiness_mobilenumber = mobile, details = "Onboarding fee", payment_gateway = "STRIPE", raisedby_number = "+919800000101", paid_amount = 149.99 });
+            string gid = (string)raised["payment_gid"];
+            string link = Site.ScalarWhen("select concat(payment_flag, ' ', payment_link) from " + Commondb + ".otl_trn_tpayment where payment_gid='" + gid + "'", v => v.StartsWith("Y "));
+
+            Assert.Contains("[unit_amount]=14999&", Uri.UnescapeDataString(Site.Sent("/stripe/v1/payment_links", gid)));
+            Assert.StartsWith("Y plink_", link);
+            Assert.Contains(link.Substring(2), Site.Sent("/bird/workspaces/ws-wos-common/channels/ch-wos-common/messages", mobile, "tpl-stripe-request"));
+        }
+
         // ---------- rules ----------
 
         [Fact]
