@@ -226,6 +226,7 @@ namespace StoryboardAPI.Controllers
                 {
                     res.status = false;
                     res.message = "Email Cannot Exist";
+                    objMySqlDataReader.Close();
                     return Request.CreateResponse(HttpStatusCode.OK, res);
                 }
 

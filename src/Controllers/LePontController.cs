@@ -85,6 +85,7 @@ namespace StoryboardAPI.Controllers
                 calculatedeliverycost_list.pickup_lng = float.Parse(objlepontDataReader["longitude_from"].ToString());
                 calculatedeliverycost_list.drop_lat = float.Parse(objlepontDataReader["latitude_to"].ToString());
                 calculatedeliverycost_list.drop_lng = float.Parse(objlepontDataReader["longitude_to"].ToString());
+                objlepontDataReader.Close();
 
                 var json = JsonConvert.SerializeObject(calculatedeliverycost_list);
 
@@ -92,6 +93,7 @@ namespace StoryboardAPI.Controllers
                 var client = new RestSharp.RestClient(System.Configuration.ConfigurationManager.AppSettings["lepont_url"].ToString());
                 var request = new RestRequest("/calculate-price", Method.POST);
                 request.AddHeader("x-api-key", objlcredentialsDataReader2["delivery_token"].ToString());
+                objlcredentialsDataReader2.Close();
                 request.AddParameter("application/json", json, ParameterType.RequestBody);
                 var response = client.Post(request);
                 if (response.StatusCode == HttpStatusCode.OK)

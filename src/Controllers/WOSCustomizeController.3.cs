@@ -534,6 +534,7 @@ namespace StoryboardAPI.Controllers
                     values.customer_phone = objODBCdatareader2["customer_phone"].ToString();
                     values.branch_gid = objODBCdatareader2["branch_gid"].ToString();
                     
+                    objODBCdatareader2.Close();
                     msSQL = " select B2B from " + c_code + ".crm_smm_whatsapp where wvalue ='"+ EscapeSqlText(values.customer_phone) + "' and branch_gid ='"+ values.branch_gid + "'";
                     objODBCdatareader2 = objdbconn.GetDataReader(msSQL);
                     if (objODBCdatareader2.Read())

@@ -146,6 +146,7 @@ namespace StoryboardAPI.Controllers
                     }
                     else
                     {
+                        objODBCdatareader.Close();
                         msSQL = "select kot_gid from " + SchemaName(c_code) + ".otl_trn_tkot order by order_id desc limit 1  ";
                         objODBCdatareader = objdbconn.GetDataReader(msSQL, "", null, null, "Log");
                         if (objODBCdatareader.Read())
@@ -192,6 +193,7 @@ namespace StoryboardAPI.Controllers
                 }
                 else
                 {
+                    objODBCdatareader.Close();
                     msSQL = "select kot_gid from " + SchemaName(c_code) + ".otl_trn_tkot order by order_id desc limit 1  ";
                     objODBCdatareader = objdbconn.GetDataReader(msSQL, "", null, null, "Log");
                     if (objODBCdatareader.Read())

@@ -568,6 +568,7 @@ namespace StoryboardAPI.Controllers
                 {
                     values.contact_number = results.featuredIdentifiers[0].value;
                     
+                    objODBCdatareader.Close();
                     msSQL = "select count(employee_number)  as employeenumber_count,company_code,user_gid from " + c_code + ".vcx_mst_texpense2employee WHERE employee_number='" + SqlEscape(values.contact_number) + "'";
                     objODBCdatareader = objdbconn.GetDataReader(msSQL);
                     if (objODBCdatareader.Read())

@@ -1544,6 +1544,7 @@ namespace StoryboardAPI.Controllers
                             }
                             objODBCdatareader2.Close();
                         }
+                        objODBCdatareader2.Close();
                     }
                     sendconfirmationreader.Close();
                 }
@@ -2594,6 +2595,7 @@ namespace StoryboardAPI.Controllers
                 {
                     msSQL = "select sum(product_amount) as order_total from " + c_code + " .otl_trn_tkotdtl where kot_gid = '" + values.order_gid + "'";
                     gsobjdatareader = objdbconn.GetDataReader(msSQL);
+                    gsobjdatareader.Close();
                     string amount = objdbconn.GetExecuteScalar(msSQL);
                     msSQL = "update " + c_code + " .otl_trn_tkot set kot_tot_price = '" + amount + "',line_items_total = '" + amount + "' where kot_gid = '" + values.order_gid + "'";
                     mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);

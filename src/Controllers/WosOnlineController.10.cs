@@ -123,6 +123,7 @@ namespace StoryboardAPI.Controllers
                               
 
                                 msSQL = "select project_id,version_id from " + commondb + ".otl_trn_twhatsapptemplate where template_message_purpose = 'PAYMENT RAISED'";
+                                objODBCdatareader.Close();
                                 objODBCdatareader = objdbconn.GetDataReader(msSQL, "", null, null, "Log");
 
                                 if (objODBCdatareader.Read())

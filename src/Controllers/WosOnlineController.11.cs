@@ -572,6 +572,7 @@ namespace StoryboardAPI.Controllers
                         values.status = false;
                         values.message = "Error Occured";
                     }
+                    objODBCdatareader.Close();
 
                 }
             }

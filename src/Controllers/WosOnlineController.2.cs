@@ -63,6 +63,7 @@ namespace StoryboardAPI.Controllers
                     addon_charges = double.Parse(objODBCdatareader1["addon_charges"].ToString());
                     customer_phone = objODBCdatareader1["customer_phone"].ToString();
                 }
+                objODBCdatareader1.Close();
                 msSQL = "select promo_flag,addon1,gateway_variation,addon2,additional_charges,charges_amount,charges_amount_flag from " + c_code + " .hrm_mst_tbranch where branch_gid = '" + branch_gid + "' ";
                 objODBCdatareader1 = objdbconn.GetDataReader(msSQL, "", null, null, "Log");
                 if (objODBCdatareader1.Read())

@@ -73,6 +73,7 @@ namespace StoryboardAPI.Controllers
                                      "\"key\":\"payment_link\"," +
                                      "\"value\":\"" + payment_link1 + "\"" +
                                      "}]}}"; ;
+                    objODBCdatareader.Close();
 
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                     var client = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
@@ -89,7 +90,7 @@ namespace StoryboardAPI.Controllers
                     {
                         return false;
                     }
-                } return false;
+                } objODBCdatareader.Close(); return false;
 
             }
             catch (Exception ex)

@@ -190,6 +190,7 @@ namespace StoryboardAPI.Controllers
                     var clientURL = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + mobile_no + "\",\"identifierKey\":\"phonenumber\"}]}," +
      "\"template\":{\"projectId\":\"" + objODBCdatareader["project_id"].ToString() + "\",\"version\":\"" + objODBCdatareader["version_id"].ToString() + "\",\"locale\":\"en\"," +
      "\"parameters\":[{\"type\":\"string\",\"key\":\"bussiness_ownername\",\"value\":\"" + bussiness_ownername + "\"},{\"type\":\"string\",\"key\":\"bussiness_nameprefix\",\"value\":\"" + bussiness_nameprefix + "\"},{\"type\":\"string\",\"key\":\"token_main\",\"value\":\"" + token_url + "\"},{\"type\":\"string\",\"key\":\"shop_no\",\"value\":\"" + shop_no + "\"}]}}";
+                    objODBCdatareader.Close();
 
 
 

@@ -322,6 +322,7 @@ namespace StoryboardAPI.Controllers
                                 }
                                 objODBCDataReader.Close();
                             }
+                            objODBCDataReader.Close();
                     }
                     objOdbcDataReader.Close();
                 }

@@ -105,6 +105,7 @@ namespace StoryboardAPI.Controllers
 
                         objOdbcDataReader.Close();
                     }
+                    objOdbcDataReader.Close();
 
 
                 }

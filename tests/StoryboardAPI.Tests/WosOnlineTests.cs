@@ -242,7 +242,7 @@ namespace StoryboardAPI.Tests
         {
             string branch = Site.NewId("HB"), phone = Phone();
             Site.Exec("create temporary table b select * from hrm_mst_tbranch where branch_gid='" + Branch + "'; update b set branch_gid='" + branch + "', payment_gateway='STRIPE', key1='sk_test_demo';"
-                + "insert into hrm_mst_tbranch select * from b; insert into otl_trn_paymentlinkaccounts (account_id, branch_gid, acc_type) values ('acct_" + branch + "','" + branch + "','ALL');"
+                + "insert into hrm_mst_tbranch select * from b; drop temporary table b; insert into otl_trn_paymentlinkaccounts (account_id, branch_gid, acc_type) values ('acct_" + branch + "','" + branch + "','ALL');"
                 + "insert into otl_trn_tkot (kot_gid, branch_gid, order_type, kot_tot_price, kot_delivery_charges, customer_phone) values ('" + branch + "','" + branch + "','DELIVERY',300,50,'" + phone + "')");
 
             var answer = Site.Post("WosOnline/OOPrimarysplitpaymentlinkrp", new { c_code = Site.Shop, order_gid = branch, currency_code = "INR" });
