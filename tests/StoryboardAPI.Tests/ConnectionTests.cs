@@ -1,5 +1,4 @@
 using MySql.Data.MySqlClient;
-using System;
 using System.Threading;
 using Xunit;
 
@@ -18,12 +17,7 @@ namespace StoryboardAPI.Tests
             for (int i = 0; ; i++)
             {
                 MySqlConnection.ClearAllPools();
-                int count;
-                using (var connection = new MySqlConnection("Server=127.0.0.1;Port=3306;Uid=storyboard;Pwd=storyboard;SslMode=None;Pooling=false"))
-                {
-                    connection.Open();
-                    count = Convert.ToInt32(new MySqlCommand("select count(*) from information_schema.processlist where user='storyboard'", connection).ExecuteScalar()) - 1;
-                }
+                int count = int.Parse(Site.Scalar("select count(*) from information_schema.processlist where user='storyboard'")) - 1;
                 if (count <= atMost || i == 40)
                     return count;
                 Thread.Sleep(500);

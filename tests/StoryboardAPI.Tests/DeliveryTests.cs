@@ -146,14 +146,14 @@ namespace StoryboardAPI.Tests
 
             var form = Deliver("WOSDeliveryPartnerForm", unserved, "Velachery", "600042");
             var notDelivery = Deliver("ExistingCustomerDeliveryCODPartnerform", pickUp, "Adyar", "600020");
-            // the existing-customer actions stop at an unserved pincode, whether or not the request brings a delivery cost
-            var saved = new[] { "ExistingCustomerDeliveryCODPartnerform", "ExistingCustomerDeliveryCODPartner", "ExistingCustomerDeliveryCODPartnerformwithaddon",
+            // the existing-customer actions stop at an unserved pincode as the form does, whether or not the request brings a delivery cost
+            var refused = new[] { "ExistingCustomerDeliveryCODPartnerform", "ExistingCustomerDeliveryCODPartner", "ExistingCustomerDeliveryCODPartnerformwithaddon",
                 "ExistingCustomerDeliveryCODPartnerwithaddon" }.SelectMany(action => new[] { null, "25" }.Select(cost =>
-                { string gid = Order("HBRM0013"); return (gid, Deliver(action, gid, "Velachery", "600042", cost)); })).ToArray();
+                { string gid = Order("HBRM0013"); return (gid, Deliver(action, gid, "Velachery", "600042", cost)); })).Append((unserved, form)).ToArray();
 
             Assert.Equal("103", (string)notDelivery["message"]);
-            Assert.All(saved.Concat(new[] { (unserved, form) }), x => Assert.Equal("102", (string)x.Item2["message"]));
-            foreach (var (gid, answer) in saved.Concat(new[] { (unserved, form), (pickUp, notDelivery) }))
+            Assert.All(refused, x => Assert.Equal("102", (string)x.Item2["message"]));
+            foreach (var (gid, answer) in refused.Append((pickUp, notDelivery)))
             {
                 Assert.False((bool)answer["status"]);
                 Assert.Equal("300.00|0.00", Kot(gid, "concat(kot_tot_price, '|', kot_delivery_charges)"));
