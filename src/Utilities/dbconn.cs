@@ -21,11 +21,18 @@ namespace ems.utilities.Functions
         /// <summary>Returns the reader unread; closing it closes its connection.</summary>
         public MySqlDataReader GetDataReader(string query, string user_gid = null, string module_reference = null, string module_name = null, string log = null)
         {
+            return GetDataReader(query, new MySqlParameter[0]);
+        }
+
+        /// <summary>The same, the query's values given as parameters (@name).</summary>
+        public MySqlDataReader GetDataReader(string query, params MySqlParameter[] parameters)
+        {
             MySqlConnection connection = new MySqlConnection(GetConnectionString());
             try
             {
                 connection.Open();
                 MySqlCommand command = new MySqlCommand(query, connection);
+                command.Parameters.AddRange(parameters);
                 return command.ExecuteReader(CommandBehavior.CloseConnection);
             }
             catch (Exception ex)
@@ -38,12 +45,19 @@ namespace ems.utilities.Functions
 
         public string GetExecuteScalar(string query, string user_gid = null, string module_reference = null, string module_name = null, string log = null)
         {
+            return GetExecuteScalar(query, new MySqlParameter[0]);
+        }
+
+        public string GetExecuteScalar(string query, params MySqlParameter[] parameters)
+        {
             try
             {
                 using (MySqlConnection connection = new MySqlConnection(GetConnectionString()))
                 {
                     connection.Open();
-                    object value = new MySqlCommand(query, connection).ExecuteScalar();
+                    MySqlCommand command = new MySqlCommand(query, connection);
+                    command.Parameters.AddRange(parameters);
+                    object value = command.ExecuteScalar();
                     return value == null || value == DBNull.Value ? "" : value.ToString();
                 }
             }
@@ -57,12 +71,19 @@ namespace ems.utilities.Functions
         /// <summary>1 when the statement ran, 0 when it failed.</summary>
         public int ExecuteNonQuerySQL(string query, string user_gid = null, string module_reference = null, string module_name = null, string log = null)
         {
+            return ExecuteNonQuerySQL(query, new MySqlParameter[0]);
+        }
+
+        public int ExecuteNonQuerySQL(string query, params MySqlParameter[] parameters)
+        {
             try
             {
                 using (MySqlConnection connection = new MySqlConnection(GetConnectionString()))
                 {
                     connection.Open();
-                    new MySqlCommand(query, connection).ExecuteNonQuery();
+                    MySqlCommand command = new MySqlCommand(query, connection);
+                    command.Parameters.AddRange(parameters);
+                    command.ExecuteNonQuery();
                     return 1;
                 }
             }
@@ -76,12 +97,19 @@ namespace ems.utilities.Functions
         /// <summary>The number of rows the statement matched, 0 when it failed.</summary>
         public int ExecuteNonQuerySQLForgot(string query, string user_gid = null, string module_reference = null, string module_name = null, string log = null)
         {
+            return ExecuteNonQuerySQLForgot(query, new MySqlParameter[0]);
+        }
+
+        public int ExecuteNonQuerySQLForgot(string query, params MySqlParameter[] parameters)
+        {
             try
             {
                 using (MySqlConnection connection = new MySqlConnection(GetConnectionString()))
                 {
                     connection.Open();
-                    return new MySqlCommand(query, connection).ExecuteNonQuery();
+                    MySqlCommand command = new MySqlCommand(query, connection);
+                    command.Parameters.AddRange(parameters);
+                    return command.ExecuteNonQuery();
                 }
             }
             catch (Exception ex)
@@ -93,12 +121,19 @@ namespace ems.utilities.Functions
 
         public DataTable GetDataTable(string query, string user_gid = null, string module_reference = null, string module_name = null, string log = null)
         {
+            return GetDataTable(query, new MySqlParameter[0]);
+        }
+
+        public DataTable GetDataTable(string query, params MySqlParameter[] parameters)
+        {
             DataTable table = new DataTable();
             try
             {
                 using (MySqlConnection connection = new MySqlConnection(GetConnectionString()))
                 {
-                    new MySqlDataAdapter(query, connection).Fill(table);
+                    MySqlCommand command = new MySqlCommand(query, connection);
+                    command.Parameters.AddRange(parameters);
+                    new MySqlDataAdapter(command).Fill(table);
                 }
             }
             catch (Exception ex)
