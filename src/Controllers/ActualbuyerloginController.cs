@@ -168,7 +168,7 @@ namespace StoryboardAPI.Controllers
             FormUrlEncodedContent content = new FormUrlEncodedContent((IEnumerable<KeyValuePair<string, string>>)t);
             using (HttpClient httpClient = new HttpClient())
             {
-                this.domain = this.Request.RequestUri.Authority.ToLower();
+                this.domain = ConfigurationManager.AppSettings["token_domain"];
                 if (HttpContext.Current.Request.Url.Host == "localhost")
                 {
                     global::System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
@@ -185,16 +185,19 @@ namespace StoryboardAPI.Controllers
         public HttpResponseMessage verifypassword(PostUserLogin values)
         {
             msSQL = "select forgot_code from  `" + SafeSchema(values.company_code) + "`.bsb_mst_tbuyerlogindtl  where email_id='" + EscapeSql(values.email_id) + "'";
-            values.email = objdbconn.GetExecuteScalar(msSQL, "", null, null, "Log");
+            string forgot_code = objdbconn.GetExecuteScalar(msSQL, "", null, null, "Log");
 
-            if (!string.IsNullOrEmpty(values.email) && values.email == values.code)
+            // forgot_code: the mailed OTP, a '-' added for each wrong code (the fifth voids it); once verified a '+' marks it for submitforgot, which clears it.
+            if (!string.IsNullOrEmpty(forgot_code) && forgot_code.TrimEnd('-') == values.code)
             {
+                objdbconn.ExecuteNonQuerySQL("update `" + SafeSchema(values.company_code) + "`.bsb_mst_tbuyerlogindtl set forgot_code = concat(forgot_code, '+') where email_id = @email_id and forgot_code not like '%+'", new MySqlParameter("@email_id", values.email_id));
                 values.status = true;
                 values.message = "OTP Verified Successfully";
                 return Request.CreateResponse(HttpStatusCode.OK, values);
             }
             else
             {
+                objdbconn.ExecuteNonQuerySQL("update `" + SafeSchema(values.company_code) + "`.bsb_mst_tbuyerlogindtl set forgot_code = if(forgot_code like '%----', null, concat(forgot_code, '-')) where email_id = @email_id and forgot_code regexp '^[0-9]+-*$'", new MySqlParameter("@email_id", values.email_id));
                 values.status = false;
                 values.message = "Invalid OTP!";
                 return Request.CreateResponse(HttpStatusCode.OK, values);
@@ -296,7 +299,7 @@ namespace StoryboardAPI.Controllers
         {
             PostUserForgot objPostUserForgot = new PostUserForgot();
 
-            msSQL = " update " + SafeSchema(values.companyid) + ".bsb_mst_tbuyerlogindtl set  password = '" + EscapeSql(objcmnfunctions.ConvertToAscii(values.forgot_pwd)) + "', passwordtext = '" + EscapeSql(values.forgot_pwd) + "' where email_id='" + EscapeSql(values.email_id) + "'  ";
+            msSQL = " update " + SafeSchema(values.companyid) + ".bsb_mst_tbuyerlogindtl set  password = '" + EscapeSql(objcmnfunctions.ConvertToAscii(values.forgot_pwd)) + "', passwordtext = '" + EscapeSql(values.forgot_pwd) + "', forgot_code = null where email_id='" + EscapeSql(values.email_id) + "' and forgot_code like '%+'  ";
 
 
             int res = objdbconn.ExecuteNonQuerySQLForgot(msSQL, "", null, null, "Log");

@@ -212,7 +212,7 @@ namespace StoryboardAPI.Controllers
 
             using (var client = new HttpClient())
             {
-                domain = Request.RequestUri.Authority.ToLower();
+                domain = ConfigurationManager.AppSettings["token_domain"];
                 var hostname = HttpContext.Current.Request.Url.Host;
 
                 if (hostname == "localhost")
@@ -236,16 +236,19 @@ namespace StoryboardAPI.Controllers
         public HttpResponseMessage verifypassword(PostUserLogin values)
         {
             msSQL = "select forgot_code from  `" + SqlName(values.company_code) + "`.bsb_mst_tanchorsupplier  where email_id='"+SqlValue(values.email_id)+"'";
-            values.email = objdbconn.GetExecuteScalar(msSQL);
+            string forgot_code = objdbconn.GetExecuteScalar(msSQL);
 
-            if (values.email == values.code)
+            // forgot_code: the mailed OTP, a '-' added for each wrong code (the fifth voids it); once verified a '+' marks it for submitforgot, which clears it.
+            if (!string.IsNullOrEmpty(forgot_code) && forgot_code.TrimEnd('-') == values.code)
             {
+                objdbconn.ExecuteNonQuerySQL("update `" + SqlName(values.company_code) + "`.bsb_mst_tanchorsupplier set forgot_code = concat(forgot_code, '+') where email_id = @email_id and forgot_code not like '%+'", new MySqlParameter("@email_id", values.email_id));
                 values.status = true;
                 values.message = "OTP Verified Successfully";
                 return Request.CreateResponse(HttpStatusCode.OK, values);
             }
             else
             {
+                objdbconn.ExecuteNonQuerySQL("update `" + SqlName(values.company_code) + "`.bsb_mst_tanchorsupplier set forgot_code = if(forgot_code like '%----', null, concat(forgot_code, '-')) where email_id = @email_id and forgot_code regexp '^[0-9]+-*$'", new MySqlParameter("@email_id", values.email_id));
                 values.status = false;
                 values.message = "Invalid OTP";
                 return Request.CreateResponse(HttpStatusCode.OK, values);
@@ -355,7 +358,7 @@ namespace StoryboardAPI.Controllers
         {
             PostUserForgot objupi = new PostUserForgot();
 
-            msSQL = " update " + SqlName(values.companyid) + ".bsb_mst_tanchorsupplier set  password = '" + SqlValue(objcmnfunctions.ConvertToAscii(values.forgot_pwd)) + "', passwordtext = '" + SqlValue(values.forgot_pwd) + "' where email_id='"+SqlValue(values.email_id)+"'  ";
+            msSQL = " update " + SqlName(values.companyid) + ".bsb_mst_tanchorsupplier set  password = '" + SqlValue(objcmnfunctions.ConvertToAscii(values.forgot_pwd)) + "', passwordtext = '" + SqlValue(values.forgot_pwd) + "', forgot_code = null where email_id='"+SqlValue(values.email_id)+"' and forgot_code like '%+'  ";
             int newuser = objdbconn.ExecuteNonQuerySQLForgot(msSQL);
 
             if (newuser == 1)

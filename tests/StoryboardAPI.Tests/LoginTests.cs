@@ -37,11 +37,11 @@ namespace StoryboardAPI.Tests
             return new[] { gid, email };
         }
 
-        static JObject Login(string controller, string email, string password, string company = Site.Shop)
+        static JObject Login(string controller, string email, string password, string company = Site.Shop, string host = null)
         {
             var field = Roles[controller].Field;
-            return Site.Post(controller + "/" + Roles[controller].Login, new Dictionary<string, string>
-                { ["company_code"] = company, [field + "_emailid"] = email, [field + "_password"] = password });
+            var body = new Dictionary<string, string> { ["company_code"] = company, [field + "_emailid"] = email, [field + "_password"] = password };
+            return host == null ? Site.Post(controller + "/" + Roles[controller].Login, body) : Site.PostWith(controller + "/" + Roles[controller].Login, body, Site.Shop, "Host", host);
         }
 
         [Theory]
@@ -54,9 +54,12 @@ namespace StoryboardAPI.Tests
             var role = Roles[controller];
             var user = NewUser(role, "Right@1");
 
+            // A request that reached the site under its public name (through a proxy) still takes the token from the site itself.
+            var proxied = Login(controller, user[1], "Right@1", host: "api.storyboard.example");
             var answer = Login(controller, user[1], "Right@1");
             var wrong = Login(controller, user[1], "Wrong@1");
 
+            Assert.True((bool)proxied["status"], (string)proxied["message"]);
             Assert.True((bool)answer["status"], (string)answer["message"]);
             Assert.Equal(user[0], (string)answer[role.Field + "_gid"]);
             Assert.Matches("^Bearer [A-Za-z0-9_-]{43}$", (string)answer["token"]);
@@ -76,20 +79,53 @@ namespace StoryboardAPI.Tests
             var role = Roles[controller];
             var user = NewUser(role, "Old@1");
 
+            var early = Site.Post(controller + "/submitforgot", new { companyid = Site.Shop, email_id = user[1], forgot_pwd = "Early@2" });
+            var empty = Site.Post(controller + "/verifypassword", new { company_code = Site.Shop, email_id = user[1], code = "" });
             var sent = Site.Post(controller + "/" + role.Forgot, new { companyid = Site.Shop, email_id = user[1] });
             var mail = Site.Mails(user[1]).Single();
             string otp = Regex.Match((string)mail["html"], @"<b>(\d{6})</b>").Groups[1].Value;
+            string stored = Site.Scalar("select forgot_code from " + role.Table + " where email_id='" + user[1] + "'");
+            var mistyped = Site.Post(controller + "/verifypassword", new { company_code = Site.Shop, email_id = user[1], code = otp == "123456" ? "654321" : "123456" });
             var verified = Site.Post(controller + "/verifypassword", new { company_code = Site.Shop, email_id = user[1], code = otp });
             var changed = Site.Post(controller + "/submitforgot", new { companyid = Site.Shop, email_id = user[1], forgot_pwd = "New@2" });
+            var again = Site.Post(controller + "/verifypassword", new { company_code = Site.Shop, email_id = user[1], code = otp });
+            var resubmit = Site.Post(controller + "/submitforgot", new { companyid = Site.Shop, email_id = user[1], forgot_pwd = "Later@3" });
 
+            // No password is set before an OTP was verified, and an empty code verifies nothing.
+            Assert.Equal("Error Occur While Updating Forgot Password", (string)early["message"]);
+            Assert.False((bool)empty["status"]);
             Assert.Equal("The OTP has been sent to your email", (string)sent["message"]);
             Assert.Equal("support@storyboard.local", (string)mail["from"][0]["address"]);
             Assert.Equal("Verification code", (string)mail["subject"]);
-            Assert.Equal(otp, Site.Scalar("select forgot_code from " + role.Table + " where email_id='" + user[1] + "'"));
+            Assert.Equal(otp, stored);
+            // A mistyped code is refused without the answer telling the right one.
+            Assert.False((bool)mistyped["status"]);
+            Assert.Null((string)mistyped["email"]);
             Assert.Equal("OTP Verified Successfully", (string)verified["message"]);
             Assert.Equal("Password Updated Successfully", (string)changed["message"]);
+            // The OTP is used once.
+            Assert.False((bool)again["status"]);
+            Assert.Equal("Error Occur While Updating Forgot Password", (string)resubmit["message"]);
             Assert.True((bool)Login(controller, user[1], "New@2")["status"]);
             Assert.Equal("Invalid Credentials", (string)Login(controller, user[1], "Old@1")["message"]);
+        }
+
+        [Theory]
+        [InlineData("Actualbuyerlogin")]
+        [InlineData("Buyerlogin")]
+        [InlineData("Institutionlogin")]
+        [InlineData("Supplierlogin")]
+        public void FiveWrongCodesVoidTheOtp(string controller)
+        {
+            var user = NewUser(Roles[controller], "Right@1");
+            Site.Post(controller + "/" + Roles[controller].Forgot, new { companyid = Site.Shop, email_id = user[1] });
+            string otp = Site.Scalar("select forgot_code from " + Roles[controller].Table + " where email_id='" + user[1] + "'");
+
+            for (int i = 0; i < 5; i++)
+                Site.Post(controller + "/verifypassword", new { company_code = Site.Shop, email_id = user[1], code = (100000 + (int.Parse(otp) - 100000 + 1 + i) % 900000).ToString() });
+            var answer = Site.Post(controller + "/verifypassword", new { company_code = Site.Shop, email_id = user[1], code = otp });
+
+            Assert.False((bool)answer["status"]);
         }
 
         [Theory]
