@@ -126,7 +126,7 @@ namespace StoryboardAPI.Controllers
                 MdlContactResponse1 MdlContactResponse = JsonConvert.DeserializeObject<MdlContactResponse1>(response.Content);
 
                 //200 response, update contact id obtained
-                if (response.StatusCode == HttpStatusCode.OK)
+                if (response.StatusCode == HttpStatusCode.OK && MdlContactResponse.results?.Length > 0)
                 {
                     string contact_id = MdlContactResponse.results[0].id;
                     msSQL = "update " + QuoteDbName(c_code) + " .otl_trn_tkot set contact_id = '" + SqlText(contact_id) + "' where kot_gid = '" + SqlText(order_gid) + "'";
@@ -247,7 +247,7 @@ namespace StoryboardAPI.Controllers
                 string common_db = ConfigurationManager.AppSettings["commondb"].ToString();
 
                 //business name
-                values.bussiness_nameprefix = values.formResponse.jsonResponse.bussiness_nameprefix != null ? values.formResponse.jsonResponse.bussiness_nameprefix.Replace("'", @"\'").Replace(" ", "").Trim() : null;
+                values.bussiness_nameprefix = values.formResponse.jsonResponse.bussiness_nameprefix != null ? values.formResponse.jsonResponse.bussiness_nameprefix.Replace(" ", "").Trim() : null;
 
                 //Get branch_gid
                 values.branch_gid = getOOBranchGID(values.message.channelId, common_db);
@@ -276,24 +276,24 @@ namespace StoryboardAPI.Controllers
                             orderobjODBCdatareader.Close();
 
                                 //address
-                                values.bussiness_address = (!string.IsNullOrEmpty(values.formResponse.jsonResponse.address_line1) ? values.formResponse.jsonResponse.address_line1.Replace("'", @"\'") : "") +
-                                                           (!string.IsNullOrEmpty(values.formResponse.jsonResponse.address_line2) ? "," + values.formResponse.jsonResponse.address_line2.Replace("'", @"\'") : "") +
-                                                            (!string.IsNullOrEmpty(values.formResponse.jsonResponse.city) ? "," + values.formResponse.jsonResponse.city.Replace("'", @"\'") : "") +
-                                                            (!string.IsNullOrEmpty(values.formResponse.jsonResponse.state) ? "," + values.formResponse.jsonResponse.state.Replace("'", @"\'") : "") +
-                                                            (!string.IsNullOrEmpty(values.formResponse.jsonResponse.pin_code) ? "," + values.formResponse.jsonResponse.pin_code.Replace("'", @"\'") : "");
+                                values.bussiness_address = (!string.IsNullOrEmpty(values.formResponse.jsonResponse.address_line1) ? values.formResponse.jsonResponse.address_line1 : "") +
+                                                           (!string.IsNullOrEmpty(values.formResponse.jsonResponse.address_line2) ? "," + values.formResponse.jsonResponse.address_line2 : "") +
+                                                            (!string.IsNullOrEmpty(values.formResponse.jsonResponse.city) ? "," + values.formResponse.jsonResponse.city : "") +
+                                                            (!string.IsNullOrEmpty(values.formResponse.jsonResponse.state) ? "," + values.formResponse.jsonResponse.state : "") +
+                                                            (!string.IsNullOrEmpty(values.formResponse.jsonResponse.pin_code) ? "," + values.formResponse.jsonResponse.pin_code : "");
 
 
-                                values.pin_code = values.formResponse.jsonResponse.pin_code != null ? values.formResponse.jsonResponse.pin_code.Replace("'", @"\'") : null;
-                                values.bussiness_category = values.formResponse.jsonResponse.bussiness_category != null ? values.formResponse.jsonResponse.bussiness_category.Replace("'", @"\'") : null;
-                                values.bussiness_name = values.formResponse.jsonResponse.bussiness_name != null ? values.formResponse.jsonResponse.bussiness_name.Replace("'", @"\'") : null;
-                                values.bussiness_type = values.formResponse.jsonResponse.bussiness_type != null ? values.formResponse.jsonResponse.bussiness_type.Replace("'", @"\'") : null;
-                                values.bussiness_ownername = values.formResponse.jsonResponse.bussiness_ownername != null ? values.formResponse.jsonResponse.bussiness_ownername.Replace("'", @"\'") : null;
-                                values.bussiness_email = values.formResponse.jsonResponse.bussiness_email != null ? values.formResponse.jsonResponse.bussiness_email.Replace("'", @"\'") : null;
-                                values.bussiness_delivery = values.formResponse.jsonResponse.bussiness_delivery != null ? values.formResponse.jsonResponse.bussiness_delivery.Replace("'", @"\'") : null;
+                                values.pin_code = values.formResponse.jsonResponse.pin_code;
+                                values.bussiness_category = values.formResponse.jsonResponse.bussiness_category;
+                                values.bussiness_name = values.formResponse.jsonResponse.bussiness_name;
+                                values.bussiness_type = values.formResponse.jsonResponse.bussiness_type;
+                                values.bussiness_ownername = values.formResponse.jsonResponse.bussiness_ownername;
+                                values.bussiness_email = values.formResponse.jsonResponse.bussiness_email;
+                                values.bussiness_delivery = values.formResponse.jsonResponse.bussiness_delivery;
 
 
                                 //to insert in otl_mst_onboardform table
-                                values.country = (string.IsNullOrWhiteSpace(values.formResponse.jsonResponse.country) ? "India" : values.formResponse.jsonResponse.country).Replace("'", @"\'");
+                                values.country = (string.IsNullOrWhiteSpace(values.formResponse.jsonResponse.country) ? "India" : values.formResponse.jsonResponse.country);
                                 values.partner_id = string.IsNullOrEmpty(values.formResponse.jsonResponse.partner_id) ? "" : values.formResponse.jsonResponse.partner_id;
                                 values.shop_no = GetMasterGID_OtherServer("SHN", common_db, lsserver_details, "", "");
 
@@ -454,14 +454,18 @@ namespace StoryboardAPI.Controllers
 
         public bool DaInternalDynamicDBcreation(Mdlonboardform values,string common_db, string commonbranch_gid)
         {
+            // runs as a background task: its own query, results and reader, as detawoonboardform goes on with the controller's
+            string msSQL;
+            int mnResult, mnResult1;
+            MySqlDataReader objOdbcDataReader;
             try
             {
                 //address
-                values.bussiness_address = (!string.IsNullOrEmpty(values.formResponse.jsonResponse.address_line1) ? values.formResponse.jsonResponse.address_line1.Replace("'", @"\'") : "") +
-                                           (!string.IsNullOrEmpty(values.formResponse.jsonResponse.address_line2) ? "," + values.formResponse.jsonResponse.address_line2.Replace("'", @"\'") : "") +
-                                            (!string.IsNullOrEmpty(values.formResponse.jsonResponse.city) ? "," + values.formResponse.jsonResponse.city.Replace("'", @"\'") : "") +
-                                            (!string.IsNullOrEmpty(values.formResponse.jsonResponse.state) ? "," + values.formResponse.jsonResponse.state.Replace("'", @"\'") : "") +
-                                            (!string.IsNullOrEmpty(values.formResponse.jsonResponse.pin_code) ? "," + values.formResponse.jsonResponse.pin_code.Replace("'", @"\'") : "");
+                values.bussiness_address = (!string.IsNullOrEmpty(values.formResponse.jsonResponse.address_line1) ? values.formResponse.jsonResponse.address_line1 : "") +
+                                           (!string.IsNullOrEmpty(values.formResponse.jsonResponse.address_line2) ? "," + values.formResponse.jsonResponse.address_line2 : "") +
+                                            (!string.IsNullOrEmpty(values.formResponse.jsonResponse.city) ? "," + values.formResponse.jsonResponse.city : "") +
+                                            (!string.IsNullOrEmpty(values.formResponse.jsonResponse.state) ? "," + values.formResponse.jsonResponse.state : "") +
+                                            (!string.IsNullOrEmpty(values.formResponse.jsonResponse.pin_code) ? "," + values.formResponse.jsonResponse.pin_code : "");
 
 
                 lsserver_name = ConfigurationManager.AppSettings["Server_Name"].ToString();
@@ -472,7 +476,7 @@ namespace StoryboardAPI.Controllers
 
                 {
                     var db = "WOS";
-                    msSQL = "CREATE DATABASE `" + company_code + "`;";
+                    msSQL = "CREATE DATABASE " + QuoteDbName(company_code) + ";";
                     mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
 
                     if (mnResult == 1)
@@ -490,13 +494,13 @@ namespace StoryboardAPI.Controllers
                             GetFilesinPath = File.ReadAllText(@sqlFile);
                             if (sqlFile.EndsWith("DeTaWo_SP.sql"))
                             {
-                                Scripts = GetFilesinPath.Replace("DELIMITER $$", "").Replace("CREATE DEFINER=`root`@`localhost` PROCEDURE", "CREATE PROCEDURE`" + company_code + "`.").Replace("CREATE  PROCEDURE", "CREATE PROCEDURE `" + company_code + "`.");
+                                Scripts = GetFilesinPath.Replace("DELIMITER $$", "").Replace("CREATE DEFINER=`root`@`localhost` PROCEDURE", "CREATE PROCEDURE" + QuoteDbName(company_code) + ".").Replace("CREATE  PROCEDURE", "CREATE PROCEDURE " + QuoteDbName(company_code) + ".");
                                 createtables = Scripts.Split(new[] { "\r", "$$\nDELIMITER ;" }, StringSplitOptions.RemoveEmptyEntries);
                             }
 
                             if (sqlFile.EndsWith("DeTaWo_Tables.sql"))
                             {
-                                Scripts = GetFilesinPath.Replace("CREATE TABLE", "CREATE TABLE `" + company_code + "`.");
+                                Scripts = GetFilesinPath.Replace("CREATE TABLE", "CREATE TABLE " + QuoteDbName(company_code) + ".");
                                 createtables = Scripts.Split(new[] { '\r', ';' }, StringSplitOptions.RemoveEmptyEntries);
                             }
 
@@ -535,22 +539,24 @@ namespace StoryboardAPI.Controllers
                             string lsservername = builder.ContainsKey("Server") ? builder["Server"].ToString() : String.Empty;
                             string lsserverports = builder.ContainsKey("port") ? builder["port"].ToString() : String.Empty;
 
-                            msSQL = " select company_code  from storyboard.adm_mst_tconsumerdb  where company_code='" + company_code + "'";
+                            msSQL = " select company_code  from storyboard.adm_mst_tconsumerdb  where company_code=@company_code";
 
 
-                            objOdbcDataReader = objdbconn.GetDataReader(msSQL);
+                            objOdbcDataReader = objdbconn.GetDataReader(msSQL, new MySqlParameter("@company_code", company_code));
                             if (!objOdbcDataReader.Read())
                             {
                                 msSQL = "insert into storyboard.adm_mst_tconsumerdb(company_code,server_name,db_name,user_name,password,connection_string,created_date, created_by) values " +
-                                    " ('" + company_code + "','" + lsservername + "','" + company_code + "','" + lsusername + "','" + lspassword + "','" + lsconnectionstring + "','" + System.DateTime.Now.ToString("yyyy-MM-dd") + "','U1')";
+                                    " (@company_code,@server_name,@company_code,@user_name,@password,@connection_string,'" + System.DateTime.Now.ToString("yyyy-MM-dd") + "','U1')";
 
-                                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@company_code", company_code), new MySqlParameter("@server_name", lsservername),
+                                    new MySqlParameter("@user_name", lsusername), new MySqlParameter("@password", lspassword), new MySqlParameter("@connection_string", lsconnectionstring));
 
-                                msSQL = " insert into `" + company_code + "`.adm_mst_tcompany  (company_gid,company_code,company_name,finyear_start,finyear_end,company_phone,contact_person,auth_code," +
+                                msSQL = " insert into " + QuoteDbName(company_code) + ".adm_mst_tcompany  (company_gid,company_code,company_name,finyear_start,finyear_end,company_phone,contact_person,auth_code," +
                                         " salary_startdate,enable_kot,pincode_base,google_maps_key,channelpartner_prefix,condition_flag,setting_flag,wosaccept_num,pop_server,pop_port,pop_username,pop_password ) values ( " +
-                                         " '1','" + company_code + "','" + values.bussiness_name + "','2025-04-01','2026-03-31','" + values.bussiness_mobilenumber + "','" + values.bussiness_ownername + "','','" + System.DateTime.Now.ToString("yyyy-MM-dd") + "','N','Y','YOUR_GOOGLE_MAPS_KEY','Storyboard WOS','N','Y','ALL'," +
+                                         " '1',@company_code,@company_name,'2025-04-01','2026-03-31',@company_phone,@contact_person,'','" + System.DateTime.Now.ToString("yyyy-MM-dd") + "','N','Y','YOUR_GOOGLE_MAPS_KEY','Storyboard WOS','N','Y','ALL'," +
                                          " 'smtp.office365.com','587','noreply@mail.example','YOUR_MAIL_PASSWORD')";
-                                mnResult1 = objdbconn.ExecuteNonQuerySQL(msSQL);
+                                mnResult1 = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@company_code", company_code), new MySqlParameter("@company_name", values.bussiness_name ?? ""),
+                                    new MySqlParameter("@company_phone", values.bussiness_mobilenumber ?? ""), new MySqlParameter("@contact_person", values.bussiness_ownername ?? ""));
 
 
                                 if (mnResult1 == 1)
@@ -572,7 +578,7 @@ namespace StoryboardAPI.Controllers
                                     {
 
                                         inserpath = File.ReadAllText(@insertsqlFile);
-                                        string insertPath = inserpath.Replace("INSERT INTO", "INSERT INTO `" + company_code + "`.");
+                                        string insertPath = inserpath.Replace("INSERT INTO", "INSERT INTO " + QuoteDbName(company_code) + ".");
 
                                         string[] insertPath1 = insertPath.Split(new[] { '\r', ';' }, StringSplitOptions.RemoveEmptyEntries);
 
@@ -595,24 +601,26 @@ namespace StoryboardAPI.Controllers
                                     }
 
 
-                                    msSQL = "update " + company_code + ".adm_mst_tentity set entity_name='" + values.bussiness_name + "'";
-                                                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                                    msSQL = "update " + QuoteDbName(company_code) + ".adm_mst_tentity set entity_name=@entity_name";
+                                                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@entity_name", values.bussiness_name ?? ""));
                                     //table - crm_trn_tcurrencyexchange
-                                    msSQL = "UPDATE " + company_code + " .crm_trn_tcurrencyexchange " +
-                                            "SET default_currency = CASE WHEN country = '" + values.country + "' THEN 'Y' ELSE 'N' END";
+                                    msSQL = "UPDATE " + QuoteDbName(company_code) + " .crm_trn_tcurrencyexchange " +
+                                            "SET default_currency = CASE WHEN country = @country THEN 'Y' ELSE 'N' END";
 
-                                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@country", values.country));
 
                                     //table - hrm_mst_tbranch
-                                    msSQL = "update " + company_code + ".hrm_mst_tbranch set branch_name = '" + values.bussiness_name + "', address1 = '" + values.bussiness_address + "',manager_number = '" + values.bussiness_mobilenumber + "' where branch_gid = '" + ConfigurationManager.AppSettings["branch_value"] + "'";
-                                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                                    msSQL = "update " + QuoteDbName(company_code) + ".hrm_mst_tbranch set branch_name = @branch_name, address1 = @address1,manager_number = @manager_number where branch_gid = @branch_gid";
+                                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@branch_name", values.bussiness_name ?? ""), new MySqlParameter("@address1", values.bussiness_address),
+                                        new MySqlParameter("@manager_number", values.bussiness_mobilenumber ?? ""), new MySqlParameter("@branch_gid", ConfigurationManager.AppSettings["branch_value"]));
 
                                     //table - otl_trn_paymentlinkaccounts
-                                    msSQL = "update " + company_code + " .otl_trn_paymentlinkaccounts " +
-                                            "set branch_gid = '" + ConfigurationManager.AppSettings["branch_value"] + "', " +
-                                            "phone_no = '" + values.bussiness_mobilenumber + "', " +
-                                            "name = '" + values.bussiness_ownername + "'";
-                                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                                    msSQL = "update " + QuoteDbName(company_code) + " .otl_trn_paymentlinkaccounts " +
+                                            "set branch_gid = @branch_gid, " +
+                                            "phone_no = @phone_no, " +
+                                            "name = @name";
+                                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@branch_gid", ConfigurationManager.AppSettings["branch_value"]),
+                                        new MySqlParameter("@phone_no", values.bussiness_mobilenumber ?? ""), new MySqlParameter("@name", values.bussiness_ownername ?? ""));
 
                                     //user_code
                                     var letter = values.bussiness_nameprefix.Substring(0, 1);
@@ -625,13 +633,13 @@ namespace StoryboardAPI.Controllers
 
                                     //table - adm_mst_tuser
 
-                                    msSQL = "UPDATE " + company_code + ".adm_mst_tuser SET " +
+                                    msSQL = "UPDATE " + QuoteDbName(company_code) + ".adm_mst_tuser SET " +
                                                     "user_code = CASE " +
-                                                    "WHEN user_gid = 'SUSM26030815' THEN '" + values.admin + "' " +
-                                                    "WHEN user_gid = 'SUSM26030816' THEN '" + values.kot + "'" +
+                                                    "WHEN user_gid = 'SUSM26030815' THEN @admin " +
+                                                    "WHEN user_gid = 'SUSM26030816' THEN @kot " +
                                                     "END WHERE user_gid IN ('SUSM26030815', 'SUSM26030816');";
 
-                                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@admin", values.admin), new MySqlParameter("@kot", values.kot));
 
                                     DBcustomercreation(values, lsserver_name, company_code);
 
@@ -647,8 +655,10 @@ namespace StoryboardAPI.Controllers
                 }
                 return (values.status);
             }
-            catch
+            catch (Exception ex)
             {
+                objcmnfunctions.LogForAudit("Exception occured while building the shop " + values.bussiness_nameprefix + ": " + ex.ToString(),
+                                 "/WhatsAppOrders/ErrorLog/Insert/wosonboardform.txt");
                 return (values.status);
             }
 

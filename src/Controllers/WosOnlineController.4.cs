@@ -119,6 +119,7 @@ namespace StoryboardAPI.Controllers
 
         public void DBcustomercreation(MdlWosOnline.Mdlonboardform values, string lsserver_name, string company_code)
         {
+            string msSQL;   // sign-up's background task: not the controller's query
             msSQL = " select concat(hosting_details,'Database=ralmemex;') as hosting_details  from talrino.adm_mst_tserver " +
                         " where server_status='Open' and server_gid='1024'";
             objODBCDataReader = objdbconn.GetDataReader(msSQL, "", null, null, "Log");
@@ -150,11 +151,17 @@ namespace StoryboardAPI.Controllers
                 }
                 catch (Exception ex)
                 {
+                    objcmnfunctions.LogForAudit("Exception occured while registering the shop " + company_code + ": " + ex.ToString(),
+                                     "/WhatsAppOrders/ErrorLog/Insert/wosonboardform.txt");
                 }
             }
         }
         public MdlWosOnline.TokenResponse Web_token(string commonbranch_gid, string common_db, string c_code, string mobile_no, string bussiness_ownername, string bussiness_nameprefix, string shop_no)
         {
+            // sign-up's background task: its own query, result and reader, not the controller's
+            string msSQL;
+            int mnResult;
+            MySqlDataReader objODBCdatareader;
             string token = Guid.NewGuid().ToString("N");
 
             // Generate an expiry timestamp (4 hours from now)
@@ -171,17 +178,18 @@ namespace StoryboardAPI.Controllers
 
             var token_url = $"{Uri.EscapeDataString(encryptedText)}";
             // Insert token into database
-            msSQL = " Insert Into " + c_code + ".otl_trn_twebtoken " +
+            msSQL = " Insert Into " + QuoteIdentifier(c_code) + ".otl_trn_twebtoken " +
                     " (token_gid, mobile_number, token, branch_gid, url_token, flag, expiry_time, created_date) " +
                     " Values " +
-                    " ('" + m_token_gid + "','" + mobile_no + "','" + token + "','" + sbranch_gid + "','" + token_url + "','C','" + expiryTimestamp.ToString("yyyy-MM-dd HH:mm:ss") + "','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "')";
-            mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                    " (@token_gid,@mobile_number,@token,@branch_gid,@url_token,'C','" + expiryTimestamp.ToString("yyyy-MM-dd HH:mm:ss") + "','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "')";
+            mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@token_gid", m_token_gid), new MySqlParameter("@mobile_number", mobile_no ?? ""), new MySqlParameter("@token", token),
+                new MySqlParameter("@branch_gid", sbranch_gid ?? ""), new MySqlParameter("@url_token", token_url));
 
             if (mnResult == 1)
             {
-                msSQL = "select project_id,version_id from " + common_db + ".otl_trn_twhatsapptemplate" +
-                        " where template_message_purpose = 'MENU URL' and branch_gid='" + commonbranch_gid + "' ";
-                objODBCdatareader = objdbconn.GetDataReader(msSQL, "", null, null, "Log");
+                msSQL = "select project_id,version_id from " + QuoteIdentifier(common_db) + ".otl_trn_twhatsapptemplate" +
+                        " where template_message_purpose = 'MENU URL' and branch_gid=@branch_gid ";
+                objODBCdatareader = objdbconn.GetDataReader(msSQL, new MySqlParameter("@branch_gid", commonbranch_gid ?? ""));
 
                 if (objODBCdatareader.Read())
                 {

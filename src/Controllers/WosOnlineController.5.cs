@@ -72,6 +72,10 @@ namespace StoryboardAPI.Controllers
                     var insertValues = new List<string>();
                     var taxInserts = new List<string>();
                     var branch2productInserts = new List<string>();
+                    // the sheet's text goes into the batch inserts as their parameters
+                    var productParameters = new List<MySqlParameter>();
+                    var taxParameters = new List<MySqlParameter>();
+                    var branch2productParameters = new List<MySqlParameter>();
                     string branch = ConfigurationManager.AppSettings["branch_value"];
                     using (var package = new OfficeOpenXml.ExcelPackage(new FileInfo(filePath)))
                     {
@@ -92,6 +96,7 @@ namespace StoryboardAPI.Controllers
                             string taxgid2 = worksheet.Cells[row, 12].Text.Trim();
                             string productWeight = string.IsNullOrEmpty(worksheet.Cells[row, 13].Text) ? "0" : worksheet.Cells[row, 13].Text.Trim();
                             if (string.IsNullOrEmpty(productName)) continue;
+                            if (existingProducts.Contains(productCode) || existingProductNames.Contains(productName)) continue;
 
                             // Get Product Image (Already loaded above)
                             string productImage = FindProductImage(productName, productImagesDict);
@@ -118,25 +123,29 @@ namespace StoryboardAPI.Controllers
                             string taxGid2 = taxes.ContainsKey(taxgid2)
                                 ? taxes[taxgid2]
                                 : (taxes[taxgid2] = CreateNewTax(taxgid2, c_code));
-                            insertValues.Add($@"('{productGid}','{productGroupGid}','{productUomGid}','{productCode}',
-                        '{productDesc.Replace("'", "\\'")}','{product_code}',
-                        '{productName.Replace("'", "\\'")}','Tradable Goods','PG003',
-                        '{productWeight}','1','{currency}','{weight}','{price}','{taxGid}','{taxGid2}',
-                        '','','U1','{productImage}',
+                            insertValues.Add($@"('{productGid}','{productGroupGid}','{productUomGid}',@code{row},
+                        @desc{row},'{product_code}',
+                        @name{row},'Tradable Goods','PG003',
+                        @productweight{row},'1',@currency{row},@weight{row},@price{row},'{taxGid}','{taxGid2}',
+                        '','','U1',@image{row},
                         '{DateTime.Now:yyyy-MM-dd HH:mm:ss}')");
+                            productParameters.AddRange(new[] { new MySqlParameter("@code" + row, productCode), new MySqlParameter("@desc" + row, productDesc), new MySqlParameter("@name" + row, productName),
+                                new MySqlParameter("@productweight" + row, productWeight), new MySqlParameter("@currency" + row, currency), new MySqlParameter("@weight" + row, weight),
+                                new MySqlParameter("@price" + row, price), new MySqlParameter("@image" + row, productImage) });
 
                             // Prepare for 4. Add to otl_trn_branch2product
                             branch2productInserts.Add($@"(
                             '{productgid}',
                             '{branch}',
                             '{productGid}',
-                            '{price}',
+                            @price{row},
                             'U1',
                             '{DateTime.Now:yyyy-MM-dd HH:mm:ss}',
                             'null',
                             'Y',
-                            '{weight}',
+                            @weight{row},
                             'Y')");
+                            branch2productParameters.AddRange(new[] { new MySqlParameter("@price" + row, price), new MySqlParameter("@weight" + row, weight) });
                             // Add Product Taxes (looking up by name first)
                             if (!string.IsNullOrEmpty(taxgid))
                             {
@@ -145,7 +154,7 @@ namespace StoryboardAPI.Controllers
                                 foreach (var val in taxValues)
                                 {
                                     // Step 1: Look up the actual GID from the Name (tax_name)
-                                    taxGid = objdbconn.GetExecuteScalar($"SELECT tax_gid FROM {schema}.acp_mst_ttax WHERE tax_name = '{val.Replace("'", "\\'")}'");
+                                    taxGid = objdbconn.GetExecuteScalar($"SELECT tax_gid FROM {schema}.acp_mst_ttax WHERE tax_name = @tax_name", new MySqlParameter("@tax_name", val));
 
                                     if (!string.IsNullOrEmpty(taxGid))
                                     {
@@ -165,7 +174,8 @@ namespace StoryboardAPI.Controllers
                                             // Step 3: Generate new mapping ID and Insert
                                             string mappingId = objcmnfunctions.GetMasterGID_SP("TS2P");
                                             string taxInsert = $@"('{mappingId}', '{taxSegmentGid}', '{taxGid}',
-                                                   '{taxPrefix}', '{percentage}', '{productGid}', 'U1', '{DateTime.Now:yyyy-MM-dd}')";
+                                                   @taxprefix{taxInserts.Count}, '{percentage}', '{productGid}', 'U1', '{DateTime.Now:yyyy-MM-dd}')";
+                                            taxParameters.Add(new MySqlParameter("@taxprefix" + taxInserts.Count, taxPrefix));
                                             taxInserts.Add(taxInsert);
                                         }
                                     }
@@ -186,7 +196,7 @@ namespace StoryboardAPI.Controllers
                                         created_by, product_image, created_date
                                     ) VALUES {string.Join(",", insertValues)}";
 
-                        objdbconn.ExecuteNonQuerySQL(bulkProductSQL);
+                        objdbconn.ExecuteNonQuerySQL(bulkProductSQL, productParameters.ToArray());
                     }
                     if (branch2productInserts.Count > 0)
                     {
@@ -205,7 +215,7 @@ namespace StoryboardAPI.Controllers
                                 )
                                 VALUES {string.Join(",", branch2productInserts)}";
 
-                        mnResult = objdbconn.ExecuteNonQuerySQL(bulkBranch2ProductSQL);
+                        mnResult = objdbconn.ExecuteNonQuerySQL(bulkBranch2ProductSQL, branch2productParameters.ToArray());
                     }
 
 
@@ -218,7 +228,7 @@ namespace StoryboardAPI.Controllers
                             created_by, created_date
                         ) VALUES " + string.Join(",", taxInserts);
 
-                        objdbconn.ExecuteNonQuerySQL(bulkTaxSQL);
+                        objdbconn.ExecuteNonQuerySQL(bulkTaxSQL, taxParameters.ToArray());
                     }
                     string commondb = System.Configuration.ConfigurationManager.AppSettings["commondb"];
 
@@ -245,8 +255,8 @@ namespace StoryboardAPI.Controllers
                 groupName = "General";
             }
 
-            msSQL = "select productgroup_gid from " + QuoteSchema(c_code) + ".pmr_mst_tproductgroup where productgroup_name='" + groupName.Replace("'", "\\'") + "'";
-            objODBCdatareader = objdbconn.GetDataReader(msSQL);
+            msSQL = "select productgroup_gid from " + QuoteSchema(c_code) + ".pmr_mst_tproductgroup where productgroup_name=@productgroup_name";
+            objODBCdatareader = objdbconn.GetDataReader(msSQL, new MySqlParameter("@productgroup_name", groupName));
 
             if (objODBCdatareader.Read())
             {
@@ -260,16 +270,16 @@ namespace StoryboardAPI.Controllers
                 string gid = objcmnfunctions.GetMasterGID("PPGM", c_code);
                 string invoiceCode = objdbconn.GetExecuteScalar($"select sequence_curval from {QuoteSchema(c_code)}.adm_mst_tsequence where sequence_code ='PPGM' order by finyear desc limit 0,1");
                 string productgroupcode = "PGC00" + invoiceCode;
-                string insertSQL = $@"insert into {QuoteSchema(c_code)}.pmr_mst_tproductgroup (productgroup_gid, productgroup_code, productgroup_name) values ('{gid}', '{productgroupcode}', '{groupName.Replace("'", "\\'")}')";
-                mnResult =  objdbconn.ExecuteNonQuerySQL(insertSQL);
+                string insertSQL = $@"insert into {QuoteSchema(c_code)}.pmr_mst_tproductgroup (productgroup_gid, productgroup_code, productgroup_name) values ('{gid}', '{productgroupcode}', @productgroup_name)";
+                mnResult =  objdbconn.ExecuteNonQuerySQL(insertSQL, new MySqlParameter("@productgroup_name", groupName));
                 return gid;
             }
         }
         private string CreateNewTax(string taxname, string c_code)
         {
             // Always look up tax by name, not by gid
-            msSQL = "select tax_gid from " + QuoteSchema(c_code) + ".acp_mst_ttax where tax_name='" + taxname.Replace("'", "\\'") + "'";
-            objODBCdatareader = objdbconn.GetDataReader(msSQL);
+            msSQL = "select tax_gid from " + QuoteSchema(c_code) + ".acp_mst_ttax where tax_name=@tax_name";
+            objODBCdatareader = objdbconn.GetDataReader(msSQL, new MySqlParameter("@tax_name", taxname));
 
             if (objODBCdatareader.Read())
             {
@@ -289,25 +299,20 @@ namespace StoryboardAPI.Controllers
         $"values('" + taxsegmentgid + "','General','General','General','Customer','Y','U1','" + System.DateTime.Now.ToString("yyyy-MM-dd") + "')";
                     mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
                 }
-                string percent = "0";
-                foreach (char c in taxname)
-                {
-                    if (char.IsDigit(c))
-                    {
-                        percent += c.ToString();
-                    }
-                }
+                // the rate is the first number of the name ("GST 2.5%" is 2.5), none is 0
+                var rate = System.Text.RegularExpressions.Regex.Match(taxname, @"\d+(\.\d+)?");
+                string percent = rate.Success ? rate.Value : "0";
                 string insertSQL = $@"insert into {QuoteSchema(c_code)}.acp_mst_ttax (tax_gid, taxsegment_gid, tax_prefix,percentage,reference_type,active_flag,tax_name,gl_code) " +
-                                  $"values ('{gid}', '{taxsegmentgid}', '{taxname.Replace("'", "\\'")}','{percent}','Customer','Y','{taxname.Replace("'", "\\'")}','{taxname.Replace("'", "\\'")}')";
-                mnResult = objdbconn.ExecuteNonQuerySQL(insertSQL);
+                                  $"values ('{gid}', '{taxsegmentgid}', @tax_name,'{percent}','Customer','Y',@tax_name,@tax_name)";
+                mnResult = objdbconn.ExecuteNonQuerySQL(insertSQL, new MySqlParameter("@tax_name", taxname));
                 return gid;
             }
         }
 
         private string CreateNewUOM(string uomName, string c_code)
         {
-            msSQL = "select productuom_gid from " + QuoteSchema(c_code) + ".pmr_mst_Tproductuom where productuom_name='" + uomName.Replace("'", "\\'") + "'";
-            objODBCdatareader = objdbconn.GetDataReader(msSQL);
+            msSQL = "select productuom_gid from " + QuoteSchema(c_code) + ".pmr_mst_Tproductuom where productuom_name=@productuom_name";
+            objODBCdatareader = objdbconn.GetDataReader(msSQL, new MySqlParameter("@productuom_name", uomName));
 
             if (objODBCdatareader.Read())
             {
@@ -321,8 +326,8 @@ namespace StoryboardAPI.Controllers
                 string gid = objcmnfunctions.GetMasterGID("PPMM", c_code);
                 string invoiceCode = objdbconn.GetExecuteScalar($"select sequence_curval from {QuoteSchema(c_code)}.adm_mst_tsequence where sequence_code ='PPMM' order by finyear desc limit 0,1");
                 string productuomcode = "PU000" + invoiceCode;
-                string insertSQL = $@"insert into {QuoteSchema(c_code)}.pmr_mst_tproductuom (productuom_gid, productuom_code, productuom_name, productuomclass_gid) values ('{gid}', '{productuomcode}', '{uomName.Replace("'", "\\'")}', 'PUCM2406123')";
-                mnResult = objdbconn.ExecuteNonQuerySQL(insertSQL);
+                string insertSQL = $@"insert into {QuoteSchema(c_code)}.pmr_mst_tproductuom (productuom_gid, productuom_code, productuom_name, productuomclass_gid) values ('{gid}', '{productuomcode}', @productuom_name, 'PUCM2406123')";
+                mnResult = objdbconn.ExecuteNonQuerySQL(insertSQL, new MySqlParameter("@productuom_name", uomName));
                 return gid;
             }
         }

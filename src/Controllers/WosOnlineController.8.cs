@@ -145,8 +145,11 @@ namespace StoryboardAPI.Controllers
                 msSQL = "select otp from " + lscommondb + ".otl_mst_wosreferfriends where customer_phone='" + EscapeSqlValue(values.mobile_no) + "'";
                 string otp_no = objdbconn.GetExecuteScalar(msSQL,"", null, null, "Log");
 
-                if(otp_no == values.otp)
+                if(!string.IsNullOrEmpty(otp_no) && otp_no == values.otp)
                 {
+                    // verified once: the OTP is used up
+                    msSQL = "update " + lscommondb + ".otl_mst_wosreferfriends set otp = null where customer_phone = @customer_phone";
+                    objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@customer_phone", values.mobile_no ?? ""));
                     values.status = true;
                     values.message = "OTP Verified Successfully!!";
                 }
@@ -286,11 +289,11 @@ namespace StoryboardAPI.Controllers
                     {
                         values.c_code = objODBCdatareader["bussiness_nameprefix"].ToString();
 
-                        msSQL = "select branch_gid from " + values.c_code + ".hrm_mst_tbranch ";
+                        msSQL = "select branch_gid from " + QuoteIdentifier(values.c_code) + ".hrm_mst_tbranch ";
                         values.branch_gid = objdbconn.GetExecuteScalar(msSQL, "", null, null, "Log");
 
 
-                        msSQL = "delete from " + values.c_code + ".otl_trn_twebtoken where mobile_number='" + EscapeSqlValue(values.customer_number) + "' and flag='S'";
+                        msSQL = "delete from " + QuoteIdentifier(values.c_code) + ".otl_trn_twebtoken where mobile_number='" + EscapeSqlValue(values.customer_number) + "' and flag='S'";
                         mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, null, null, "Log");
 
                         string tokenGuid = Guid.NewGuid().ToString("N");
@@ -306,7 +309,7 @@ namespace StoryboardAPI.Controllers
 
                         string url_encoded_token = string.Format("{0}", Uri.EscapeDataString(token));
 
-                        msSQL = " Insert Into " + values.c_code + ".otl_trn_twebtoken " +
+                        msSQL = " Insert Into " + QuoteIdentifier(values.c_code) + ".otl_trn_twebtoken " +
                         " (token_gid, mobile_number, token, branch_gid, url_token, flag, expiry_time, created_date) " +
                         "Values " +
                         "('" + tokengid + "','" + EscapeSqlValue(values.customer_number) + "','" + tokenGuid + "','" + values.branch_gid + "','" + url_encoded_token + "','S','" + expirationTime.ToString("yyyy-MM-dd HH:mm:ss") + "','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "')";
@@ -364,7 +367,7 @@ namespace StoryboardAPI.Controllers
                 String c_code = fnazurestorage.DecryptData(values.c_code);
                 String order_id = fnazurestorage.DecryptData(values.order_id);
 
-                msSQL = "select a.latitude_to,a.longitude_to ,b.latitude_from,b.longitude_from  from " + c_code + ".otl_trn_tkot a left join " + c_code + ".hrm_mst_tbranch b on a.branch_gid= b.branch_gid where kot_gid ='" + EscapeSqlValue(order_id) + "'";
+                msSQL = "select a.latitude_to,a.longitude_to ,b.latitude_from,b.longitude_from  from " + QuoteIdentifier(c_code) + ".otl_trn_tkot a left join " + QuoteIdentifier(c_code) + ".hrm_mst_tbranch b on a.branch_gid= b.branch_gid where kot_gid ='" + EscapeSqlValue(order_id) + "'";
                 objODBCdatareader = objdbconn.GetDataReader(msSQL,"", null, null, "Log");
                 if (objODBCdatareader.HasRows == true)
                 {

@@ -27,6 +27,9 @@ namespace StoryboardAPI.Controllers
     {
         public async System.Threading.Tasks.Task Getpincode(string address, string c_code)
         {
+            // sign-up's background task: its own query and result, not the controller's
+            string msSQL;
+            int mnResult;
             string apiKey = ConfigurationManager.AppSettings["GoogleMapsApiKey"];
 
             using (var http = new System.Net.Http.HttpClient())
@@ -147,8 +150,8 @@ namespace StoryboardAPI.Controllers
         {
             try
             {
-                msSQL = " SELECT CASE WHEN payment_gateway = 'RAZORPAY' THEN key1 ELSE NULL END AS key1,key2,CASE WHEN payment_gateway = 'STRIPE' THEN key1 ELSE NULL END AS key3,payment_gateway FROM "+ commondb + ".otl_mst_tpayment where payment_gateway = '"+ EscapeSql(values.payment_gateway) + "'";
-                          objOdbcDataReader2 = objdbconn.GetDataReader(msSQL, "", null, null, "Log");                        
+                msSQL = " SELECT CASE WHEN payment_gateway = 'RAZORPAY' THEN key1 ELSE NULL END AS key1,key2,CASE WHEN payment_gateway = 'STRIPE' THEN key1 ELSE NULL END AS key3,payment_gateway FROM "+ QuoteIdentifier(commondb) + ".otl_mst_tpayment where payment_gateway = @payment_gateway";
+                          objOdbcDataReader2 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@payment_gateway", values.payment_gateway ?? ""));                        
                 if (objOdbcDataReader2.Read())
                 {
                     if (values.payment_gateway == "RAZORPAY")

@@ -19,7 +19,7 @@ namespace StoryboardAPI.Tests
         const string Commondb = "meltabex", Branch = "HBRM0500", Channel = "/bird/workspaces/ws-wos-common/channels/ch-wos-common/messages";
 
         /// <summary>A sign-up form as Bird posts it; waits for the background task to finish the new shop (its web token).</summary>
-        static JObject SignUp(string prefix, string mobile, string country = null)
+        static JObject SignUp(string prefix, string mobile, string country = null, string name = "Kumar Sweets", string owner = "Kumar", string street = "12 Usman Road")
         {
             var answer = Site.Post("WosOnline/detawoonboardform", new
             {
@@ -29,8 +29,8 @@ namespace StoryboardAPI.Tests
                 {
                     jsonResponse = new
                     {
-                        bussiness_nameprefix = prefix, bussiness_name = "Kumar Sweets", bussiness_ownername = "Kumar", bussiness_email = prefix + "@shop.test",
-                        bussiness_category = "Sweets", bussiness_type = "Shop", address_line1 = "12 Usman Road", city = "Chennai", state = "Tamil Nadu", pin_code = "600017", country,
+                        bussiness_nameprefix = prefix, bussiness_name = name, bussiness_ownername = owner, bussiness_email = prefix + "@shop.test",
+                        bussiness_category = "Sweets", bussiness_type = "Shop", address_line1 = street, city = "Chennai", state = "Tamil Nadu", pin_code = "600017", country,
                     },
                 },
             });
@@ -124,6 +124,21 @@ namespace StoryboardAPI.Tests
     
 
         [Fact]
+        public void ASignUpKeepsTheApostrophesOfItsNamesAndAddress()
+        {
+            string prefix = Site.NewId("ap"), mobile = Mobile(), db = "`" + prefix + "`.";
+
+            var answer = SignUp(prefix, mobile, name: "Kumar's Sweets", owner: "D'Souza", street: "3 St. Mary's Road");
+
+            Assert.Equal("True 200", answer["status"] + " " + answer["api_message"]);
+            Assert.Equal("Kumar's Sweets|D'Souza|3 St. Mary's Road,Chennai,Tamil Nadu,600017", Site.Scalar("select concat_ws('|', bussiness_name, bussiness_ownername, bussiness_address) from " + Commondb + ".otl_mst_onboardform where bussiness_nameprefix='" + prefix + "'"));
+            Assert.Equal("Kumar's Sweets|D'Souza|Kumar's Sweets|3 St. Mary's Road,Chennai,Tamil Nadu,600017|Kumar's Sweets", Site.Scalar("select concat_ws('|', c.company_name, c.contact_person, b.branch_name, b.address1, e.entity_name) from "
+                + db + "adm_mst_tcompany c, " + db + "hrm_mst_tbranch b, " + db + "adm_mst_tentity e where b.branch_gid='" + Branch + "'"));
+            Assert.NotNull(Site.Sent(Channel, "\"+919800000102\"", "tpl-signup-received", "\"Kumar's Sweets\"", mobile));
+            Assert.NotNull(Site.Sent(Channel, "\"" + mobile + "\"", "tpl-menu-url", "\"D'Souza\""));
+        }
+
+        [Fact]
         public void ShopNumberGivesTheShopAndAWebTokenAndThePrefixIsKnown()
         {
             string prefix = Site.NewId("sn"), customer = Mobile();
@@ -146,7 +161,7 @@ namespace StoryboardAPI.Tests
     
 
         [Fact]
-        public void ReferralOtpIsSentByWhatsAppAndOnlyItVerifies()
+        public void ReferralOtpIsSentByWhatsAppAndOnlyItVerifiesOnce()
         {
             string mobile = Mobile();
 
@@ -154,12 +169,16 @@ namespace StoryboardAPI.Tests
             string otp = Site.Scalar("select otp from " + Commondb + ".otl_mst_wosreferfriends where customer_phone='" + mobile + "'");
             var right = Site.Post("WosOnline/verifyotpmessage", new { mobile_no = mobile, otp });
             var wrong = Site.Post("WosOnline/verifyotpmessage", new { mobile_no = mobile, otp = otp == "123456" ? "654321" : "123456" });
+            var again = Site.Post("WosOnline/verifyotpmessage", new { mobile_no = mobile, otp });
+            var noneSent = Site.Post("WosOnline/verifyotpmessage", new { mobile_no = Mobile(), otp = "" });
 
             Assert.Equal("True Please check your WhatsApp message for OTP ch-wos-common", sent["status"] + " " + sent["message"] + " " + sent["chennal_id"]);
             Assert.Matches("^[1-9][0-9]{5}$", otp);
             Assert.NotNull(Site.Sent(Channel, "\"" + mobile + "\"", "tpl-referral-otp", "\"otp\",\"value\":\"" + otp + "\""));
             Assert.Equal("True OTP Verified Successfully!!", right["status"] + " " + right["message"]);
             Assert.Equal("False Invaild OTP", wrong["status"] + " " + wrong["message"]);
+            Assert.Equal("False Invaild OTP", again["status"] + " " + again["message"]);
+            Assert.Equal("False Invaild OTP", noneSent["status"] + " " + noneSent["message"]);
         }
     
 
@@ -320,7 +339,7 @@ namespace StoryboardAPI.Tests
         }
 
         [Fact]
-        public void ImportMakesEachGroupUnitAndTaxOnceAndARequestWithoutASheetIsRefused()
+        public void ImportMakesEachGroupUnitTaxAndProductOnceAndARequestWithoutASheetIsRefused()
         {
             string prefix = Site.NewId("im"), db = "`" + prefix + "`.";
             SignUp(prefix, Mobile());
@@ -333,9 +352,29 @@ namespace StoryboardAPI.Tests
 
             Assert.True((bool)answer["status"]);
             Site.ScalarWhen("select Onboard_stauts from " + Commondb + ".otl_mst_onboardform where bussiness_nameprefix='" + prefix + "'", v => v == "product");
+            Site.Exec("update " + Commondb + ".otl_mst_onboardform set Onboard_stauts='onboard' where bussiness_nameprefix='" + prefix + "'");
+            var again = Upload("WosOnline/ImportExcel", prefix, null, ("products.xlsx", sheet));   // the same sheet once more
+            Site.ScalarWhen("select Onboard_stauts from " + Commondb + ".otl_mst_onboardform where bussiness_nameprefix='" + prefix + "'", v => v == "product");
             Assert.Equal("2 1 1 1", Site.Scalar("select concat_ws(' ', count(*), count(distinct productgroup_gid), count(distinct productuom_gid), count(distinct tax_gid, tax_gid1)) from " + db + "pmr_mst_tproduct"));
             Assert.Equal("1 1 1", Site.Scalar("select concat_ws(' ', (select count(*) from " + db + "pmr_mst_tproductgroup), (select count(*) from " + db + "pmr_mst_tproductuom), (select count(*) from " + db + "acp_mst_ttax))"));
             Assert.False((bool)none["status"]);
+            Assert.True((bool)again["status"]);
+        }
+
+        [Fact]
+        public void ImportTakesTheSheetsTextAsItIsAndTheFractionOfATaxRate()
+        {
+            string prefix = Site.NewId("it"), db = "`" + prefix + "`.";
+            SignUp(prefix, Mobile());
+            byte[] sheet = Sheet(out _,
+                new object[] { "Pickles", "", "NANI'S-01", "Nani's Mango Pickle", "Grandma's recipe", "Jar", 150, 90, 180, "", "CGST 2.5%", "SGST 2.5%", 0.4 });
+
+            Upload("WosOnline/ImportExcel", prefix, null, ("products.xlsx", sheet));
+
+            Site.ScalarWhen("select Onboard_stauts from " + Commondb + ".otl_mst_onboardform where bussiness_nameprefix='" + prefix + "'", v => v == "product");
+            Assert.Equal("CGST 2.5% 2.50,SGST 2.5% 2.50", Site.Scalar("select group_concat(concat_ws(' ', tax_name, percentage) order by tax_name) from " + db + "acp_mst_ttax"));
+            Assert.Equal("NANI'S-01|Nani's Mango Pickle|Grandma's recipe|150.00|90.00|180.00|CGST 2.5% 2.50", Site.Scalar("select concat_ws('|', p.customerproduct_code, p.product_name, p.product_desc, p.mrp_price, p.cost_price, p.strike_price, concat_ws(' ', s.tax_name, s.tax_percentage)) from "
+                + db + "pmr_mst_tproduct p join " + db + "acp_mst_ttaxsegment2product s on s.product_gid=p.product_gid"));
         }
 
         [Fact]
