@@ -92,7 +92,7 @@ namespace StoryboardAPI.Controllers
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 var client = new RestSharp.RestClient(System.Configuration.ConfigurationManager.AppSettings["lepont_url"].ToString());
                 var request = new RestRequest("/calculate-price", Method.POST);
-                request.AddHeader("x-api-key", objlcredentialsDataReader2["delivery_token"].ToString());
+                request.AddHeader("x-api-key", delivery_key);
                 objlcredentialsDataReader2.Close();
                 request.AddParameter("application/json", json, ParameterType.RequestBody);
                 var response = client.Post(request);
@@ -102,7 +102,7 @@ namespace StoryboardAPI.Controllers
                     deliveryfee = responsecalculatedelivery_list.totaldeliverycost;
 
                     msSQL = " select service_charges,name from " + c_code + " .otl_trn_additionalcharges where branch_gid = '" + escapesql(branch_gid) + "'";
-                    var deliveryfee_charge = float.Parse(objdbconn.GetExecuteScalar(msSQL));
+                    float.TryParse(objdbconn.GetExecuteScalar(msSQL), out var deliveryfee_charge);
                     msSQL = " update " + c_code + " .otl_trn_tkot set addon_charges = '" + deliveryfee_charge + "' where kot_gid = '" + escapesql(order_gid) + "'";
                     mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
                     if (mnResult == 1)
@@ -195,7 +195,7 @@ namespace StoryboardAPI.Controllers
                 {
                     var ResponseOrderCreation_list = JsonConvert.DeserializeObject<ResponseOrderCreation_list>(response.Content);
 
-                    msSQL1 = " update " + c_code + " .otl_trn_tkot set deliveryOrder_id = '" + escapesql(ResponseOrderCreation_list.orderId) + "', estimated_pickup_time = '" + ResponseOrderCreation_list.createdAt + "', "
+                    msSQL1 = " update " + c_code + " .otl_trn_tkot set deliveryOrder_id = '" + escapesql(ResponseOrderCreation_list.orderId) + "', estimated_pickup_time = '" + ResponseOrderCreation_list.createdAt.ToString("yyyy-MM-dd HH:mm:ss") + "', "
                               + "delivery_fee_amount = '" + ResponseOrderCreation_list.totaldeliverycost + "', delivery_km = '" + ResponseOrderCreation_list.distanceInKm + "', order_creation = 'Y'  where kot_gid = '" + escapesql(order_gid) + "'";
                     mnResult = objdbconn.ExecuteNonQuerySQL(msSQL1);
                     if (mnResult == 1)

@@ -86,7 +86,7 @@ namespace StoryboardAPI.Controllers
                 }
                 objODBCdatareader.Close();
 
-                if (Convert.ToDateTime(msexpirydate).Date < DateTime.Now.Date)
+                if (msexpirydate == "" || Convert.ToDateTime(msexpirydate) < DateTime.UtcNow)
                 {
                     MsexpiresTokenRegenrate(branch_gid, c_code);
                 }
@@ -149,7 +149,6 @@ namespace StoryboardAPI.Controllers
             String final = JsonConvert.SerializeObject(ms);
 
             System.Net.ServicePointManager.SecurityProtocol =
-                       System.Net.SecurityProtocolType.Ssl3 |
                        System.Net.SecurityProtocolType.Tls |
                        System.Net.SecurityProtocolType.Tls11 |
                        System.Net.SecurityProtocolType.Tls12;
@@ -214,7 +213,6 @@ namespace StoryboardAPI.Controllers
 
 
                 System.Net.ServicePointManager.SecurityProtocol =
-                       System.Net.SecurityProtocolType.Ssl3 |
                        System.Net.SecurityProtocolType.Tls |
                        System.Net.SecurityProtocolType.Tls11 |
                        System.Net.SecurityProtocolType.Tls12;
@@ -334,7 +332,6 @@ namespace StoryboardAPI.Controllers
             String final = JsonConvert.SerializeObject(ord);
 
             System.Net.ServicePointManager.SecurityProtocol =
-                       System.Net.SecurityProtocolType.Ssl3 |
                        System.Net.SecurityProtocolType.Tls |
                        System.Net.SecurityProtocolType.Tls11 |
                        System.Net.SecurityProtocolType.Tls12;

@@ -47,12 +47,12 @@ namespace StoryboardAPI.Controllers
         }
         public string concatAddress(MdlOrderDispatchMode values)
         {
-            string address = (!string.IsNullOrEmpty(values.formResponse.jsonResponse.address_line1) ? values.formResponse.jsonResponse.address_line1.Replace("'", "\\'") : "")
-                + (!string.IsNullOrEmpty(values.formResponse.jsonResponse.address_line2) ? "," + values.formResponse.jsonResponse.address_line2.Replace("'", "\\'") : "")
-                + (!string.IsNullOrEmpty(values.formResponse.jsonResponse.city) ? "," + values.formResponse.jsonResponse.city.Replace("'", "\\'") : "")
-                + (!string.IsNullOrEmpty(values.formResponse.jsonResponse.state) ? "," + values.formResponse.jsonResponse.state.Replace("'", "\\'") : "")
+            string address = (!string.IsNullOrEmpty(values.formResponse.jsonResponse.address_line1) ? values.formResponse.jsonResponse.address_line1 : "")
+                + (!string.IsNullOrEmpty(values.formResponse.jsonResponse.address_line2) ? "," + values.formResponse.jsonResponse.address_line2 : "")
+                + (!string.IsNullOrEmpty(values.formResponse.jsonResponse.city) ? "," + values.formResponse.jsonResponse.city : "")
+                + (!string.IsNullOrEmpty(values.formResponse.jsonResponse.state) ? "," + values.formResponse.jsonResponse.state : "")
 
-                + (!string.IsNullOrEmpty(values.pin_code) ? "," + values.pin_code.Replace("'", "\\'") : "");
+                + (!string.IsNullOrEmpty(values.pin_code) ? "," + values.pin_code : "");
             return address;
         }
         //get latitude and longitude for calculate delivery amount
@@ -72,9 +72,9 @@ namespace StoryboardAPI.Controllers
             if (latitude == "" && longitude == "" || (latitude == null && longitude == null))
             {
                 string GoogleMapsApiKey = System.Configuration.ConfigurationManager.AppSettings["GoogleMapsApiKey"].ToString();
-                string resource = "/maps/api/geocode/json?address= " + address + " &key=" + GoogleMapsApiKey + "";
+                string resource = "/maps/api/geocode/json?address= " + Uri.EscapeDataString(address) + " &key=" + GoogleMapsApiKey + "";
                 
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 var client = new RestClient(ConfigurationManager.AppSettings["GoogleMapsBaseURL"]);
                 var request = new RestRequest(resource, Method.GET);
                 string param = "";
@@ -127,10 +127,10 @@ namespace StoryboardAPI.Controllers
                 {
                     values.order_gid = MySqlHelper.EscapeString(values.order_gid);
                 }
-                values.pin_code = values.formResponse.jsonResponse.pin_code!=null? values.formResponse.jsonResponse.pin_code.Replace(" ", "").Replace("'", "\\'"):null;
-                values.order_instructions = values.formResponse.jsonResponse.order_instructions!=null? values.formResponse.jsonResponse.order_instructions.Replace("'", "\\'"):null;
-                values.contact_email = values.formResponse.jsonResponse.contact_email!=null?values.formResponse.jsonResponse.contact_email.Replace("'", "\\'"):null;
-                values.dayof_delivery = values.formResponse.jsonResponse.dayof_delivery!=null?values.formResponse.jsonResponse.dayof_delivery.Replace("'", "\\'"):null;
+                values.pin_code = values.formResponse.jsonResponse.pin_code!=null? values.formResponse.jsonResponse.pin_code.Replace(" ", ""):null;
+                values.order_instructions = values.formResponse.jsonResponse.order_instructions;
+                values.contact_email = values.formResponse.jsonResponse.contact_email;
+                values.dayof_delivery = values.formResponse.jsonResponse.dayof_delivery;
 
                 string address = concatAddress(values);
                 msSQL = "select pincode_base from " + QuoteSchema(c_code) + ".adm_Mst_tcompany ";
@@ -154,8 +154,8 @@ namespace StoryboardAPI.Controllers
                 if (pincodebase == "Y")
                 {
 
-                    msSQL = "select pincode_code,format(deliverycost,2) as deliverycost from " + QuoteSchema(c_code) + ".adm_mst_tpincode where pincode_code = '" + values.pin_code + "'  and branch_gid = '" + branchgid + "'";
-                    objODBCdatareader = objdbconn.GetDataReader(msSQL);
+                    msSQL = "select pincode_code,format(deliverycost,2) as deliverycost from " + QuoteSchema(c_code) + ".adm_mst_tpincode where pincode_code = @pin_code  and branch_gid = '" + branchgid + "'";
+                    objODBCdatareader = objdbconn.GetDataReader(msSQL, new MySqlParameter("@pin_code", values.pin_code ?? ""));
                     if (objODBCdatareader.Read())
                     {
 
@@ -216,8 +216,8 @@ namespace StoryboardAPI.Controllers
                             }
                         }
                         pikot_total_price += double.Parse(values.delivery_cost);
-                        msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set kot_tot_price = '" + pikot_total_price + "', kot_delivery_charges = '" + double.Parse(values.delivery_cost) + "',pincode='" + values.pin_code + "' , address='" + address + "', contactperson_name = '" + ((string.IsNullOrEmpty(values.formResponse.jsonResponse.contactperson_name))?values.formResponse.jsonResponse.contactperson_name:values.formResponse.jsonResponse.contactperson_name.Replace("'","\\'")) + "', order_instructions='" + values.order_instructions + "',contact_email='" + values.contact_email + "',dayof_delivery='" + values.dayof_delivery + "',opt_in='" + values.formResponse.jsonResponse.opt_in.ToString() + "' where kot_gid = '" + values.order_gid + "'";
-                        mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                        msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set kot_tot_price = '" + pikot_total_price + "', kot_delivery_charges = '" + double.Parse(values.delivery_cost) + "',pincode=@pin_code , address=@address, contactperson_name = @contactperson_name, order_instructions=@order_instructions,contact_email=@contact_email,dayof_delivery=@dayof_delivery,opt_in='" + values.formResponse.jsonResponse.opt_in.ToString() + "' where kot_gid = '" + values.order_gid + "'";
+                        mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@pin_code", values.pin_code ?? ""), new MySqlParameter("@address", address), new MySqlParameter("@contactperson_name", values.formResponse.jsonResponse.contactperson_name ?? ""), new MySqlParameter("@order_instructions", values.order_instructions ?? ""), new MySqlParameter("@contact_email", values.contact_email ?? ""), new MySqlParameter("@dayof_delivery", values.dayof_delivery ?? ""));
                         if (mnResult == 1)
                         {
                             values.kot_total_price = pikot_total_price.ToString();
@@ -290,8 +290,8 @@ namespace StoryboardAPI.Controllers
                     }
 
                     pikot_total_price += double.Parse(values.delivery_cost);
-                    msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set kot_tot_price = '" + pikot_total_price + "', kot_delivery_charges = '" + double.Parse(values.delivery_cost) + "',pincode='" + values.pin_code + "' , address='" + address + "', contactperson_name = '" + ((string.IsNullOrEmpty(values.formResponse.jsonResponse.contactperson_name)) ? values.formResponse.jsonResponse.contactperson_name : values.formResponse.jsonResponse.contactperson_name.Replace("'", "\\'")) + "', order_instructions='" + values.order_instructions + "',contact_email='" + values.contact_email + "',dayof_delivery='" + values.dayof_delivery + "',opt_in='" + values.formResponse.jsonResponse.opt_in.ToString() + "' where kot_gid = '" + values.order_gid + "'";
-                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                    msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set kot_tot_price = '" + pikot_total_price + "', kot_delivery_charges = '" + double.Parse(values.delivery_cost) + "',pincode=@pin_code , address=@address, contactperson_name = @contactperson_name, order_instructions=@order_instructions,contact_email=@contact_email,dayof_delivery=@dayof_delivery,opt_in='" + values.formResponse.jsonResponse.opt_in.ToString() + "' where kot_gid = '" + values.order_gid + "'";
+                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@pin_code", values.pin_code ?? ""), new MySqlParameter("@address", address), new MySqlParameter("@contactperson_name", values.formResponse.jsonResponse.contactperson_name ?? ""), new MySqlParameter("@order_instructions", values.order_instructions ?? ""), new MySqlParameter("@contact_email", values.contact_email ?? ""), new MySqlParameter("@dayof_delivery", values.dayof_delivery ?? ""));
                     if (mnResult == 1)
                     {
                         values.kot_total_price = pikot_total_price.ToString();
@@ -342,10 +342,10 @@ namespace StoryboardAPI.Controllers
                     values.order_gid = MySqlHelper.EscapeString(values.order_gid);
                 }
 
-                values.formResponse.jsonResponse.order_instructions = values.formResponse.jsonResponse.order_instructions == null ? "" : values.formResponse.jsonResponse.order_instructions.Replace("'", "\\'");
-                values.formResponse.jsonResponse.contact_email = values.formResponse.jsonResponse.contact_email == null ? "" : values.formResponse.jsonResponse.contact_email.Replace("'", "\\'");
-                values.formResponse.jsonResponse.dayof_delivery = values.formResponse.jsonResponse.dayof_delivery == null ? "" : values.formResponse.jsonResponse.dayof_delivery.Replace("'", "\\'");
-                values.formResponse.jsonResponse.contactperson_name = values.formResponse.jsonResponse.contactperson_name == null ? "" : values.formResponse.jsonResponse.contactperson_name.Replace("'", "\\'");
+                values.formResponse.jsonResponse.order_instructions = values.formResponse.jsonResponse.order_instructions ?? "";
+                values.formResponse.jsonResponse.contact_email = values.formResponse.jsonResponse.contact_email ?? "";
+                values.formResponse.jsonResponse.dayof_delivery = values.formResponse.jsonResponse.dayof_delivery ?? "";
+                values.formResponse.jsonResponse.contactperson_name = values.formResponse.jsonResponse.contactperson_name ?? "";
 
                 msSQL = "select pincode_base from " + QuoteSchema(c_code) + ".adm_Mst_tcompany ";
                 pincodebase = objdbconn.GetExecuteScalar(msSQL);
@@ -359,7 +359,7 @@ namespace StoryboardAPI.Controllers
                     branchgid = objODBCdatareader["branch_gid"].ToString();
                     order_type = objODBCdatareader["order_type"].ToString();
                   pincode = objODBCdatareader["pincode"].ToString();
-                    contactname = MySqlHelper.EscapeString(objODBCdatareader["contactperson_name"].ToString());
+                    contactname = objODBCdatareader["contactperson_name"].ToString();
 
                 }
                 if(pincode == "")
@@ -475,8 +475,8 @@ namespace StoryboardAPI.Controllers
                         }
                     }
                     pikot_total_price += double.Parse(values.delivery_cost);
-                    msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set  kot_tot_price = '" + pikot_total_price + "',contactperson_name = '"+contactname+"', kot_delivery_charges = '" + double.Parse(values.delivery_cost) + "' ,  order_instructions = '" + values.formResponse.jsonResponse.order_instructions + "',  opt_in='" + values.formResponse.jsonResponse.opt_in.ToString() + "',  contact_email='" + values.formResponse.jsonResponse.contact_email + "',  dayof_delivery='" + values.formResponse.jsonResponse.dayof_delivery + "' where kot_gid = '" + values.order_gid + "'";
-                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                    msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set  kot_tot_price = '" + pikot_total_price + "',contactperson_name = @contactperson_name, kot_delivery_charges = '" + double.Parse(values.delivery_cost) + "' ,  order_instructions = @order_instructions,  opt_in='" + values.formResponse.jsonResponse.opt_in.ToString() + "',  contact_email=@contact_email,  dayof_delivery=@dayof_delivery where kot_gid = '" + values.order_gid + "'";
+                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@contactperson_name", contactname), new MySqlParameter("@order_instructions", values.formResponse.jsonResponse.order_instructions), new MySqlParameter("@contact_email", values.formResponse.jsonResponse.contact_email), new MySqlParameter("@dayof_delivery", values.formResponse.jsonResponse.dayof_delivery));
                     if (mnResult != 0)
                     {
                         values.kot_total_price = pikot_total_price.ToString();
@@ -690,10 +690,10 @@ namespace StoryboardAPI.Controllers
                 {
                     values.order_gid = MySqlHelper.EscapeString(values.order_gid);
                 }
-                values.pin_code = values.formResponse.jsonResponse.pin_code != null ? values.formResponse.jsonResponse.pin_code.Replace(" ", "").Replace("'", "\\'") : null;
-                values.order_instructions = values.formResponse.jsonResponse.order_instructions != null ? values.formResponse.jsonResponse.order_instructions.Replace("'", "\\'") : null;
-                values.contact_email = values.formResponse.jsonResponse.contact_email != null ? values.formResponse.jsonResponse.contact_email.Replace("'", "\\'") : null;
-                values.dayof_delivery = values.formResponse.jsonResponse.dayof_delivery != null ? values.formResponse.jsonResponse.dayof_delivery.Replace("'", "\\'") : null;
+                values.pin_code = values.formResponse.jsonResponse.pin_code != null ? values.formResponse.jsonResponse.pin_code.Replace(" ", "") : null;
+                values.order_instructions = values.formResponse.jsonResponse.order_instructions;
+                values.contact_email = values.formResponse.jsonResponse.contact_email;
+                values.dayof_delivery = values.formResponse.jsonResponse.dayof_delivery;
 
                 string address = concatAddress(values);
                 msSQL = "select pincode_base from " + QuoteSchema(c_code) + ".adm_Mst_tcompany ";
@@ -706,12 +706,12 @@ namespace StoryboardAPI.Controllers
                     estimatesubtotal = Double.Parse(objODBCdatareader["line_items_total"].ToString());
                     branchgid = objODBCdatareader["branch_gid"].ToString();
                     order_type = objODBCdatareader["order_type"].ToString();
-                    contact_name = MySqlHelper.EscapeString(objODBCdatareader["contactperson_name"].ToString());
+                    contact_name = objODBCdatareader["contactperson_name"].ToString();
                 }
                 objODBCdatareader.Close();
                 if (!string.IsNullOrEmpty(values.formResponse.jsonResponse.contactperson_name))
                 {
-                    contact_name = values.formResponse.jsonResponse.contactperson_name.Replace("'", "\\'");
+                    contact_name = values.formResponse.jsonResponse.contactperson_name;
                 }
                 msSQL = "select addon1,addon2,additional_charges from " + QuoteSchema(c_code) + " .hrm_mst_tbranch where  branch_gid = '" + branchgid + "' ";
                 objODBCdatareader = objdbconn.GetDataReader(msSQL);
@@ -725,8 +725,8 @@ namespace StoryboardAPI.Controllers
                 deliverypartner = getdeliverypartner(c_code, branchgid);
                 if (pincodebase == "Y")
                 {
-                    msSQL = "select pincode_code,format(deliverycost,2) as deliverycost from " + QuoteSchema(c_code) + ".adm_mst_tpincode where pincode_code = '" + values.pin_code + "'  and branch_gid = '" + branchgid + "'";
-                    objODBCdatareader = objdbconn.GetDataReader(msSQL);
+                    msSQL = "select pincode_code,format(deliverycost,2) as deliverycost from " + QuoteSchema(c_code) + ".adm_mst_tpincode where pincode_code = @pin_code  and branch_gid = '" + branchgid + "'";
+                    objODBCdatareader = objdbconn.GetDataReader(msSQL, new MySqlParameter("@pin_code", values.pin_code ?? ""));
                     if (objODBCdatareader.Read())
                     {
                         if (deliverypartner == "MEALSHIFT")
@@ -776,8 +776,8 @@ namespace StoryboardAPI.Controllers
                         }
                         objODBCdatareader.Close();
                         pikot_total_price += double.Parse(values.delivery_cost);
-                        msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set kot_tot_price = '" + pikot_total_price + "', kot_delivery_charges = '" + double.Parse(values.delivery_cost) + "',pincode='" + values.pin_code + "' , address='" + address + "', addon_charges = '" + addoncharges + "', contactperson_name = '" + contact_name + "', order_instructions='" + values.order_instructions + "',contact_email='" + values.contact_email + "',dayof_delivery='" + values.dayof_delivery + "',opt_in='" + values.formResponse.jsonResponse.opt_in.ToString() + "' where kot_gid = '" + values.order_gid + "'";
-                        mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                        msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set kot_tot_price = '" + pikot_total_price + "', kot_delivery_charges = '" + double.Parse(values.delivery_cost) + "',pincode=@pin_code , address=@address, addon_charges = '" + addoncharges + "', contactperson_name = @contactperson_name, order_instructions=@order_instructions,contact_email=@contact_email,dayof_delivery=@dayof_delivery,opt_in='" + values.formResponse.jsonResponse.opt_in.ToString() + "' where kot_gid = '" + values.order_gid + "'";
+                        mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@pin_code", values.pin_code ?? ""), new MySqlParameter("@address", address), new MySqlParameter("@contactperson_name", contact_name), new MySqlParameter("@order_instructions", values.order_instructions ?? ""), new MySqlParameter("@contact_email", values.contact_email ?? ""), new MySqlParameter("@dayof_delivery", values.dayof_delivery ?? ""));
                         if (mnResult == 1)
                         {
                             values.kot_total_price = pikot_total_price.ToString();
@@ -843,8 +843,8 @@ namespace StoryboardAPI.Controllers
                         values.delivery_cost = (double.Parse(values.delivery_cost) + addoncharges).ToString();
                     }
                     pikot_total_price += double.Parse(values.delivery_cost);
-                    msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set kot_tot_price = '" + pikot_total_price + "', kot_delivery_charges = '" + double.Parse(values.delivery_cost) + "',pincode='" + values.pin_code + "' , address='" + address + "', addon_charges = '" + addoncharges + "', contactperson_name = '" + contact_name + "', order_instructions='" + values.order_instructions + "',contact_email='" + values.contact_email + "',dayof_delivery='" + values.dayof_delivery + "',opt_in='" + values.formResponse.jsonResponse.opt_in.ToString() + "' where kot_gid = '" + values.order_gid + "'";
-                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                    msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set kot_tot_price = '" + pikot_total_price + "', kot_delivery_charges = '" + double.Parse(values.delivery_cost) + "',pincode=@pin_code , address=@address, addon_charges = '" + addoncharges + "', contactperson_name = @contactperson_name, order_instructions=@order_instructions,contact_email=@contact_email,dayof_delivery=@dayof_delivery,opt_in='" + values.formResponse.jsonResponse.opt_in.ToString() + "' where kot_gid = '" + values.order_gid + "'";
+                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@pin_code", values.pin_code ?? ""), new MySqlParameter("@address", address), new MySqlParameter("@contactperson_name", contact_name), new MySqlParameter("@order_instructions", values.order_instructions ?? ""), new MySqlParameter("@contact_email", values.contact_email ?? ""), new MySqlParameter("@dayof_delivery", values.dayof_delivery ?? ""));
                     if (mnResult == 1)
                     {
                         values.kot_total_price = pikot_total_price.ToString();
@@ -900,9 +900,9 @@ namespace StoryboardAPI.Controllers
                 }
 
 
-                values.formResponse.jsonResponse.order_instructions = values.formResponse.jsonResponse.order_instructions == null ? "" : values.formResponse.jsonResponse.order_instructions.Replace("'", "\\'");
-                values.formResponse.jsonResponse.contact_email = values.formResponse.jsonResponse.contact_email == null ? "" : values.formResponse.jsonResponse.contact_email.Replace("'", "\\'");
-                values.formResponse.jsonResponse.dayof_delivery = values.formResponse.jsonResponse.dayof_delivery == null ? "" : values.formResponse.jsonResponse.dayof_delivery.Replace("'", "\\'");
+                values.formResponse.jsonResponse.order_instructions = values.formResponse.jsonResponse.order_instructions ?? "";
+                values.formResponse.jsonResponse.contact_email = values.formResponse.jsonResponse.contact_email ?? "";
+                values.formResponse.jsonResponse.dayof_delivery = values.formResponse.jsonResponse.dayof_delivery ?? "";
 
                 msSQL = "select pincode_base from " + QuoteSchema(c_code) + ".adm_Mst_tcompany ";
                 pincodebase = objdbconn.GetExecuteScalar(msSQL);
@@ -916,7 +916,7 @@ namespace StoryboardAPI.Controllers
                     branchgid = objODBCdatareader["branch_gid"].ToString();
                     order_type = objODBCdatareader["order_type"].ToString();
                     pincode = objODBCdatareader["pincode"].ToString();
-                    contactname = MySqlHelper.EscapeString(objODBCdatareader["contactperson_name"].ToString());
+                    contactname = objODBCdatareader["contactperson_name"].ToString();
 
                 }
                 if (pincode == "")
@@ -926,7 +926,7 @@ namespace StoryboardAPI.Controllers
                 }
                 if (!string.IsNullOrEmpty(values.formResponse.jsonResponse.contactperson_name))
                 {
-                    contactname = values.formResponse.jsonResponse.contactperson_name.Replace("'", "\\'");
+                    contactname = values.formResponse.jsonResponse.contactperson_name;
                 }
 
                 objODBCdatareader.Close(); 
@@ -1037,8 +1037,8 @@ namespace StoryboardAPI.Controllers
                     }
 
                     pikot_total_price += double.Parse(values.delivery_cost);
-                    msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set  kot_tot_price = '" + pikot_total_price + "', kot_delivery_charges = '" + double.Parse(values.delivery_cost) + "' ,  addon_charges = '" + addoncharges + "',contactperson_name = '" + contactname + "', order_instructions = '" + values.formResponse.jsonResponse.order_instructions + "',  opt_in='" + values.formResponse.jsonResponse.opt_in.ToString() + "',  contact_email='" + values.formResponse.jsonResponse.contact_email + "',  dayof_delivery='" + values.formResponse.jsonResponse.dayof_delivery + "' where kot_gid = '" + values.order_gid + "'";
-                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                    msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set  kot_tot_price = '" + pikot_total_price + "', kot_delivery_charges = '" + double.Parse(values.delivery_cost) + "' ,  addon_charges = '" + addoncharges + "',contactperson_name = @contactperson_name, order_instructions = @order_instructions,  opt_in='" + values.formResponse.jsonResponse.opt_in.ToString() + "',  contact_email=@contact_email,  dayof_delivery=@dayof_delivery where kot_gid = '" + values.order_gid + "'";
+                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@contactperson_name", contactname), new MySqlParameter("@order_instructions", values.formResponse.jsonResponse.order_instructions), new MySqlParameter("@contact_email", values.formResponse.jsonResponse.contact_email), new MySqlParameter("@dayof_delivery", values.formResponse.jsonResponse.dayof_delivery));
                     if (mnResult != 0)
                     {
                         values.kot_total_price = pikot_total_price.ToString();

@@ -31,6 +31,18 @@ namespace StoryboardAPI.Tests
             });
         }
 
+        // A form as customers type it: an apostrophe, a backslash, '#' and '&' (Adyar, 600020).
+        static JObject DeliverTyped(string action, string gid, string line1)
+        {
+            return Site.Post("WOSdelivery/" + action, new
+            {
+                order_gid = gid,
+                address = line1 + ",Adyar,Chennai,600020",
+                formResponse = new { jsonResponse = new { address_line1 = line1, address_line2 = "Adyar", city = "Chennai", state = "Tamil Nadu", pin_code = "600020",
+                    contactperson_name = "Nila O'Brien", order_instructions = @"Gate code 12\34, ring twice", opt_in = true } }
+            });
+        }
+
         static string Kot(string gid, string column) => Site.Scalar("select " + column + " from otl_trn_tkot where kot_gid='" + gid + "'");
 
         // The Mealshift and LePont actions take their arguments from the query string; some answer 204.
@@ -91,6 +103,7 @@ namespace StoryboardAPI.Tests
                     (string)create["customerContactNo"], (string)create["restaurantContactNo"], (string)create["packageContents"] });
             Assert.StartsWith("LP", Kot(lepont, "deliveryOrder_id"));
             Assert.Equal("Y|35.00|0.00", Kot(lepont, "concat_ws('|', order_creation, delivery_fee_amount, delivery_km)"));
+            Assert.Equal("1", Kot(lepont, "abs(timestampdiff(second, estimated_pickup_time, utc_timestamp())) < 300"));   // LePont's createdAt, as MariaDB reads it
         }
 
         [Fact]
@@ -131,6 +144,37 @@ namespace StoryboardAPI.Tests
         }
 
         [Fact]
+        public void ALePontBranchWithoutAnExtraChargeIsPricedByLePontAlone()
+        {
+            string branch = Site.NewId("HBRM");
+            Site.Exec("insert into hrm_mst_tbranch (branch_gid, delivery_partner, latitude_from, longitude_from, delivery_token) values ('" + branch + "','LEPONT','13.0012','80.2565','lepont-demo-key')");
+            string gid = Order(branch);
+
+            AssertCharged(gid, Deliver("ExistingCustomerDeliveryCODPartner", gid, "Adyar", "600020"), 35);   // 0 km
+        }
+
+        [Fact]
+        public void WhatTheCustomerTypedReachesGoogleThePartnerAndTheOrderUnchanged()
+        {
+            string line1 = @"Flat #4 & 5\B, O'Brien Lane";
+            var orders = new[] { ("HBRM0010", "WOSDeliveryPartnerForm", 80.0), ("HBRM0012", "WOSDeliveryPartnerFormwithaddon", 100.05),
+                ("HBRM0013", "ExistingCustomerDeliveryCODPartnerform", 50.0), ("HBRM0013", "ExistingCustomerDeliveryCODPartnerformwithaddon", 65.0) }
+                .Select(o => (gid: Order(o.Item1), action: o.Item2, charge: o.Item3)).ToArray();
+            Site.Exec("update otl_trn_tkot set contactperson_name = 'Nila O''Brien' where kot_gid in ('" + string.Join("','", orders.Select(o => o.gid)) + "')");
+
+            foreach (var (gid, action, charge) in orders)
+            {
+                AssertCharged(gid, DeliverTyped(action, gid, line1), charge);
+                Assert.Equal(@"Nila O'Brien|Gate code 12\34, ring twice", Kot(gid, "concat_ws('|', contactperson_name, order_instructions)"));
+            }
+            foreach (var gid in orders.Take(2).Select(o => o.gid))
+                Assert.Equal(line1 + ",Adyar,Chennai,Tamil Nadu,600020", Kot(gid, "address"));
+            Assert.Equal("13.0012|80.2565", Kot(orders[0].gid, "concat(latitude_to, '|', longitude_to)"));   // Porter's drop point, geocoded
+            var quote = JObject.Parse((string)Site.Received("/mealshift/integration/tech-one/request-quote").Last(r => ((string)r["body"]).Contains("Flat #4"))["body"]);
+            Assert.Equal(line1 + ",Adyar,Chennai,Tamil Nadu,600020", (string)quote["address"]);
+        }
+
+        [Fact]
         public void SavedOrdersArePricedByTheirOwnPincodeBeforeTheAddress()
         {
             string gid = Order("HBRM0013", "DELIVERY", ", pincode", ",'600004'");
@@ -161,10 +205,13 @@ namespace StoryboardAPI.Tests
             Assert.DoesNotContain(Site.Received("/porter/v1/get_quote"), r => ((string)r["body"]).Contains(unserved));
         }
 
-        [Fact]
-        public void AnExpiredMealshiftTokenIsRenewedBeforeTheQuote()
+        [Theory]
+        [InlineData("'2024-01-01'")]
+        [InlineData("null")]                                   // never had a token
+        [InlineData("utc_timestamp() - interval 1 minute")]    // ran out earlier today
+        public void AnExpiredMealshiftTokenIsRenewedBeforeTheQuote(string expiry)
         {
-            Site.Exec("update hrm_mst_tbranch set msexpiry_date = '2024-01-01' where branch_gid = 'HBRM0012'");
+            Site.Exec("update hrm_mst_tbranch set msexpiry_date = " + expiry + " where branch_gid = 'HBRM0012'");
             string gid = Order("HBRM0012");
 
             AssertCharged(gid, Deliver("ExistingCustomerDeliveryCODPartner", gid, "Adyar", "600020"), 81);
