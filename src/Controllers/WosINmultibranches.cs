@@ -114,7 +114,7 @@ namespace StoryboardAPI.Controllers
             {
                 // here get the lat and long form google maps 
                 string googlemapsapi = ConfigurationManager.AppSettings["GoogleMapsApiKey"].ToString();
-                string apiaddress = "/maps/api/geocode/json?address= " + address + " &key=" + googlemapsapi ?? "";
+                string apiaddress = "/maps/api/geocode/json?address= " + Uri.EscapeDataString(address) + " &key=" + googlemapsapi ?? "";
 
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 var client = new RestClient(ConfigurationManager.AppSettings["GoogleMapsBaseURL"]);
@@ -231,6 +231,13 @@ namespace StoryboardAPI.Controllers
 
                                 values.delivery_cost = objporter.CalculateDOprice(c_code, values.order_gid, concatenateAddress);
                             }
+                            else
+                            {
+                                values.status = false;
+                                values.message = "102";
+                                objODBCdatareader.Close();
+                                return Request.CreateResponse(HttpStatusCode.OK, values);
+                            }
 
                         }
                         else if (deliverypartner == "LEPONT")
@@ -242,6 +249,13 @@ namespace StoryboardAPI.Controllers
 
 
                                 values.delivery_cost = objlepont.calculatedeliverycost(c_code, values.order_gid);
+                            }
+                            else
+                            {
+                                values.status = false;
+                                values.message = "102";
+                                objODBCdatareader.Close();
+                                return Request.CreateResponse(HttpStatusCode.OK, values);
                             }
                         }
                         else
@@ -311,6 +325,12 @@ namespace StoryboardAPI.Controllers
 
                             values.delivery_cost = objporter.CalculateDOprice(c_code, values.order_gid, concatenateAddress);
                         }
+                        else
+                        {
+                            values.status = false;
+                            values.message = "102";
+                            return Request.CreateResponse(HttpStatusCode.OK, values);
+                        }
 
                     }
                     else if (deliverypartner == "LEPONT")
@@ -322,6 +342,12 @@ namespace StoryboardAPI.Controllers
 
 
                             values.delivery_cost = objlepont.calculatedeliverycost(c_code, values.order_gid);
+                        }
+                        else
+                        {
+                            values.status = false;
+                            values.message = "102";
+                            return Request.CreateResponse(HttpStatusCode.OK, values);
                         }
                     }
                     else
@@ -377,7 +403,7 @@ namespace StoryboardAPI.Controllers
 
             catch (Exception ex)
             {
-                values.message = "Exception occured: " + ex.ToString();
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while updating Form Details. " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/metaForms.txt");
 
             }

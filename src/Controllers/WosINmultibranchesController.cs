@@ -47,20 +47,29 @@ namespace StoryboardAPI.Controllers
         int mnResult, mnResult1, mnResult2, mnResult3;
         DataTable dt_datatable ;
 
+        // The shop's database (the c_code header) named as a quoted identifier in the statements.
+        private static string QuoteSchema(string name)
+        {
+            return "`" + (name ?? "").Replace("`", "``") + "`";
+        }
+
         #region WOS INMB Starts hereIG
 
         public string Inmbgetbranch(string c_code, string order_gid)
         {
-            msSQL = "select branch_gid from " + c_code + " .otl_trn_tkot where kot_gid = '" + order_gid + "'";
-            return objdbconn.GetExecuteScalar(msSQL);
+            msSQL = "select branch_gid from " + QuoteSchema(c_code) + " .otl_trn_tkot where kot_gid = @kot_gid";
+            return objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", order_gid));
         }
         public Inmbwhatsappconfiguration Inmbwhatsappcredentials(string c_code, string branch_gid)
         {
             Inmbwhatsappconfiguration objwhatsappcredentials = new Inmbwhatsappconfiguration();
+            // the spawned threads call this too: their own query and reader, not the controller's
+            string keymsSQL;
+            MySqlDataReader keyobjOdbcDataReader = null;
             try
             {
-                keymsSQL = "select waworkspace_id,waaccess_token,wacatalouge_id,manager_number,meta_phone_id,wachannel_id,bird_token,delivery_partner from " + c_code + ".hrm_mst_tbranch where branch_gid = '" + branch_gid + "'";
-                keyobjOdbcDataReader = objdbconn.GetDataReader(keymsSQL);
+                keymsSQL = "select waworkspace_id,waaccess_token,wacatalouge_id,manager_number,meta_phone_id,wachannel_id,bird_token,delivery_partner from " + QuoteSchema(c_code) + ".hrm_mst_tbranch where branch_gid = @branch_gid";
+                keyobjOdbcDataReader = objdbconn.GetDataReader(keymsSQL, new MySqlParameter("@branch_gid", branch_gid));
                 if (keyobjOdbcDataReader.Read())
                 {
                     objwhatsappcredentials.workspace_id = keyobjOdbcDataReader["waworkspace_id"].ToString();
@@ -91,8 +100,8 @@ namespace StoryboardAPI.Controllers
             Inmbpaymentgatewayconfiguration objpaymentgatewaycredentials = new Inmbpaymentgatewayconfiguration();
             try
             {
-                msSQL = " SELECT CASE WHEN payment_gateway = 'RAZORPAY' THEN key1 ELSE NULL END AS key1,key2,CASE WHEN payment_gateway = 'STRIPE' THEN key1 ELSE NULL END AS key3,payment_gateway FROM " + c_code + ".hrm_mst_tbranch where branch_gid = '" + branch_gid + "'; ";
-                objOdbcDataReader = objdbconn.GetDataReader(msSQL);
+                msSQL = " SELECT CASE WHEN payment_gateway = 'RAZORPAY' THEN key1 ELSE NULL END AS key1,key2,CASE WHEN payment_gateway = 'STRIPE' THEN key1 ELSE NULL END AS key3,payment_gateway FROM " + QuoteSchema(c_code) + ".hrm_mst_tbranch where branch_gid = @branch_gid; ";
+                objOdbcDataReader = objdbconn.GetDataReader(msSQL, new MySqlParameter("@branch_gid", branch_gid));
                 if (objOdbcDataReader.Read())
                 {
                     objpaymentgatewaycredentials.razorpay_accname = objOdbcDataReader["key1"].ToString();
@@ -118,11 +127,11 @@ namespace StoryboardAPI.Controllers
         {
             string branch_gid = null;
             string branch = System.Configuration.ConfigurationManager.AppSettings["INmultibranhes"].ToString();
-            msSQL = "select  branch_gid from " + c_code + ".hrm_mst_tbranch where branch_name='" + branch + "' ";
-            branch_gid = objdbconn.GetExecuteScalar(msSQL);
+            msSQL = "select  branch_gid from " + QuoteSchema(c_code) + ".hrm_mst_tbranch where branch_name=@branch_name ";
+            branch_gid = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@branch_name", branch));
             if (string.IsNullOrEmpty(branch_gid))
             {
-                msSQL = "select branch_gid from " + c_code + ".hrm_mst_tbranch order by created_date asc limit 1 ;";
+                msSQL = "select branch_gid from " + QuoteSchema(c_code) + ".hrm_mst_tbranch order by created_date asc limit 1 ;";
                 branch_gid = objdbconn.GetExecuteScalar(msSQL);
             }
             return branch_gid;
@@ -152,6 +161,10 @@ namespace StoryboardAPI.Controllers
         public result InmbwosfnWhatsAppMessage(string branch_gid, mdlIncomingMessage values)
         {
             result objresult = new result();
+            // this runs on a spawned thread too (InmbfnOrderLineItems): its own query, not the controller's
+            string msSQL;
+            int mnResult;
+            List<MySqlParameter> parameters = new List<MySqlParameter>();
             try
             {
                 string c_code = Request.Headers.GetValues("c_code").FirstOrDefault();
@@ -159,23 +172,27 @@ namespace StoryboardAPI.Controllers
 
                 if (values.message.body.type == "location")
                 {
-                    msSQL = "insert into " + c_code + ".crm_trn_twhatsappmessages(message_id,branch_gid,contact_id,direction,type,message_text,lat,lon,created_date)" +
-                        "values('" + values.message.messageId + "','" + branch_gid + "','" + values.message.sender.contact.contactId + "','incoming','" + values.message.body.type + "','Location','" + values.message.body.location.coordinations.latitude + "','" +
+                    msSQL = "insert into " + QuoteSchema(c_code) + ".crm_trn_twhatsappmessages(message_id,branch_gid,contact_id,direction,type,message_text,lat,lon,created_date)" +
+                        "values(@message_id,@branch_gid,@contact_id,'incoming',@type,'Location','" + values.message.body.location.coordinations.latitude + "','" +
                         values.message.body.location.coordinations.longitude + "','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "')";
+                    parameters.Add(new MySqlParameter("@message_id", values.message.messageId));
+                    parameters.Add(new MySqlParameter("@contact_id", values.message.sender.contact.contactId));
                 }
                 else
                 {
-                    msSQL = "insert into " + c_code + ".crm_trn_twhatsappmessages(message_id,branch_gid,contact_id,direction,type,message_text,content_type,status,created_date)" +
-                        "values('" + values.message.conversationMessageId + "','" + branch_gid + "','" + values.message.sender.participant.participantId + "','incoming','" + values.message.body.type + "',";
+                    msSQL = "insert into " + QuoteSchema(c_code) + ".crm_trn_twhatsappmessages(message_id,branch_gid,contact_id,direction,type,message_text,content_type,status,created_date)" +
+                        "values(@message_id,@branch_gid,@contact_id,'incoming',@type,";
+                    parameters.Add(new MySqlParameter("@message_id", values.message.conversationMessageId));
+                    parameters.Add(new MySqlParameter("@contact_id", values.message.sender.participant.participantId));
                     if (values.message.body.type == "text")
                     {
                         type = "text";
                         if (values.message.body.text.text == null)
                         {
                             values.message.body.text.text = "";
-                        }else
-                        values.message.body.text.text = values.message.body.text.text.Replace("'", "\\'");
-                        msSQL += "'" + values.message.body.text.text + "',null,";
+                        }
+                        msSQL += "@message_text,null,";
+                        parameters.Add(new MySqlParameter("@message_text", values.message.body.text.text));
                     }
                     else if (values.message.body.type == "image")
                     {
@@ -191,11 +208,15 @@ namespace StoryboardAPI.Controllers
                     else
                     {
                         type = "file";
-                        msSQL += "'File','" + values.message.body.file.files[0].contentType + "',";
+                        msSQL += "'File',@content_type,";
+                        parameters.Add(new MySqlParameter("@content_type", values.message.body.file.files[0].contentType ?? ""));
                     }
-                    msSQL += "'" + values.message.status + "','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "')";
+                    msSQL += "@status,'" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "')";
+                    parameters.Add(new MySqlParameter("@status", values.message.status ?? ""));
                 }
-                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                parameters.Add(new MySqlParameter("@branch_gid", branch_gid));
+                parameters.Add(new MySqlParameter("@type", values.message.body.type));
+                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, parameters.ToArray());
 
                 if (mnResult == 1)
                 {
@@ -214,18 +235,22 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                objresult.message = "Exception occured at wosfnMBWhatsAppMessage: " + ex.ToString();
+                objresult.message = "Exception occured at wosfnMBWhatsAppMessage";
+                objcmnfunctions.LogForAudit("Exception occured at wosfnMBWhatsAppMessage: " + ex.ToString(), "");
             }
             return objresult;
         }
 
         public void InmbwoscreateWAContact(mdlIncomingMessage values, string c_code, string branch_gid)
         {
+            // runs on a spawned thread: its own query, not the controller's
+            string msSQL;
+            int mnResult;
             try
             {
                 Inmbwhatsappconfiguration objwhatsappcredentials = Inmbwhatsappcredentials(c_code, branch_gid);
-                msSQL = "select id from " + c_code + ". crm_smm_whatsapp where id ='" + values.message.sender.participant.participantId + "'";
-                var id = objdbconn.GetExecuteScalar(msSQL);
+                msSQL = "select id from " + QuoteSchema(c_code) + ". crm_smm_whatsapp where id =@id";
+                var id = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@id", values.message.sender.participant.participantId));
 
                 if (id != values.message.sender.participant.participantId)
                 {
@@ -239,9 +264,10 @@ namespace StoryboardAPI.Controllers
 
                     if (response.StatusCode == System.Net.HttpStatusCode.OK)
                     {
-                        msSQL = "insert into " + c_code + ".crm_smm_whatsapp(id,displayName,branch_gid,wkey,wvalue,created_date )" +
-                            "values('" + values.message.sender.participant.participantId + "','New Customer','" + branch_gid + "','" + data_List.featuredIdentifiers[0].key + "','" + data_List.featuredIdentifiers[0].value + "','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "')";
-                        mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                        msSQL = "insert into " + QuoteSchema(c_code) + ".crm_smm_whatsapp(id,displayName,branch_gid,wkey,wvalue,created_date )" +
+                            "values(@id,'New Customer',@branch_gid,@wkey,@wvalue,'" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "')";
+                        mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@id", values.message.sender.participant.participantId), new MySqlParameter("@branch_gid", branch_gid),
+                            new MySqlParameter("@wkey", data_List.featuredIdentifiers[0].key), new MySqlParameter("@wvalue", data_List.featuredIdentifiers[0].value));
                         if (mnResult == 0)
                         {
                             objcmnfunctions.LogForAudit("Insert failed at InmbwoscreateWAContact: " + msSQL, "/WhatsAppOrders/ErrorLog/Insert/InmbwoscreateWAContact.txt");
@@ -261,6 +287,9 @@ namespace StoryboardAPI.Controllers
 
         public void InmbwosdownloadWAFiles(mdlIncomingMessage values, string type, string c_code, string branch_gid)
         {
+            // runs on a spawned thread: its own query, not the controller's
+            string msSQL;
+            int mnResult;
             try
             {
                 Inmbwhatsappconfiguration objwhatsappcredentials = Inmbwhatsappcredentials(c_code, branch_gid);
@@ -290,9 +319,10 @@ namespace StoryboardAPI.Controllers
                                 Directory.CreateDirectory(ConfigurationManager.AppSettings["file_path"].ToString() + file_url);
                             }
                             System.IO.File.WriteAllBytes(fileName, response.RawBytes);
-                            msSQL = "insert into " + c_code + ".crm_trn_tfiles(file_gid,message_gid,branch_gid,contact_gid,document_name,document_path)" +
-                                "values('" + filename + "','" + values.message.conversationMessageId + "','" + branch_gid + "','" + values.message.sender.participant.participantId + "','" + fileNameWithExtn.Replace("'", "\\'") + "','" + file_name.Replace("'", "\\'") + "')";
-                            mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                            msSQL = "insert into " + QuoteSchema(c_code) + ".crm_trn_tfiles(file_gid,message_gid,branch_gid,contact_gid,document_name,document_path)" +
+                                "values(@file_gid,@message_gid,@branch_gid,@contact_gid,@document_name,@document_path)";
+                            mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@file_gid", filename), new MySqlParameter("@message_gid", values.message.conversationMessageId), new MySqlParameter("@branch_gid", branch_gid),
+                                new MySqlParameter("@contact_gid", values.message.sender.participant.participantId), new MySqlParameter("@document_name", fileNameWithExtn), new MySqlParameter("@document_path", file_name));
                             if (mnResult == 0)
                             {
                                 objcmnfunctions.LogForAudit("Insert failed at InmbwosdownloadWAFiles: " + msSQL, "/WhatsAppOrders/ErrorLog/Insert/InmbwosdownloadWAFiles.txt");
@@ -329,9 +359,10 @@ namespace StoryboardAPI.Controllers
                                 Directory.CreateDirectory(ConfigurationManager.AppSettings["file_path"].ToString() + file_url);
                             }
                             System.IO.File.WriteAllBytes(fileName, response.RawBytes);
-                            msSQL = "insert into " + c_code + ".crm_trn_tfiles(file_gid,message_gid,branch_gid,contact_gid,document_name,document_path)" +
-                                "values('" + filename + "','" + values.message.conversationMessageId + "','" + branch_gid + "','" + values.message.sender.participant.participantId + "','" + fileNameWithExtn.Replace("'", "\\'") + "','" + file_name.Replace("'", "\\'") + "')";
-                            mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                            msSQL = "insert into " + QuoteSchema(c_code) + ".crm_trn_tfiles(file_gid,message_gid,branch_gid,contact_gid,document_name,document_path)" +
+                                "values(@file_gid,@message_gid,@branch_gid,@contact_gid,@document_name,@document_path)";
+                            mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@file_gid", filename), new MySqlParameter("@message_gid", values.message.conversationMessageId), new MySqlParameter("@branch_gid", branch_gid),
+                                new MySqlParameter("@contact_gid", values.message.sender.participant.participantId), new MySqlParameter("@document_name", fileNameWithExtn), new MySqlParameter("@document_path", file_name));
                             if (mnResult == 0)
                             {
                                 objcmnfunctions.LogForAudit("Insert failed at InmbwosdownloadWAFiles: " + msSQL, "/WhatsAppOrders/ErrorLog/Insert/InmbwosdownloadWAFiles.txt");
@@ -360,9 +391,9 @@ namespace StoryboardAPI.Controllers
             {
                 string c_code = Request.Headers.GetValues("c_code").FirstOrDefault();
                 objMdlIncomingOrder.order_gid = objcmnfunctions.GetMasterGID("VSOP", c_code);
-                msSQL = "select  address,pincode from " + c_code + ".otl_trn_tkot  where contact_id = '" + values.message.sender.participant.participantId +
-                    "' and address is not null order by created_date desc limit 1";
-                objODBCdatareader = objdbconn.GetDataReader(msSQL);
+                msSQL = "select  address,pincode from " + QuoteSchema(c_code) + ".otl_trn_tkot  where contact_id = @contact_id" +
+                    " and address is not null order by created_date desc limit 1";
+                objODBCdatareader = objdbconn.GetDataReader(msSQL, new MySqlParameter("@contact_id", values.message.sender.participant.participantId));
                 if (objODBCdatareader.Read())
                 {
                     objMdlIncomingOrder.pin_code = objODBCdatareader["pincode"].ToString();
@@ -373,8 +404,8 @@ namespace StoryboardAPI.Controllers
                 objODBCdatareader.Close();
                 if (!String.IsNullOrEmpty(objMdlIncomingOrder.pin_code))
                 {
-                    msSQL = "select pincode_code,format(deliverycost, 2) as deliverycost from " + c_code + ".adm_mst_tpincode  where pincode_code = '" + objMdlIncomingOrder.pin_code + "'";
-                    objODBCdatareader = objdbconn.GetDataReader(msSQL);
+                    msSQL = "select pincode_code,format(deliverycost, 2) as deliverycost from " + QuoteSchema(c_code) + ".adm_mst_tpincode  where pincode_code = @pincode_code";
+                    objODBCdatareader = objdbconn.GetDataReader(msSQL, new MySqlParameter("@pincode_code", objMdlIncomingOrder.pin_code));
                     if (objODBCdatareader.Read())
                     {
                         objMdlIncomingOrder.pin_code = objODBCdatareader["pincode_code"].ToString();
@@ -382,15 +413,16 @@ namespace StoryboardAPI.Controllers
                     }
                     objODBCdatareader.Close();
                 }
-                msSQL = "select contactperson_name from " + c_code + ".otl_trn_tkot where contact_id = '" + values.message.sender.participant.participantId +
-                    "' and contactperson_name is not null and contactperson_name<>'' order by created_date desc limit 1";
-                objMdlIncomingOrder.contactperson_name = objdbconn.GetExecuteScalar(msSQL);
+                msSQL = "select contactperson_name from " + QuoteSchema(c_code) + ".otl_trn_tkot where contact_id = @contact_id" +
+                    " and contactperson_name is not null and contactperson_name<>'' order by created_date desc limit 1";
+                objMdlIncomingOrder.contactperson_name = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@contact_id", values.message.sender.participant.participantId));
                 objMdlIncomingOrder.contactperson_name = String.IsNullOrEmpty(objMdlIncomingOrder.contactperson_name) ? "" : objMdlIncomingOrder.contactperson_name;
 
-                msSQL = " insert into " + c_code + ".otl_trn_tkot(kot_gid,order_id,contact_id,source,contactperson_name,message_id,created_date,created_by)" +
-                    "values('" + objMdlIncomingOrder.order_gid + "','','" + values.message.sender.participant.participantId + "','W','" + objMdlIncomingOrder.contactperson_name + "','" + values.message.conversationMessageId + "','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','U1')";
+                msSQL = " insert into " + QuoteSchema(c_code) + ".otl_trn_tkot(kot_gid,order_id,contact_id,source,contactperson_name,message_id,created_date,created_by)" +
+                    "values(@kot_gid,'',@contact_id,'W',@contactperson_name,@message_id,'" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','U1')";
 
-                mnResult1 = objdbconn.ExecuteNonQuerySQL(msSQL);
+                mnResult1 = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@kot_gid", objMdlIncomingOrder.order_gid), new MySqlParameter("@contact_id", values.message.sender.participant.participantId),
+                    new MySqlParameter("@contactperson_name", objMdlIncomingOrder.contactperson_name), new MySqlParameter("@message_id", values.message.conversationMessageId ?? ""));
 
                 if (mnResult1 != 0)
                 {
@@ -425,15 +457,19 @@ namespace StoryboardAPI.Controllers
                 double total_price = 0;
                 string branch_gid = InmbgetBranchGID(c_code);
 
-                msSQL = " insert into " + c_code + ".otl_trn_tkotdtl(kot_gid,kot_product_gid,kot_product_price,product_quantity,product_amount,currency,created_date,created_by) values";
+                msSQL = " insert into " + QuoteSchema(c_code) + ".otl_trn_tkotdtl(kot_gid,kot_product_gid,kot_product_price,product_quantity,product_amount,currency,created_date,created_by) values";
+                List<MySqlParameter> parameters = new List<MySqlParameter> { new MySqlParameter("@kot_gid", order_gid) };
                 foreach (Product productlist in values.message.meta.order.products)
                 {
                     productlist.price.amount = productlist.price.amount * Math.Pow(10, productlist.price.exponent);
                     double price = productlist.quantity * productlist.price.amount;
                     total_price += price;
-                    msSQL += "('" + order_gid + "','" + productlist.externalProductId + "','" + productlist.price.amount + "', '" + productlist.quantity + "','" + price + "', '" + productlist.price.currencyCode + "','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','U1'),";
+                    string n = parameters.Count.ToString();
+                    msSQL += "(@kot_gid,@product" + n + ",'" + productlist.price.amount + "', '" + productlist.quantity + "','" + price + "', @currency" + n + ",'" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','U1'),";
+                    parameters.Add(new MySqlParameter("@product" + n, productlist.externalProductId));
+                    parameters.Add(new MySqlParameter("@currency" + n, productlist.price.currencyCode ?? ""));
                 }
-                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL.TrimEnd(','));
+                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL.TrimEnd(','), parameters.ToArray());
 
                 if (mnResult == 0)
                 {
@@ -441,10 +477,10 @@ namespace StoryboardAPI.Controllers
                 }
 
 
-                msSQL = "update " + c_code + ".otl_trn_tkot set line_items_total='" + Math.Round(total_price, 2) + "'," +
-                    "kot_tot_price = '" + Math.Round(total_price, 2) + "' where kot_gid = '" + order_gid + "'";
+                msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set line_items_total='" + Math.Round(total_price, 2) + "'," +
+                    "kot_tot_price = '" + Math.Round(total_price, 2) + "' where kot_gid = @kot_gid";
 
-                mnResult2 = objdbconn.ExecuteNonQuerySQL(msSQL);
+                mnResult2 = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@kot_gid", order_gid));
 
                 if (mnResult2 == 0)
                 {
@@ -470,8 +506,8 @@ namespace StoryboardAPI.Controllers
 
                 if (response.StatusCode == System.Net.HttpStatusCode.OK)
                 {
-                    msSQL = "update " + c_code + ".otl_trn_tkot set customer_phone = '" + data_List.featuredIdentifiers[0].value + "' where kot_gid = '" + order_gid + "'";
-                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                    msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set customer_phone = @customer_phone where kot_gid = @kot_gid";
+                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@customer_phone", data_List.featuredIdentifiers[0].value), new MySqlParameter("@kot_gid", order_gid));
                     if (mnResult == 0)
                     {
                         objcmnfunctions.LogForAudit("Update Failed at InmbfnOrderLineItems: " + msSQL, "/WhatsAppOrders/ErrorLog/Update/InmbfnOrderLineItems.txt");
@@ -495,11 +531,11 @@ namespace StoryboardAPI.Controllers
       
         public string InmbconcatAddress(MdlOrderDispatchMode values)
         {
-            string address = (!String.IsNullOrEmpty(values.formResponse.jsonResponse.address_line1) ? values.formResponse.jsonResponse.address_line1.Replace("'", "\\'") : "") +
-                    (!String.IsNullOrEmpty(values.formResponse.jsonResponse.address_line2) ? "," + values.formResponse.jsonResponse.address_line2.Replace("'", "\\'") : "") +
-                    (!String.IsNullOrEmpty(values.formResponse.jsonResponse.city) ? "," + values.formResponse.jsonResponse.city.Replace("'", "\\'") : "") +
-                    (!String.IsNullOrEmpty(values.formResponse.jsonResponse.state) ? "," + values.formResponse.jsonResponse.state.Replace("'", "\\'") : "") +
-                    (!String.IsNullOrEmpty(values.pin_code) ? "," + values.pin_code.Replace("'", "\\'") : "");
+            string address = (!String.IsNullOrEmpty(values.formResponse.jsonResponse.address_line1) ? values.formResponse.jsonResponse.address_line1 : "") +
+                    (!String.IsNullOrEmpty(values.formResponse.jsonResponse.address_line2) ? "," + values.formResponse.jsonResponse.address_line2 : "") +
+                    (!String.IsNullOrEmpty(values.formResponse.jsonResponse.city) ? "," + values.formResponse.jsonResponse.city : "") +
+                    (!String.IsNullOrEmpty(values.formResponse.jsonResponse.state) ? "," + values.formResponse.jsonResponse.state : "") +
+                    (!String.IsNullOrEmpty(values.pin_code) ? "," + values.pin_code : "");
             return address;
         }
         [HttpPost, ActionName("InmbDeliveryForm")]
@@ -516,21 +552,21 @@ namespace StoryboardAPI.Controllers
                 string order_type = "";
                 string c_code = Request.Headers.GetValues("c_code").FirstOrDefault();
                 order_type = Request.Headers.GetValues("order_type").FirstOrDefault();
-                values.pin_code = values.formResponse.jsonResponse.pin_code != null ? values.formResponse.jsonResponse.pin_code.Replace(" ", "").Replace("'", "\\'") : null;
-                values.order_instructions = values.formResponse.jsonResponse.order_instructions != null ? values.formResponse.jsonResponse.order_instructions.Replace("'", "\\'") : null;
-                values.contact_email = values.formResponse.jsonResponse.contact_email != null ? values.formResponse.jsonResponse.contact_email.Replace("'", "\\'") : null;
-                values.dayof_delivery = values.formResponse.jsonResponse.dayof_delivery != null ? values.formResponse.jsonResponse.dayof_delivery.Replace("'", "\\'") : null;
+                values.pin_code = values.formResponse.jsonResponse.pin_code != null ? values.formResponse.jsonResponse.pin_code.Replace(" ", "") : null;
+                values.order_instructions = values.formResponse.jsonResponse.order_instructions;
+                values.contact_email = values.formResponse.jsonResponse.contact_email;
+                values.dayof_delivery = values.formResponse.jsonResponse.dayof_delivery;
                 string address = InmbconcatAddress(values);
-                msSQL = "select branch_gid,format(deliverycost,2) as deliverycost from " + c_code + ".adm_mst_tpincode where pincode_code = '" + values.pin_code + "' order by rand() limit 1 ";
-                objODBCdatareader11 = objdbconn.GetDataReader(msSQL);
+                msSQL = "select branch_gid,format(deliverycost,2) as deliverycost from " + QuoteSchema(c_code) + ".adm_mst_tpincode where pincode_code = @pincode_code order by rand() limit 1 ";
+                objODBCdatareader11 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@pincode_code", values.pin_code));
                 if (objODBCdatareader11.Read())
                 {
-                    msSQL = "update " + c_code + ".otl_trn_tkot set branch_gid = '" + objODBCdatareader11["branch_gid"].ToString() + "' where kot_gid= '" + values.order_gid + "'";
-                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                    msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set branch_gid = @branch_gid where kot_gid= @kot_gid";
+                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@branch_gid", objODBCdatareader11["branch_gid"].ToString()), new MySqlParameter("@kot_gid", values.order_gid));
                     if (mnResult == 1)
                     {
-                        msSQL = "select kot_tot_price,branch_gid,line_items_total from " + c_code + ".otl_trn_tkot where kot_gid = '" + values.order_gid + "'";
-                        objODBCdatareader111 = objdbconn.GetDataReader(msSQL);
+                        msSQL = "select kot_tot_price,branch_gid,line_items_total from " + QuoteSchema(c_code) + ".otl_trn_tkot where kot_gid = @kot_gid";
+                        objODBCdatareader111 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@kot_gid", values.order_gid));
                         if (objODBCdatareader111.Read())
                         {
                             kot_total_price = Double.Parse(objODBCdatareader111["kot_tot_price"].ToString());
@@ -543,24 +579,31 @@ namespace StoryboardAPI.Controllers
                         if (latandlonginsert)
                         {
                             values.delivery_cost = objporter.CalculateDOprice(c_code, values.order_gid, address);
-                            msSQL = "select addon1 from " + c_code + " .hrm_mst_tbranch " +
-                                   "where  branch_gid = '" + objODBCdatareader11["branch_gid"].ToString() + "' ";
-                            addon_charge1 = objdbconn.GetExecuteScalar(msSQL);
+                            msSQL = "select addon1 from " + QuoteSchema(c_code) + " .hrm_mst_tbranch " +
+                                   "where  branch_gid = @branch_gid ";
+                            addon_charge1 = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@branch_gid", objODBCdatareader11["branch_gid"].ToString()));
                             default_multiplier = Math.Round((Double.Parse(values.delivery_cost) * Double.Parse(addon_charge1)), 0).ToString();
                             values.delivery_cost = Math.Round((Double.Parse(values.delivery_cost) + Double.Parse(default_multiplier)), 0).ToString();
+                        }
+                        else
+                        {
+                            // the address was not located: no fare, whatever delivery_cost was posted
+                            values.delivery_cost = null;
                         }
 
                         if (!String.IsNullOrEmpty(values.delivery_cost))
                         {
                             kot_total_price = kot_total_price + Double.Parse(values.delivery_cost);
-                            msSQL = " update " + c_code + ".otl_trn_tkot set order_type='" + order_type + "',kot_tot_price = '" + kot_total_price +
+                            msSQL = " update " + QuoteSchema(c_code) + ".otl_trn_tkot set order_type=@order_type,kot_tot_price = '" + kot_total_price +
                                 "', kot_delivery_charges = '" + Double.Parse(values.delivery_cost) +
-                                "',pincode='" + values.pin_code + "' , address='" + address +
-                                "', addon_charges = '" + default_multiplier + "',  contactperson_name = '" + (String.IsNullOrEmpty(values.formResponse.jsonResponse.contactperson_name) ? values.formResponse.jsonResponse.contactperson_name : values.formResponse.jsonResponse.contactperson_name.Replace("'", "\\'")) +
-                                "',  order_instructions='" + values.order_instructions + "',contact_email='" + values.contact_email +
-                                "',dayof_delivery='" + values.dayof_delivery + "',opt_in='" + values.formResponse.jsonResponse.opt_in +
-                                "'  where kot_gid = '" + values.order_gid + "'";
-                            mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                                "',pincode=@pincode , address=@address" +
+                                ", addon_charges = '" + default_multiplier + "',  contactperson_name = @contactperson_name" +
+                                ",  order_instructions=@order_instructions,contact_email=@contact_email" +
+                                ",dayof_delivery=@dayof_delivery,opt_in='" + values.formResponse.jsonResponse.opt_in +
+                                "'  where kot_gid = @kot_gid";
+                            mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@order_type", order_type ?? ""), new MySqlParameter("@pincode", values.pin_code ?? ""), new MySqlParameter("@address", address),
+                                new MySqlParameter("@contactperson_name", values.formResponse.jsonResponse.contactperson_name ?? ""), new MySqlParameter("@order_instructions", values.order_instructions ?? ""),
+                                new MySqlParameter("@contact_email", values.contact_email ?? ""), new MySqlParameter("@dayof_delivery", values.dayof_delivery ?? ""), new MySqlParameter("@kot_gid", values.order_gid));
 
                             if (mnResult == 1)
                             {
@@ -596,7 +639,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured: " + ex.ToString();
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while updating Form Details. " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/metaForms.txt");
             }
             finally
@@ -611,8 +654,8 @@ namespace StoryboardAPI.Controllers
             bool latandlongupdated = false;
             string latitude_to = "";
             string longitude_to = "";
-            msSQL = "select latitude_to,longitude_to from " + c_code + " .otl_trn_tkot where kot_gid = '" + order_gid + "' ";
-            objlatlongdatareader = objdbconn.GetDataReader(msSQL);
+            msSQL = "select latitude_to,longitude_to from " + QuoteSchema(c_code) + " .otl_trn_tkot where kot_gid = @kot_gid ";
+            objlatlongdatareader = objdbconn.GetDataReader(msSQL, new MySqlParameter("@kot_gid", order_gid));
             if (objlatlongdatareader.Read())
             {
                 latitude_to = objlatlongdatareader["latitude_to"].ToString();
@@ -623,7 +666,7 @@ namespace StoryboardAPI.Controllers
             {
 
                 string apiKey = ConfigurationManager.AppSettings["GoogleMapsApiKey"].ToString();
-                string urlPath = "/maps/api/geocode/json?address= " + address + " &key=" + apiKey ?? "";
+                string urlPath = "/maps/api/geocode/json?address= " + Uri.EscapeDataString(address) + " &key=" + apiKey ?? "";
 
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
                 RestClient client = new RestClient(ConfigurationManager.AppSettings["GoogleMapsBaseURL"]);
@@ -635,10 +678,10 @@ namespace StoryboardAPI.Controllers
                 {
                     StoryboardAPI.Models.MdlgoogleMaps.googlemaps values = JsonConvert.DeserializeObject<StoryboardAPI.Models.MdlgoogleMaps.googlemaps>(response.Content);
 
-                    msSQL = "update  " + c_code + ".otl_trn_tkot set " +
+                    msSQL = "update  " + QuoteSchema(c_code) + ".otl_trn_tkot set " +
                         "latitude_to = '" + values.results[0].geometry.location.lat + "', longitude_to = '" + values.results[0].geometry.location.lng + "' " +
-                        "where kot_gid = '" + order_gid + "' ";
-                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                        "where kot_gid = @kot_gid ";
+                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@kot_gid", order_gid));
                     if (mnResult == 1)
                     {
                         latandlongupdated = true;
@@ -673,11 +716,11 @@ namespace StoryboardAPI.Controllers
 
                 string c_code = Request.Headers.GetValues("c_code").FirstOrDefault();
 
-                msSQL = "select kot_tot_price from " + c_code + ".otl_trn_tkot where kot_gid = '" + values.order_gid + "'";
-                double amount = Double.Parse(objdbconn.GetExecuteScalar(msSQL) != "" ? objdbconn.GetExecuteScalar(msSQL) : "0.00");
+                msSQL = "select kot_tot_price from " + QuoteSchema(c_code) + ".otl_trn_tkot where kot_gid = @kot_gid";
+                double amount = Double.Parse(objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", values.order_gid)) != "" ? objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", values.order_gid)) : "0.00");
 
-                msSQL = "select branch_gid,kot_delivery_charges,addon_charges from " + c_code + ".otl_trn_tkot where kot_gid = '" + values.order_gid + "'";
-                objMySqlDataReader111 = objdbconn.GetDataReader(msSQL);
+                msSQL = "select branch_gid,kot_delivery_charges,addon_charges from " + QuoteSchema(c_code) + ".otl_trn_tkot where kot_gid = @kot_gid";
+                objMySqlDataReader111 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@kot_gid", values.order_gid));
                 if (objMySqlDataReader111.Read())
                 {
                     branch_gid = objMySqlDataReader111["branch_gid"].ToString();
@@ -686,15 +729,15 @@ namespace StoryboardAPI.Controllers
                 }
                 objMySqlDataReader111.Close();
 
-                msSQL = "select promo_flag from " + c_code + " .hrm_mst_tbranch where branch_gid = '" + branch_gid + "' ";
-                string promo_flag = objdbconn.GetExecuteScalar(msSQL);
+                msSQL = "select promo_flag from " + QuoteSchema(c_code) + " .hrm_mst_tbranch where branch_gid = @branch_gid ";
+                string promo_flag = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@branch_gid", branch_gid));
                 if (promo_flag == "Y")
                 {
                     Inmbcheckpromocode(values.order_gid, c_code);
                 }
 
-                msSQL = "select discount_amount from " + c_code + ".otl_trn_tkot where kot_gid = '" + values.order_gid + "'";
-                Double discount_amount = Double.Parse(objdbconn.GetExecuteScalar(msSQL) != "" ? objdbconn.GetExecuteScalar(msSQL) : "0.00");
+                msSQL = "select discount_amount from " + QuoteSchema(c_code) + ".otl_trn_tkot where kot_gid = @kot_gid";
+                Double discount_amount = Double.Parse(objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", values.order_gid)) != "" ? objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", values.order_gid)) : "0.00");
 
                 if (amount != 0)
                 {
@@ -707,9 +750,9 @@ namespace StoryboardAPI.Controllers
 
 
 
-                    msSQL = "select account_id from " + c_code + " .otl_trn_paymentlinkaccounts where branch_gid = '" + branch_gid + "' and " +
+                    msSQL = "select account_id from " + QuoteSchema(c_code) + " .otl_trn_paymentlinkaccounts where branch_gid = @branch_gid and " +
                         "acc_type = 'ALL' ";
-                    string partner_account_id = objdbconn.GetExecuteScalar(msSQL);
+                    string partner_account_id = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@branch_gid", branch_gid));
 
                     string request_ID = objcmnfunctions.GetMasterGID("RQST", c_code);
                     request_ID = c_code + "|" + request_ID;
@@ -771,7 +814,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured at Inmbsplitpaymentlinkrp: " + ex.ToString();
+                values.message = "Exception occured at Inmbsplitpaymentlinkrp";
                 objcmnfunctions.LogForAudit("Exception occured while updating payment status: " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/Inmbsplitpaymentlinkrp.txt");
             }
             finally
@@ -792,8 +835,8 @@ namespace StoryboardAPI.Controllers
                 string promo_code1 = "";
                 string order_type = "";
                 string discount_amount = "";
-                msSQL = "select order_type from " + c_code + " .otl_trn_tkot where kot_gid = '" + order_gid + "'";
-                string ordertype = objdbconn.GetExecuteScalar(msSQL);
+                msSQL = "select order_type from " + QuoteSchema(c_code) + " .otl_trn_tkot where kot_gid = @kot_gid";
+                string ordertype = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", order_gid));
                 switch (ordertype)
                 {
                     case "PICK UP":
@@ -807,10 +850,10 @@ namespace StoryboardAPI.Controllers
                         break;
                 }
                 msSQL = "select promo_code,format(discount_amount,2) as discount_amount,min_amount,max_amount,is_percentage " +
-                    " from " + c_code + ".otl_mst_tpromocode " +
-                    " where promo_code = '" + order_type.Trim().Replace("'", "\\'") + "' and char_length(promo_code) = char_length('" + order_type.Trim().Replace("'", "\\'") + "') " +
+                    " from " + QuoteSchema(c_code) + ".otl_mst_tpromocode " +
+                    " where promo_code = @promo_code and char_length(promo_code) = char_length(@promo_code) " +
                     " and status='Y' and  end_date >= CURRENT_TIMESTAMP";
-                objODBCdatareader = objdbconn.GetDataReader(msSQL);
+                objODBCdatareader = objdbconn.GetDataReader(msSQL, new MySqlParameter("@promo_code", order_type.Trim()));
                 if (objODBCdatareader.Read())
                 {
                     min_amount = objODBCdatareader["min_amount"].ToString();
@@ -819,15 +862,15 @@ namespace StoryboardAPI.Controllers
                     promo_code1 = objODBCdatareader["is_percentage"].ToString();
                     if (max_amount == "0.00")
                     {
-                        msSQL = "select kot_tot_price,kot_delivery_charges from " + c_code + ".otl_trn_tkot " +
-                           "where line_items_total >= '" + min_amount + "'  and kot_gid = '" + order_gid + "'";
+                        msSQL = "select kot_tot_price,kot_delivery_charges from " + QuoteSchema(c_code) + ".otl_trn_tkot " +
+                           "where line_items_total >= '" + min_amount + "'  and kot_gid = @kot_gid";
                     }
                     else
                     {
-                        msSQL = "select kot_tot_price,kot_delivery_charges from " + c_code + ".otl_trn_tkot " +
-                            "where line_items_total >= '" + min_amount + "' and line_items_total <= '" + max_amount + "' and kot_gid = '" + order_gid + "'";
+                        msSQL = "select kot_tot_price,kot_delivery_charges from " + QuoteSchema(c_code) + ".otl_trn_tkot " +
+                            "where line_items_total >= '" + min_amount + "' and line_items_total <= '" + max_amount + "' and kot_gid = @kot_gid";
                     }
-                    objODBCdatareader1 = objdbconn.GetDataReader(msSQL);
+                    objODBCdatareader1 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@kot_gid", order_gid));
                     if (objODBCdatareader1.Read())
                     {
                         if (promo_code1 == "Y")
@@ -838,8 +881,8 @@ namespace StoryboardAPI.Controllers
                             double percentage = Double.Parse(discount_amount);
                             discount_amount = (total_price * (percentage / 100)).ToString();
                         }
-                        msSQL = "update " + c_code + ".otl_trn_tkot  set promo_code = '" + order_type.Replace("'", "\\'") + "', discount_amount = '" + discount_amount + "' where kot_gid = '" + order_gid + "'";
-                        mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                        msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot  set promo_code = @promo_code, discount_amount = '" + discount_amount + "' where kot_gid = @kot_gid";
+                        mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@promo_code", order_type), new MySqlParameter("@kot_gid", order_gid));
                         if (mnResult == 0)
                         {
                             objcmnfunctions.LogForAudit("Update failed at Inmbcheckpromocode: " + msSQL, "/WhatsAppOrders/ErrorLog/Insert/Inmbcheckpromocode.txt");
@@ -870,14 +913,15 @@ namespace StoryboardAPI.Controllers
                 }
                 if (String.IsNullOrEmpty(amount))
                 {
-                    msSQL = "update " + c_code + ".otl_trn_tkot set payment_link = '" + payment_link + "', payment_id = '" + payment_id + "',addon_charges = '" + Double.Parse(addon) + "'" +
-                        "where kot_gid = '" + order_gid + "'";
+                    msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set payment_link = @payment_link, payment_id = @payment_id,addon_charges = '" + Double.Parse(addon) + "'" +
+                        "where kot_gid = @kot_gid";
                 }
                 else
                 {
-                    msSQL = "update " + c_code + ".otl_trn_tkot set payment_link = '" + payment_link + "',  payment_id = '" + payment_id + "', addon_charges = '" + Double.Parse(addon) + "',kot_tot_price = '" + amount + "' where kot_gid = '" + order_gid + "'";
+                    msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set payment_link = @payment_link,  payment_id = @payment_id, addon_charges = '" + Double.Parse(addon) + "',kot_tot_price = @kot_tot_price where kot_gid = @kot_gid";
                 }
-                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@payment_link", payment_link ?? ""), new MySqlParameter("@payment_id", payment_id ?? ""),
+                    new MySqlParameter("@kot_tot_price", amount), new MySqlParameter("@kot_gid", order_gid));
 
                 if (mnResult == 0)
                 {
@@ -899,13 +943,13 @@ namespace StoryboardAPI.Controllers
             {
                 if (String.IsNullOrEmpty(amount))
                 {
-                    msSQL = "update " + c_code + ".otl_trn_tkot set payment_link = '" + payment_link + "' where kot_gid = '" + order_gid + "'";
+                    msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set payment_link = @payment_link where kot_gid = @kot_gid";
                 }
                 else
                 {
-                    msSQL = "update " + c_code + ".otl_trn_tkot set payment_link = '" + payment_link + "', kot_tot_price = '" + amount + "' where kot_gid = '" + order_gid + "'";
+                    msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set payment_link = @payment_link, kot_tot_price = @kot_tot_price where kot_gid = @kot_gid";
                 }
-                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@payment_link", payment_link ?? ""), new MySqlParameter("@kot_tot_price", amount), new MySqlParameter("@kot_gid", order_gid));
                 if (mnResult == 0)
                 {
                     objcmnfunctions.LogForAudit("Update failed: " + msSQL, "/WhatsAppOrders/ErrorLog/Update/createPaymentLinkRP.txt");
@@ -929,15 +973,16 @@ namespace StoryboardAPI.Controllers
                 string c_code = Request.Headers.GetValues("c_code").FirstOrDefault();
                 order_type = Request.Headers.GetValues("order_type").FirstOrDefault();
 
-                values.address = String.IsNullOrEmpty(values.address) ? null : values.address.Replace("'", "\\'");
+                values.address = String.IsNullOrEmpty(values.address) ? null : values.address;
                 values.pin_code = String.IsNullOrEmpty(values.pin_code) ? null : values.pin_code;
 
-                msSQL = "update " + c_code + ".otl_trn_tkot " +
-               "set address = '" + values.address + "',order_type='" + order_type + "', pincode='" + values.pin_code + "' " +
+                msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot " +
+               "set address = @address,order_type=@order_type, pincode=@pincode " +
 
-               " where kot_gid = '" + values.order_gid + "'";
+               " where kot_gid = @kot_gid";
 
-                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@address", values.address ?? ""), new MySqlParameter("@order_type", order_type ?? ""),
+                    new MySqlParameter("@pincode", values.pin_code ?? ""), new MySqlParameter("@kot_gid", values.order_gid));
                 if (mnResult == 0)
                 {
                     values.status = false;
@@ -946,8 +991,8 @@ namespace StoryboardAPI.Controllers
                 }
                 else
                 {
-                    msSQL = "select zone_gid from " + c_code + ".adm_mst_tpincode where pincode_code='" + values.pin_code + "'";
-                    objODBCdatareader1 = objdbconn.GetDataReader(msSQL);
+                    msSQL = "select zone_gid from " + QuoteSchema(c_code) + ".adm_mst_tpincode where pincode_code=@pincode_code";
+                    objODBCdatareader1 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@pincode_code", values.pin_code));
                     if (objODBCdatareader1.Read())
                     {
                         values.zone_gid = objODBCdatareader1["zone_gid"].ToString();
@@ -964,7 +1009,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured at InmbupdateOrderAddress: " + ex.ToString();
+                values.message = "Exception occured at InmbupdateOrderAddress";
                 objcmnfunctions.LogForAudit("Exception occured at InmbupdateOrderAddress " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/InmbupdateOrderAddress.txt");
             }
             finally
@@ -991,13 +1036,13 @@ namespace StoryboardAPI.Controllers
                 string db_pincode = "";
                 string c_code = Request.Headers.GetValues("c_code").FirstOrDefault();
                 order_type = Request.Headers.GetValues("order_type").FirstOrDefault();
-                values.formResponse.jsonResponse.order_instructions = values.formResponse.jsonResponse.order_instructions == null ? "" : values.formResponse.jsonResponse.order_instructions.Replace("'", "\\'");
-                values.formResponse.jsonResponse.contact_email = values.formResponse.jsonResponse.contact_email == null ? "" : values.formResponse.jsonResponse.contact_email.Replace("'", "\\'");
-                values.formResponse.jsonResponse.dayof_delivery = values.formResponse.jsonResponse.dayof_delivery == null ? "" : values.formResponse.jsonResponse.dayof_delivery.Replace("'", "\\'");
-                values.formResponse.jsonResponse.contactperson_name = values.formResponse.jsonResponse.contactperson_name == null ? "" : values.formResponse.jsonResponse.contactperson_name.Replace("'", "\\'");
+                values.formResponse.jsonResponse.order_instructions = values.formResponse.jsonResponse.order_instructions == null ? "" : values.formResponse.jsonResponse.order_instructions;
+                values.formResponse.jsonResponse.contact_email = values.formResponse.jsonResponse.contact_email == null ? "" : values.formResponse.jsonResponse.contact_email;
+                values.formResponse.jsonResponse.dayof_delivery = values.formResponse.jsonResponse.dayof_delivery == null ? "" : values.formResponse.jsonResponse.dayof_delivery;
+                values.formResponse.jsonResponse.contactperson_name = values.formResponse.jsonResponse.contactperson_name == null ? "" : values.formResponse.jsonResponse.contactperson_name;
 
-                msSQL = "select pincode from " + c_code + ".otl_trn_tkot where kot_gid = '" + values.order_gid + "'";
-                db_pincode = objdbconn.GetExecuteScalar(msSQL);
+                msSQL = "select pincode from " + QuoteSchema(c_code) + ".otl_trn_tkot where kot_gid = @kot_gid";
+                db_pincode = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", values.order_gid));
                 if (db_pincode == "")
                 {
                     string[] t_pin = values.address.Split(',');
@@ -1005,16 +1050,16 @@ namespace StoryboardAPI.Controllers
                 }
 
 
-                msSQL = "select branch_gid,format(deliverycost,2) as deliverycost from " + c_code + ".adm_mst_tpincode where pincode_code = '" + db_pincode + "' order by rand() limit 1 ";
-                objODBCdatareader11 = objdbconn.GetDataReader(msSQL);
+                msSQL = "select branch_gid,format(deliverycost,2) as deliverycost from " + QuoteSchema(c_code) + ".adm_mst_tpincode where pincode_code = @pincode_code order by rand() limit 1 ";
+                objODBCdatareader11 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@pincode_code", db_pincode));
                 if (objODBCdatareader11.Read())
                 {
-                    msSQL = "update " + c_code + " .otl_trn_tkot set branch_gid = '" + objODBCdatareader11["branch_gid"].ToString() + "',order_type='" + order_type + "'  where kot_gid = '" + values.order_gid + "'";
-                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                    msSQL = "update " + QuoteSchema(c_code) + " .otl_trn_tkot set branch_gid = @branch_gid,order_type=@order_type  where kot_gid = @kot_gid";
+                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@branch_gid", objODBCdatareader11["branch_gid"].ToString()), new MySqlParameter("@order_type", order_type ?? ""), new MySqlParameter("@kot_gid", values.order_gid));
                     if (mnResult == 1)
                     {
-                        msSQL = "select kot_tot_price,line_items_total,order_type,contactperson_name from " + c_code + ".otl_trn_tkot where kot_gid = '" + values.order_gid + "'";
-                        objODBCdatareader111 = objdbconn.GetDataReader(msSQL);
+                        msSQL = "select kot_tot_price,line_items_total,order_type,contactperson_name from " + QuoteSchema(c_code) + ".otl_trn_tkot where kot_gid = @kot_gid";
+                        objODBCdatareader111 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@kot_gid", values.order_gid));
                         if (objODBCdatareader111.Read())
                         {
                             kot_total_price = Double.Parse(objODBCdatareader111["kot_tot_price"].ToString());
@@ -1032,22 +1077,29 @@ namespace StoryboardAPI.Controllers
                         if (latandlonginsert)
                         {
                             values.delivery_cost = objporter.CalculateDOprice(c_code, values.order_gid, values.address);
-                            msSQL = "select addon1 from " + c_code + " .hrm_mst_tbranch " +
-                                   "where  branch_gid = '" + objODBCdatareader11["branch_gid"].ToString() + "' ";
-                            addon_charge1 = objdbconn.GetExecuteScalar(msSQL);
+                            msSQL = "select addon1 from " + QuoteSchema(c_code) + " .hrm_mst_tbranch " +
+                                   "where  branch_gid = @branch_gid ";
+                            addon_charge1 = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@branch_gid", objODBCdatareader11["branch_gid"].ToString()));
                             default_multiplier = Math.Round((Double.Parse(values.delivery_cost) * Double.Parse(addon_charge1)), 0).ToString();
                             values.delivery_cost = Math.Round((Double.Parse(values.delivery_cost) + Double.Parse(default_multiplier)), 0).ToString();
+                        }
+                        else
+                        {
+                            // the address was not located: no fare, whatever delivery_cost was posted
+                            values.delivery_cost = null;
                         }
 
                         if (!String.IsNullOrEmpty(values.delivery_cost))
                         {
                             kot_total_price = kot_total_price + Double.Parse(values.delivery_cost);
-                            msSQL = " update " + c_code + ".otl_trn_tkot set order_type='" + order_type + "',  kot_tot_price = '" + kot_total_price +
+                            msSQL = " update " + QuoteSchema(c_code) + ".otl_trn_tkot set order_type=@order_type,  kot_tot_price = '" + kot_total_price +
                                 "', kot_delivery_charges = '" + Double.Parse(values.delivery_cost) + "' ,  addon_charges = '" + default_multiplier +
-                                "', contactperson_name = '" + contactperson_name + "', order_instructions = '" + values.formResponse.jsonResponse.order_instructions + "',  opt_in='" + values.formResponse.jsonResponse.opt_in +
-                                "',  contact_email='" + values.formResponse.jsonResponse.contact_email +
-                                "',  dayof_delivery='" + values.formResponse.jsonResponse.dayof_delivery + "' where kot_gid = '" + values.order_gid + "'";
-                            mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                                "', contactperson_name = @contactperson_name, order_instructions = @order_instructions,  opt_in='" + values.formResponse.jsonResponse.opt_in +
+                                "',  contact_email=@contact_email" +
+                                ",  dayof_delivery=@dayof_delivery where kot_gid = @kot_gid";
+                            mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@order_type", order_type ?? ""), new MySqlParameter("@contactperson_name", contactperson_name ?? ""),
+                                new MySqlParameter("@order_instructions", values.formResponse.jsonResponse.order_instructions), new MySqlParameter("@contact_email", values.formResponse.jsonResponse.contact_email),
+                                new MySqlParameter("@dayof_delivery", values.formResponse.jsonResponse.dayof_delivery), new MySqlParameter("@kot_gid", values.order_gid));
 
                             if (mnResult != 0)
                             {
@@ -1083,7 +1135,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured at InmbExistingCustomerDeliveryform: " + ex.ToString();
+                values.message = "Exception occured at InmbExistingCustomerDeliveryform";
                 objcmnfunctions.LogForAudit("Exception occured while updating Form Details.InmbExistingCustomerDeliveryform " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/InmbExistingCustomerDeliveryform.txt");
             }
             finally
@@ -1109,14 +1161,14 @@ namespace StoryboardAPI.Controllers
                 string branch_gid = "";
                 string c_code = Request.Headers.GetValues("c_code").FirstOrDefault();
                 order_type = Request.Headers.GetValues("order_type").FirstOrDefault();
-                values.formResponse.jsonResponse.order_instructions = values.formResponse.jsonResponse.order_instructions == null ? "" : values.formResponse.jsonResponse.order_instructions.Replace("'", "\\'");
-                values.formResponse.jsonResponse.contact_email = values.formResponse.jsonResponse.contact_email == null ? "" : values.formResponse.jsonResponse.contact_email.Replace("'", "\\'");
-                values.formResponse.jsonResponse.dayof_delivery = values.formResponse.jsonResponse.dayof_delivery == null ? "" : values.formResponse.jsonResponse.dayof_delivery.Replace("'", "\\'");
-                values.formResponse.jsonResponse.contactperson_name = values.formResponse.jsonResponse.contactperson_name == null ? "" : values.formResponse.jsonResponse.contactperson_name.Replace("'", "\\'");
+                values.formResponse.jsonResponse.order_instructions = values.formResponse.jsonResponse.order_instructions == null ? "" : values.formResponse.jsonResponse.order_instructions;
+                values.formResponse.jsonResponse.contact_email = values.formResponse.jsonResponse.contact_email == null ? "" : values.formResponse.jsonResponse.contact_email;
+                values.formResponse.jsonResponse.dayof_delivery = values.formResponse.jsonResponse.dayof_delivery == null ? "" : values.formResponse.jsonResponse.dayof_delivery;
+                values.formResponse.jsonResponse.contactperson_name = values.formResponse.jsonResponse.contactperson_name == null ? "" : values.formResponse.jsonResponse.contactperson_name;
 
 
-                msSQL = "select kot_tot_price,line_items_total,contactperson_name,branch_gid from " + c_code + ".otl_trn_tkot where kot_gid = '" + values.order_gid + "'";
-                objODBCdatareader111 = objdbconn.GetDataReader(msSQL);
+                msSQL = "select kot_tot_price,line_items_total,contactperson_name,branch_gid from " + QuoteSchema(c_code) + ".otl_trn_tkot where kot_gid = @kot_gid";
+                objODBCdatareader111 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@kot_gid", values.order_gid));
 
                 if (objODBCdatareader111.Read())
                 {
@@ -1136,22 +1188,29 @@ namespace StoryboardAPI.Controllers
                 if (latandlonginsert)
                 {
                     values.delivery_cost = objporter.CalculateDOprice(c_code, values.order_gid, values.address);
-                    msSQL = "select addon1 from " + c_code + " .hrm_mst_tbranch " +
-                           "where  branch_gid = '" + branch_gid + "' ";
-                    addon_charge1 = objdbconn.GetExecuteScalar(msSQL);
+                    msSQL = "select addon1 from " + QuoteSchema(c_code) + " .hrm_mst_tbranch " +
+                           "where  branch_gid = @branch_gid ";
+                    addon_charge1 = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@branch_gid", branch_gid));
                     default_multiplier = Math.Round((Double.Parse(values.delivery_cost) * Double.Parse(addon_charge1)), 0).ToString();
                     values.delivery_cost = Math.Round((Double.Parse(values.delivery_cost) + Double.Parse(default_multiplier)), 0).ToString();
+                }
+                else
+                {
+                    // the address was not located: no fare, whatever delivery_cost was posted
+                    values.delivery_cost = null;
                 }
 
                 if (!String.IsNullOrEmpty(values.delivery_cost))
                 {
                     kot_total_price = kot_total_price + Double.Parse(values.delivery_cost);
-                    msSQL = " update " + c_code + ".otl_trn_tkot set order_type='" + order_type + "',  kot_tot_price = '" + kot_total_price +
+                    msSQL = " update " + QuoteSchema(c_code) + ".otl_trn_tkot set order_type=@order_type,  kot_tot_price = '" + kot_total_price +
                         "', kot_delivery_charges = '" + Double.Parse(values.delivery_cost) + "' ,  addon_charges = '" + default_multiplier +
-                        "', contactperson_name = '" + contactperson_name + "', order_instructions = '" + values.formResponse.jsonResponse.order_instructions + "',  opt_in='" + values.formResponse.jsonResponse.opt_in +
-                        "',  contact_email='" + values.formResponse.jsonResponse.contact_email +
-                        "',  dayof_delivery='" + values.formResponse.jsonResponse.dayof_delivery + "' where kot_gid = '" + values.order_gid + "'";
-                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                        "', contactperson_name = @contactperson_name, order_instructions = @order_instructions,  opt_in='" + values.formResponse.jsonResponse.opt_in +
+                        "',  contact_email=@contact_email" +
+                        ",  dayof_delivery=@dayof_delivery where kot_gid = @kot_gid";
+                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@order_type", order_type ?? ""), new MySqlParameter("@contactperson_name", contactperson_name ?? ""),
+                        new MySqlParameter("@order_instructions", values.formResponse.jsonResponse.order_instructions), new MySqlParameter("@contact_email", values.formResponse.jsonResponse.contact_email),
+                        new MySqlParameter("@dayof_delivery", values.formResponse.jsonResponse.dayof_delivery), new MySqlParameter("@kot_gid", values.order_gid));
 
                     if (mnResult != 0)
                     {
@@ -1174,7 +1233,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured at InmbExistingCustomerDeliveryform: " + ex.ToString();
+                values.message = "Exception occured at InmbExistingCustomerDeliveryform";
                 objcmnfunctions.LogForAudit("Exception occured while updating Form Details.InmbExistingCustomerDeliveryform " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/InmbExistingCustomerDeliveryform.txt");
             }
             finally
@@ -1201,7 +1260,7 @@ namespace StoryboardAPI.Controllers
                 if (System.Net.HttpStatusCode.OK == response.StatusCode)
                 {
                     StoryboardAPI.Models.MdlgoogleMaps.googlemaps googlemapdata = JsonConvert.DeserializeObject<StoryboardAPI.Models.MdlgoogleMaps.googlemaps>(response.Content);
-                    values.formatted_address = googlemapdata.results[0].formatted_address != null ? googlemapdata.results[0].formatted_address.Replace("'", "\\'") : null;
+                    values.formatted_address = googlemapdata.results[0].formatted_address;
 
 
                     for (int i = 0; i < googlemapdata.results[0].address_components.Length; i++)
@@ -1212,16 +1271,17 @@ namespace StoryboardAPI.Controllers
                             values.pincode = googlemapdata.results[0].address_components[i].long_name;
                         }
                     }
-                    msSQL = "select branch_gid from " + c_code + ".adm_mst_tpincode where pincode_code = '" + values.pincode + "' order by rand() limit 1 ";
-                    objODBCdatareader11 = objdbconn.GetDataReader(msSQL);
+                    msSQL = "select branch_gid from " + QuoteSchema(c_code) + ".adm_mst_tpincode where pincode_code = @pincode_code order by rand() limit 1 ";
+                    objODBCdatareader11 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@pincode_code", values.pincode));
                     if (objODBCdatareader11.Read())
                     {
 
 
-                        msSQL = "update " + c_code + ".otl_trn_Tkot " +
-                           "set branch_gid='" + objODBCdatareader11["branch_gid"].ToString() + "', latitude_to = '" + values.latitude + "', longitude_to = '" + values.longtitude + "'," +
-                           "pincode='" + values.pincode + "' ,  address='" + values.formatted_address + "' where kot_gid = '" + values.order_gid + "' ";
-                        mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                        msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_Tkot " +
+                           "set branch_gid=@branch_gid, latitude_to = @latitude_to, longitude_to = @longitude_to," +
+                           "pincode=@pincode ,  address=@address where kot_gid = @kot_gid ";
+                        mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@branch_gid", objODBCdatareader11["branch_gid"].ToString()), new MySqlParameter("@latitude_to", values.latitude),
+                            new MySqlParameter("@longitude_to", values.longtitude), new MySqlParameter("@pincode", values.pincode), new MySqlParameter("@address", values.formatted_address), new MySqlParameter("@kot_gid", values.order_gid));
                         if (mnResult == 1)
                         {
 
@@ -1253,7 +1313,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured at Inmbgetaddressfromlatandlong: " + ex.ToString();
+                values.message = "Exception occured at Inmbgetaddressfromlatandlong";
                 objcmnfunctions.LogForAudit("Exception occured while Updating Formatted Address: " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/Inmbgetaddressfromlatandlong.txt");
             }
             finally
@@ -1270,8 +1330,8 @@ namespace StoryboardAPI.Controllers
             {
                 string manager_phone = "";
                 string contact_phone = "";
-                msSQL = "update " + values.c_code + ".otl_trn_tkot set payment_status = 'PAID',paymentupdated_date = '" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "',order_status = 'CONFIRMED' where kot_gid = '" + values.order_gid + "'";
-                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                msSQL = "update " + QuoteSchema(values.c_code) + ".otl_trn_tkot set payment_status = 'PAID',paymentupdated_date = '" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "',order_status = 'CONFIRMED' where kot_gid = @kot_gid";
+                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@kot_gid", values.order_gid));
                 if (mnResult == 1)
                 {
                     var ctx = System.Web.HttpContext.Current;
@@ -1290,15 +1350,15 @@ namespace StoryboardAPI.Controllers
                 }
 
                 string branch_gid_db = Inmbgetbranch(values.c_code, values.order_gid);
-                msSQL = " select waphone_number from " + values.c_code + " .hrm_mst_tbranch  where branch_gid = '" + branch_gid_db + "'";
-                string waphone_number = objdbconn.GetExecuteScalar(msSQL);
+                msSQL = " select waphone_number from " + QuoteSchema(values.c_code) + " .hrm_mst_tbranch  where branch_gid = @branch_gid";
+                string waphone_number = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@branch_gid", branch_gid_db));
                 waphone_number = waphone_number.TrimStart(('+'));
                 values.redirect_URL = "https://wa.me/" + waphone_number;
 
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured: " + ex.ToString();
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while updating payment status: " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/updateOrderPayment.txt");
             }
             finally
@@ -1314,12 +1374,14 @@ namespace StoryboardAPI.Controllers
             string order_type = "", contactperson_name = "", address = "", contact_email = "", dayof_delivery = "", created_date = "";
             string customer_phone = "", cmail = "", total = "", payment_link = "", PP_flag = "", dp_order = "", OC = "", last_ow = "", General = "";
             string managerParamlist = "", product_total = "", managerMessage = "";
+            // runs on a spawned thread beside the request's own statements: its own query, not the controller's
+            string msSQL;
 
             try
             {
-                msSQL = "select order_type,PP_order,contactperson_name,address,kot_tot_price,contact_email,dayof_delivery,created_date,customer_phone,payment_message,order_creation,dp_order,general_details,branch_gid,manager_message,payment_link,owner_message from " + c_code +
-                                   ".otl_trn_tkot where kot_gid = '" + order_gid + "'";
-                sendconfirmationreader = objdbconn.GetDataReader(msSQL);
+                msSQL = "select order_type,PP_order,contactperson_name,address,kot_tot_price,contact_email,dayof_delivery,created_date,customer_phone,payment_message,order_creation,dp_order,general_details,branch_gid,manager_message,payment_link,owner_message from " + QuoteSchema(c_code) +
+                                   ".otl_trn_tkot where kot_gid = @kot_gid";
+                sendconfirmationreader = objdbconn.GetDataReader(msSQL, new MySqlParameter("@kot_gid", order_gid));
                 if (sendconfirmationreader.Read())
                 {
                     branch_gid = sendconfirmationreader["branch_gid"].ToString();
@@ -1357,11 +1419,12 @@ namespace StoryboardAPI.Controllers
                         Results objresults = JsonConvert.DeserializeObject<Results>(response.Content);
                         if (response.StatusCode == System.Net.HttpStatusCode.Accepted)
                         {
-                            msSQL = "update " + c_code + ".otl_trn_tkot set payment_message = 'Y', order_id = '" + order_id + "' where kot_gid = '" + order_gid + "'";
-                            mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
-                            msSQL = "insert into " + c_code + ".crm_trn_twhatsappmessages(message_id,branch_gid,contact_id,direction,type,message_text,status,created_date)" +
-                                "values('" + objresults.id + "','" + branch_gid + "','" + objresults.receiver.contacts[0].id + "','" + objresults.direction + "','text','" + message + "','" + objresults.status + "','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "')";
-                            mnResult3 = objdbconn.ExecuteNonQuerySQL(msSQL);
+                            msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set payment_message = 'Y', order_id = @order_id where kot_gid = @kot_gid";
+                            mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@order_id", order_id), new MySqlParameter("@kot_gid", order_gid));
+                            msSQL = "insert into " + QuoteSchema(c_code) + ".crm_trn_twhatsappmessages(message_id,branch_gid,contact_id,direction,type,message_text,status,created_date)" +
+                                "values(@message_id,@branch_gid,@contact_id,@direction,'text',@message_text,@status,'" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "')";
+                            mnResult3 = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@message_id", objresults.id), new MySqlParameter("@branch_gid", branch_gid), new MySqlParameter("@contact_id", objresults.receiver.contacts[0].id),
+                                new MySqlParameter("@direction", objresults.direction ?? ""), new MySqlParameter("@message_text", message), new MySqlParameter("@status", objresults.status ?? ""));
                             if (mnResult3 == 0)
                             {
                                 objcmnfunctions.LogForAudit("Insert failed at InmbsendConfirmationMessage: " + msSQL, "/WhatsAppOrders/ErrorLog/Insert/InmbsendConfirmationMessage.txt");
@@ -1375,8 +1438,8 @@ namespace StoryboardAPI.Controllers
                 }
                 sendconfirmationreader.Close();
 
-                msSQL = "select msgsend_manger,PP_flag from " + c_code + ".hrm_mst_tbranch where branch_gid = '" + branch_gid + "'";
-                sendconfirmationreader = objdbconn.GetDataReader(msSQL);
+                msSQL = "select msgsend_manger,PP_flag from " + QuoteSchema(c_code) + ".hrm_mst_tbranch where branch_gid = @branch_gid";
+                sendconfirmationreader = objdbconn.GetDataReader(msSQL, new MySqlParameter("@branch_gid", branch_gid));
                 if (sendconfirmationreader.Read())
                 {
                     msgsend_mang = sendconfirmationreader["msgsend_manger"].ToString();
@@ -1386,8 +1449,8 @@ namespace StoryboardAPI.Controllers
 
                 if (managerm == "N" && msgsend_mang == "Y")
                 {
-                    msSQL = "select manager_number from " + c_code + ".hrm_mst_tbranch where branch_gid = '" + branch_gid + "'";
-                    manager_number = objdbconn.GetExecuteScalar(msSQL);
+                    msSQL = "select manager_number from " + QuoteSchema(c_code) + ".hrm_mst_tbranch where branch_gid = @branch_gid";
+                    manager_number = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@branch_gid", branch_gid));
 
                     string[] numbers = manager_number.Split(',');
 
@@ -1397,10 +1460,10 @@ namespace StoryboardAPI.Controllers
                         {
                             managerParamlist = "";
                             product_total = "";
-                            msSQL = "select c.product_gid,a.product_quantity, case when c.product_gid is not null then c.product_name else (select product_name from " + c_code + ".pmr_mst_tproduct a left join " + c_code +
-                                ".otl_trn_branch2product b on a.product_gid = b.product_gid where b.branch2product_gid = a.kot_product_gid) end as product_name from " + c_code + ".otl_trn_tkotdtl a left join " + c_code +
-                                ".otl_trn_branch2product b on a.kot_product_gid = b.branch2product_gid left join " + c_code + ".pmr_mst_tproduct c on c.product_gid = a.kot_product_gid where a.kot_gid = '" + order_gid + "'";
-                            dt_datatable = objdbconn.GetDataTable(msSQL);
+                            msSQL = "select c.product_gid,a.product_quantity, case when c.product_gid is not null then c.product_name else (select product_name from " + QuoteSchema(c_code) + ".pmr_mst_tproduct a left join " + QuoteSchema(c_code) +
+                                ".otl_trn_branch2product b on a.product_gid = b.product_gid where b.branch2product_gid = a.kot_product_gid) end as product_name from " + QuoteSchema(c_code) + ".otl_trn_tkotdtl a left join " + QuoteSchema(c_code) +
+                                ".otl_trn_branch2product b on a.kot_product_gid = b.branch2product_gid left join " + QuoteSchema(c_code) + ".pmr_mst_tproduct c on c.product_gid = a.kot_product_gid where a.kot_gid = @kot_gid";
+                            dt_datatable = objdbconn.GetDataTable(msSQL, new MySqlParameter("@kot_gid", order_gid));
                             if (dt_datatable != null)
                             {
                                 if (dt_datatable.Rows.Count > 0)
@@ -1433,8 +1496,8 @@ namespace StoryboardAPI.Controllers
                             }
                             else if (order_type == "DINE-IN")
                             {
-                                msSQL = "select table_number from " + c_code + " .otl_trn_tkot where kot_gid = '" + order_gid + "'";
-                                string table_number = objdbconn.GetExecuteScalar(msSQL);
+                                msSQL = "select table_number from " + QuoteSchema(c_code) + " .otl_trn_tkot where kot_gid = @kot_gid";
+                                string table_number = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", order_gid));
 
                                 managerMessage = "*New* *Order* *Received*\\n\\nPlease find below the order details\\n\\nOrder No:*" + order_id + "*\\nOrder Type:*" + order_type
                                     + "*\\nCustomer No:*" + customer_phone + "*\\nTable No:*" + table_number + "*\\n\\n" + managerParamlist + "\"";
@@ -1485,8 +1548,8 @@ namespace StoryboardAPI.Controllers
                             IRestResponse response = client.Execute(request);
                             if (response.StatusCode == System.Net.HttpStatusCode.Accepted)
                             {
-                                msSQL = "update " + c_code + ".otl_trn_tkot set manager_message = 'Y' where kot_gid = '" + order_gid + "'";
-                                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                                msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set manager_message = 'Y' where kot_gid = @kot_gid";
+                                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@kot_gid", order_gid));
                                 if (mnResult == 0)
                                 {
                                     objcmnfunctions.LogForAudit("Update failed: " + msSQL, "/WhatsAppOrders/ErrorLog/Update/sendConfirmationMessage " + DateTime.Now.ToString("yyyy-MM-dd HH") + ".txt");
@@ -1500,17 +1563,17 @@ namespace StoryboardAPI.Controllers
                     }
                 }
 
-                msSQL = "select msgsend_owner from " + c_code + ".hrm_mst_tbranch where branch_gid = '" + branch_gid + "'";
-                msgsend_owner = objdbconn.GetExecuteScalar(msSQL);
+                msSQL = "select msgsend_owner from " + QuoteSchema(c_code) + ".hrm_mst_tbranch where branch_gid = @branch_gid";
+                msgsend_owner = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@branch_gid", branch_gid));
                 if (ownerm == "N" && msgsend_owner == "Y")
                 {
-                    msSQL = "select owner_number from " + c_code + ".hrm_mst_tbranch where branch_gid = '" + branch_gid + "'";
-                    sendconfirmationreader = objdbconn.GetDataReader(msSQL);
+                    msSQL = "select owner_number from " + QuoteSchema(c_code) + ".hrm_mst_tbranch where branch_gid = @branch_gid";
+                    sendconfirmationreader = objdbconn.GetDataReader(msSQL, new MySqlParameter("@branch_gid", branch_gid));
                     if (sendconfirmationreader.Read())
                     {
                         owner_number = sendconfirmationreader["owner_number"].ToString();
-                        msSQL = "select owner_project_id,owner_version_id from " + c_code + ". hrm_mst_tbranch where branch_gid = '" + branch_gid + "'";
-                        objODBCdatareader2 = objdbconn.GetDataReader(msSQL);
+                        msSQL = "select owner_project_id,owner_version_id from " + QuoteSchema(c_code) + ". hrm_mst_tbranch where branch_gid = @branch_gid";
+                        objODBCdatareader2 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@branch_gid", branch_gid));
                         if (objODBCdatareader2.Read())
                         {
                             string jsonbody = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + owner_number + "\",\"identifierKey\":\"phonenumber\"}]}," +
@@ -1531,8 +1594,8 @@ namespace StoryboardAPI.Controllers
                             IRestResponse response = client.Execute(request);
                             if (response.StatusCode == System.Net.HttpStatusCode.Accepted)
                             {
-                                msSQL = "update " + c_code + ".otl_trn_tkot set owner_message = 'Y' where kot_gid = '" + order_gid + "'";
-                                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                                msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set owner_message = 'Y' where kot_gid = @kot_gid";
+                                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@kot_gid", order_gid));
                                 if (mnResult == 0)
                                 {
                                     objcmnfunctions.LogForAudit("Update failed: " + msSQL, "/WhatsAppOrders/ErrorLog/Update/sendnewordermessage " + DateTime.Now.ToString("yyyy-MM-dd HH") + ".txt");
@@ -1548,18 +1611,18 @@ namespace StoryboardAPI.Controllers
                     }
                     sendconfirmationreader.Close();
                 }
-                msSQL = "select confirm_mail from " + c_code + ".hrm_mst_tbranch  where branch_gid = '" + branch_gid + "'";
-                cmail = objdbconn.GetExecuteScalar(msSQL);
-                msSQL = "select mail_sent from " + c_code + ".otl_trn_tkot  where kot_gid = '" + order_gid + "'";
-                last_ow = objdbconn.GetExecuteScalar(msSQL);
+                msSQL = "select confirm_mail from " + QuoteSchema(c_code) + ".hrm_mst_tbranch  where branch_gid = @branch_gid";
+                cmail = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@branch_gid", branch_gid));
+                msSQL = "select mail_sent from " + QuoteSchema(c_code) + ".otl_trn_tkot  where kot_gid = @kot_gid";
+                last_ow = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", order_gid));
                 if (cmail == "Y" && last_ow == "N")
                     {
                         bool mail_sent = Inmbconfirmmail(c_code, order_gid);
                         if (mail_sent)
                         {
 
-                            msSQL = "update " + c_code + ".otl_trn_tkot set mail_sent = 'Y' where kot_gid = '" + order_gid + "'";
-                            mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                            msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set mail_sent = 'Y' where kot_gid = @kot_gid";
+                            mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@kot_gid", order_gid));
                         }
                     }
             }
@@ -1577,11 +1640,13 @@ namespace StoryboardAPI.Controllers
         }
         public bool Inmbconfirmmail(string c_code, string order_gid)
         {
+            // runs on the confirmation thread: its own query, not the controller's
+            string msSQL;
             try
             {
                 msSQL = "SELECT order_id, order_type,dayof_delivery,contact_email,created_date, contactperson_name, address, customer_phone, branch_gid, table_number,kot_delivery_charges " +
-                         "FROM " + c_code + ".otl_trn_tkot WHERE kot_gid = '" + order_gid + "'";
-                objOdbcDataReader = objdbconn.GetDataReader(msSQL);
+                         "FROM " + QuoteSchema(c_code) + ".otl_trn_tkot WHERE kot_gid = @kot_gid";
+                objOdbcDataReader = objdbconn.GetDataReader(msSQL, new MySqlParameter("@kot_gid", order_gid));
                 if (objOdbcDataReader.Read())
                 {
                     lsorder_id = objOdbcDataReader["order_id"].ToString();
@@ -1598,7 +1663,7 @@ namespace StoryboardAPI.Controllers
                 }
                 objOdbcDataReader.Close();
 
-                msSQL = "select symbol from " + c_code + ".crm_trn_tcurrencyexchange where default_currency='Y'";
+                msSQL = "select symbol from " + QuoteSchema(c_code) + ".crm_trn_tcurrencyexchange where default_currency='Y'";
                 string symbol = objdbconn.GetExecuteScalar(msSQL);
 
                 string productTable = "<table border='1' cellspacing='0' cellpadding='5' style='border-collapse: collapse; width: 100%;'>";
@@ -1607,11 +1672,11 @@ namespace StoryboardAPI.Controllers
                 decimal totalAmount = 0;
 
                 msSQL = "SELECT c.product_gid, a.product_quantity, a.kot_product_price, c.product_name " +
-                        "FROM " + c_code + ".otl_trn_tkotdtl a " +
-                        "LEFT JOIN " + c_code + ".otl_trn_branch2product b ON a.kot_product_gid = b.branch2product_gid " +
-                        "LEFT JOIN " + c_code + ".pmr_mst_tproduct c ON c.product_gid = b.product_gid " +
-                        "WHERE a.kot_gid = '" + order_gid + "'";
-                DataTable dt_datatable = objdbconn.GetDataTable(msSQL);
+                        "FROM " + QuoteSchema(c_code) + ".otl_trn_tkotdtl a " +
+                        "LEFT JOIN " + QuoteSchema(c_code) + ".otl_trn_branch2product b ON a.kot_product_gid = b.branch2product_gid " +
+                        "LEFT JOIN " + QuoteSchema(c_code) + ".pmr_mst_tproduct c ON c.product_gid = b.product_gid " +
+                        "WHERE a.kot_gid = @kot_gid";
+                DataTable dt_datatable = objdbconn.GetDataTable(msSQL, new MySqlParameter("@kot_gid", order_gid));
 
                 if (dt_datatable != null && dt_datatable.Rows.Count > 0)
                 {
@@ -1743,7 +1808,7 @@ namespace StoryboardAPI.Controllers
                     body += $"<h3>Contact Details</h3>{contactDetails}";
                 }
 
-                msSQL = "SELECT company_mail, pop_server, pop_port, pop_username, pop_password FROM " + c_code + ".adm_mst_tcompany";
+                msSQL = "SELECT company_mail, pop_server, pop_port, pop_username, pop_password FROM " + QuoteSchema(c_code) + ".adm_mst_tcompany";
                 objODBCdatareader1 = objdbconn.GetDataReader(msSQL);
                 if (objODBCdatareader1.Read())
                 {
@@ -1754,8 +1819,8 @@ namespace StoryboardAPI.Controllers
                 }
                 objODBCdatareader1.Close();
 
-                msSQL = "SELECT a.manager_mail FROM " + c_code + ".hrm_mst_tbranch a LEFT JOIN " + c_code + ".otl_trn_tkot b ON b.branch_gid = a.branch_gid WHERE b.kot_gid = '" + order_gid + "'";
-                string mailid = objdbconn.GetExecuteScalar(msSQL);
+                msSQL = "SELECT a.manager_mail FROM " + QuoteSchema(c_code) + ".hrm_mst_tbranch a LEFT JOIN " + QuoteSchema(c_code) + ".otl_trn_tkot b ON b.branch_gid = a.branch_gid WHERE b.kot_gid = @kot_gid";
+                string mailid = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", order_gid));
 
                 //Email Sending Part
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
@@ -1793,8 +1858,8 @@ namespace StoryboardAPI.Controllers
                 string promo_code1 = "";
                 string order_type = "";
                 string discount_amount = "";
-                msSQL = "select order_type from " + c_code + " .otl_trn_tkot where kot_gid = '" + order_gid + "'";
-                string ordertype = objdbconn.GetExecuteScalar(msSQL);
+                msSQL = "select order_type from " + QuoteSchema(c_code) + " .otl_trn_tkot where kot_gid = @kot_gid";
+                string ordertype = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", order_gid));
                 switch (ordertype)
                 {
                     case "PICK UP":
@@ -1808,10 +1873,10 @@ namespace StoryboardAPI.Controllers
                         break;
                 }
                 msSQL = "select promo_code,format(discount_amount,2) as discount_amount,min_amount,max_amount,is_percentage " +
-                    " from " + c_code + ".otl_mst_tpromocode " +
-                    " where promo_code = '" + order_type.Trim().Replace("'", "\\'") + "' and char_length(promo_code) = char_length('" + order_type.Trim().Replace("'", "\\'") + "') " +
+                    " from " + QuoteSchema(c_code) + ".otl_mst_tpromocode " +
+                    " where promo_code = @promo_code and char_length(promo_code) = char_length(@promo_code) " +
                     " and status='Y' and  end_date >= CURRENT_TIMESTAMP";
-                objODBCdatareader = objdbconn.GetDataReader(msSQL);
+                objODBCdatareader = objdbconn.GetDataReader(msSQL, new MySqlParameter("@promo_code", order_type.Trim()));
                 if (objODBCdatareader.Read())
                 {
                     min_amount = objODBCdatareader["min_amount"].ToString();
@@ -1820,15 +1885,15 @@ namespace StoryboardAPI.Controllers
                     promo_code1 = objODBCdatareader["is_percentage"].ToString();
                     if (max_amount == "0.00")
                     {
-                        msSQL = "select kot_tot_price,kot_delivery_charges from " + c_code + ".otl_trn_tkot " +
-                           "where line_items_total >= '" + min_amount + "'  and kot_gid = '" + order_gid + "'";
+                        msSQL = "select kot_tot_price,kot_delivery_charges from " + QuoteSchema(c_code) + ".otl_trn_tkot " +
+                           "where line_items_total >= '" + min_amount + "'  and kot_gid = @kot_gid";
                     }
                     else
                     {
-                        msSQL = "select kot_tot_price,kot_delivery_charges from " + c_code + ".otl_trn_tkot " +
-                            "where line_items_total >= '" + min_amount + "' and line_items_total <= '" + max_amount + "' and kot_gid = '" + order_gid + "'";
+                        msSQL = "select kot_tot_price,kot_delivery_charges from " + QuoteSchema(c_code) + ".otl_trn_tkot " +
+                            "where line_items_total >= '" + min_amount + "' and line_items_total <= '" + max_amount + "' and kot_gid = @kot_gid";
                     }
-                    objODBCdatareader1 = objdbconn.GetDataReader(msSQL);
+                    objODBCdatareader1 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@kot_gid", order_gid));
                     if (objODBCdatareader1.Read())
                     {
                         if (promo_code1 == "Y")
@@ -1839,8 +1904,8 @@ namespace StoryboardAPI.Controllers
                             double percentage = Double.Parse(discount_amount);
                             discount_amount = (total_price * (percentage / 100)).ToString();
                         }
-                        msSQL = "update " + c_code + ".otl_trn_tkot  set promo_code = '" + order_type.Replace("'", "\\'") + "', discount_amount = '" + discount_amount + "' where kot_gid = '" + order_gid + "'";
-                        mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                        msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot  set promo_code = @promo_code, discount_amount = '" + discount_amount + "' where kot_gid = @kot_gid";
+                        mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@promo_code", order_type), new MySqlParameter("@kot_gid", order_gid));
                     }
                     objODBCdatareader1.Close();
                 }
@@ -1869,8 +1934,8 @@ namespace StoryboardAPI.Controllers
                     inmbcheckpromocode(values.order_gid, c_code);
                 }
 
-                msSQL = "select a.kot_delivery_charges,a.kot_tot_price,a.branch_gid,b.address1,b.default_tot_amount,a.discount_amount,b.split_flag,a.line_items_total,b.branch_location,b.manager_number from " + c_code + ".otl_trn_tkot a left join " + c_code + ".hrm_mst_tbranch b on b.branch_gid=a.branch_gid where a.kot_gid='" + values.order_gid + "'";
-                objODBCdatareader1 = objdbconn.GetDataReader(msSQL);
+                msSQL = "select a.kot_delivery_charges,a.kot_tot_price,a.branch_gid,b.address1,b.default_tot_amount,a.discount_amount,b.split_flag,a.line_items_total,b.branch_location,b.manager_number from " + QuoteSchema(c_code) + ".otl_trn_tkot a left join " + QuoteSchema(c_code) + ".hrm_mst_tbranch b on b.branch_gid=a.branch_gid where a.kot_gid=@kot_gid";
+                objODBCdatareader1 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@kot_gid", values.order_gid));
                 if (objODBCdatareader1.Read())
                 {
                     values.delivery_cost = objODBCdatareader1["kot_delivery_charges"].ToString();
@@ -1905,17 +1970,18 @@ namespace StoryboardAPI.Controllers
             try
             {
                 string c_code = Request.Headers.GetValues("c_code").FirstOrDefault();
-                msSQL = "select pincode_code,zone_gid from " + c_code + ".adm_mst_tpincode where pincode_code='" + values.formResponse.jsonResponse.pincode + "'";
-                objODBCdatareader1 = objdbconn.GetDataReader(msSQL);
+                msSQL = "select pincode_code,zone_gid from " + QuoteSchema(c_code) + ".adm_mst_tpincode where pincode_code=@pincode_code";
+                objODBCdatareader1 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@pincode_code", values.formResponse.jsonResponse.pincode));
                 if (objODBCdatareader1.Read())
                 {
-                    values.formResponse.jsonResponse.order_instructions = values.formResponse.jsonResponse.order_instructions == null ? "" : values.formResponse.jsonResponse.order_instructions.Replace("'", "\\'");
-                    values.formResponse.jsonResponse.contactperson_name = values.formResponse.jsonResponse.contactperson_name == null ? "" : values.formResponse.jsonResponse.contactperson_name.Replace("'", "\\'");
-                    values.formResponse.jsonResponse.contact_email = values.formResponse.jsonResponse.contact_email == null ? "" : values.formResponse.jsonResponse.contact_email.Replace("'", "\\'");
-                    values.formResponse.jsonResponse.pincode = values.formResponse.jsonResponse.pincode == null ? "" : values.formResponse.jsonResponse.pincode.Replace("'", "\\'");
+                    values.formResponse.jsonResponse.order_instructions = values.formResponse.jsonResponse.order_instructions == null ? "" : values.formResponse.jsonResponse.order_instructions;
+                    values.formResponse.jsonResponse.contactperson_name = values.formResponse.jsonResponse.contactperson_name == null ? "" : values.formResponse.jsonResponse.contactperson_name;
+                    values.formResponse.jsonResponse.contact_email = values.formResponse.jsonResponse.contact_email == null ? "" : values.formResponse.jsonResponse.contact_email;
+                    values.formResponse.jsonResponse.pincode = values.formResponse.jsonResponse.pincode == null ? "" : values.formResponse.jsonResponse.pincode;
 
-                    msSQL = "update " + c_code + ".otl_trn_tkot set pincode='" + values.formResponse.jsonResponse.pincode + "',order_instructions = '" + values.formResponse.jsonResponse.order_instructions + "',contactperson_name = '" + values.formResponse.jsonResponse.contactperson_name + "', contact_email='" + values.formResponse.jsonResponse.contact_email + "' ,opt_in='" + values.formResponse.jsonResponse.opt_in + "' where kot_gid = '" + values.order_gid + "'";
-                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                    msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set pincode=@pincode,order_instructions = @order_instructions,contactperson_name = @contactperson_name, contact_email=@contact_email ,opt_in='" + values.formResponse.jsonResponse.opt_in + "' where kot_gid = @kot_gid";
+                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@pincode", values.formResponse.jsonResponse.pincode), new MySqlParameter("@order_instructions", values.formResponse.jsonResponse.order_instructions),
+                        new MySqlParameter("@contactperson_name", values.formResponse.jsonResponse.contactperson_name), new MySqlParameter("@contact_email", values.formResponse.jsonResponse.contact_email), new MySqlParameter("@kot_gid", values.order_gid));
                     if (mnResult == 0)
                     {
                         objcmnfunctions.LogForAudit("Update failed at Inmbtakeawayform: " + msSQL, "/WhatsAppOrders/ErrorLog/Update/Inmbtakeawayform " + DateTime.Now.ToString("yyyy-MM-dd HH") + ".txt");
@@ -1947,12 +2013,12 @@ namespace StoryboardAPI.Controllers
             try
             {
                 string c_code = Request.Headers.GetValues("c_code").FirstOrDefault();
-                msSQL = "select branch_gid from " + c_code + ".hrm_mst_tbranch where branch_gid='" + values.branch_gid + "'";
-                objODBCdatareader1 = objdbconn.GetDataReader(msSQL);
+                msSQL = "select branch_gid from " + QuoteSchema(c_code) + ".hrm_mst_tbranch where branch_gid=@branch_gid";
+                objODBCdatareader1 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@branch_gid", values.branch_gid));
                 if (objODBCdatareader1.Read())
                 {
-                    msSQL = "update " + c_code + ".otl_trn_tkot set branch_gid='" + values.branch_gid + "' where kot_gid = '" + values.order_gid + "'";
-                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                    msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set branch_gid=@branch_gid where kot_gid = @kot_gid";
+                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@branch_gid", values.branch_gid), new MySqlParameter("@kot_gid", values.order_gid));
 
                     if (mnResult == 0)
                     {
@@ -1986,17 +2052,17 @@ namespace StoryboardAPI.Controllers
             {
                 string c_code = Request.Headers.GetValues("c_code").FirstOrDefault();
 
-                msSQL = "select kot_tot_price from " + c_code + ".otl_trn_tkot where kot_gid = '" + values.order_gid + "'";
-                Double amount = Double.Parse(objdbconn.GetExecuteScalar(msSQL) != "" ? objdbconn.GetExecuteScalar(msSQL) : "0.00");
+                msSQL = "select kot_tot_price from " + QuoteSchema(c_code) + ".otl_trn_tkot where kot_gid = @kot_gid";
+                Double amount = Double.Parse(objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", values.order_gid)) != "" ? objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", values.order_gid)) : "0.00");
 
-                msSQL = "select kot_delivery_charges from " + c_code + ".otl_trn_tkot where kot_gid = '" + values.order_gid + "'";
-                double delivery_cost = Double.Parse(objdbconn.GetExecuteScalar(msSQL) != "" ? objdbconn.GetExecuteScalar(msSQL) : "0.00");
+                msSQL = "select kot_delivery_charges from " + QuoteSchema(c_code) + ".otl_trn_tkot where kot_gid = @kot_gid";
+                double delivery_cost = Double.Parse(objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", values.order_gid)) != "" ? objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", values.order_gid)) : "0.00");
 
-                msSQL = "select branch_gid from " + c_code + ".otl_trn_tkot where kot_gid = '" + values.order_gid + "'";
-                string branch_gid = objdbconn.GetExecuteScalar(msSQL);
+                msSQL = "select branch_gid from " + QuoteSchema(c_code) + ".otl_trn_tkot where kot_gid = @kot_gid";
+                string branch_gid = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", values.order_gid));
 
-                msSQL = "select discount_amount from " + c_code + ".otl_trn_tkot where kot_gid = '" + values.order_gid + "'";
-                Double discount_amount = Double.Parse(objdbconn.GetExecuteScalar(msSQL) != "" ? objdbconn.GetExecuteScalar(msSQL) : "0.00");
+                msSQL = "select discount_amount from " + QuoteSchema(c_code) + ".otl_trn_tkot where kot_gid = @kot_gid";
+                Double discount_amount = Double.Parse(objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", values.order_gid)) != "" ? objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", values.order_gid)) : "0.00");
 
                 if (amount != 0)
                 {
@@ -2066,7 +2132,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured: " + ex.ToString();
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while updating payment status: " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/CancelOrder.txt");
             }
             var result = Request.CreateResponse(HttpStatusCode.OK, values);
@@ -2087,24 +2153,26 @@ namespace StoryboardAPI.Controllers
                 string order_type = "";
                 string c_code = Request.Headers.GetValues("c_code").FirstOrDefault();
                 order_type = Request.Headers.GetValues("order_type").FirstOrDefault();
-                values.pin_code = values.formResponse.jsonResponse.pin_code != null ? values.formResponse.jsonResponse.pin_code.Replace(" ", "").Replace("'", "\\'") : null;
-                values.order_instructions = values.formResponse.jsonResponse.order_instructions != null ? values.formResponse.jsonResponse.order_instructions.Replace("'", "\\'") : null;
-                values.contact_email = values.formResponse.jsonResponse.contact_email != null ? values.formResponse.jsonResponse.contact_email.Replace("'", "\\'") : null;
-                values.dayof_delivery = values.formResponse.jsonResponse.dayof_delivery != null ? values.formResponse.jsonResponse.dayof_delivery.Replace("'", "\\'") : null;
+                values.pin_code = values.formResponse.jsonResponse.pin_code != null ? values.formResponse.jsonResponse.pin_code.Replace(" ", "") : null;
+                values.order_instructions = values.formResponse.jsonResponse.order_instructions;
+                values.contact_email = values.formResponse.jsonResponse.contact_email;
+                values.dayof_delivery = values.formResponse.jsonResponse.dayof_delivery;
                 string address = InmbconcatAddress(values);
 
-                msSQL = "select zone_gid from " + c_code + ".adm_mst_tpincode where pincode_code='" + values.pin_code + "'";
-                objODBCdatareader1 = objdbconn.GetDataReader(msSQL);
+                msSQL = "select zone_gid from " + QuoteSchema(c_code) + ".adm_mst_tpincode where pincode_code=@pincode_code";
+                objODBCdatareader1 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@pincode_code", values.pin_code));
                 if (objODBCdatareader1.Read())
                 {
 
-                    msSQL = " update " + c_code + ".otl_trn_tkot set address='" + address +
-                        "',order_type='" + order_type + "',contact_email='" + values.contact_email +
-                        "',dayof_delivery='" + values.dayof_delivery + "' ,pincode='" + values.pin_code + "',order_instructions = '" + values.order_instructions +
-                        "',contactperson_name = '" + (String.IsNullOrEmpty(values.formResponse.jsonResponse.contactperson_name) ? values.formResponse.jsonResponse.contactperson_name : values.formResponse.jsonResponse.contactperson_name.Replace("'", "\\'")) +
-                        "', contact_email='" + values.formResponse.jsonResponse.contact_email + "' ,opt_in='" + values.formResponse.jsonResponse.opt_in + "' where kot_gid = '" + values.order_gid + "'";
+                    msSQL = " update " + QuoteSchema(c_code) + ".otl_trn_tkot set address=@address" +
+                        ",order_type=@order_type,contact_email=@contact_email" +
+                        ",dayof_delivery=@dayof_delivery ,pincode=@pincode,order_instructions = @order_instructions" +
+                        ",contactperson_name = @contactperson_name" +
+                        ", contact_email=@contact_email ,opt_in='" + values.formResponse.jsonResponse.opt_in + "' where kot_gid = @kot_gid";
 
-                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@address", address), new MySqlParameter("@order_type", order_type ?? ""), new MySqlParameter("@contact_email", values.contact_email ?? ""),
+                        new MySqlParameter("@dayof_delivery", values.dayof_delivery ?? ""), new MySqlParameter("@pincode", values.pin_code ?? ""), new MySqlParameter("@order_instructions", values.order_instructions ?? ""),
+                        new MySqlParameter("@contactperson_name", values.formResponse.jsonResponse.contactperson_name ?? ""), new MySqlParameter("@kot_gid", values.order_gid));
                     if (mnResult == 0)
                     {
                         values.message = "201";
@@ -2151,22 +2219,22 @@ namespace StoryboardAPI.Controllers
                 string order_type = "";
                 string c_code = Request.Headers.GetValues("c_code").FirstOrDefault();
                 order_type = Request.Headers.GetValues("order_type").FirstOrDefault();
-                values.pin_code = values.formResponse.jsonResponse.pin_code != null ? values.formResponse.jsonResponse.pin_code.Replace(" ", "").Replace("'", "\\'") : null;
-                values.order_instructions = values.formResponse.jsonResponse.order_instructions != null ? values.formResponse.jsonResponse.order_instructions.Replace("'", "\\'") : null;
-                values.contact_email = values.formResponse.jsonResponse.contact_email != null ? values.formResponse.jsonResponse.contact_email.Replace("'", "\\'") : null;
-                values.dayof_delivery = values.formResponse.jsonResponse.dayof_delivery != null ? values.formResponse.jsonResponse.dayof_delivery.Replace("'", "\\'") : null;
+                values.pin_code = values.formResponse.jsonResponse.pin_code != null ? values.formResponse.jsonResponse.pin_code.Replace(" ", "") : null;
+                values.order_instructions = values.formResponse.jsonResponse.order_instructions;
+                values.contact_email = values.formResponse.jsonResponse.contact_email;
+                values.dayof_delivery = values.formResponse.jsonResponse.dayof_delivery;
                 string address = InmbconcatAddress(values);
 
-                msSQL = "update " + c_code + ".otl_trn_tkot set branch_gid='" + values.branch_gid + "' where kot_gid = '" + values.order_gid + "'";
-                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set branch_gid=@branch_gid where kot_gid = @kot_gid";
+                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@branch_gid", values.branch_gid), new MySqlParameter("@kot_gid", values.order_gid));
                 if (mnResult != 0)
                 {
-                    msSQL = "select format(deliverycost,2) as deliverycost from " + c_code + ".adm_mst_tpincode where pincode_code = '" + values.pin_code + "' and branch_gid='" + values.branch_gid + "' ";
-                    objODBCdatareader11 = objdbconn.GetDataReader(msSQL);
+                    msSQL = "select format(deliverycost,2) as deliverycost from " + QuoteSchema(c_code) + ".adm_mst_tpincode where pincode_code = @pincode_code and branch_gid=@branch_gid ";
+                    objODBCdatareader11 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@pincode_code", values.pin_code), new MySqlParameter("@branch_gid", values.branch_gid));
                     if (objODBCdatareader11.Read())
                     {
-                        msSQL = "select kot_tot_price,line_items_total from " + c_code + ".otl_trn_tkot where kot_gid = '" + values.order_gid + "'";
-                        objODBCdatareader111 = objdbconn.GetDataReader(msSQL);
+                        msSQL = "select kot_tot_price,line_items_total from " + QuoteSchema(c_code) + ".otl_trn_tkot where kot_gid = @kot_gid";
+                        objODBCdatareader111 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@kot_gid", values.order_gid));
                         if (objODBCdatareader111.Read())
                         {
                             kot_total_price = Double.Parse(objODBCdatareader111["kot_tot_price"].ToString());
@@ -2178,24 +2246,31 @@ namespace StoryboardAPI.Controllers
                         if (latandlonginsert)
                         {
                             values.delivery_cost = objporter.CalculateDOprice(c_code, values.order_gid, address);
-                            msSQL = "select addon1 from " + c_code + " .hrm_mst_tbranch " +
-                                   "where  branch_gid = '" + values.branch_gid + "' ";
-                            addon_charge1 = objdbconn.GetExecuteScalar(msSQL);
+                            msSQL = "select addon1 from " + QuoteSchema(c_code) + " .hrm_mst_tbranch " +
+                                   "where  branch_gid = @branch_gid ";
+                            addon_charge1 = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@branch_gid", values.branch_gid));
                             default_multiplier = Math.Round((Double.Parse(values.delivery_cost) * Double.Parse(addon_charge1)), 0).ToString();
                             values.delivery_cost = Math.Round((Double.Parse(values.delivery_cost) + Double.Parse(default_multiplier)), 0).ToString();
+                        }
+                        else
+                        {
+                            // the address was not located: no fare, whatever delivery_cost was posted
+                            values.delivery_cost = null;
                         }
 
                         if (!String.IsNullOrEmpty(values.delivery_cost))
                         {
                             kot_total_price = kot_total_price + Double.Parse(values.delivery_cost);
-                            msSQL = " update " + c_code + ".otl_trn_tkot set order_type='" + order_type + "',kot_tot_price = '" + kot_total_price +
+                            msSQL = " update " + QuoteSchema(c_code) + ".otl_trn_tkot set order_type=@order_type,kot_tot_price = '" + kot_total_price +
                                 "', kot_delivery_charges = '" + Double.Parse(values.delivery_cost) +
-                                "',pincode='" + values.pin_code + "' , address='" + address +
-                                "', addon_charges = '" + default_multiplier + "',  contactperson_name = '" + (String.IsNullOrEmpty(values.formResponse.jsonResponse.contactperson_name) ? values.formResponse.jsonResponse.contactperson_name : values.formResponse.jsonResponse.contactperson_name.Replace("'", "\\'")) +
-                                "',  order_instructions='" + values.order_instructions + "',contact_email='" + values.contact_email +
-                                "',dayof_delivery='" + values.dayof_delivery + "',opt_in='" + values.formResponse.jsonResponse.opt_in +
-                                "'  where kot_gid = '" + values.order_gid + "'";
-                            mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                                "',pincode=@pincode , address=@address" +
+                                ", addon_charges = '" + default_multiplier + "',  contactperson_name = @contactperson_name" +
+                                ",  order_instructions=@order_instructions,contact_email=@contact_email" +
+                                ",dayof_delivery=@dayof_delivery,opt_in='" + values.formResponse.jsonResponse.opt_in +
+                                "'  where kot_gid = @kot_gid";
+                            mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@order_type", order_type ?? ""), new MySqlParameter("@pincode", values.pin_code ?? ""), new MySqlParameter("@address", address),
+                                new MySqlParameter("@contactperson_name", values.formResponse.jsonResponse.contactperson_name ?? ""), new MySqlParameter("@order_instructions", values.order_instructions ?? ""),
+                                new MySqlParameter("@contact_email", values.contact_email ?? ""), new MySqlParameter("@dayof_delivery", values.dayof_delivery ?? ""), new MySqlParameter("@kot_gid", values.order_gid));
 
                             if (mnResult == 1)
                             {
@@ -2232,7 +2307,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured: " + ex.ToString();
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while updating Form Details at Inmbzonebranchupdate " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/Inmbzonebranchupdate.txt");
             }
             finally
@@ -2249,9 +2324,9 @@ namespace StoryboardAPI.Controllers
             {
                 string order_type = "";
                 string c_code = Request.Headers.GetValues("c_code").FirstOrDefault();
-                values.pin_code = values.formResponse.jsonResponse.pin_code != null ? values.formResponse.jsonResponse.pin_code.Replace(" ", "").Replace("'", "\\'") : null;
-                msSQL = "select zone_gid from " + c_code + ".adm_mst_tpincode where pincode_code='" + values.pin_code + "'";
-                objODBCdatareader1 = objdbconn.GetDataReader(msSQL);
+                values.pin_code = values.formResponse.jsonResponse.pin_code != null ? values.formResponse.jsonResponse.pin_code.Replace(" ", "") : null;
+                msSQL = "select zone_gid from " + QuoteSchema(c_code) + ".adm_mst_tpincode where pincode_code=@pincode_code";
+                objODBCdatareader1 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@pincode_code", values.pin_code));
                 if (objODBCdatareader1.Read())
                 {
                     values.zone_gid = objODBCdatareader1["zone_gid"].ToString();
@@ -2295,7 +2370,7 @@ namespace StoryboardAPI.Controllers
                 if (System.Net.HttpStatusCode.OK == response.StatusCode)
                 {
                     StoryboardAPI.Models.MdlgoogleMaps.googlemaps googlemapdata = JsonConvert.DeserializeObject<StoryboardAPI.Models.MdlgoogleMaps.googlemaps>(response.Content);
-                    values.formatted_address = googlemapdata.results[0].formatted_address != null ? googlemapdata.results[0].formatted_address.Replace("'", "\\'") : null;
+                    values.formatted_address = googlemapdata.results[0].formatted_address;
 
 
                     for (int i = 0; i < googlemapdata.results[0].address_components.Length; i++)
@@ -2308,14 +2383,15 @@ namespace StoryboardAPI.Controllers
                         }
                     }
 
-                    msSQL = "select zone_gid from " + c_code + ".adm_mst_tpincode where pincode_code='" + values.pincode + "'";
-                    objODBCdatareader1 = objdbconn.GetDataReader(msSQL);
+                    msSQL = "select zone_gid from " + QuoteSchema(c_code) + ".adm_mst_tpincode where pincode_code=@pincode_code";
+                    objODBCdatareader1 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@pincode_code", values.pincode));
                     if (objODBCdatareader1.Read())
                     {
-                        msSQL = "update " + c_code + ".otl_trn_Tkot" +
-                          " set  latitude_to = '" + values.latitude + "', longitude_to = '" + values.longtitude + "'," +
-                          "pincode='" + values.pincode + "' ,  address='" + values.formatted_address + "' where kot_gid = '" + values.order_gid + "' ";
-                        mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                        msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_Tkot" +
+                          " set  latitude_to = @latitude_to, longitude_to = @longitude_to," +
+                          "pincode=@pincode ,  address=@address where kot_gid = @kot_gid ";
+                        mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@latitude_to", values.latitude), new MySqlParameter("@longitude_to", values.longtitude),
+                            new MySqlParameter("@pincode", values.pincode), new MySqlParameter("@address", values.formatted_address), new MySqlParameter("@kot_gid", values.order_gid));
                         if (mnResult == 1)
                         {
 
@@ -2348,7 +2424,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured at Inmbgetaddressfromlatandlong: " + ex.ToString();
+                values.message = "Exception occured at Inmbgetaddressfromlatandlong";
                 objcmnfunctions.LogForAudit("Exception occured while Updating Formatted Address: " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/Inmbgetaddressfromlatandlong.txt");
             }
             finally
@@ -2373,13 +2449,13 @@ namespace StoryboardAPI.Controllers
 
                 string c_code = Request.Headers.GetValues("c_code").FirstOrDefault();
                 order_type = Request.Headers.GetValues("order_type").FirstOrDefault();
-                values.formResponse.jsonResponse.order_instructions = values.formResponse.jsonResponse.order_instructions == null ? "" : values.formResponse.jsonResponse.order_instructions.Replace("'", "\\'");
-                values.formResponse.jsonResponse.contact_email = values.formResponse.jsonResponse.contact_email == null ? "" : values.formResponse.jsonResponse.contact_email.Replace("'", "\\'");
-                values.formResponse.jsonResponse.dayof_delivery = values.formResponse.jsonResponse.dayof_delivery == null ? "" : values.formResponse.jsonResponse.dayof_delivery.Replace("'", "\\'");
-                values.formResponse.jsonResponse.contactperson_name = values.formResponse.jsonResponse.contactperson_name == null ? "" : values.formResponse.jsonResponse.contactperson_name.Replace("'", "\\'");
+                values.formResponse.jsonResponse.order_instructions = values.formResponse.jsonResponse.order_instructions == null ? "" : values.formResponse.jsonResponse.order_instructions;
+                values.formResponse.jsonResponse.contact_email = values.formResponse.jsonResponse.contact_email == null ? "" : values.formResponse.jsonResponse.contact_email;
+                values.formResponse.jsonResponse.dayof_delivery = values.formResponse.jsonResponse.dayof_delivery == null ? "" : values.formResponse.jsonResponse.dayof_delivery;
+                values.formResponse.jsonResponse.contactperson_name = values.formResponse.jsonResponse.contactperson_name == null ? "" : values.formResponse.jsonResponse.contactperson_name;
 
-                msSQL = "select pincode from " + c_code + ".otl_trn_tkot where kot_gid = '" + values.order_gid + "'";
-                db_pincode = objdbconn.GetExecuteScalar(msSQL);
+                msSQL = "select pincode from " + QuoteSchema(c_code) + ".otl_trn_tkot where kot_gid = @kot_gid";
+                db_pincode = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", values.order_gid));
                 if (db_pincode == "")
                 {
                     string[] t_pin = values.address.Split(',');
@@ -2387,16 +2463,16 @@ namespace StoryboardAPI.Controllers
                 }
 
 
-                msSQL = "update " + c_code + ".otl_trn_tkot set branch_gid='" + values.branch_gid + "' where kot_gid = '" + values.order_gid + "'";
-                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkot set branch_gid=@branch_gid where kot_gid = @kot_gid";
+                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@branch_gid", values.branch_gid), new MySqlParameter("@kot_gid", values.order_gid));
                 if (mnResult != 0)
                 {
-                    msSQL = "select format(deliverycost,2) as deliverycost from " + c_code + ".adm_mst_tpincode where pincode_code = '" + db_pincode + "' and branch_gid='" + values.branch_gid + "' ";
-                    objODBCdatareader11 = objdbconn.GetDataReader(msSQL);
+                    msSQL = "select format(deliverycost,2) as deliverycost from " + QuoteSchema(c_code) + ".adm_mst_tpincode where pincode_code = @pincode_code and branch_gid=@branch_gid ";
+                    objODBCdatareader11 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@pincode_code", db_pincode), new MySqlParameter("@branch_gid", values.branch_gid));
                     if (objODBCdatareader11.Read())
                     {
-                        msSQL = "select kot_tot_price,line_items_total,order_type,contactperson_name from " + c_code + ".otl_trn_tkot where kot_gid = '" + values.order_gid + "'";
-                        objODBCdatareader111 = objdbconn.GetDataReader(msSQL);
+                        msSQL = "select kot_tot_price,line_items_total,order_type,contactperson_name from " + QuoteSchema(c_code) + ".otl_trn_tkot where kot_gid = @kot_gid";
+                        objODBCdatareader111 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@kot_gid", values.order_gid));
                         if (objODBCdatareader111.Read())
                         {
                             kot_total_price = Double.Parse(objODBCdatareader111["kot_tot_price"].ToString());
@@ -2413,22 +2489,29 @@ namespace StoryboardAPI.Controllers
                         if (latandlonginsert)
                         {
                             values.delivery_cost = objporter.CalculateDOprice(c_code, values.order_gid, values.address);
-                            msSQL = "select addon1 from " + c_code + " .hrm_mst_tbranch " +
-                                   "where  branch_gid = '" + values.branch_gid + "' ";
-                            addon_charge1 = objdbconn.GetExecuteScalar(msSQL);
+                            msSQL = "select addon1 from " + QuoteSchema(c_code) + " .hrm_mst_tbranch " +
+                                   "where  branch_gid = @branch_gid ";
+                            addon_charge1 = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@branch_gid", values.branch_gid));
                             default_multiplier = Math.Round((Double.Parse(values.delivery_cost) * Double.Parse(addon_charge1)), 0).ToString();
                             values.delivery_cost = Math.Round((Double.Parse(values.delivery_cost) + Double.Parse(default_multiplier)), 0).ToString();
+                        }
+                        else
+                        {
+                            // the address was not located: no fare, whatever delivery_cost was posted
+                            values.delivery_cost = null;
                         }
 
                         if (!String.IsNullOrEmpty(values.delivery_cost))
                         {
                             kot_total_price = kot_total_price + Double.Parse(values.delivery_cost);
-                            msSQL = " update " + c_code + ".otl_trn_tkot set order_type='" + order_type + "',branch_gid='" + values.branch_gid + "' , kot_tot_price = '" + kot_total_price +
+                            msSQL = " update " + QuoteSchema(c_code) + ".otl_trn_tkot set order_type=@order_type,branch_gid=@branch_gid , kot_tot_price = '" + kot_total_price +
                                 "', kot_delivery_charges = '" + Double.Parse(values.delivery_cost) + "' ,  addon_charges = '" + default_multiplier +
-                                "', contactperson_name = '" + contactperson_name + "', order_instructions = '" + values.formResponse.jsonResponse.order_instructions + "',  opt_in='" + values.formResponse.jsonResponse.opt_in +
-                                "',  contact_email='" + values.formResponse.jsonResponse.contact_email +
-                                "',  dayof_delivery='" + values.formResponse.jsonResponse.dayof_delivery + "' where kot_gid = '" + values.order_gid + "'";
-                            mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                                "', contactperson_name = @contactperson_name, order_instructions = @order_instructions,  opt_in='" + values.formResponse.jsonResponse.opt_in +
+                                "',  contact_email=@contact_email" +
+                                ",  dayof_delivery=@dayof_delivery where kot_gid = @kot_gid";
+                            mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@order_type", order_type ?? ""), new MySqlParameter("@branch_gid", values.branch_gid), new MySqlParameter("@contactperson_name", contactperson_name ?? ""),
+                                new MySqlParameter("@order_instructions", values.formResponse.jsonResponse.order_instructions), new MySqlParameter("@contact_email", values.formResponse.jsonResponse.contact_email),
+                                new MySqlParameter("@dayof_delivery", values.formResponse.jsonResponse.dayof_delivery), new MySqlParameter("@kot_gid", values.order_gid));
 
                             if (mnResult != 0)
                             {
@@ -2465,7 +2548,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured at InmbExistingCustomerDeliveryform: " + ex.ToString();
+                values.message = "Exception occured at InmbExistingCustomerDeliveryform";
                 objcmnfunctions.LogForAudit("Exception occured while updating Form Details.InmbExistingCustomerDeliveryform " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/InmbExistingCustomerDeliveryform.txt");
             }
             finally
@@ -2481,20 +2564,20 @@ namespace StoryboardAPI.Controllers
             try
             {
                 string c_code = Request.Headers.GetValues("c_code").FirstOrDefault();
-                msSQL = "select a.kot_product_gid from " + c_code + ".otl_trn_tkotdtl a left join " + c_code + ".otl_trn_tkot b on b.kot_gid=a.kot_gid where a.kot_gid='" + values.order_gid + "'";
-                dt_datatable = objdbconn.GetDataTable(msSQL);
+                msSQL = "select a.kot_product_gid from " + QuoteSchema(c_code) + ".otl_trn_tkotdtl a left join " + QuoteSchema(c_code) + ".otl_trn_tkot b on b.kot_gid=a.kot_gid where a.kot_gid=@kot_gid";
+                dt_datatable = objdbconn.GetDataTable(msSQL, new MySqlParameter("@kot_gid", values.order_gid));
                 if (dt_datatable != null && dt_datatable.Rows.Count > 0)
                 {
                     bool stock_status = true;
                     foreach (DataRow dt1 in dt_datatable.Rows)
                     {
-                        msSQL = "select product_gid from " + c_code + ".otl_trn_branch2productstock where branch_gid='" + values.branch_gid + "' and product_gid in (select product_gid from " + c_code + ".otl_trn_branch2product where branch2product_gid='" + dt1["kot_product_gid"].ToString() + "')";
-                        objODBCdatareader = objdbconn.GetDataReader(msSQL);
+                        msSQL = "select product_gid from " + QuoteSchema(c_code) + ".otl_trn_branch2productstock where branch_gid=@branch_gid and product_gid in (select product_gid from " + QuoteSchema(c_code) + ".otl_trn_branch2product where branch2product_gid=@branch2product_gid)";
+                        objODBCdatareader = objdbconn.GetDataReader(msSQL, new MySqlParameter("@branch_gid", values.branch_gid), new MySqlParameter("@branch2product_gid", dt1["kot_product_gid"].ToString()));
                         if (objODBCdatareader.Read())
                         {
                             stock_status = false;
-                            msSQL = "update " + c_code + ".otl_trn_tkotdtl set stock_status='N' where kot_product_gid='" + dt1["kot_product_gid"].ToString() + "' and kot_gid='" + values.order_gid + "'";
-                            mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                            msSQL = "update " + QuoteSchema(c_code) + ".otl_trn_tkotdtl set stock_status='N' where kot_product_gid=@kot_product_gid and kot_gid=@kot_gid";
+                            mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@kot_product_gid", dt1["kot_product_gid"].ToString()), new MySqlParameter("@kot_gid", values.order_gid));
                             if (mnResult == 0)
                             {
                                 objcmnfunctions.LogForAudit("Update failed at Inmbgetproductstatus: " + msSQL, "/WhatsAppOrders/ErrorLog/Update/Inmbgetproductstatus.txt");
@@ -2534,13 +2617,13 @@ namespace StoryboardAPI.Controllers
             try
             {
                 string c_code = Request.Headers.GetValues("c_code").FirstOrDefault();
-                msSQL = "select kot_gid from " + c_code + ".otl_trn_tkotdtl where kot_gid='" + values.order_gid + "' and stock_status ='Y' ";
-                objODBCdatareader11 = objdbconn.GetDataReader(msSQL);
+                msSQL = "select kot_gid from " + QuoteSchema(c_code) + ".otl_trn_tkotdtl where kot_gid=@kot_gid and stock_status ='Y' ";
+                objODBCdatareader11 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@kot_gid", values.order_gid));
                 if (objODBCdatareader11.Read())
                 {
-                    msSQL = "select a.kot_product_gid,b.product_gid,c.product_name from " + c_code + ".otl_trn_tkotdtl a left join " + c_code + ".otl_Trn_branch2product b on b.branch2product_gid = " +
-                    "a.kot_product_gid left join " + c_code + ".pmr_mst_tproduct c on c.product_gid = b.product_gid  where a.kot_gid = '" + values.order_gid + "' and A.stock_status = 'N'";
-                    dt_datatable = objdbconn.GetDataTable(msSQL);
+                    msSQL = "select a.kot_product_gid,b.product_gid,c.product_name from " + QuoteSchema(c_code) + ".otl_trn_tkotdtl a left join " + QuoteSchema(c_code) + ".otl_Trn_branch2product b on b.branch2product_gid = " +
+                    "a.kot_product_gid left join " + QuoteSchema(c_code) + ".pmr_mst_tproduct c on c.product_gid = b.product_gid  where a.kot_gid = @kot_gid and A.stock_status = 'N'";
+                    dt_datatable = objdbconn.GetDataTable(msSQL, new MySqlParameter("@kot_gid", values.order_gid));
                     if (dt_datatable != null)
                     {
                         if (dt_datatable.Rows.Count > 0)
@@ -2589,16 +2672,16 @@ namespace StoryboardAPI.Controllers
             try
             {
                 string c_code = Request.Headers.GetValues("c_code").FirstOrDefault();
-                msSQL = "delete from " + c_code + " .otl_trn_tkotdtl where kot_gid='" + values.order_gid + "' and stock_status ='N'";
-                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                msSQL = "delete from " + QuoteSchema(c_code) + " .otl_trn_tkotdtl where kot_gid=@kot_gid and stock_status ='N'";
+                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@kot_gid", values.order_gid));
                 if (mnResult != 0)
                 {
-                    msSQL = "select sum(product_amount) as order_total from " + c_code + " .otl_trn_tkotdtl where kot_gid = '" + values.order_gid + "'";
-                    gsobjdatareader = objdbconn.GetDataReader(msSQL);
+                    msSQL = "select sum(product_amount) as order_total from " + QuoteSchema(c_code) + " .otl_trn_tkotdtl where kot_gid = @kot_gid";
+                    gsobjdatareader = objdbconn.GetDataReader(msSQL, new MySqlParameter("@kot_gid", values.order_gid));
                     gsobjdatareader.Close();
-                    string amount = objdbconn.GetExecuteScalar(msSQL);
-                    msSQL = "update " + c_code + " .otl_trn_tkot set kot_tot_price = '" + amount + "',line_items_total = '" + amount + "' where kot_gid = '" + values.order_gid + "'";
-                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                    string amount = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", values.order_gid));
+                    msSQL = "update " + QuoteSchema(c_code) + " .otl_trn_tkot set kot_tot_price = '" + amount + "',line_items_total = '" + amount + "' where kot_gid = @kot_gid";
+                    mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@kot_gid", values.order_gid));
                     if (mnResult == 1)
                     {
                         values.status = true;

@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using System.Web;
 
 namespace StoryboardAPI.Models
@@ -21,6 +22,9 @@ namespace StoryboardAPI.Models
     public class Location2
     {
         public Coordinates coordinations { get; set; }
+        // Bird's location body names them "coordinates", as Location11 reads them; either name binds
+        [JsonProperty("coordinates")]
+        private Coordinates coordinates { set { coordinations = value; } }
         public Location1 location { get; set; }
     }
     public class Coordinates

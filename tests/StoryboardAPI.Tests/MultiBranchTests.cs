@@ -285,6 +285,59 @@ namespace StoryboardAPI.Tests
         }
 
         [Fact]
+        public void LocationMessageIsLoggedWithItsCoordinates()
+        {
+            string location = Site.NewId("cm-");
+
+            Site.Post(Wa + "InmbWhatsAppMessage", new { message = new { messageId = location, status = "delivered", sender = new { contact = new { contactId = Site.NewId("ct-") } },
+                body = new { type = "location", location = new { coordinates = new { latitude = 12.9716, longitude = 77.5946 } } } } });
+
+            Assert.Equal("location|12.9716|77.5946", Site.Scalar("select concat_ws('|',type,lat,lon) from crm_trn_twhatsappmessages where message_id='" + location + "'"));
+        }
+
+        [Fact]
+        public void NamesAndMailsWithAnApostropheAreWrittenAsGiven()
+        {
+            string participant = Site.NewId("pt-"), located = Order("HBRM0070", 280), zoned = Order(null, 200);
+            Site.Exec("insert into otl_trn_tkot (kot_gid, contact_id, contactperson_name, created_date) values ('" + Site.NewId("VSOP") + "','" + participant + "','Anne D''Souza', now() - interval 1 day)");
+            Site.Exec("update otl_trn_tkot set contactperson_name='Anne D''Souza', latitude_to='12.9784', longitude_to='77.6408' where kot_gid='" + located + "'");
+
+            var order = Site.Post(Wa + "InmbincomingOrderfromWhatsApp", Incoming(participant, Site.NewId("cm-"), new { type = "order" }, new { order = new { products = new[] { Product("OB2P0070", 1, 120) } } }));
+            var priced = Site.Post(Wa + "InmbExistingCustomerlocDeliveryform", new { order_gid = located, formResponse = new { jsonResponse = new { order_instructions = "Ring the bell, don't knock", opt_in = true } } }, Site.Shop, "DELIVERY");
+            var zone = Site.Post(Wa + "Inmbzonedeliveryform", new { order_gid = zoned, formResponse = new { jsonResponse = new { address_line1 = "100 Feet Road", pin_code = "560038", contact_email = "o'neil@demo.test", opt_in = true } } }, Site.Shop, "DELIVERY");
+
+            Assert.True((bool)order["status"]);
+            Assert.Equal("Anne D'Souza", Row((string)order["order_gid"], "contactperson_name"));
+            Assert.Equal("89|Anne D'Souza|Ring the bell, don't knock", priced["delivery_cost"] + "|" + Row(located, "contactperson_name,order_instructions"));
+            Assert.Equal("200|o'neil@demo.test", zone["message"] + "|" + Row(zoned, "contact_email"));
+        }
+
+        [Fact]
+        public void AddressesWithAHashOrAnAmpersandAreLocated()
+        {
+            string fresh = Order(null, 280), lepont = Order("HBRM0071", 200);
+
+            var porter = Site.Post(Wa + "InmbDeliveryForm", Form(fresh, "#12, 100 Feet Road", "560038"), Site.Shop, "DELIVERY");
+            var branchwise = Site.Post("INbranchwise/MB_deliveryform", Form(lepont, "Shop 4 & 5, Rajaji Salai", "600001"));
+
+            Assert.Equal("89|12.9784|#12, 100 Feet Road,560038", porter["delivery_cost"] + "|" + Row(fresh, "latitude_to,address"));
+            Assert.Equal("True|123.00|13.0905", branchwise["status"] + "|" + Row(lepont, "kot_delivery_charges,latitude_to"));
+        }
+
+        [Fact]
+        public void FailedFormsTellNoInternals()
+        {
+            string gid = Order("HBRM0071", 200);
+
+            var branchwise = Site.Post("INbranchwise/MB_deliveryform", new { order_gid = gid });
+            var form = Site.Post(Wa + "InmbDeliveryForm", new { order_gid = gid }, Site.Shop, "DELIVERY");
+
+            Assert.Equal("False|False", branchwise["status"] + "|" + form["status"]);
+            Assert.DoesNotContain("StoryboardAPI", (string)branchwise["message"]);
+            Assert.DoesNotContain("StoryboardAPI", (string)form["message"]);
+        }
+
+        [Fact]
         public void UnknownOrdersGetTheCodesOwnStatus()
         {
             var details = Site.Post(Wa + "Inmbgetlocdetails", new { order_gid = "VSOP-unknown" });
