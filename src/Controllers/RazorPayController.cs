@@ -306,6 +306,7 @@ namespace StoryboardAPI.Controllers
             try
             {
                 String branch_gid = "";
+                String payment_link = "";
                 double delivery_charges = 0;
                 String promo_flag = "";
                 double addon_charges = 0;
@@ -316,11 +317,12 @@ namespace StoryboardAPI.Controllers
                 msSQL = " select kot_tot_price from " + c_code + ".otl_trn_tkot where kot_gid='" + EscapeSql(values.order_gid) + "'";
                 double kot_tot_price = Double.Parse(objdbconn.GetExecuteScalar(msSQL) != "" ? objdbconn.GetExecuteScalar(msSQL) : "0.00");
 
-                msSQL = " select branch_gid,kot_delivery_charges, addon_charges from " + c_code + ".otl_trn_tkot where kot_gid = '" + EscapeSql(values.order_gid) + "'";
+                msSQL = " select branch_gid,kot_delivery_charges, addon_charges, payment_link from " + c_code + ".otl_trn_tkot where kot_gid = '" + EscapeSql(values.order_gid) + "'";
                 objMySqlDataReader11 = objdbconn.GetDataReader(msSQL, "", null, null, "Log");
                 if (objMySqlDataReader11.Read())
                 {
                     branch_gid = objMySqlDataReader11["branch_gid"].ToString();
+                    payment_link = objMySqlDataReader11["payment_link"].ToString();
                     delivery_charges = double.Parse(objMySqlDataReader11["kot_delivery_charges"].ToString());
                     addon_charges = double.Parse(objMySqlDataReader11["addon_charges"].ToString());
                 }
@@ -329,7 +331,7 @@ namespace StoryboardAPI.Controllers
                 msSQL = " select promo_flag from " + c_code + " .hrm_mst_tbranch " +
                " where branch_gid = '" + branch_gid + "' ";
                 promo_flag = objdbconn.GetExecuteScalar(msSQL);
-                if (promo_flag == "Y")
+                if (promo_flag == "Y" && payment_link == "")
                 {
                     checkpromocode(values.order_gid, c_code);
                 }
@@ -347,7 +349,11 @@ namespace StoryboardAPI.Controllers
 
                 if (discount != 0)
                 {
-                    kot_tot_price -= discount;
+                    // an order that has had a link keeps its discounted total (updatePaymentLink): the discount is taken once
+                    if (payment_link == "")
+                    {
+                        kot_tot_price -= discount;
+                    }
                     values.discount_amount = discount.ToString();
                 }
 
@@ -411,7 +417,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured: " + ex.ToString();
+                values.message = "Exception occured while generating payment link";
                 objcmnfunctions.LogForAudit("Exception occured while updating payment status: " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/CancelOrder.txt");
             }
             return Request.CreateResponse(HttpStatusCode.OK, values);
@@ -423,6 +429,7 @@ namespace StoryboardAPI.Controllers
             try
             {
                 String branch_gid = "";
+                String payment_link = "";
                 double delivery_charges = 0;
                 String no_delivery_charge_value = "";
                 String promo_flag = "";
@@ -438,11 +445,12 @@ namespace StoryboardAPI.Controllers
                 msSQL = " select kot_tot_price from " + c_code + ".otl_trn_tkot where kot_gid='" + EscapeSql(values.order_gid) + "'";
                 double kot_tot_price = Double.Parse(objdbconn.GetExecuteScalar(msSQL) != "" ? objdbconn.GetExecuteScalar(msSQL) : "0.00");
 
-                msSQL = " select branch_gid,kot_delivery_charges,line_items_total, addon_charges, order_type from " + c_code + ".otl_trn_tkot where kot_gid = '" + EscapeSql(values.order_gid) + "'";
+                msSQL = " select branch_gid,kot_delivery_charges,line_items_total, addon_charges, order_type, payment_link from " + c_code + ".otl_trn_tkot where kot_gid = '" + EscapeSql(values.order_gid) + "'";
                 objMySqlDataReader11 = objdbconn.GetDataReader(msSQL, "", null, null, "Log");
                 if (objMySqlDataReader11.Read())
                 {
                     branch_gid = objMySqlDataReader11["branch_gid"].ToString();
+                    payment_link = objMySqlDataReader11["payment_link"].ToString();
                     order_type = objMySqlDataReader11["order_type"].ToString();
                     delivery_charges = double.Parse(objMySqlDataReader11["kot_delivery_charges"].ToString());
                     addon_charges = double.Parse(objMySqlDataReader11["addon_charges"].ToString());
@@ -462,7 +470,7 @@ namespace StoryboardAPI.Controllers
                    
                 }
                 objMySqlDataReader11.Close();
-                if (promo_flag == "Y")
+                if (promo_flag == "Y" && payment_link == "")
                 {
                     checkpromocode(values.order_gid, c_code);
                 }
@@ -480,7 +488,11 @@ namespace StoryboardAPI.Controllers
 
                 if (discount != 0)
                 {
-                    kot_tot_price -= discount;
+                    // an order that has had a link keeps its discounted total (updatePaymentLink): the discount is taken once
+                    if (payment_link == "")
+                    {
+                        kot_tot_price -= discount;
+                    }
                     values.discount_amount = discount.ToString();
                 }
 
@@ -598,7 +610,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured: " + ex.ToString();
+                values.message = "Exception occured while generating payment link";
                 objcmnfunctions.LogForAudit("Exception occured while updating payment status: " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/CancelOrder.txt");
             }
             return Request.CreateResponse(HttpStatusCode.OK, values);
@@ -610,6 +622,7 @@ namespace StoryboardAPI.Controllers
             try
             {
                 String branch_gid = "";
+                String payment_link = "";
                 String order_type = "";
                 double delivery_charges = 0;
                 String promo_flag = "";
@@ -622,11 +635,12 @@ namespace StoryboardAPI.Controllers
                 msSQL = " select kot_tot_price from " + c_code + ".otl_trn_tkot where kot_gid='" + EscapeSql(values.order_gid) + "'";
                 double kot_tot_price = Double.Parse(objdbconn.GetExecuteScalar(msSQL)!=""? objdbconn.GetExecuteScalar(msSQL) :"0.00");
 
-                msSQL = " select branch_gid,kot_delivery_charges, order_type,addon_charges from " + c_code + ".otl_trn_tkot where kot_gid = '" + EscapeSql(values.order_gid) + "'";
+                msSQL = " select branch_gid,kot_delivery_charges, order_type,addon_charges, payment_link from " + c_code + ".otl_trn_tkot where kot_gid = '" + EscapeSql(values.order_gid) + "'";
                 objMySqlDataReader11 = objdbconn.GetDataReader(msSQL, "", null, null, "Log");
                 if (objMySqlDataReader11.Read())
                 {
                     branch_gid = objMySqlDataReader11["branch_gid"].ToString();
+                    payment_link = objMySqlDataReader11["payment_link"].ToString();
                     order_type = objMySqlDataReader11["order_type"].ToString();
                     delivery_charges = double.Parse(objMySqlDataReader11["kot_delivery_charges"].ToString());
                     service_charges = double.Parse(objMySqlDataReader11["addon_charges"].ToString());
@@ -636,7 +650,7 @@ namespace StoryboardAPI.Controllers
                  msSQL = " select promo_flag from " + c_code + " .hrm_mst_tbranch " +
                 " where branch_gid = '" + branch_gid + "' ";
                  promo_flag = objdbconn.GetExecuteScalar(msSQL);
-                if (promo_flag == "Y")
+                if (promo_flag == "Y" && payment_link == "")
                 {
                 checkpromocode(values.order_gid, c_code);
                 }
@@ -654,7 +668,11 @@ namespace StoryboardAPI.Controllers
 
                 if(discount != 0)
                 {
-                    kot_tot_price -= discount;
+                    // an order that has had a link keeps its discounted total (updatePaymentLink): the discount is taken once
+                    if (payment_link == "")
+                    {
+                        kot_tot_price -= discount;
+                    }
                     values.discount_amount = discount.ToString();
                 }
 
@@ -696,6 +714,14 @@ namespace StoryboardAPI.Controllers
                                 + "\"amount\":" + (service_charges * 100) + ","
                                 + " \"currency\":\"INR\"} ]}},\"notify\": {\"sms\": true, \"email\": true}}";
                 }
+                else
+                {
+                    // no delivery, so none of the delivery charge (and its service share) to pass on
+                    json = "{\"accept_partial\": false,\"amount\": " + (kot_tot_price * 100)
+                                + ",\"currency\": \"INR\",\"reference_id\": \"" + reference_id + "\","
+                                + "\"reminder_enable\": false,\"callback_url\": \"" + ConfigurationManager.AppSettings["paymentredirect_URL"].ToString() + values.order_gid + "&v2=" + c_code + "\","
+                                + "\"callback_method\": \"get\", \"notify\": {\"sms\": true, \"email\": true}}";
+                }
                
                 
                 request.AddParameter("application/json", json, ParameterType.RequestBody);
@@ -731,7 +757,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured: " + ex.ToString();
+                values.message = "Exception occured while generating payment link";
                 objcmnfunctions.LogForAudit("Exception occured while updating payment status: " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/CancelOrder.txt");
             }
             return Request.CreateResponse(HttpStatusCode.OK, values);
@@ -743,6 +769,7 @@ namespace StoryboardAPI.Controllers
             try
             {
                 String branch_gid = "";
+                String payment_link = "";
                 String order_type = "";
                 double delivery_charges = 0;
                 String promo_flag = "";
@@ -755,11 +782,12 @@ namespace StoryboardAPI.Controllers
                 msSQL = " select kot_tot_price from " + c_code + ".otl_trn_tkot where kot_gid='" + EscapeSql(values.order_gid) + "'";
                 double kot_tot_price = Double.Parse(objdbconn.GetExecuteScalar(msSQL) != "" ? objdbconn.GetExecuteScalar(msSQL) : "0.00");
 
-                msSQL = " select branch_gid,kot_delivery_charges, order_type,addon_charges from " + c_code + ".otl_trn_tkot where kot_gid = '" + EscapeSql(values.order_gid) + "'";
+                msSQL = " select branch_gid,kot_delivery_charges, order_type,addon_charges, payment_link from " + c_code + ".otl_trn_tkot where kot_gid = '" + EscapeSql(values.order_gid) + "'";
                 objMySqlDataReader11 = objdbconn.GetDataReader(msSQL, "", null, null, "Log");
                 if (objMySqlDataReader11.Read())
                 {
                     branch_gid = objMySqlDataReader11["branch_gid"].ToString();
+                    payment_link = objMySqlDataReader11["payment_link"].ToString();
                     order_type = objMySqlDataReader11["order_type"].ToString();
                     delivery_charges = double.Parse(objMySqlDataReader11["kot_delivery_charges"].ToString());
                     service_charges = double.Parse(objMySqlDataReader11["addon_charges"].ToString());
@@ -769,7 +797,7 @@ namespace StoryboardAPI.Controllers
                 msSQL = " select promo_flag from " + c_code + " .hrm_mst_tbranch " +
                " where branch_gid = '" + branch_gid + "' ";
                 promo_flag = objdbconn.GetExecuteScalar(msSQL);
-                if (promo_flag == "Y")
+                if (promo_flag == "Y" && payment_link == "")
                 {
                     checkpromocode(values.order_gid, c_code);
                 }
@@ -787,7 +815,11 @@ namespace StoryboardAPI.Controllers
 
                 if (discount != 0)
                 {
-                    kot_tot_price -= discount;
+                    // an order that has had a link keeps its discounted total (updatePaymentLink): the discount is taken once
+                    if (payment_link == "")
+                    {
+                        kot_tot_price -= discount;
+                    }
                     values.discount_amount = discount.ToString();
                 }
 
@@ -829,6 +861,18 @@ namespace StoryboardAPI.Controllers
                                 + "\"amount\":" + ((delivery_charges - service_charges) * 100) + ","
                                 + "\"currency\":\"INR\"} ]}},\"notify\": {\"sms\": true, \"email\": true}}";
                 }
+                else
+                {
+                    // no delivery: the restaurant's share alone
+                    json = "{\"accept_partial\": false,\"amount\": " + (kot_tot_price * 100)
+                                + ",\"currency\": \"INR\",\"reference_id\": \"" + reference_id + "\","
+                                + "\"reminder_enable\": false,\"callback_url\": \"" + ConfigurationManager.AppSettings["paymentredirect_URL"].ToString()
+                                + values.order_gid + "&v2=" + c_code + "\","
+                                + "\"callback_method\": \"get\", \"options\":{\"order\":{\"transfers\":["
+                                + "{\"account\":\"" + service_restaurant + "\","
+                                + "\"amount\":" + ((kot_tot_price - delivery_charges) * 100) + ","
+                                + " \"currency\":\"INR\"} ]}},\"notify\": {\"sms\": true, \"email\": true}}";
+                }
 
                 request.AddParameter("application/json", json, ParameterType.RequestBody);
 
@@ -863,7 +907,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured: " + ex.ToString();
+                values.message = "Exception occured while generating payment link";
                 objcmnfunctions.LogForAudit("Exception occured while updating payment status: " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/CancelOrder.txt");
             }
             return Request.CreateResponse(HttpStatusCode.OK, values);

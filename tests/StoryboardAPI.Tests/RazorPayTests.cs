@@ -109,5 +109,51 @@ namespace StoryboardAPI.Tests
             Assert.False((bool)answer["status"]);
             Assert.Contains("Order values is 0", (string)answer["message"]);
         }
+
+        [Fact]
+        public void ASecondLinkForAPromoOrderAsksForTheSameDiscountedTotal()
+        {
+            string gid = Order("HBRM0001", "DELIVERY", 550, 500, 50);
+
+            var first = Site.Post("RazorPay/splitpaymentlinkrp", new { order_gid = gid });
+            string link = Site.ScalarWhen("select ifnull(payment_link,'') from otl_trn_tkot where kot_gid='" + gid + "'", v => v != "");
+            var second = Site.Post("RazorPay/splitpaymentlinkrp", new { order_gid = gid });
+
+            Assert.Equal("500 50", first["kot_total_price"] + " " + first["discount_amount"]);
+            Assert.Equal("500 50", second["kot_total_price"] + " " + second["discount_amount"]);
+            Assert.Equal(50000, (double)LinkRequest(gid)["amount"]);
+            Site.ScalarWhen("select payment_link from otl_trn_tkot where kot_gid='" + gid + "'", v => v != link);
+            Assert.Equal("500.00 50.00", Site.Scalar("select concat(kot_tot_price, ' ', discount_amount) from otl_trn_tkot where kot_gid='" + gid + "'"));
+        }
+
+        [Fact]
+        public void MultiSplitLinksOfAPickUpOrderPassOnNoDeliveryCharge()
+        {
+            string multi = Order("HBRM0002", "PICK UP", 300, 300, 0);
+            string primaryMulti = Order("HBRM0002", "PICK UP", 300, 300, 0);
+
+            var multiAnswer = Site.Post("RazorPay/Multisplitpaymentlinkrp", new { order_gid = multi });
+            var primaryMultiAnswer = Site.Post("RazorPay/PrimaryMultisplitpaymentlinkrp", new { order_gid = primaryMulti });
+
+            Assert.True((bool)multiAnswer["status"], (string)multiAnswer["message"]);
+            Assert.True((bool)primaryMultiAnswer["status"], (string)primaryMultiAnswer["message"]);
+            Assert.Equal(30000, (double)LinkRequest(multi)["amount"]);
+            Assert.Null(LinkRequest(multi)["options"]);
+            Assert.Single(LinkRequest(primaryMulti)["options"]["order"]["transfers"]);
+            Assert.Equal(new[] { 30000.0 }, Transfers(LinkRequest(primaryMulti), "acc_RST0002"));   // the restaurant's share
+        }
+
+        [Fact]
+        public void ALinkThatFailsTellsNoExceptionText()
+        {
+            string branch = Site.NewId("HB");
+            Site.Exec("insert into hrm_mst_tbranch (branch_gid, branch_name, payment_gateway, key1, key2, addon1) values ('" + branch + "','No addon rate','RAZORPAY','rzp_test_x','x_secret','')");
+            string gid = Order(branch, "PICK UP", 300, 300, 0);
+
+            var answer = Site.Post("RazorPay/Primarysplitpaymentlinkrp", new { order_gid = gid });
+
+            Assert.False((bool)answer["status"]);
+            Assert.Equal("Exception occured while generating payment link", (string)answer["message"]);
+        }
     }
 }
