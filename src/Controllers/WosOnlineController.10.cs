@@ -546,6 +546,13 @@ namespace StoryboardAPI.Controllers
                 string commondb = ConfigurationManager.AppSettings["commondb"].ToString();
 
 
+                // the shop's prefix names its own folder: one segment, so the files stay inside detawo/KYC
+                if (c_code == null || c_code.IndexOfAny(new char[] { '/', '\\' }) >= 0 || c_code.Trim('.') == "")
+                {
+                    objresult.status = false;
+                    objresult.message = "Invalid company code";
+                    return Request.CreateResponse(HttpStatusCode.OK, objresult);
+                }
                 
 
                

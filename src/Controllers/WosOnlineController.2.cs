@@ -42,6 +42,7 @@ namespace StoryboardAPI.Controllers
                 double primary_amount = 0;
                 double Secondary_amount = 0;
                 double addon_charges = 0;
+                string payment_link = "";
                 string c_code = values.c_code;
                 msSQL = "select count(*) from information_schema.schemata where schema_name = '" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(c_code ?? "") + "'";
                 string schema_count = objdbconn.GetExecuteScalar(msSQL, "", null, null, "Log");
@@ -53,7 +54,7 @@ namespace StoryboardAPI.Controllers
                 string order_gid = values.order_gid == null ? "" : MySql.Data.MySqlClient.MySqlHelper.EscapeString(values.order_gid);
                 msSQL = "select kot_tot_price from " + c_code + ".otl_trn_tkot where kot_gid = '" + order_gid + "'";
                 double amount = double.Parse(objdbconn.GetExecuteScalar(msSQL, "", null, null, "Log") != "" ? objdbconn.GetExecuteScalar(msSQL, "", null, null, "Log") : "0.00");
-                msSQL = "select branch_gid,customer_phone,kot_delivery_charges,addon_charges,order_type from " + c_code + ".otl_trn_tkot where kot_gid = '" + order_gid + "'";
+                msSQL = "select branch_gid,customer_phone,kot_delivery_charges,addon_charges,order_type,payment_link from " + c_code + ".otl_trn_tkot where kot_gid = '" + order_gid + "'";
                 objODBCdatareader1 = objdbconn.GetDataReader(msSQL, "", null, null, "Log");
                 if (objODBCdatareader1.Read())
                 {
@@ -62,6 +63,7 @@ namespace StoryboardAPI.Controllers
                     delivery_charges = double.Parse(objODBCdatareader1["kot_delivery_charges"].ToString());
                     addon_charges = double.Parse(objODBCdatareader1["addon_charges"].ToString());
                     customer_phone = objODBCdatareader1["customer_phone"].ToString();
+                    payment_link = objODBCdatareader1["payment_link"].ToString();
                 }
                 objODBCdatareader1.Close();
                 msSQL = "select promo_flag,addon1,gateway_variation,addon2,additional_charges,charges_amount,charges_amount_flag from " + c_code + " .hrm_mst_tbranch where branch_gid = '" + branch_gid + "' ";
@@ -89,7 +91,11 @@ namespace StoryboardAPI.Controllers
                 {
                     if (discount_amount != 0)
                     {
-                        amount = amount - discount_amount;
+                        // an order that has had a link keeps the total it was made for (sendPaymentLink): the discount is taken once
+                        if (payment_link == "")
+                        {
+                            amount = amount - discount_amount;
+                        }
                         values.discount_amount = discount_amount.ToString();
                     }
                     onlineorderpaymentgateway license_response = onlineorderpaymentgateway(c_code, branch_gid);
@@ -106,7 +112,7 @@ namespace StoryboardAPI.Controllers
                         DateTimeOffset currentTime = DateTimeOffset.Now;
                         DateTimeOffset futureTime = currentTime.AddMinutes(31);
                         expiresAt = futureTime.ToUnixTimeSeconds().ToString();
-                        if (additional_charges == "Y")
+                        if (additional_charges == "Y" && payment_link == "")
                         {
                             amount = amount + addon_charges;
                         }
@@ -119,8 +125,8 @@ namespace StoryboardAPI.Controllers
                                 {
                                     double main_price1;
                                     main_price1 = Math.Round(amount * primary_amount, 2) + Secondary_amount;
-                                    int main = (int)((main_price1) * 100);
-                                    int stripe_amount= (int)((amount) * 100);
+                                    int main = (int)Math.Round((main_price1) * 100);
+                                    int stripe_amount= (int)Math.Round((amount) * 100);
                                     request.AddParameter("line_items[0][price_data][currency]", values.currency_code);
                                     request.AddParameter("line_items[0][price_data][product_data][name]", ConfigurationManager.AppSettings["stripe_final_value"].ToString());
                                     request.AddParameter("line_items[0][price_data][unit_amount]", stripe_amount);
@@ -133,8 +139,8 @@ namespace StoryboardAPI.Controllers
                                     {
                                         double main_price1;
                                         main_price1 = Math.Round(amount * primary_amount, 2) + Secondary_amount;
-                                        int main = (int)((main_price1 + addon_charges) * 100);
-                                        int stripe_amount = (int)((amount) * 100);
+                                        int main = (int)Math.Round((main_price1 + addon_charges) * 100);
+                                        int stripe_amount = (int)Math.Round((amount) * 100);
                                         request.AddParameter("line_items[0][price_data][currency]", values.currency_code);
                                         request.AddParameter("line_items[0][price_data][product_data][name]", ConfigurationManager.AppSettings["stripe_final_value"].ToString());
                                         request.AddParameter("line_items[0][price_data][unit_amount]", stripe_amount);
@@ -148,8 +154,8 @@ namespace StoryboardAPI.Controllers
                                     {
                                         double main_price1;
                                         main_price1 = Math.Round(amount * primary_amount, 2) + Secondary_amount;
-                                        int main = (int)((main_price1 + addon_charges + delivery_charges) * 100);
-                                        int stripe_amount = (int)((amount) * 100);
+                                        int main = (int)Math.Round((main_price1 + addon_charges + delivery_charges) * 100);
+                                        int stripe_amount = (int)Math.Round((amount) * 100);
                                         request.AddParameter("line_items[0][price_data][currency]", values.currency_code);
                                         request.AddParameter("line_items[0][price_data][product_data][name]", ConfigurationManager.AppSettings["stripe_final_value"].ToString());
                                         request.AddParameter("line_items[0][price_data][unit_amount]", stripe_amount);
@@ -164,7 +170,7 @@ namespace StoryboardAPI.Controllers
                                 break;
                             case "base":
                                 {
-                                    int stripe_amount = (int)((amount) * 100);
+                                    int stripe_amount = (int)Math.Round((amount) * 100);
                                     request.AddParameter("line_items[0][price_data][currency]", values.currency_code);
                                     request.AddParameter("line_items[0][price_data][product_data][name]", ConfigurationManager.AppSettings["stripe_final_value"].ToString());
                                     request.AddParameter("line_items[0][price_data][unit_amount]", (int)(stripe_amount));
@@ -177,7 +183,7 @@ namespace StoryboardAPI.Controllers
                                 if (order_type == "DINE-IN")
                                 {
                                     {
-                                        int stripe_amount = (int)((amount) * 100);
+                                        int stripe_amount = (int)Math.Round((amount) * 100);
                                         request.AddParameter("line_items[0][price_data][currency]", values.currency_code);
                                         request.AddParameter("line_items[0][price_data][product_data][name]", ConfigurationManager.AppSettings["stripe_final_value"].ToString());
                                         request.AddParameter("line_items[0][price_data][unit_amount]", (int)(stripe_amount));
@@ -187,8 +193,8 @@ namespace StoryboardAPI.Controllers
                                 else if (order_type == "PICK UP")
                                 {
                                     {
-                                        int stripe_amount = (int)((addon_charges) * 100);
-                                        int Stripe_value = (int)((amount) * 100);
+                                        int stripe_amount = (int)Math.Round((addon_charges) * 100);
+                                        int Stripe_value = (int)Math.Round((amount) * 100);
                                         request.AddParameter("line_items[0][price_data][currency]", values.currency_code);
                                         request.AddParameter("line_items[0][price_data][product_data][name]", ConfigurationManager.AppSettings["stripe_final_value"].ToString());
                                         request.AddParameter("line_items[0][price_data][unit_amount]", Stripe_value);
@@ -200,8 +206,8 @@ namespace StoryboardAPI.Controllers
                                 else if (order_type == "DELIVERY")
                                 {
                                     {
-                                        int stripe_amount = (int)((addon_charges + delivery_charges) * 100);
-                                        int Stripe_value = (int)((amount) * 100);
+                                        int stripe_amount = (int)Math.Round((addon_charges + delivery_charges) * 100);
+                                        int Stripe_value = (int)Math.Round((amount) * 100);
                                         request.AddParameter("line_items[0][price_data][currency]", values.currency_code);
                                         request.AddParameter("line_items[0][price_data][product_data][name]", ConfigurationManager.AppSettings["stripe_final_value"].ToString());
                                         request.AddParameter("line_items[0][price_data][unit_amount]", Stripe_value);
@@ -225,8 +231,8 @@ namespace StoryboardAPI.Controllers
                                 {
                                     double main_price1;
                                     main_price1 = Math.Round(amount * primary_amount, 2) + Secondary_amount;
-                                    int main = (int)((main_price1) * 100);
-                                    int stripe_amount = (int)((amount) * 100);
+                                    int main = (int)Math.Round((main_price1) * 100);
+                                    int stripe_amount = (int)Math.Round((amount) * 100);
                                     request.AddParameter("line_items[0][price_data][currency]", values.currency_code);
                                     request.AddParameter("line_items[0][price_data][product_data][name]", ConfigurationManager.AppSettings["stripe_final_value"].ToString());
                                     request.AddParameter("line_items[0][price_data][unit_amount]", (int)(stripe_amount));
@@ -239,8 +245,8 @@ namespace StoryboardAPI.Controllers
                                     {
                                         double main_price1;
                                         main_price1 = Math.Round(amount * primary_amount, 2) + Secondary_amount;
-                                        int main = (int)((main_price1 + addon_charges) * 100);
-                                        int stripe_amount = (int)((amount) * 100);
+                                        int main = (int)Math.Round((main_price1 + addon_charges) * 100);
+                                        int stripe_amount = (int)Math.Round((amount) * 100);
                                         request.AddParameter("line_items[0][price_data][currency]", values.currency_code);
                                         request.AddParameter("line_items[0][price_data][product_data][name]", ConfigurationManager.AppSettings["stripe_final_value"].ToString());
                                         request.AddParameter("line_items[0][price_data][unit_amount]", (int)(stripe_amount));
@@ -254,8 +260,8 @@ namespace StoryboardAPI.Controllers
                                     {
                                         double main_price1;
                                         main_price1 = Math.Round(amount * primary_amount, 2) + Secondary_amount;
-                                        int main = (int)((main_price1 + addon_charges) * 100);
-                                        int stripe_amount = (int)((amount) * 100);
+                                        int main = (int)Math.Round((main_price1 + addon_charges) * 100);
+                                        int stripe_amount = (int)Math.Round((amount) * 100);
                                         request.AddParameter("line_items[0][price_data][currency]", values.currency_code);
                                         request.AddParameter("line_items[0][price_data][product_data][name]", ConfigurationManager.AppSettings["stripe_final_value"].ToString());
                                         request.AddParameter("line_items[0][price_data][unit_amount]", (int)(stripe_amount));
@@ -994,8 +1000,15 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception e)
             {
-                values.message = "Exception occured: " + e.ToString();
+                values.message = "Exception occured while generating payment link";
                 objcmnfunctions.LogForAudit("Exception occured while updating payment status: " + e.ToString(), "/WhatsAppOrders/ErrorLog/Update/CancelOrder.txt");
+            }
+            finally
+            {
+                if (objODBCdatareader1 != null)
+                {
+                    objODBCdatareader1.Close();
+                }
             }
             return Request.CreateResponse(HttpStatusCode.OK, values);
         }

@@ -278,5 +278,50 @@ namespace StoryboardAPI.Tests
             var text = (string)JObject.Parse(Site.Sent("/messages", "\"+919800000021\"", orderId))["body"]["text"]["text"];
             Assert.Contains("2 Masala Dosa\n1 Filter Coffee", text);
         }
+
+        [Fact]
+        public void StripeCheckoutOfAPickUpOrderAsksForWholePence()
+        {
+            string branch = Site.NewId("HB");
+            Site.Exec("create temporary table b select * from hrm_mst_tbranch where branch_gid='" + Branch + "'; update b set branch_gid='" + branch + "', payment_gateway='STRIPE', key1='sk_test_demo';"
+                + "insert into hrm_mst_tbranch select * from b; drop temporary table b; insert into otl_trn_paymentlinkaccounts (account_id, branch_gid, acc_type) values ('acct_" + branch + "','" + branch + "','ALL');"
+                + "insert into otl_trn_tkot (kot_gid, branch_gid, order_type, kot_tot_price, kot_delivery_charges, customer_phone) values ('" + branch + "','" + branch + "','PICK UP',160.70,0,'" + Phone() + "')");
+
+            Site.Post("WosOnline/OOPrimarysplitpaymentlinkrp", new { c_code = Site.Shop, order_gid = branch, currency_code = "GBP" });
+
+            string sent = Uri.UnescapeDataString(Site.Sent("/stripe/v1/checkout/sessions", "v1%3D" + branch + "%26"));
+            Assert.Contains("[unit_amount]=16070&", sent);
+            Assert.Contains("[transfer_data][amount]=804&", sent);   // round(160.70 * 0.05, 2)
+        }
+
+        [Fact]
+        public void ASecondLinkForADiscountedOnlineOrderAsksForTheSameTotal()
+        {
+            string phone = Phone();
+            string gid = (string)Order(phone, "600040")["order_gid"];
+            Site.Exec("update otl_trn_tkot set promo_code='DELIVERY', discount_amount=20 where kot_gid='" + gid + "'");
+
+            var first = Site.Post("WosOnline/OOPrimarysplitpaymentlinkrp", new { c_code = Site.Shop, order_gid = gid, currency_code = "INR" });
+            string link = Site.ScalarWhen("select ifnull(payment_link,'') from otl_trn_tkot where kot_gid='" + gid + "'", v => v != "");
+            var second = Site.Post("WosOnline/OOPrimarysplitpaymentlinkrp", new { c_code = Site.Shop, order_gid = gid, currency_code = "INR" });
+
+            Assert.Equal("225.5 225.5", first["kot_total_price"] + " " + second["kot_total_price"]);   // 245.50 less the discount 20, once
+            Assert.Equal(22550, (double)JObject.Parse((string)Site.Received("/razorpay/v1/payment_links").Last(r => ((string)r["body"]).Contains(gid))["body"])["amount"]);
+            Assert.Equal("225.50", Site.ScalarWhen("select kot_tot_price from otl_trn_tkot where kot_gid='" + gid + "' and payment_link<>'" + link + "'", v => v != ""));
+        }
+
+        [Fact]
+        public void ALinkThatFailsTellsNoExceptionText()
+        {
+            string branch = Site.NewId("HB");
+            Site.Exec("create temporary table b select * from hrm_mst_tbranch where branch_gid='" + Branch + "'; update b set branch_gid='" + branch + "', addon1='';"
+                + "insert into hrm_mst_tbranch select * from b; drop temporary table b;"
+                + "insert into otl_trn_tkot (kot_gid, branch_gid, order_type, kot_tot_price, kot_delivery_charges, customer_phone) values ('" + branch + "','" + branch + "','DELIVERY',300,50,'" + Phone() + "')");
+
+            var answer = Site.Post("WosOnline/OOPrimarysplitpaymentlinkrp", new { c_code = Site.Shop, order_gid = branch, currency_code = "INR" });
+
+            Assert.False((bool)answer["status"]);
+            Assert.Equal("Exception occured while generating payment link", (string)answer["message"]);
+        }
     }
 }
