@@ -190,7 +190,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured: " + ex.ToString();
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while updating Form Details. " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/metaForms.txt");
             }
             finally
@@ -413,7 +413,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured: " + ex.ToString();
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while updating Form Details. " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/metaForms.txt");
             }
             finally
@@ -627,7 +627,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured: " + ex.ToString();
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while updating Form Details. " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/metaForms.txt");
             }
             finally

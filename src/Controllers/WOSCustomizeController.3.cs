@@ -187,7 +187,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception exception)
             {
-                values.message = "Exception occured: " + exception.ToString();
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while updating Form Details. " + exception.ToString(), "/WhatsAppOrders/ErrorLog/Update/metaForms.txt");
             }
             finally
@@ -355,7 +355,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception exception)
             {
-                values.message = "Exception occured: " + exception.ToString();
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while updating Form Details. " + exception.ToString(), "/WhatsAppOrders/ErrorLog/Update/metaForms.txt");
             }
             finally
@@ -421,7 +421,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception exception)
             {
-                values.message = "Exception occured: " + exception.ToString();
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while updating Form Details. " + exception.ToString(), "/WhatsAppOrders/ErrorLog/Update/metaForms.txt");
             }
             finally
@@ -506,7 +506,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception exception)
             {
-                values.message = "Exception occured: " + exception.ToString();
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while updating Form Details. " + exception.ToString(), "/WhatsAppOrders/ErrorLog/Update/metaForms.txt");
             }
             finally
@@ -560,7 +560,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception exception)
             {
-                values.message = "Exception occured: " + exception.ToString();
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while checking B2B Customer: " + exception.ToString(), "/WhatsAppOrders/ErrorLog/Update/CancelOrder.txt");
             }
             finally

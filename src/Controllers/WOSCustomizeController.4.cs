@@ -191,6 +191,11 @@ namespace StoryboardAPI.Controllers
                     objODBCdatareader.Close();
 
                 }
+                else if (!string.IsNullOrEmpty(values.order_id))
+                {
+                    values.api_message = "202";
+                    values.status = false;
+                }
                 else
                 {
                     objODBCdatareader.Close();
@@ -288,19 +293,19 @@ namespace StoryboardAPI.Controllers
                     {
                         // Assign query results to variables
                         branch_gid = sendconfirmationreader["branch_gid"].ToString();
-                        order_number = sendconfirmationreader["order_id"].ToString();
+                        order_number = HttpUtility.JavaScriptStringEncode(sendconfirmationreader["order_id"].ToString());
                         kot_totprice = sendconfirmationreader["kot_tot_price"].ToString();
-                        customer_num = sendconfirmationreader["customer_phone"].ToString();
+                        customer_num = HttpUtility.JavaScriptStringEncode(sendconfirmationreader["customer_phone"].ToString());
                         manager_message = sendconfirmationreader["manager_message"].ToString();
                         payment_link = sendconfirmationreader["payment_link"].ToString();
                         order_type = sendconfirmationreader["order_type"].ToString();
-                        contactperson_name = sendconfirmationreader["contactperson_name"].ToString();
-                        address = sendconfirmationreader["address"].ToString();                       
-                        emailaddress = sendconfirmationreader["contact_email"].ToString();
-                        dayof_delivery = sendconfirmationreader["dayof_delivery"].ToString();
-                        created_date = sendconfirmationreader["created_date"].ToString();
+                        contactperson_name = HttpUtility.JavaScriptStringEncode(sendconfirmationreader["contactperson_name"].ToString());
+                        address = HttpUtility.JavaScriptStringEncode(sendconfirmationreader["address"].ToString());                       
+                        emailaddress = HttpUtility.JavaScriptStringEncode(sendconfirmationreader["contact_email"].ToString());
+                        dayof_delivery = HttpUtility.JavaScriptStringEncode(sendconfirmationreader["dayof_delivery"].ToString());
+                        created_date = HttpUtility.JavaScriptStringEncode(sendconfirmationreader["created_date"].ToString());
                         owner_message = sendconfirmationreader["owner_message"].ToString();
-                        general_details = sendconfirmationreader["general_details"].ToString();
+                        general_details = HttpUtility.JavaScriptStringEncode(sendconfirmationreader["general_details"].ToString());
                         // Query to get product details for the given order_gid
                         msSQL = "select c.product_gid,a.product_quantity, case when c.product_gid is not null then c.product_name else (select product_name from " + SchemaName(c_code) + ".pmr_mst_tproduct a left join " + SchemaName(c_code) + ".otl_trn_branch2product b on a.product_gid = b.product_gid where b.branch2product_gid = a.kot_product_gid) end as product_name from " + SchemaName(c_code) + ".otl_trn_tkotdtl a left join " + SchemaName(c_code) + ".otl_trn_branch2product b on a.kot_product_gid = b.branch2product_gid left join " + SchemaName(c_code) + ".pmr_mst_tproduct c on c.product_gid = a.kot_product_gid where a.kot_gid = '" + MySqlHelper.EscapeString(order_gid ?? "") + "'";
 
@@ -313,7 +318,7 @@ namespace StoryboardAPI.Controllers
                             {
                                 foreach (DataRow dt_row in dt_datatable.Rows)
                                 {
-                                    product_name = product_name + dt_row["product_quantity"].ToString() + " " + dt_row["product_name"].ToString() + "\\n";
+                                    product_name = product_name + dt_row["product_quantity"].ToString() + " " + HttpUtility.JavaScriptStringEncode(dt_row["product_name"].ToString()) + "\\n";
                                 }
                             }
                         }
@@ -339,7 +344,7 @@ namespace StoryboardAPI.Controllers
                         else if (order_type == "DINE-IN")
                         {
                             msSQL = "select table_number from " + SchemaName(c_code) + " .otl_trn_tkot where kot_gid = '" + MySqlHelper.EscapeString(order_gid ?? "") + "'";
-                            string tablemessage = objdbconn.GetExecuteScalar(msSQL, "", null, null, "Log");
+                            string tablemessage = HttpUtility.JavaScriptStringEncode(objdbconn.GetExecuteScalar(msSQL, "", null, null, "Log"));
 
                                 order_message = ("*Order* *Details*\\n\\nPlease find below the order details\\n\\nOrder No:*" + order_number  + "*\\nOrder Type:*" + order_type + "*\\nCustomer No:*" + customer_num + "*\\nTable No:*" + tablemessage + "*\\n\\n" + product_name + "\"");
                            
@@ -417,7 +422,7 @@ namespace StoryboardAPI.Controllers
                             order_message = order_message.Substring(0, 4093) + "...";
                         }
                         // using RestContent type:json
-                        body = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + manager_number + "\"}]},\"body\":{\"type\":\"text\",\"text\":{\"text\":\"" + order_message + "\"}}}";
+                        body = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + HttpUtility.JavaScriptStringEncode(manager_number) + "\"}]},\"body\":{\"type\":\"text\",\"text\":{\"text\":\"" + order_message + "\"}}}";
 
                         // Retrieve WhatsApp credentials
                         var whatsAppCredentials = whatsappcredentials(c_code, branch_gid);
@@ -485,7 +490,7 @@ namespace StoryboardAPI.Controllers
                 if (objODBCdatareader.Read())
                 {
                     // POST customer - Invoice send message
-                    var body = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + objODBCdatareader["customer_contactnumber"].ToString() + "\",\"identifierKey\":\"phonenumber\"}]},\"template\":{\"projectId\":\"" + values.project_id + "\",\"version\":\"" + values.version_id + "\",\"locale\":\"en\",\"parameters\":[{\"type\":\"string\",\"key\":\"pdf_url\",\"value\":\"" + objODBCdatareader["pdf_url"].ToString() + "\"},{\"type\":\"string\",\"key\":\"customer_name\",\"value\":\"" + objODBCdatareader["customer_name"].ToString() + "\"},{\"type\":\"string\",\"key\":\"payment_link\",\"value\":\"" + objODBCdatareader["payment_link"].ToString() + "\"},{\"type\":\"string\",\"key\":\"invoice_amount\",\"value\":\"" + objODBCdatareader["invoice_amount"].ToString() + "\"}]}}";
+                    var body = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader["customer_contactnumber"].ToString()) + "\",\"identifierKey\":\"phonenumber\"}]},\"template\":{\"projectId\":\"" + HttpUtility.JavaScriptStringEncode(values.project_id) + "\",\"version\":\"" + HttpUtility.JavaScriptStringEncode(values.version_id) + "\",\"locale\":\"en\",\"parameters\":[{\"type\":\"string\",\"key\":\"pdf_url\",\"value\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader["pdf_url"].ToString()) + "\"},{\"type\":\"string\",\"key\":\"customer_name\",\"value\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader["customer_name"].ToString()) + "\"},{\"type\":\"string\",\"key\":\"payment_link\",\"value\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader["payment_link"].ToString()) + "\"},{\"type\":\"string\",\"key\":\"invoice_amount\",\"value\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader["invoice_amount"].ToString()) + "\"}]}}";
 
                     // Set the security protocol
                     System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;

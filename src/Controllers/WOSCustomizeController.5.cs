@@ -38,7 +38,7 @@ namespace StoryboardAPI.Controllers
                 if (objODBCdatareader.Read())
                 {
 
-                    var jsonBody = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + objODBCdatareader["customer_contactnumber"].ToString() + "\",\"identifierKey\":\"phonenumber\"}]},\"template\":{\"projectId\":\"" + values.project_id + "\",\"version\":\"" + values.version_id + "\",\"locale\":\"en\",\"parameters\":[{\"type\":\"string\",\"key\":\"pdf_url\",\"value\":\"" + objODBCdatareader["pdf_url"].ToString() + "\"},{\"type\":\"string\",\"key\":\"customer_name\",\"value\":\"" + objODBCdatareader["customer_name"].ToString() + "\"},{\"type\":\"string\",\"key\":\"invoice_amount\",\"value\":\"" + objODBCdatareader["invoice_amount"].ToString() + "\"}]}}";
+                    var jsonBody = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader["customer_contactnumber"].ToString()) + "\",\"identifierKey\":\"phonenumber\"}]},\"template\":{\"projectId\":\"" + HttpUtility.JavaScriptStringEncode(values.project_id) + "\",\"version\":\"" + HttpUtility.JavaScriptStringEncode(values.version_id) + "\",\"locale\":\"en\",\"parameters\":[{\"type\":\"string\",\"key\":\"pdf_url\",\"value\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader["pdf_url"].ToString()) + "\"},{\"type\":\"string\",\"key\":\"customer_name\",\"value\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader["customer_name"].ToString()) + "\"},{\"type\":\"string\",\"key\":\"invoice_amount\",\"value\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader["invoice_amount"].ToString()) + "\"}]}}";
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
                     // Create a client object that represents the MessageBird API.
@@ -65,7 +65,7 @@ namespace StoryboardAPI.Controllers
                         }
                         objOdbcDataReader3.Close();
 
-                        var jsonBody2 = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + objODBCdatareader["customer_contactnumber"].ToString() + "\",\"identifierKey\":\"phonenumber\"}]},\"template\":{\"projectId\":\"" + upi_project_id + "\",\"version\":\"" + upi_version_id + "\",\"locale\":\"en\",\"parameters\":[{\"type\":\"string\",\"key\":\"payment_link\",\"value\":\"" + objODBCdatareader["payment_link"].ToString() + "\"}]}}";
+                        var jsonBody2 = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader["customer_contactnumber"].ToString()) + "\",\"identifierKey\":\"phonenumber\"}]},\"template\":{\"projectId\":\"" + HttpUtility.JavaScriptStringEncode(upi_project_id) + "\",\"version\":\"" + HttpUtility.JavaScriptStringEncode(upi_version_id) + "\",\"locale\":\"en\",\"parameters\":[{\"type\":\"string\",\"key\":\"payment_link\",\"value\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader["payment_link"].ToString()) + "\"}]}}";
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
                         // Create a client object that represents the MessageBird API.
@@ -280,7 +280,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception e)
             {
-                values.api_message = "Exception occured: " + e.ToString();
+                values.api_message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while Inserting Form Details. " + e.ToString(), "/WhatsAppOrders/ErrorLog/Update/whatsappinvoiceform.txt");
             }
             finally
@@ -392,7 +392,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception e)
             {
-                values.api_message = "Exception occured: " + e.ToString();
+                values.api_message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while Inserting Form Details. " + e.ToString(), "/WhatsAppOrders/ErrorLog/Update/whatsappinvoiceform.txt");
             }
             finally
@@ -437,7 +437,7 @@ namespace StoryboardAPI.Controllers
                 expiryTimeInSeconds = aabb.ToUnixTimeSeconds();
                 var body = "{\"upi_link\": " + ConfigurationManager.AppSettings["UPI_ENABLE"] + ", " +
                     "\"accept_partial\": false," +
-                    "\"amount\": " + double.Parse(values.amount) * 100 + "," +
+                    "\"amount\": " + (int)(decimal.Parse(values.amount, CultureInfo.InvariantCulture) * 100) + "," +
                     "\"currency\": \"INR\"," +
                     "\"reference_id\": \"" + payment_id + "\"," +
                     "\"reminder_enable\": false," +
@@ -490,7 +490,7 @@ namespace StoryboardAPI.Controllers
                 DateTimeOffset aabb = DateTimeOffset.Now;
                 aabb = aabb.AddMinutes(60);
                 expiryTimeInSeconds = aabb.ToUnixTimeSeconds().ToString();
-                int amtVal = (int)(decimal.Parse(values.amount) * 100);
+                int amtVal = (int)(decimal.Parse(values.amount, CultureInfo.InvariantCulture) * 100);
 
                 var request = new RestRequest("/v1/payment_links", Method.POST);
                 request.AddHeader("Authorization", Authorization);

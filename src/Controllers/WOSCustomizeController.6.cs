@@ -289,8 +289,9 @@ namespace StoryboardAPI.Controllers
                             }
 
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            objcmnfunctions.LogForAudit("*******Date*****" + System.DateTime.Now.ToString("yyyy - MM - dd HH: mm:ss") + "***********" + string.Format("DataAccess:{0} ", MethodBase.GetCurrentMethod().Name) + " **********" + ex.Message.ToString() + "***********" + values?.message + "*****Query****" + msSQL + "*******Apiref********", "ErrorLog/WOS/ Log" + System.DateTime.Now.ToString("yyyy - MM - dd HH") + ".txt");
                         }
                         finally
                         {
@@ -413,7 +414,7 @@ namespace StoryboardAPI.Controllers
           
             catch (Exception ex)
             {
-                values.message = "Exception occured: " + ex.ToString();
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while updating payment status: " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/updateOrderPayment.txt");
             }
             finally
@@ -460,7 +461,7 @@ namespace StoryboardAPI.Controllers
                         if (objODBCdatareader2.Read())
                         {
 
-                            string requestParameters = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + phone_no + "\",\"identifierKey\":\"phonenumber\"}]},\"template\":{\"projectId\":\"" + objODBCdatareader2["project_id"].ToString() + "\",\"version\":\"" + objODBCdatareader2["version_id"].ToString() + "\",\"locale\":\"en\",\"parameters\":[{\"type\":\"string\",\"key\":\"pinvoice_gid\",\"value\":\"'" + pinvoice_gid + "'\"}]}}";
+                            string requestParameters = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + HttpUtility.JavaScriptStringEncode(phone_no) + "\",\"identifierKey\":\"phonenumber\"}]},\"template\":{\"projectId\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader2["project_id"].ToString()) + "\",\"version\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader2["version_id"].ToString()) + "\",\"locale\":\"en\",\"parameters\":[{\"type\":\"string\",\"key\":\"pinvoice_gid\",\"value\":\"'" + HttpUtility.JavaScriptStringEncode(pinvoice_gid) + "'\"}]}}";
 
                             message = "Payment Confirmed\n\nDear Customer,\n\nYour Invoice Reference No is " + pinvoice_gid + ". \n\nThank You";
                             whatsappconfiguration1 whatsapp_Credentials = whatsappcredentials(c_code, branch_Gid);
@@ -501,20 +502,20 @@ namespace StoryboardAPI.Controllers
 
                         string message2 = "*" +"New"+"*" + " " + "*" + "Payment" + "*" + " " + "*" + "Received" + "*" + "\\n\\n" +
                                                "Please find below the payment details" + "\\n\\n" +
-                                                 "Invoice No:" + "*" + pinvoice_gid + "*" + "\\n" +
-                                                  "Invoice Date:" + "*" + raised_date + "*" + "\\n\\n" +
+                                                 "Invoice No:" + "*" + HttpUtility.JavaScriptStringEncode(pinvoice_gid) + "*" + "\\n" +
+                                                  "Invoice Date:" + "*" + HttpUtility.JavaScriptStringEncode(raised_date) + "*" + "\\n\\n" +
 
-                                                  "Customer Name:" + "*" + customer_name + "*" + "\\n\\n" +
+                                                  "Customer Name:" + "*" + HttpUtility.JavaScriptStringEncode(customer_name) + "*" + "\\n\\n" +
 
-                                                  "Customer No:" + "*" + phone_no + "*" + "\\n\\n" +
-                                                  "Paid Amount:" + "*" + invoice_amount + "*" + "\"";
+                                                  "Customer No:" + "*" + HttpUtility.JavaScriptStringEncode(phone_no) + "*" + "\\n\\n" +
+                                                  "Paid Amount:" + "*" + HttpUtility.JavaScriptStringEncode(invoice_amount) + "*" + "\"";
 
                         //truncate at 4096 characters if message length is too long
                         if (message2.Length > 4096)
                         {
                             message2 = message2.Substring(0, 4093) + "...";
                         }
-                        string requestParameters1 = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + raised_byno + "\"}]},\"body\":{\"type\":\"text\",\"text\":{\"text\":\"" + message2 + "\"}}}";
+                        string requestParameters1 = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + HttpUtility.JavaScriptStringEncode(raised_byno) + "\"}]},\"body\":{\"type\":\"text\",\"text\":{\"text\":\"" + message2 + "\"}}}";
                         whatsappconfiguration1 whatsapp_Credentials1 = whatsappcredentials(c_code, branch_Gid);
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                         var client_1 = new RestSharp.RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());

@@ -186,7 +186,8 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                objResult.message = "Exception occured: " + ex.ToString();
+                objResult.message = "Exception occured";
+                objcmnfunctions.LogForAudit("Exception occured while inserting WhatsApp message: " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Insert/fnWhatsAppMessage1.txt");
             }
             return objResult;
         }
@@ -309,7 +310,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured: " + ex.ToString();
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while updating Form Details. " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/metaForms.txt");
             }
             finally
@@ -441,7 +442,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured: " + ex.ToString();
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while updating Form Details. " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/metaForms.txt");
             }
             finally
@@ -563,7 +564,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured: " + ex.ToString();
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while updating Form Details. " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/metaForms.txt");
             }
             finally

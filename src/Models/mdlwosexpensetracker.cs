@@ -316,7 +316,7 @@ namespace StoryboardAPI.Models
         public string group3_18q { get; set; }
         public string group3_19q { get; set; }
         public string group3_20q { get; set; }
-        public string group4_1pq { get; set; }
+        public string group4_1q { get; set; }
         public string group4_2q { get; set; }
         public string group4_3q { get; set; }
         public string group4_4q { get; set; }

@@ -93,6 +93,15 @@ namespace StoryboardAPI.Tests
         }
 
         [Fact]
+        public void AFailureIsAnsweredWithoutTheExceptionText()
+        {
+            var answer = Send("DeliveryFormWithKg", Site.NewId("VSOP"), shop: "nosuchshop");
+
+            Assert.False((bool)answer["status"]);
+            Assert.Equal("Exception occured", (string)answer["message"]);
+        }
+
+        [Fact]
         public void WeightTierFormsChargeByTotalAndWeight()
         {
             string form = Order("demo", "HBRM0020", "DELIVERY", 400, "", "", "B2PR0020", 1, "B2PR0021", 2);   // 7 kg

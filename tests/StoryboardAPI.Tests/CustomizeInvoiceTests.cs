@@ -104,11 +104,11 @@ namespace StoryboardAPI.Tests
             }
         }
 
-        static string KotOrder(string type, string order_id, string table = "")
+        static string KotOrder(string type, string order_id, string table = "", string branch = "HBRM0030", string name = "Anitha", string address = "12 Lake Road, Chennai")
         {
             string gid = Site.NewId("VSOP");
             Site.Exec("insert into otl_trn_tkot (kot_gid, branch_gid, order_type, order_id, kot_tot_price, contactperson_name, customer_phone, address, table_number, created_date) values ('"
-                + gid + "','HBRM0030','" + type + "','" + order_id + "',430,'Anitha','+919840001111','12 Lake Road, Chennai','" + table + "',now())");
+                + gid + "','" + branch + "','" + type + "','" + order_id + "',430,'" + name + "','+919840001111','" + address + "','" + table + "',now())");
             Site.Exec("insert into otl_trn_tkotdtl (kot_gid, kot_product_gid, product_quantity) values ('" + gid + "','B2PR0021',2),('" + gid + "','PRDT0022',1)");
             return gid;
         }
@@ -130,6 +130,40 @@ namespace StoryboardAPI.Tests
             var sent = Sent("Order No:*" + order_id + "*").Single();
             Assert.Equal(Manager, (string)sent["receiver"]["contacts"][0]["identifierValue"]);
             Assert.Contains("Customer Name:*Anitha*\nCustomer No:*+919840001111*\n\nAddress:*12 Lake Road, Chennai*\n\n2 Sugar 1 kg\n1 Tea Dust 250 g\n", (string)sent["body"]["text"]["text"]);
+        }
+
+        /// <summary>A branch of a Bird workspace of its own, ws-{branch}, with HBRM0030's templates and numbers.</summary>
+        static string Branch()
+        {
+            string branch = Site.NewId("HBRM");
+            Site.Exec("insert into hrm_mst_tbranch (branch_gid, waworkspace_id, wachannel_id, bird_token, upi_project_id, upi_version_id, waphone_number) values ('"
+                + branch + "','ws-" + branch + "','ch-" + branch + "','AccessKey demo-bird-key','upi-project','upi-v1','+919800000039')");
+            Site.Exec("insert into otl_trn_twhatsapptemplate (branch_gid, template_message_purpose, project_id, version_id) values ('" + branch + "','INVOICE CONFIRMATION','paid-project','paid-v1')");
+            return branch;
+        }
+
+        [Fact]
+        public void QuotesInTheCustomersNameAndAddressReachTheManager()
+        {
+            string branch = Branch();
+            string order_id = Site.NewId("ORD");
+            KotOrder("DELIVERY", order_id, branch: branch, name: "Anitha \"Ani\"", address: "\"Sri Nilayam\", 12 Lake Road");
+
+            Site.Post("WOSCustomize/sendorderdetails", new { order_id, identifierValue = Manager });
+
+            var sent = JObject.Parse(Site.Sent("/bird/workspaces/ws-" + branch + "/", order_id));
+            Assert.Contains("Customer Name:*Anitha \"Ani\"*\nCustomer No:*+919840001111*\n\nAddress:*\"Sri Nilayam\", 12 Lake Road*", (string)sent["body"]["text"]["text"]);
+        }
+
+        [Fact]
+        public void AnUnknownOrderIdIsRefusedAndSendsNoOtherOrder()
+        {
+            string number = Site.NewId("+9197");
+
+            var answer = Site.Post("WOSCustomize/sendorderdetails", new { order_id = Site.NewId("ORD"), identifierValue = number });
+
+            Assert.Equal("202|False", answer["api_message"] + "|" + answer["status"]);
+            Assert.Empty(Sent("\"identifierValue\": \"" + number + "\""));
         }
 
         [Fact]
@@ -236,11 +270,11 @@ namespace StoryboardAPI.Tests
             Assert.Equal(link, (string)templates[1]["template"]["parameters"][0]["value"]);
         }
 
-        static string RaisedInvoice(string branch, string amount, string currency = "INR", string phone = "+919840012345")
+        static string RaisedInvoice(string branch, string amount, string currency = "INR", string phone = "+919840012345", string name = "Anitha")
         {
             string gid = Site.NewId("VSOP");
             Site.Exec("insert into otl_trn_whatsappinvoice (pinvoice_gid, invoice_date, customer_name, customer_contactnumber, customer_address, invoice_details, invoice_amount, raisedby_number, raised_date, branch_gid, currency_code, payment_link) values ('"
-                + gid + "', curdate(), 'Anitha', '" + phone + "', '12 Lake Road, Chennai', 'Catering for 20', '" + amount + "', '" + Manager + "', now(), '" + branch + "', '" + currency + "', 'i/demo')");
+                + gid + "', curdate(), '" + name + "', '" + phone + "', '12 Lake Road, Chennai', 'Catering for 20', '" + amount + "', '" + Manager + "', now(), '" + branch + "', '" + currency + "', 'i/demo')");
             return gid;
         }
 
@@ -324,6 +358,23 @@ namespace StoryboardAPI.Tests
             Assert.Single(Sent("Invoice No:*" + twice + "*"));
             Assert.Single(Templates(phone));
             Assert.Equal("N", Invoiced(noTemplate, "payment_send"));
+        }
+
+        [Fact]
+        public void QuotesInTheCustomersNameReachTheInvoiceMessages()
+        {
+            string branch = Branch();
+            string gid = RaisedInvoice(branch, "100", phone: "+91" + Site.NewId("98").Substring(0, 10), name: "Anitha \"Ani\"");
+            string workspace = "/bird/workspaces/ws-" + branch + "/";
+            var form = new { pinvoice_gid = gid, branch_gid = branch, project_id = "invoice-project", version_id = "invoice-v1" };
+
+            Assert.Equal("200", (string)Site.Post("WOSCustomize/Sendinvoicetocustomer", form)["api_message"]);
+            Assert.Equal("200", (string)Site.Post("WOSCustomize/UPISendinvoicetocustomer", form)["api_message"]);
+            Paid(gid);
+
+            var invoices = Site.Received(workspace).Select(r => JObject.Parse((string)r["body"])).Where(b => (string)b["template"]?["projectId"] == "invoice-project").ToArray();
+            Assert.Equal(new[] { "Anitha \"Ani\"", "Anitha \"Ani\"" }, invoices.Select(b => (string)b["template"]["parameters"][1]["value"]));
+            Assert.Contains("Customer Name:*Anitha \"Ani\"*", (string)JObject.Parse(Site.Sent(workspace, "Invoice No:*" + gid))["body"]["text"]["text"]);
         }
     }
 }
