@@ -67,7 +67,7 @@ namespace StoryboardAPI.Controllers
                         LEFT JOIN /*fenvilix*/dortavex_wos.which_uses_delivery wub 
                             ON wud.user_gid = wub.user_gid AND wub.isactive_wud = 1
                         LEFT JOIN /*fenvilix*/dortavex_wos.wos_radius_setting rad 
-                            ON rad.c_code = wud.c_code AND rad.isactive_wrs = 1
+                            ON rad.c_code = wud.c_code AND rad.DelType = 0 AND rad.isactive_wrs = 1
 							LEFT JOIN /*fenvilix*/dortavex_wos.wos_radius_setting rad1 
                             ON rad1.c_code = wud.c_code AND rad1.DelType = @DeliveryType AND rad1.isactive_wrs = 1
                         WHERE 
@@ -135,15 +135,21 @@ namespace StoryboardAPI.Controllers
                             }
                         }
 
+                        double store_latitude, store_longitude;
+                        if (!double.TryParse(reader["latitude"].ToString(), out store_latitude) || !double.TryParse(reader["longitude"].ToString(), out store_longitude))
+                        {
+                            continue;
+                        }
+
                         double result_calculateDistance = CalculateDistance(
                                  request.latitude,
                                  request.longitude,
-                                 Convert.ToDouble(reader["latitude"]),
-                                 Convert.ToDouble(reader["longitude"])
+                                 store_latitude,
+                                 store_longitude
                              );
 
                         double Radius_Km = Convert.ToDouble(reader["radius_km"]) + Convert.ToDouble(reader["user_radius"]);
-                        if (request.distanceFilter.condition == ">=" ? result_calculateDistance < Radius_Km : result_calculateDistance > Radius_Km)
+                        if (request.distanceFilter.condition == "<" ? result_calculateDistance < Radius_Km : result_calculateDistance > Radius_Km)
                         {
                             bool isWithinRadius = request.distanceFilter.condition == ">="
               ? result_calculateDistance >= Radius_Km

@@ -35,7 +35,7 @@ namespace StoryboardAPI.Controllers
                 created_date = "", owner_message = "", WOSOnlineorderCreationFlag = "", WOSOnlinegeneraldetailsFlag = "", branch_name = "";
                 String schema = "`" + (c_code ?? "").Replace("`", "``") + "`";
                 String kot_gid = MySql.Data.MySqlClient.MySqlHelper.EscapeString(order_gid ?? "");
-                msSQL = "select order_type,PP_order,contactperson_name,address,kot_tot_price,contact_email,dayof_delivery,created_date,customer_phone,payment_message,order_creation,general_details,branch_gid,manager_message,payment_link,owner_message from " + schema + ".otl_trn_tkot where kot_gid = '" + kot_gid + "'";        
+                msSQL = "select order_type,PP_order,contactperson_name,address,kot_tot_price,contact_email,dayof_delivery,created_date,customer_phone,payment_message,order_creation,general_details,branch_gid,manager_message,payment_link,owner_message,order_id from " + schema + ".otl_trn_tkot where kot_gid = '" + kot_gid + "'";        
                 objOdbcDataReader= objdbconn.GetDataReader(msSQL, "", null, null, "Log");
                 if(objOdbcDataReader.Read())
                 {
@@ -46,12 +46,13 @@ namespace StoryboardAPI.Controllers
                     manager_message = objOdbcDataReader["manager_message"].ToString();
                     payment_link = objOdbcDataReader["payment_link"].ToString();
                     order_type = objOdbcDataReader["order_type"].ToString();
-                    customer_name = objOdbcDataReader["contactperson_name"].ToString();
-                    address = objOdbcDataReader["address"].ToString();
+                    customer_name = HttpUtility.JavaScriptStringEncode(objOdbcDataReader["contactperson_name"].ToString());
+                    address = HttpUtility.JavaScriptStringEncode(objOdbcDataReader["address"].ToString());
                     contact_mail = objOdbcDataReader["contact_email"].ToString();
                     dayofdelivery = objOdbcDataReader["dayof_delivery"].ToString();
                     created_date = objOdbcDataReader["created_date"].ToString();
                     owner_message = objOdbcDataReader["owner_message"].ToString();
+                    order_id = objOdbcDataReader["order_id"].ToString();
                     WOSOnlineorderCreationFlag = objOdbcDataReader["order_creation"].ToString();
                     WOSOnlinegeneraldetailsFlag = objOdbcDataReader["general_details"].ToString();
 
@@ -93,7 +94,7 @@ namespace StoryboardAPI.Controllers
                 {
                     isActive = objOdbcDataReader["msgsend_manger"].ToString();
                     my_flag = objOdbcDataReader["PP_flag"].ToString();
-                    branch_name = objOdbcDataReader["branch_name"].ToString();
+                    branch_name = HttpUtility.JavaScriptStringEncode(objOdbcDataReader["branch_name"].ToString());
                 }
                 objOdbcDataReader.Close();
 
@@ -128,7 +129,7 @@ namespace StoryboardAPI.Controllers
                                         {
                                             foreach (DataRow row in dt_datatable.Rows)
                                             {
-                                                product_details = product_details + row["product_quantity"].ToString() + " " + row["product_name"].ToString() + "\\n";
+                                                product_details = product_details + row["product_quantity"].ToString() + " " + HttpUtility.JavaScriptStringEncode(row["product_name"].ToString()) + "\\n";
                                                 owner_number = owner_number + row["product_name"].ToString() + " " + row["product_quantity"].ToString() + " No.s\\n";
                                             }
                                         }
@@ -212,7 +213,7 @@ namespace StoryboardAPI.Controllers
                                     {
                                         foreach (DataRow row in dt_datatable.Rows)
                                         {
-                                            product_details = product_details + row["product_quantity"].ToString() + " " + row["product_name"].ToString() + "\\n";
+                                            product_details = product_details + row["product_quantity"].ToString() + " " + HttpUtility.JavaScriptStringEncode(row["product_name"].ToString()) + "\\n";
                                             owner_number = owner_number + row["product_name"].ToString() + " " + row["product_quantity"].ToString() + " No.s\\n";
                                         }
                                     }
@@ -402,7 +403,15 @@ namespace StoryboardAPI.Controllers
                             cmdget1.Parameters.AddWithValue("@bussiness_nameprefix", c_code);
                             string bussiness_version = (string)cmdget1.ExecuteScalar();
 
-                            if (bussiness_status== "Y" && bussiness_version != "Beta")
+                            //the order (its kot_gid and creation time) goes into the common table once
+                            selqry = "select count(*) from " + commcrmdb + " .otl_trn_tkotmyorders where kot_gid = @kot_gid and c_code = @c_code and created_date = @created_date";
+                            MySqlCommand cmdget2 = new MySqlCommand(selqry, objConn);
+                            cmdget2.Parameters.AddWithValue("@kot_gid", order_gid);
+                            cmdget2.Parameters.AddWithValue("@c_code", c_code);
+                            cmdget2.Parameters.AddWithValue("@created_date", detaworeaderinsert["created_date"].ToString());
+                            long myorder_count = Convert.ToInt64(cmdget2.ExecuteScalar());
+
+                            if (bussiness_status== "Y" && bussiness_version != "Beta" && myorder_count == 0)
                             {
                                 //Push data to whatsapp orders
                                 msSQL = "insert into " + commcrmdb + " .otl_trn_tkotmyorders( kot_gid,currency,order_id,c_code,branch_gid,branch_name,line_items_total,kot_delivery_charges,kot_tot_price,  customer_phone,contactperson_name,address,order_type,payment_link,deliveryOrder_id,tracking_link,paymentupdated_date,  created_date,created_by) values( @kot_gid,@currency,@order_id,@c_code,@branch_gid,@branch_name,@line_items_total,@kot_delivery_charges,@kot_tot_price,@customer_phone,@contactperson_name,@address,@order_type,@payment_link,@deliveryOrder_id,@tracking_link,@paymentupdated_date,@created_date,@created_by )";
@@ -437,7 +446,7 @@ namespace StoryboardAPI.Controllers
                     }
                     catch (Exception ex)
                     {
-
+                        objcmnfunctions.LogForAudit("Exception Occured while adding the order to otl_trn_tkotmyorders: " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/otl_trn_tkotmyorders.txt");
                     }
                 }
             }

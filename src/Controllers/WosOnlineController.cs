@@ -48,9 +48,9 @@ namespace StoryboardAPI.Controllers
 
                 //source = W ....for WhatsApp orders
                 msSQL = " insert into " + QuoteIdentifier(c_code) + ".otl_trn_tkot(kot_gid,branch_gid,order_id,source,contactperson_name,customer_phone,order_type,order_instructions,address,created_date,created_by)" +
-                        "values('" + values.order_gid + "','" + EscapeSql(values.branch_gid) + "','','W','" + EscapeSql(values.contactperson_name) + "','" + EscapeSql(values.customer_phone) + "','" + EscapeSql(values.order_type) + "','" + EscapeSql(values.order_instructions) + "','" + contact_address + "','" + (System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")) + "','U1')";
+                        "values('" + values.order_gid + "','" + EscapeSql(values.branch_gid) + "','','W','" + EscapeSql(values.contactperson_name) + "','" + EscapeSql(values.customer_phone) + "','" + EscapeSql(values.order_type) + "','" + EscapeSql(values.order_instructions) + "',@address,'" + (System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")) + "','U1')";
 
-                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL);
+                mnResult = objdbconn.ExecuteNonQuerySQL(msSQL, new MySqlParameter("@address", contact_address));
 
                 if (mnResult == 1)
                 {
@@ -70,12 +70,14 @@ namespace StoryboardAPI.Controllers
                         {
                             values.status = false;
                             values.message = "102";
+                            objODBCdatareader.Close();
+                            return Request.CreateResponse(HttpStatusCode.OK, values);
                         }
                     }
 
                     else
                     {
-                        if ((default_delivery_charge != "0.00"))
+                        if ((default_delivery_charge != "0.00" && default_delivery_charge != ""))
                         {
                             values.delivery_cost = default_delivery_charge;
                         }
@@ -169,7 +171,7 @@ namespace StoryboardAPI.Controllers
         {
             //concat the full address"
 
-            var address = ((!string.IsNullOrEmpty(values.address_line1)) ? (values.address_line1.Replace("'", "\\'")) : "") + ((!string.IsNullOrEmpty(values.address_line2)) ? ("," + values.address_line2.Replace("'", "\\'")) : "") + ((!string.IsNullOrEmpty(values.city)) ? ("," + values.city.Replace("'", "\\'")) : "") + ((!string.IsNullOrEmpty(values.state)) ? ("," + values.state.Replace("'", "\\'")) : "") + ((!string.IsNullOrEmpty(values.pin_code)) ? ("," + values.pin_code.Replace("'", "\\'")) : "");
+            var address = ((!string.IsNullOrEmpty(values.address_line1)) ? (values.address_line1) : "") + ((!string.IsNullOrEmpty(values.address_line2)) ? ("," + values.address_line2) : "") + ((!string.IsNullOrEmpty(values.city)) ? ("," + values.city) : "") + ((!string.IsNullOrEmpty(values.state)) ? ("," + values.state) : "") + ((!string.IsNullOrEmpty(values.pin_code)) ? ("," + values.pin_code) : "");
 
             return address;
         }
@@ -211,7 +213,7 @@ namespace StoryboardAPI.Controllers
 
                     string googlemapsApikey = System.Configuration.ConfigurationManager.AppSettings["GoogleMapsApiKey"].ToString();
 
-                    string googleAddressurl = "" + "/maps/api/geocode/json?address= " + values.address + " &key=" + googlemapsApikey + "" + "";
+                    string googleAddressurl = "" + "/maps/api/geocode/json?address= " + HttpUtility.UrlEncode(values.address) + " &key=" + googlemapsApikey + "" + "";
 
 
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;

@@ -278,5 +278,96 @@ namespace StoryboardAPI.Tests
             var text = (string)JObject.Parse(Site.Sent("/messages", "\"+919800000021\"", orderId))["body"]["text"]["text"];
             Assert.Contains("2 Masala Dosa\n1 Filter Coffee", text);
         }
+
+        [Fact]
+        public void AnAddressWithABackslashOrAHashIsStoredAndGeocodedAsTyped()
+        {
+            var order = Site.Post("WosOnline/CashOnDeliveryonlineorder", new
+            {
+                c_code = Site.Shop, branch_gid = Branch, contactperson_name = "Ravi", customer_phone = Phone(), order_type = "DELIVERY",
+                address_line1 = @"Flat 12\4, Usman Road", city = "Chennai", pin_code = "600017", pincode_base = "Y",
+                product_list = new[] { new { branch2product_gid = "BPRO0001", p_amount = "80", p_qty = 1, currencyCode = "INR" } },
+            });
+            var check = Site.Post("WosOnline/onlineorderpincodecheck", new { c_code = Site.Shop, branch_gid = "HBRM0081", address = "#12, Royapettah High Road, Mylapore, Chennai 600004" });
+
+            Assert.Equal(@"Flat 12\4, Usman Road,Chennai,600017", Site.Scalar("select address from otl_trn_tkot where kot_gid='" + order["order_gid"] + "'"));
+            Assert.Equal("True 200", check["status"] + " " + check["message"]);    // 3.1 km
+        }
+
+        [Fact]
+        public void UnservedPincodeIsRefusedWhateverDeliveryCostTheOrderCarriesAndAnEmptyDefaultChargeIsNone()
+        {
+            string branch = Site.NewId("HB");
+            Site.Exec("create temporary table b select * from hrm_mst_tbranch where branch_gid='" + Branch + "'; update b set branch_gid='" + branch + "', default_delivery_charges=null;"
+                + "insert into hrm_mst_tbranch select * from b; drop temporary table b");
+            var items = new[] { new { branch2product_gid = "BPRO0001", p_amount = "80", p_qty = 2, currencyCode = "INR" }, new { branch2product_gid = "BPRO0002", p_amount = "25.5", p_qty = 1, currencyCode = "INR" } };
+
+            var unserved = Site.Post("WosOnline/CashOnDeliveryonlineorder", new { c_code = Site.Shop, branch_gid = Branch, customer_phone = Phone(), order_type = "DELIVERY", pin_code = "110001", pincode_base = "Y", delivery_cost = "0", product_list = items });
+            var noDefault = Site.Post("WosOnline/CashOnDeliveryonlineorder", new { c_code = Site.Shop, branch_gid = branch, customer_phone = Phone(), order_type = "DELIVERY", pin_code = "", pincode_base = "N", product_list = items });
+
+            Assert.Equal("False 102", unserved["status"] + " " + unserved["message"]);
+            Assert.Equal("0", Site.Scalar("select count(*) from otl_trn_tkotdtl where kot_gid='" + unserved["order_gid"] + "'"));
+            Assert.Equal("True 200 0.00", noDefault["status"] + " " + noDefault["message"] + " " + noDefault["delivery_cost"]);
+            Assert.Equal("185.50", Site.Scalar("select kot_tot_price from otl_trn_tkot where kot_gid='" + noDefault["order_gid"] + "'"));
+        }
+
+        [Fact]
+        public void NearbySearchWithoutAPincodeFindsEachStoreCoveringTheAddressOnceAndPassesOverOneWithoutCoordinates()
+        {
+            string shop = Site.NewId("near"), near = Site.NewId("WU"), blank = Site.NewId("WU");
+            Site.Exec("insert into dortavex_wos.wos_users_details (user_gid, c_code, user_status, location, country, latitude, longitude, user_pincode, user_radius) values ('"
+                + near + "','" + shop + "',1,'india','India','13.0418','80.2341',600017,2), ('" + blank + "','" + shop + "',1,'india','India','','',600017,2);"
+                + "insert into dortavex_wos.which_uses_delivery (user_gid, DeliveryType, isactive_wud) values ('" + near + "',0,1), ('" + blank + "',0,1);"
+                + "insert into dortavex_wos.wos_radius_setting (c_code, DelType, isactive_wrs, radius_km, WOut_ET, W_ET, P_ET) values ('" + shop + "',0,1,3,45,30,20), ('" + shop + "',1,1,5,50,35,25)");
+            try
+            {
+                var answer = Site.Post("WosOnline/FetchNearbyPincodes", new { address = "Usman Road, T. Nagar, Chennai, India", latitude = 13.0420, longitude = 80.2345, deliveryType = 0, distanceFilter = new { condition = "<=", from = 0, to = 10 } });
+
+                Assert.True((bool)answer["status"], (string)answer["message"]);
+                Assert.Equal(new[] { near + " 45 30" }, answer["message_data"].Where(u => (string)u["c_code"] == shop).Select(u => u["user_gid"] + " " + u["WOut_ET"] + " " + u["W_ET"]));
+            }
+            finally
+            {
+                Site.Exec("delete from dortavex_wos.which_uses_delivery where user_gid in ('" + near + "','" + blank + "'); delete from dortavex_wos.wos_users_details where c_code='" + shop + "';"
+                    + "delete from dortavex_wos.wos_radius_setting where c_code='" + shop + "'");
+            }
+        }
+
+        [Fact]
+        public void ConfirmingAgainAfterAStepFailedSendsItWithTheStoredOrderNumberAndKeepsOneMyOrdersRow()
+        {
+            string phone = Phone();
+            string gid = (string)Order(phone)["order_gid"];
+            Site.Post("WosOnline/updatePaymentMode", new { c_code = Site.Shop, order_gid = gid, payment_mode = "CASH ON DELIVERY" });
+            string orderId = Site.ScalarWhen("select order_id from otl_trn_tkot where kot_gid='" + gid + "' and manager_message='Y' and PP_order='Y' and mail_sent='Y'", v => v != "");
+            Site.ScalarWhen("select count(*) from " + Commondb + ".otl_trn_tkotmyorders where kot_gid='" + gid + "' and customer_phone='" + phone + "'", v => v == "1");
+            Site.Exec("update otl_trn_tkot set manager_message='N', PP_order='N' where kot_gid='" + gid + "'");    // the manager's message and the POS order did not go through
+
+            Site.Post("WosOnline/updatePaymentMode", new { c_code = Site.Shop, order_gid = gid, payment_mode = "CASH ON DELIVERY" });
+
+            Assert.Equal("Y Y", Site.ScalarWhen("select concat_ws(' ', manager_message, PP_order) from otl_trn_tkot where kot_gid='" + gid + "'", v => v == "Y Y"));
+            Assert.Equal(2, Site.Received("/petpooja/save_order").Count(r => ((string)r["body"]).Contains("\"orderID\":\"" + orderId + "\"")));
+            Assert.Equal(2, Site.Received("/messages").Count(r => ((string)r["body"]).Contains("\"+919800000021\"") && ((string)r["body"]).Contains(orderId + " Demo Kitchen Online")));
+            Assert.Equal("1", Site.ScalarWhen("select count(*) from " + Commondb + ".otl_trn_tkotmyorders where kot_gid='" + gid + "' and customer_phone='" + phone + "'", v => v != "1"));
+        }
+
+        [Fact]
+        public void ManagerTextKeepsTheQuotesAndLineBreaksOfTheCustomersNameAndAddress()
+        {
+            Site.Exec("insert ignore into crm_smm_whatsapp (id, displayName, branch_gid, wkey, wvalue) values ('" + Site.NewId("CT") + "','Manager','" + Branch + "','phonenumber','+919800000021')");
+            string phone = Phone();
+            string gid = (string)Site.Post("WosOnline/CashOnDeliveryonlineorder", new
+            {
+                c_code = Site.Shop, branch_gid = Branch, contactperson_name = "Ravi \"Kutty\" Kumar", customer_phone = phone, order_type = "DELIVERY",
+                address_line1 = "Flat 2B, Lake View\n12 Usman Road", city = "Chennai", pin_code = "600017", pincode_base = "Y",
+                product_list = new[] { new { branch2product_gid = "BPRO0001", p_amount = "80", p_qty = 2, currencyCode = "INR" } },
+            })["order_gid"];
+
+            Site.Post("WosOnline/updatePaymentMode", new { c_code = Site.Shop, order_gid = gid, payment_mode = "CASH ON DELIVERY" });
+
+            string orderId = Site.ScalarWhen("select order_id from otl_trn_tkot where kot_gid='" + gid + "'", v => v != "");
+            var text = (string)JObject.Parse(Site.Sent("/messages", "\"+919800000021\"", orderId))["body"]["text"]["text"];
+            Assert.Contains("Customer Name:*Ravi \"Kutty\" Kumar*\nCustomer No:*" + phone + "*\n\nAddress:*Flat 2B, Lake View\n12 Usman Road,Chennai,600017*\n\n2 Masala Dosa\n", text);
+        }
     }
 }
