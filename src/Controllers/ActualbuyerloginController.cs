@@ -171,11 +171,11 @@ namespace StoryboardAPI.Controllers
                 this.domain = ConfigurationManager.AppSettings["token_domain"];
                 if (HttpContext.Current.Request.Url.Host == "localhost")
                 {
-                    global::System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                    global::System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                     HttpResponseMessage result = httpClient.PostAsync(global::System.Configuration.ConfigurationManager.AppSettings["protocol"].ToString() + this.domain + "/StoryboardAPI/token", (HttpContent)new FormUrlEncodedContent((IEnumerable<KeyValuePair<string, string>>)nameValueCollection)).Result;
                     return result.Content.ReadAsStringAsync().Result;
                 }
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 HttpResponseMessage result1 = httpClient.PostAsync(ConfigurationManager.AppSettings["protocol"].ToString() + this.domain + "/StoryboardAPI/token", (HttpContent)new FormUrlEncodedContent((IEnumerable<KeyValuePair<string, string>>)nameValueCollection)).Result;
                 return result1.Content.ReadAsStringAsync().Result;
             }

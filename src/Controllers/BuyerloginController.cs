@@ -186,14 +186,14 @@ namespace StoryboardAPI.Controllers
                 string host = System.Web.HttpContext.Current.Request.Url.Host;
                 if (host == "localhost")
                 {
-                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                    System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                     var response = client.PostAsync(System.Configuration.ConfigurationManager.AppSettings["protocol"].ToString() + domain + "/StoryboardAPI" + "/token",
                                             new FormUrlEncodedContent(loginInfo)).Result;
                     return response.Content.ReadAsStringAsync().Result;
                 }
                 else
                 {
-                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                    System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                     var response = client.PostAsync(System.Configuration.ConfigurationManager.AppSettings["protocol"].ToString() + domain + "/StoryboardAPI" + "/token",
                                             new FormUrlEncodedContent(loginInfo)).Result;
                     return response.Content.ReadAsStringAsync().Result;

@@ -118,13 +118,13 @@ namespace StoryboardAPI.Controllers
 				string host = System.Web.HttpContext.Current.Request.Url.Host;
 				if (host == "localhost")
 				{
-					ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+					ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 					var response = client.PostAsync(System.Configuration.ConfigurationManager.AppSettings["protocol"].ToString() + domain + "/StoryboardAPI/token", new FormUrlEncodedContent(pairs)).Result;
 					return response.Content.ReadAsStringAsync().Result;
 				}
 				else
 				{
-					ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+					ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 					var response = client.PostAsync(System.Configuration.ConfigurationManager.AppSettings["protocol"].ToString() + domain + "/StoryboardAPI/token", new FormUrlEncodedContent(pairs)).Result;
 					return response.Content.ReadAsStringAsync().Result;
 				}

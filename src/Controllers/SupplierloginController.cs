@@ -217,13 +217,13 @@ namespace StoryboardAPI.Controllers
 
                 if (hostname == "localhost")
                 {
-                    System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                    System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                     HttpResponseMessage response12 = client.PostAsync(ConfigurationManager.AppSettings["protocol"].ToString() + domain + "/StoryboardAPI/token", new FormUrlEncodedContent(pairs)).Result;
                     return response12.Content.ReadAsStringAsync().Result;
                 }
                 else
                 {
-                    System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                    System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                     HttpResponseMessage response = client.PostAsync(ConfigurationManager.AppSettings["protocol"].ToString() + domain + "/StoryboardAPI/token", new FormUrlEncodedContent(pairs)).Result;
                     return response.Content.ReadAsStringAsync().Result;
                 }

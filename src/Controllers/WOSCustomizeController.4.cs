@@ -44,7 +44,7 @@ namespace StoryboardAPI.Controllers
                 var whatsAppCredentials = whatsappcredentials(c_code,bracnh_gid);
 
                 // Set the security protocol
-                System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
                 // Initialize RestSharp client for fetching contact information
                 var client = new RestClient(System.Configuration.ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
@@ -428,7 +428,7 @@ namespace StoryboardAPI.Controllers
                         var whatsAppCredentials = whatsappcredentials(c_code, branch_gid);
 
                         // Set the security protocol
-                        System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                        System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
                         // Initialize RestSharp client
                         var client = new RestClient(System.Configuration.ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
@@ -493,7 +493,7 @@ namespace StoryboardAPI.Controllers
                     var body = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader["customer_contactnumber"].ToString()) + "\",\"identifierKey\":\"phonenumber\"}]},\"template\":{\"projectId\":\"" + HttpUtility.JavaScriptStringEncode(values.project_id) + "\",\"version\":\"" + HttpUtility.JavaScriptStringEncode(values.version_id) + "\",\"locale\":\"en\",\"parameters\":[{\"type\":\"string\",\"key\":\"pdf_url\",\"value\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader["pdf_url"].ToString()) + "\"},{\"type\":\"string\",\"key\":\"customer_name\",\"value\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader["customer_name"].ToString()) + "\"},{\"type\":\"string\",\"key\":\"payment_link\",\"value\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader["payment_link"].ToString()) + "\"},{\"type\":\"string\",\"key\":\"invoice_amount\",\"value\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader["invoice_amount"].ToString()) + "\"}]}}";
 
                     // Set the security protocol
-                    System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                    System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
                     // Initialize RestSharp client
                     var client = new RestClient(System.Configuration.ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());

@@ -39,7 +39,7 @@ namespace StoryboardAPI.Controllers
                 {
 
                     var jsonBody = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader["customer_contactnumber"].ToString()) + "\",\"identifierKey\":\"phonenumber\"}]},\"template\":{\"projectId\":\"" + HttpUtility.JavaScriptStringEncode(values.project_id) + "\",\"version\":\"" + HttpUtility.JavaScriptStringEncode(values.version_id) + "\",\"locale\":\"en\",\"parameters\":[{\"type\":\"string\",\"key\":\"pdf_url\",\"value\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader["pdf_url"].ToString()) + "\"},{\"type\":\"string\",\"key\":\"customer_name\",\"value\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader["customer_name"].ToString()) + "\"},{\"type\":\"string\",\"key\":\"invoice_amount\",\"value\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader["invoice_amount"].ToString()) + "\"}]}}";
-                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
                     // Create a client object that represents the MessageBird API.
                     var client = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
@@ -66,7 +66,7 @@ namespace StoryboardAPI.Controllers
                         objOdbcDataReader3.Close();
 
                         var jsonBody2 = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader["customer_contactnumber"].ToString()) + "\",\"identifierKey\":\"phonenumber\"}]},\"template\":{\"projectId\":\"" + HttpUtility.JavaScriptStringEncode(upi_project_id) + "\",\"version\":\"" + HttpUtility.JavaScriptStringEncode(upi_version_id) + "\",\"locale\":\"en\",\"parameters\":[{\"type\":\"string\",\"key\":\"payment_link\",\"value\":\"" + HttpUtility.JavaScriptStringEncode(objODBCdatareader["payment_link"].ToString()) + "\"}]}}";
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
                         // Create a client object that represents the MessageBird API.
                         var client1 = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
@@ -425,7 +425,7 @@ namespace StoryboardAPI.Controllers
                 var Base64Code = Convert.ToBase64String(Encoding.ASCII.GetBytes(paymentgatewayconfigurationMdl.razorpay_accname + ":" + paymentgatewayconfigurationMdl.razorpay_accpwd));
                 var Authorization = "Basic " + Base64Code;
 
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 var client = new RestClient(ConfigurationManager.AppSettings["RAZORPAY_BASE_URL"]);
                 var request = new RestRequest("/v1/payment_links", Method.POST);
                 request.AddHeader("Content-Type", "application/json");
@@ -483,7 +483,7 @@ namespace StoryboardAPI.Controllers
                 var Base64Code = Convert.ToBase64String(Encoding.ASCII.GetBytes(paymentgatewayconfigurationMdl.stripe_key + ":"));
                                 var Authorization = "Basic " + Base64Code;
 
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 var client = new RestClient(ConfigurationManager.AppSettings["stripeBaseURL"].ToString());
 
                 string expiryTimeInSeconds;

@@ -465,7 +465,7 @@ namespace StoryboardAPI.Controllers
 
                             message = "Payment Confirmed\n\nDear Customer,\n\nYour Invoice Reference No is " + pinvoice_gid + ". \n\nThank You";
                             whatsappconfiguration1 whatsapp_Credentials = whatsappcredentials(c_code, branch_Gid);
-                            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                             var client = new RestSharp.RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
                             var request = new RestSharp.RestRequest("/workspaces/" + whatsapp_Credentials.workspace_id + "/channels/" + whatsapp_Credentials.channel_id + "/messages", RestSharp.Method.POST);
                             request.AddHeader("authorization", whatsapp_Credentials.access_token ?? "");
@@ -517,7 +517,7 @@ namespace StoryboardAPI.Controllers
                         }
                         string requestParameters1 = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + HttpUtility.JavaScriptStringEncode(raised_byno) + "\"}]},\"body\":{\"type\":\"text\",\"text\":{\"text\":\"" + message2 + "\"}}}";
                         whatsappconfiguration1 whatsapp_Credentials1 = whatsappcredentials(c_code, branch_Gid);
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                         var client_1 = new RestSharp.RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
                         var request1 = new RestSharp.RestRequest("/workspaces/" + whatsapp_Credentials1.workspace_id + "/channels/" + whatsapp_Credentials1.channel_id + "/messages", RestSharp.Method.POST);
                         request1.AddHeader("authorization", whatsapp_Credentials1.access_token ?? "");
@@ -557,7 +557,7 @@ namespace StoryboardAPI.Controllers
             objODBCdatareader = objdbconn.GetDataReader(msSQL);
             if (objODBCdatareader.Read())
             {
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 var w_client_id = new RestSharp.RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
                 var request = new RestSharp.RestRequest("/workspaces/" + objODBCdatareader["waworkspace_id"].ToString() + "/contacts/" + values.message.sender.participant.participantId + "", RestSharp.Method.GET);
                 request.AddHeader("authorization", objODBCdatareader["bird_token"].ToString() ?? "");

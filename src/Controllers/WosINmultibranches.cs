@@ -116,7 +116,7 @@ namespace StoryboardAPI.Controllers
                 string googlemapsapi = ConfigurationManager.AppSettings["GoogleMapsApiKey"].ToString();
                 string apiaddress = "/maps/api/geocode/json?address= " + Uri.EscapeDataString(address) + " &key=" + googlemapsapi ?? "";
 
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 var client = new RestClient(ConfigurationManager.AppSettings["GoogleMapsBaseURL"]);
                 var request = new RestRequest(apiaddress, Method.GET);
                 string strpostdata = "";

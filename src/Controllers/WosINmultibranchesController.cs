@@ -254,7 +254,7 @@ namespace StoryboardAPI.Controllers
 
                 if (id != values.message.sender.participant.participantId)
                 {
-                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
 
                     RestClient client = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
                     RestRequest request = new RestRequest("/workspaces/" + objwhatsappcredentials.workspace_id + "/contacts/" + values.message.sender.participant.participantId, Method.GET);
@@ -300,7 +300,7 @@ namespace StoryboardAPI.Controllers
                         string file_name, fileName = "";
                         string file_url = "/erp_documents/" +
                             c_code + "/WOS/IMAGES/" + values.message.sender.participant.participantId + "/";
-                        System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+                        System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
                         RestClient client = new RestClient(ConfigurationManager.AppSettings["messageBirdMediaURL"].ToString());
                         RestRequest request = new RestRequest(imgList.mediaUrl.Replace(ConfigurationManager.AppSettings["messageBirdMediaURL"].ToString(), ""), Method.GET);
                         request.AddHeader("authorization", objwhatsappcredentials.access_token);
@@ -341,7 +341,7 @@ namespace StoryboardAPI.Controllers
                         string file_name, fileName = "";
                         string file_url = "/erp_documents/" +
                             c_code + "/WOS/FILES/" + values.message.sender.participant.participantId + "/";
-                        System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+                        System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
                         RestClient client = new RestClient(ConfigurationManager.AppSettings["messageBirdMediaURL"].ToString());
                         RestRequest request = new RestRequest(files.mediaUrl.Replace(ConfigurationManager.AppSettings["messageBirdMediaURL"].ToString(), ""), Method.GET);
                         request.AddHeader("authorization", objwhatsappcredentials.access_token);
@@ -497,7 +497,7 @@ namespace StoryboardAPI.Controllers
 
                 Inmbwhatsappconfiguration objwhatsappcredentials = Inmbwhatsappcredentials(c_code, branch_gid);
 
-                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
                 RestClient client = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
                 RestRequest request = new RestRequest("/workspaces/" + objwhatsappcredentials.workspace_id + "/contacts/" + values.message.sender.participant.participantId, Method.GET);
                 request.AddHeader("authorization", objwhatsappcredentials.access_token ?? "");
@@ -668,7 +668,7 @@ namespace StoryboardAPI.Controllers
                 string apiKey = ConfigurationManager.AppSettings["GoogleMapsApiKey"].ToString();
                 string urlPath = "/maps/api/geocode/json?address= " + Uri.EscapeDataString(address) + " &key=" + apiKey ?? "";
 
-                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
                 RestClient client = new RestClient(ConfigurationManager.AppSettings["GoogleMapsBaseURL"]);
                 RestRequest request = new RestRequest(urlPath, Method.GET);
                 string p_body = "";
@@ -762,7 +762,7 @@ namespace StoryboardAPI.Controllers
                     var data = Convert.ToBase64String(Encoding.ASCII.GetBytes(objpaymentgatewaycredentials.razorpay_accname + ":" + objpaymentgatewaycredentials.razorpay_accpwd));
                     string basicfinal = "Basic " + data;
 
-                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
                     RestClient client = new RestClient(ConfigurationManager.AppSettings["RAZORPAY_BASE_URL"]);
                     RestRequest request = new RestRequest("/v1/payment_links", Method.POST);
                     request.AddHeader("Content-Type", "application/json");
@@ -1251,7 +1251,7 @@ namespace StoryboardAPI.Controllers
                 string c_code = Request.Headers.GetValues("c_code").FirstOrDefault();
                 string apiKey = ConfigurationManager.AppSettings["GoogleMapsApiKey"].ToString();
                 string urlPath = "/maps/api/geocode/json?latlng= " + values.latitude + "," + values.longtitude + " &key=" + apiKey ?? "";
-                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
                 RestClient client = new RestClient(ConfigurationManager.AppSettings["GoogleMapsBaseURL"]);
                 RestRequest request = new RestRequest(urlPath, Method.GET);
                 string p_body = "";
@@ -1410,7 +1410,7 @@ namespace StoryboardAPI.Controllers
                         message = "Order Confirmed\n\nDear Customer,\n\nYour Order No is " + order_id + ". We will process your request and keep you posted on the progress.\n\nThank You";
 
                         Inmbwhatsappconfiguration objwhatsappcredentials = Inmbwhatsappcredentials(c_code, branch_gid);
-                        System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+                        System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
                         RestClient client = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
                         RestRequest request = new RestRequest("/workspaces/" + objwhatsappcredentials.workspace_id + "/channels/" + objwhatsappcredentials.channel_id + "/messages", Method.POST);
                         request.AddHeader("authorization", objwhatsappcredentials.access_token ?? "");
@@ -1540,7 +1540,7 @@ namespace StoryboardAPI.Controllers
                                 "\"body\":{\"type\":\"text\",\"text\":{\"text\":\"" + managerMessage + "\"}}}";
 
                             Inmbwhatsappconfiguration objwhatsappcredentials = Inmbwhatsappcredentials(c_code, branch_gid);
-                            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+                            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
                             RestClient client = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
                             RestRequest request = new RestRequest("/workspaces/" + objwhatsappcredentials.workspace_id + "/channels/" + objwhatsappcredentials.channel_id + "/messages", Method.POST);
                             request.AddHeader("authorization", objwhatsappcredentials.access_token ?? "");
@@ -1586,7 +1586,7 @@ namespace StoryboardAPI.Controllers
                                 "{\"type\":\"string\",\"key\":\"products\",\"value\":\"" + managerParamlist.Replace("\n", "\\n") + "\"}]}}";
 
                             Inmbwhatsappconfiguration objwhatsappcredentials = Inmbwhatsappcredentials(c_code, branch_gid);
-                            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+                            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
                             RestClient client = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
                             RestRequest request = new RestRequest("/workspaces/" + objwhatsappcredentials.workspace_id + "/channels/" + objwhatsappcredentials.channel_id + "/messages", Method.POST);
                             request.AddHeader("authorization", objwhatsappcredentials.access_token ?? "");
@@ -1823,7 +1823,7 @@ namespace StoryboardAPI.Controllers
                 string mailid = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", order_gid));
 
                 //Email Sending Part
-                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
                 var message = new System.Net.Mail.MailMessage();
                 System.Net.Mail.SmtpClient client = new System.Net.Mail.SmtpClient();
 
@@ -2080,7 +2080,7 @@ namespace StoryboardAPI.Controllers
                     var data = Convert.ToBase64String(Encoding.ASCII.GetBytes(objpaymentgatewaycredentials.razorpay_accname + ":" + objpaymentgatewaycredentials.razorpay_accpwd));
                     string basicfinal = "Basic " + data;
 
-                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
                     RestClient client = new RestClient(ConfigurationManager.AppSettings["RAZORPAY_BASE_URL"]);
                     RestRequest request = new RestRequest("/v1/payment_links", Method.POST);
                     request.AddHeader("Content-Type", "application/json");
@@ -2361,7 +2361,7 @@ namespace StoryboardAPI.Controllers
                 string c_code = Request.Headers.GetValues("c_code").FirstOrDefault();
                 string apiKey = ConfigurationManager.AppSettings["GoogleMapsApiKey"].ToString();
                 string urlPath = "/maps/api/geocode/json?latlng= " + values.latitude + "," + values.longtitude + " &key=" + apiKey ?? "";
-                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
                 RestClient client = new RestClient(ConfigurationManager.AppSettings["GoogleMapsBaseURL"]);
                 RestRequest request = new RestRequest(urlPath, Method.GET);
                 string p_body = "";

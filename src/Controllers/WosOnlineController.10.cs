@@ -77,7 +77,7 @@ namespace StoryboardAPI.Controllers
                         var entity =
                         "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + values.bussiness_mobilenumber + "\",\"identifierKey\":\"phonenumber\"}]},\"template\":{\"projectId\":\"" + objODBCdatareader["project_id"].ToString() +"\",\"version\":\""+ objODBCdatareader["version_id"].ToString() +"\",\"locale\":\"en\",\"parameters\":[{\"type\":\"string\",\"key\":\"bussiness_ownername\",\"value\":\"" + values.bussiness_ownername + "\"},{\"type\":\"string\",\"key\":\"bussiness_name\",\"value\":\"" + values.bussiness_name + "\"},{\"type\":\"string\",\"key\":\"payment_link\",\"value\":\"" + values.payment_link + "\"}]}}";
 
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                         var client = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
                         var request = new RestRequest("/workspaces/" + objconfig.workspace_id + "/channels/" + objconfig.channel_id + "/messages", Method.POST);
                         request.AddHeader("authorization", objconfig.access_token ?? "");
@@ -132,7 +132,7 @@ namespace StoryboardAPI.Controllers
                                     var entity2 =
                                     "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + objODBCdatareader1["mobilenumber"].ToString() + "\",\"identifierKey\":\"phonenumber\"}]},\"template\":{\"projectId\":\"" + objODBCdatareader["project_id"].ToString() + "\",\"version\":\"" + objODBCdatareader["version_id"].ToString() + "\",\"locale\":\"en\",\"parameters\":[{\"type\":\"string\",\"key\":\"name\",\"value\":\"" + objODBCdatareader1["name"].ToString() + "\"},{\"type\":\"string\",\"key\":\"bussiness_name\",\"value\":\"" + values.bussiness_name + "\"},{\"type\":\"string\",\"key\":\"bussiness_mobilenumber\",\"value\":\"" + values.bussiness_mobilenumber + "\"},{\"type\":\"string\",\"key\":\"details\",\"value\":\"" + values.details + "\"},{\"type\":\"string\",\"key\":\"paid_amount\",\"value\":\"" + values.paid_amount + "\"},{\"type\":\"string\",\"key\":\"raisedby_number\",\"value\":\"" + values.raisedby_number + "\"}]}}";
 
-                                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                                     var client2 = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
                                     var request2 = new RestRequest("/workspaces/" + objconfig.workspace_id + "/channels/" + objconfig.channel_id + "/messages", Method.POST);
                                     request2.AddHeader("authorization", objconfig.access_token ?? "");
@@ -398,7 +398,7 @@ namespace StoryboardAPI.Controllers
                         var entity =
                         "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + bussiness_mobilenumber + "\",\"identifierKey\":\"phonenumber\"}]},\"template\":{\"projectId\":\"" + objODBCDataReader["project_id"].ToString() + "\",\"version\":\"" + objODBCDataReader["version_id"].ToString() + "\",\"locale\":\"en\",\"parameters\":[]}}";
 
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                         var client = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
                         var request = new RestRequest("/workspaces/" + objconfig.workspace_id + "/channels/" + objconfig.channel_id + "/messages", Method.POST);
                         request.AddHeader("authorization", objconfig.access_token ?? "");

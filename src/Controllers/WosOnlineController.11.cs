@@ -128,7 +128,7 @@ namespace StoryboardAPI.Controllers
             StoryboardAPI.Models.MdlWosOnline.OOwhatsappconfiguration whatsappcredentials_Properties = whatsappcredentials(c_code, branch_gid);
 
             string arg = "{ \"identifier\": { \"key\": \"phonenumber\", \"value\": \"" + number + "\" }, \"platformAddress\": \"text\" }";
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             var client = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
             var request = new RestRequest("/workspaces/" + whatsappcredentials_Properties.workspace_id + "/contacts/search", Method.POST);
             request.AddHeader("authorization", whatsappcredentials_Properties.access_token ?? "");
@@ -465,7 +465,7 @@ namespace StoryboardAPI.Controllers
                     objODBCdatareader1.Close();
          
                     string wa_template1 = wa_template.Replace("{{business_owner_name}}", customer_name).Replace("{{agreement_url}}", file_url1);
-                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
                     MailMessage mailMessage = new MailMessage();
                     System.Net.Mail.SmtpClient smtpClient = new System.Net.Mail.SmtpClient();
@@ -517,7 +517,7 @@ namespace StoryboardAPI.Controllers
 
                         OOwhatsappconfiguration objwconfig = whatsappcredentials(commondb, onboard_branch);
                         string output = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + customer_mobile + "\",\"identifierKey\":\"phonenumber\"}]},\"template\":{\"projectId\":\"" + project_id + "\",\"version\":\"" + version_id + "\",\"locale\":\"en\",\"parameters\":[{\"type\":\"string\",\"key\":\"pdf_url\",\"value\":\"" + file_url + "\"},{\"type\":\"string\",\"key\":\"bussiness_ownername\",\"value\":\"" + customer_name + "\"}]}}";
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                         var client1 = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
                         var request1 = new RestRequest("/workspaces/" + objwconfig.workspace_id + "/channels/" + objwconfig.channel_id + "/messages", Method.POST);
                         request1.AddHeader("authorization", objwconfig.access_token ?? "");

@@ -103,7 +103,7 @@ namespace StoryboardAPI.Controllers
                     {
                         string token = Convert.ToBase64String(Encoding.ASCII.GetBytes(license_response.stripe_key + ":"));
                         string authorizationHeader = "Basic " + token;
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                         var client_response = new RestClient(ConfigurationManager.AppSettings["stripeBaseURL"].ToString());
                         var request = new RestRequest("/v1/checkout/sessions", Method.POST);
                         request.AddHeader("Authorization", authorizationHeader);
@@ -300,7 +300,7 @@ namespace StoryboardAPI.Controllers
                         reference_id = c_code + "|" + reference_id;
                         string token = Convert.ToBase64String(Encoding.ASCII.GetBytes(license_response.razorpay_accname + ":" + license_response.razorpay_accpwd));
                         string authorizationHeader = "Basic " + token;
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                         var client_response = new RestClient(ConfigurationManager.AppSettings["RAZORPAY_BASE_URL"]);
                         var request = new RestRequest("/v1/payment_links", Method.POST);
                         request.AddHeader("Content-Type", "application/json");

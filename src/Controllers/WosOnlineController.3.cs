@@ -75,7 +75,7 @@ namespace StoryboardAPI.Controllers
                                      "}]}}"; ;
                     objODBCdatareader.Close();
 
-                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                     var client = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
                     var request = new RestRequest("/workspaces/" + whatsappcredentials_Properties.workspace_id + "/channels/" + whatsappcredentials_Properties.channel_id + "/messages", Method.POST);
                     request.AddHeader("authorization", whatsappcredentials_Properties.access_token ?? "");
@@ -117,7 +117,7 @@ namespace StoryboardAPI.Controllers
                 StoryboardAPI.Models.MdlWosOnline.OOwhatsappconfiguration whatsappcredentials_Properties = whatsappcredentials(c_code, branch_gid);
 
                 string arg = "{ \"identifier\": { \"key\": \"phonenumber\", \"value\": \"" + Customer_number + "\" }, \"platformAddress\": \"text\" }";
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 var client = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
                 var request = new RestRequest("/workspaces/" + whatsappcredentials_Properties.workspace_id + "/contacts/search", Method.POST);
                 request.AddHeader("authorization", whatsappcredentials_Properties.access_token ?? "");
@@ -391,7 +391,7 @@ namespace StoryboardAPI.Controllers
 
                                                 StoryboardAPI.Models.MdlWosOnline.OOwhatsappconfiguration whatsappcredentials_Properties = whatsappcredentials(common_db, values.branch_gid);
 
-                                                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                                                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                                                 var client = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
                                                 var request = new RestRequest("/workspaces/" + whatsappcredentials_Properties.workspace_id + "/channels/" + whatsappcredentials_Properties.channel_id + "/messages", Method.POST);
                                                 request.AddHeader("authorization", whatsappcredentials_Properties.access_token ?? "");

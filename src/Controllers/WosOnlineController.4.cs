@@ -203,7 +203,7 @@ namespace StoryboardAPI.Controllers
 
 
 
-                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
                     RestClient WAC_client = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
                     RestRequest WAC_request = new RestRequest("/workspaces/" + objwa_cred.workspace_id + "/channels/" + objwa_cred.channel_id + "/messages", Method.POST);
                     WAC_request.AddHeader("authorization", objwa_cred.access_token == null ? "" : objwa_cred.access_token);

@@ -65,7 +65,7 @@ namespace StoryboardAPI.Controllers
                         String jsondata = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + objOdbcDataReader["customer_phone"].ToString() + "\"}]},\"body\":{\"type\":\"text\",\"text\":{\"text\":\"*Order* *Confirmed*\\n\\nDear Customer, Your Order No is *" + order_id + "*.\\n\\nWe will process your request and keep you posted on the progress.\\n\\nThank You\"}}}";
                         product_details = "Order Confirmed\n\nDear Customer,\n\nYour Order No is " + order_id + ". We will process your request and keep you posted on the progress.\n\nThank You";
                         Models.MdlWosOnline.OOwhatsappconfiguration otl = whatsappcredentials(c_code, branch);
-                        System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                        System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                         var client = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
                         var request = new RestRequest("/workspaces/" + otl.workspace_id + "/channels/" + otl.channel_id + "/messages", Method.POST);
                         request.AddHeader("authorization", otl.access_token ?? "");
@@ -150,7 +150,7 @@ namespace StoryboardAPI.Controllers
 
                                     String jsondata = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + number + "\"}]},\"body\":{\"type\":\"text\",\"text\":{\"text\":\"" + send_ownerMsg + "\"}}}";
                                     Models.MdlWosOnline.OOwhatsappconfiguration otlk = whatsappcredentials(c_code, branch);
-                                    System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                                    System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                                     var client = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
                                     var request = new RestRequest("/workspaces/" + otlk.workspace_id + "/channels/" + otlk.channel_id + "/messages", Method.POST);
                                     request.AddHeader("authorization", otlk.access_token ?? "");
@@ -180,7 +180,7 @@ namespace StoryboardAPI.Controllers
                                         jsondata = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + number + "\",\"identifierKey\":\"phonenumber\"}]},\"template\":{\"projectId\":\"" + objODBCDataReader["owner_project_id"].ToString() + "\",\"version\":\"" + objODBCDataReader["owner_version_id"].ToString() + "\",\"locale\":\"en\",\"parameters\":[{\"type\":\"string\",\"key\":\"order_id\",\"value\":\"" + order_id + " "+branch_name+"\"},{\"type\":\"string\",\"key\":\"created_date\",\"value\":\"" + created_date + "\"},{\"type\":\"string\",\"key\":\"order_type\",\"value\":\"" + order_type + "\"},{\"type\":\"string\",\"key\":\"customer_no\",\"value\":\"" + ph_number + "\"},{\"type\":\"string\",\"key\":\"kot_tot_price\",\"value\":\"" + kot_tot_price + "\"}]}}";
 
                                         Models.MdlWosOnline.OOwhatsappconfiguration otlk = whatsappcredentials(c_code, branch);
-                                        System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                                        System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                                         var client = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
                                         var request = new RestRequest("/workspaces/" + otlk.workspace_id + "/channels/" + otlk.channel_id + "/messages", Method.POST);
                                         request.AddHeader("authorization", otlk.access_token ?? "");
@@ -234,7 +234,7 @@ namespace StoryboardAPI.Controllers
 
                                 String jsondata = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + number + "\"}]},\"body\":{\"type\":\"text\",\"text\":{\"text\":\"" + send_ownerMsg + "\"}}}";
                                 Models.MdlWosOnline.OOwhatsappconfiguration otlk = whatsappcredentials(c_code, branch);
-                                System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                                System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                                 var client = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
                                 var request = new RestRequest("/workspaces/" + otlk.workspace_id + "/channels/" + otlk.channel_id + "/messages", Method.POST);
                                 request.AddHeader("authorization", otlk.access_token ?? "");
@@ -302,7 +302,7 @@ namespace StoryboardAPI.Controllers
                                 jsondata = "{\"receiver\":{\"contacts\":[{\"identifierValue\":\"" + owner_number + "\",\"identifierKey\":\"phonenumber\"}]},\"template\":{\"projectId\":\"" + objODBCDataReader["owner_project_id"].ToString() + "\",\"version\":\"" + objODBCDataReader["owner_version_id"].ToString() + "\",\"locale\":\"en\",\"parameters\":[{\"type\":\"string\",\"key\":\"order_id\",\"value\":\"" + order_id + " "+branch_name+"\"},{\"type\":\"string\",\"key\":\"created_date\",\"value\":\"" + created_date + "\"},{\"type\":\"string\",\"key\":\"order_type\",\"value\":\"" + order_type + "\"},{\"type\":\"string\",\"key\":\"customer_no\",\"value\":\"" + ph_number + "\"},{\"type\":\"string\",\"key\":\"kot_tot_price\",\"value\":\"" + kot_tot_price + "\"}]}}";
 
                                 Models.MdlWosOnline.OOwhatsappconfiguration otlk = whatsappcredentials(c_code, branch);
-                                System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                                System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                                 var client = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
                                 var request = new RestRequest("/workspaces/" + otlk.workspace_id + "/channels/" + otlk.channel_id + "/messages", Method.POST);
                                 request.AddHeader("authorization", otlk.access_token ?? "");

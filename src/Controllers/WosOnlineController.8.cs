@@ -79,7 +79,7 @@ namespace StoryboardAPI.Controllers
                         OOwhatsappconfiguration cfg = whatsappcredentials(lscommondb, objOdbcDataReader["branch_gid"].ToString());
                         values.chennal_id = cfg.channel_id;
 
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                         var restrequest = new RestRequest("/workspaces/" + cfg.workspace_id + "/channels/" + cfg.channel_id + "/messages", Method.POST);
                         var restClient = new RestClient(ConfigurationManager.AppSettings["messagebirdbaseurl"].ToString());
                         restrequest.AddHeader("authorization", cfg.access_token ?? "");

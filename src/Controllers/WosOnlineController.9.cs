@@ -37,7 +37,7 @@ namespace StoryboardAPI.Controllers
                 LoginController.LatLng resultt = objlogin.getlatandlong(address);
 
                 string url1 =  $"maps/api/place/textsearch/json?query=post+office&location={resultt.Lat},{resultt.Lng}&radius=3000&key={apiKey}" ?? "";
-                ServicePointManager. SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager. SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 var client1 = new RestSharp. RestClient(ConfigurationManager.AppSettings["GoogleMapsBaseURL"]);
                 var request1 = new RestSharp. RestRequest(url1, RestSharp. Method.GET);
                 var body = @"";
@@ -162,7 +162,7 @@ namespace StoryboardAPI.Controllers
                         g = bussinessName + "|" + g;
                         string authToken = Convert.ToBase64String(Encoding.ASCII.GetBytes(objOdbcDataReader2["key1"].ToString() + ":" + objOdbcDataReader2["key2"].ToString()));
                         string Base64 = "Basic " + authToken;
-                        System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                        System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                         var client = new RestSharp.RestClient(ConfigurationManager.AppSettings["RAZORPAY_BASE_URL"]);
                         var request = new RestSharp.RestRequest("/v1/payment_links", RestSharp.Method.POST);
                         request.AddHeader("Content-Type", "application/json");
@@ -199,7 +199,7 @@ namespace StoryboardAPI.Controllers
 
                         string authToken = Convert.ToBase64String(Encoding.ASCII.GetBytes(objOdbcDataReader2["key3"].ToString()+":"));
                         string Base64 = "Basic " + authToken;
-                        System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                        System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                         var client = new RestSharp. RestClient(ConfigurationManager.AppSettings["stripeBaseURL"].ToString());
                         var request = new RestSharp.RestRequest("/v1/payment_links", RestSharp. Method.POST);
                         request.AddHeader("Authorization", Base64);

@@ -216,7 +216,7 @@ namespace StoryboardAPI.Controllers
                     string googleAddressurl = "" + "/maps/api/geocode/json?address= " + HttpUtility.UrlEncode(values.address) + " &key=" + googlemapsApikey + "" + "";
 
 
-                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                     var googleAddress = new RestClient(ConfigurationManager.AppSettings["GoogleMapsBaseURL"]);
                     var googleAddressRequest = new RestRequest(googleAddressurl);
                     googleAddressRequest.Method = Method.GET;
