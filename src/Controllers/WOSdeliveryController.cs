@@ -307,7 +307,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured: " + ex.ToString();
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while updating Form Details. " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/metaForms.txt");
             }
             finally
@@ -498,7 +498,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured: " + ex.ToString();
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while updating Form Details. " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/metaForms.txt");
             }
             finally
@@ -654,7 +654,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured: " + ex.ToString();
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while updating Form Details. " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/metaForms.txt");
             }
             finally
@@ -860,7 +860,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured: " + ex.ToString();
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while updating Form Details. " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/metaForms.txt");
             }
             finally
@@ -1059,7 +1059,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured: " + ex.ToString();
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while updating Form Details. " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/metaForms.txt");
             }
             finally
@@ -1226,7 +1226,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured: " + ex.ToString();
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while updating Form Details. " + ex.ToString(), "/WhatsAppOrders/ErrorLog/Update/metaForms.txt");
             }
             finally

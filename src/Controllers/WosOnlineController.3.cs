@@ -434,7 +434,7 @@ namespace StoryboardAPI.Controllers
 
             catch (Exception ex)
             {
-                values.api_message = "Exception occured at Onboard Form: " + ex.ToString();
+                values.api_message = "Exception occured at Onboard Form";
                 objcmnfunctions.LogForAudit("Exception occured while Inserting Onboard Form Details. " + ex.ToString(),
                                  "/WhatsAppOrders/ErrorLog/Insert/wosonboardform.txt");
             }

@@ -226,7 +226,8 @@ namespace StoryboardAPI.Controllers
                 }
                 catch (Exception ex)
                 {
-                    return Request.CreateResponse(HttpStatusCode.InternalServerError, new { status = false, message = "Error: " + ex.Message, message_data = ex.ToString() });
+                    objcmnfunctions.LogForAudit("FetchNearbyPincodes Exception: " + ex, "/WhatsAppOrders/Error/FetchNearbyPincodes.txt");
+                    return Request.CreateResponse(HttpStatusCode.InternalServerError, new { status = false, message = "Error" });
                 }
             }
         }
@@ -333,7 +334,7 @@ namespace StoryboardAPI.Controllers
             }
             catch (Exception ex)
             {
-                values.message = "Exception occured: " + ex;
+                values.message = "Exception occured";
                 objcmnfunctions.LogForAudit("Exception occured while updating payment status: " + ex, "/WhatsAppOrders/ErrorLog/Update/CancelOrder.txt");
 
             }
