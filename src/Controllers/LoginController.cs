@@ -65,7 +65,7 @@ namespace StoryboardAPI.Controllers
         public LatLng getlatandlong(string address)
         {
             LatLng values = new LatLng();
-            string resource = "/maps/api/geocode/json?address= " + address + " &key=" + ConfigurationManager.AppSettings["GoogleMapsApiKey"];
+            string resource = "/maps/api/geocode/json?address= " + Uri.EscapeDataString(address ?? "") + " &key=" + ConfigurationManager.AppSettings["GoogleMapsApiKey"];
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             var client = new RestClient(ConfigurationManager.AppSettings["GoogleMapsBaseURL"]);
             var request = new RestRequest(resource, Method.GET);

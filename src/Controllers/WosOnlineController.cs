@@ -559,6 +559,9 @@ namespace StoryboardAPI.Controllers
         public OOwhatsappconfiguration whatsappcredentials(string c_code, string branch_gid)
         {
             OOwhatsappconfiguration values = new OOwhatsappconfiguration();
+            // called by the sign-up's request and its background task at once: its own query and reader, not the controller's
+            string msSQL = null;
+            MySqlDataReader objOdbcDataReader3 = null;
             try
             {
                 msSQL = "select waworkspace_id,wachannel_id,bird_token from " + QuoteIdentifier(c_code) + ".hrm_mst_tbranch where branch_gid = '" + EscapeSql(branch_gid) + "'";
