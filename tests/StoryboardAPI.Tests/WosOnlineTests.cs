@@ -151,7 +151,7 @@ namespace StoryboardAPI.Tests
         {
             var users = Site.Post("WosOnline/FetchNearbyPincodes", new { address = "Usman Road, T. Nagar, Chennai, Tamil Nadu 600017, India", latitude = 13.0418, longitude = 80.2341, deliveryType = 0, distanceFilter = new { condition = ">=", from = 0, to = 10 } });
             var places = PostArray("WosOnline/FetchNearbyPlacePincodes", new { latitude = 13.0418, longitude = 80.2341, radius = 5000 });
-            var stored = new HttpClient().GetAsync(Site.Api + "WosOnline/Getpincode?c_code=demo&address=" + Uri.EscapeDataString("Usman Road, T. Nagar, Chennai 600017")).Result;
+            var stored = new HttpClient().GetAsync(Site.Api + "WosOnline/Getpincode?c_code=demo&address=" + Uri.EscapeDataString("#14, Usman Road, T. Nagar, Chennai 600017")).Result;
 
             Assert.Equal("WUSR0001 600017 45 30", string.Join(" ", users["message_data"].Single().Value<string>("user_gid"), users["message_data"][0]["user_pincode"], users["message_data"][0]["WOut_ET"], users["message_data"][0]["W_ET"]));
             Assert.Equal(new[] { "600017 0", "600004 3.14" }, places.Select(p => p["pincode"] + " " + p["distanceKm"]));
