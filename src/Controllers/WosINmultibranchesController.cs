@@ -709,6 +709,7 @@ namespace StoryboardAPI.Controllers
             try
             {
                 string branch_gid = "";
+                string payment_link = "";
                 double delivery_cost = 0;
 
                 double addon_charges = 0;
@@ -719,11 +720,12 @@ namespace StoryboardAPI.Controllers
                 msSQL = "select kot_tot_price from " + QuoteSchema(c_code) + ".otl_trn_tkot where kot_gid = @kot_gid";
                 double amount = Double.Parse(objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", values.order_gid)) != "" ? objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", values.order_gid)) : "0.00");
 
-                msSQL = "select branch_gid,kot_delivery_charges,addon_charges from " + QuoteSchema(c_code) + ".otl_trn_tkot where kot_gid = @kot_gid";
+                msSQL = "select branch_gid,kot_delivery_charges,addon_charges,payment_link from " + QuoteSchema(c_code) + ".otl_trn_tkot where kot_gid = @kot_gid";
                 objMySqlDataReader111 = objdbconn.GetDataReader(msSQL, new MySqlParameter("@kot_gid", values.order_gid));
                 if (objMySqlDataReader111.Read())
                 {
                     branch_gid = objMySqlDataReader111["branch_gid"].ToString();
+                    payment_link = objMySqlDataReader111["payment_link"].ToString();
                     delivery_cost = Double.Parse(objMySqlDataReader111["kot_delivery_charges"].ToString());
                     addon_charges = Double.Parse(objMySqlDataReader111["addon_charges"].ToString());
                 }
@@ -731,7 +733,7 @@ namespace StoryboardAPI.Controllers
 
                 msSQL = "select promo_flag from " + QuoteSchema(c_code) + " .hrm_mst_tbranch where branch_gid = @branch_gid ";
                 string promo_flag = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@branch_gid", branch_gid));
-                if (promo_flag == "Y")
+                if (promo_flag == "Y" && payment_link == "")
                 {
                     Inmbcheckpromocode(values.order_gid, c_code);
                 }
@@ -743,7 +745,11 @@ namespace StoryboardAPI.Controllers
                 {
                     if (discount_amount != 0.00)
                     {
-                        amount = amount - discount_amount;
+                        // an order that has had a link keeps its discounted total (InmbupdatePaymentLink): the discount is taken once
+                        if (payment_link == "")
+                        {
+                            amount = amount - discount_amount;
+                        }
                         values.discount_amount = discount_amount.ToString();
                     }
 
@@ -2061,6 +2067,9 @@ namespace StoryboardAPI.Controllers
                 msSQL = "select branch_gid from " + QuoteSchema(c_code) + ".otl_trn_tkot where kot_gid = @kot_gid";
                 string branch_gid = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", values.order_gid));
 
+                msSQL = "select payment_link from " + QuoteSchema(c_code) + ".otl_trn_tkot where kot_gid = @kot_gid";
+                string payment_link = objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", values.order_gid));
+
                 msSQL = "select discount_amount from " + QuoteSchema(c_code) + ".otl_trn_tkot where kot_gid = @kot_gid";
                 Double discount_amount = Double.Parse(objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", values.order_gid)) != "" ? objdbconn.GetExecuteScalar(msSQL, new MySqlParameter("@kot_gid", values.order_gid)) : "0.00");
 
@@ -2068,7 +2077,11 @@ namespace StoryboardAPI.Controllers
                 {
                     if (discount_amount != 0.00)
                     {
-                        amount = amount - discount_amount;
+                        // an order that has had a link keeps its discounted total (InmbupdatePaymentLink1): the discount is taken once
+                        if (payment_link == "")
+                        {
+                            amount = amount - discount_amount;
+                        }
                         values.discount_amount = discount_amount.ToString();
                     }
 

@@ -201,6 +201,12 @@ namespace StoryboardAPI.Tests
             var sent = JObject.Parse((string)Site.Received("/razorpay/v1/payment_links").Last(r => ((string)r["body"]).Contains("v1=" + gid + "&"))["body"]);
             Assert.Equal("32000|5000", sent["amount"] + "|" + sent["options"]["order"]["transfers"][0]["amount"]);
             Assert.Equal("320.00|DELIVERY|30.00", Site.ScalarWhen("select concat_ws('|',kot_tot_price,promo_code,discount_amount) from otl_trn_tkot where kot_gid='" + gid + "'", v => v.StartsWith("320")));
+            Site.ScalarWhen("select ifnull(payment_link,'') from otl_trn_tkot where kot_gid='" + gid + "'", v => v != "");
+
+            var again = Site.Post(Wa + "Inmbsplitpaymentlinkrp", new { order_gid = gid });
+            var plain = Site.Post(Wa + "InmbcreatePaymentLinkRP", new { order_gid = gid });   // a second link takes the discount once
+
+            Assert.Equal("30|320 30|320", again["discount_amount"] + "|" + again["kot_total_price"] + " " + plain["discount_amount"] + "|" + plain["kot_total_price"]);
         }
 
         [Fact]
