@@ -1385,7 +1385,7 @@ namespace StoryboardAPI.Controllers
 
             try
             {
-                msSQL = "select order_type,PP_order,contactperson_name,address,kot_tot_price,contact_email,dayof_delivery,created_date,customer_phone,payment_message,order_creation,dp_order,general_details,branch_gid,manager_message,payment_link,owner_message from " + QuoteSchema(c_code) +
+                msSQL = "select order_type,PP_order,contactperson_name,address,kot_tot_price,contact_email,dayof_delivery,created_date,customer_phone,payment_message,order_creation,dp_order,general_details,branch_gid,manager_message,payment_link,owner_message,order_id from " + QuoteSchema(c_code) +
                                    ".otl_trn_tkot where kot_gid = @kot_gid";
                 sendconfirmationreader = objdbconn.GetDataReader(msSQL, new MySqlParameter("@kot_gid", order_gid));
                 if (sendconfirmationreader.Read())
@@ -1406,6 +1406,7 @@ namespace StoryboardAPI.Controllers
                     dp_order = sendconfirmationreader["dp_order"].ToString();
                     OC = sendconfirmationreader["order_creation"].ToString();
                     General = sendconfirmationreader["general_details"].ToString();
+                    order_id = sendconfirmationreader["order_id"].ToString();
                     if (sendconfirmationreader["payment_message"].ToString() == "N")
                     {
                         order_id = objcmnfunctions.GetMasterGID("SOR", c_code);

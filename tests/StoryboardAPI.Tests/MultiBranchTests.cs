@@ -188,6 +188,12 @@ namespace StoryboardAPI.Tests
             Assert.Contains("<td>Masala Dosa</td><td style='text-align: center;'>2</td><td style='text-align: right;'>Rs.240.00</td>", (string)mail["html"]);
             Assert.Contains("<strong>Total:</strong> Rs.340.00", (string)mail["html"]);
             Assert.Equal("+919800000073|prj-owner-demo|" + phone, owner["receiver"]["contacts"][0]["identifierValue"] + "|" + owner["template"]["projectId"] + "|" + owner["template"]["parameters"][3]["value"]);
+
+            Site.Exec("update otl_trn_tkot set manager_message='N' where kot_gid='" + split + "'");   // as if the managers' step had failed
+            Site.Post(Wa + "InmbupdateOrderPayment", new { c_code = "demo", order_gid = split });
+            Site.ScalarWhen("select manager_message from otl_trn_tkot where kot_gid='" + split + "'", v => v == "Y");
+
+            Assert.Equal(4, Site.Received("/channels/ch-demo-inmb/messages").Count(r => ((string)r["body"]).Contains("Order No:*" + orderId + "*")));   // sent again with the stored number
         }
 
         [Fact]
