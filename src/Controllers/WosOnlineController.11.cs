@@ -139,7 +139,7 @@ namespace StoryboardAPI.Controllers
                 StoryboardAPI.Models.MdlContactResponse1 MdlContactResponse = JsonConvert.DeserializeObject<StoryboardAPI.Models.MdlContactResponse1>(response.Content);
                 if (!(MdlContactResponse.results?.Length > 0))
                     return false;
-                msSQL = "insert into " + QuoteIdentifier(c_code) + ".crm_smm_whatsapp(id,displayName,branch_gid,wkey,wvalue,created_date )" +
+                msSQL = "insert ignore into " + QuoteIdentifier(c_code) + ".crm_smm_whatsapp(id,displayName,branch_gid,wkey,wvalue,created_date )" +
                         "values(@id,'Manager',@branch_gid,'phonenumber',@wvalue,now())";
                 using (MySqlConnection connection = new MySqlConnection(objdbconn.GetConnectionString()))
                 {
