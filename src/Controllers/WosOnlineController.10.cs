@@ -546,11 +546,11 @@ namespace StoryboardAPI.Controllers
                 string commondb = ConfigurationManager.AppSettings["commondb"].ToString();
 
 
-                // the shop's prefix names its own folder: one segment, so the files stay inside detawo/KYC
-                if (c_code == null || c_code.IndexOfAny(new char[] { '/', '\\' }) >= 0 || c_code.Trim('.') == "")
+                // the shop's prefix names its own folder, so the files stay inside detawo/KYC (as wosagreementsubmit checks it)
+                if (c_code != null && (c_code.IndexOfAny(new[] { '/', '\\' }) >= 0 || c_code.Contains("..")))
                 {
                     objresult.status = false;
-                    objresult.message = "Invalid company code";
+                    objresult.message = "Invalid business prefix";
                     return Request.CreateResponse(HttpStatusCode.OK, objresult);
                 }
                 
